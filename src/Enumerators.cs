@@ -97,6 +97,18 @@ namespace ZenteVik
         {
             None,OnScheduleStartDate,PriorToScheduleStartDate
         }
+        public enum SchedulerOption
+        {
+            Manual = AutoScheduleOption.None
+        }
+        public enum AutoSchedulerOption
+        {
+            Baseline = AutoScheduleOption.PriorToScheduleStartDate
+        }
+        public enum TaskStatus
+        {
+            Yet_To_Start = 0
+        }
         public enum OperationMode
         {
             New, Delete, Properties
@@ -710,7 +722,8 @@ namespace ZenteVik
 			public enum VaultType
 			{
 				WrenchMainVault = 0,
-				WrenchDrive
+				WrenchDrive,
+				WREnt = WrenchDrive
 			}
 			public enum WindowsSecurity
 			{
@@ -719,6 +732,26 @@ namespace ZenteVik
 			public enum WrenchDriveSecurityOperation
 			{
 				Add = 1, Remove, Change
+			}
+			public enum SecurityObjectType
+			{
+				Document = 1, UserOrder, UserGroup, UserGENO
+			}
+			public enum OperationUserOrder
+			{
+				Add = 1, NewUser
+			}
+			public enum OperationUserGroup
+			{
+				Add = 1, AddUserInGroup, NewUserGroup
+			}
+			public enum OperationUserGeno
+			{
+				Add = 1, New
+			}
+			public enum BooleanTypes
+			{
+				No, Yes
 			}
 		}
         public enum MailSend_Receive

@@ -11,14 +11,12 @@ using System.Windows.Forms;
 
 using Shared;
 using WMsg;
-using MailBee.Mime;
-using MailBee.SmtpMail;
 
 namespace ZenteVik
 {
     public partial class Nucleus_GateWay
     {
-        private static int ReadData(string vsApp,
+        internal static int ReadData(string vsApp,
                                  string vsKey,
                                   ref string rsValue,
                                   string vsFile,
@@ -626,7 +624,7 @@ namespace ZenteVik
         /// <param name="roDsInput"> Input Dataset  </param>
         /// <param name="rsError"> rsError </param>
         /// <returns>Integer return 1 on Success else -1</returns>
-        public int GetSchema_Document(Shared.NucleusEnumerators.Document.Operations eOperations, ref DataSet roDsInput, ref string rsError)
+        public int GetSchema_Document(Enumerators.NucleusEnumerators.Document.Operations eOperations, ref DataSet roDsInput, ref string rsError)
         {
             int iRetVal = -1;
             string[] sRetArg = new string[1];

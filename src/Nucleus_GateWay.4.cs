@@ -11,6 +11,7 @@ using System.Data;
 using System.Data.OleDb;
 using System.Diagnostics;
 using System.Windows.Forms;
+using Shared;
 #endregion
 namespace ZenteVik
     {
@@ -709,7 +710,7 @@ namespace ZenteVik
                     return iReturn;
                     }
 
-                iNativeServerID = GetNativeServerID();
+                iNativeServerID = obj.GetNativeServerID();
                 // Selects replicas with no vault path yet and status 0 or 1. Both servers must be
                 // enabled and allow replication. The target is this server, or a type 2 server
                 // whose parent is this server. DISTINCT avoids sending the same file and target

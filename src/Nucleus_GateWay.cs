@@ -3,7 +3,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Xml.Linq;
 using System.Data;
-using MsgBox;
 using System.Collections.Generic;
 
 
@@ -11,6 +10,76 @@ namespace ZenteVik
 {
     public partial class Nucleus_GateWay
     {
+        #region FIELDS
+        private string sToken = string.Empty;
+        private Shared.Tools oTools;
+        private Nucleus_Mail.Mail oNucleusMail;
+        private Nucleus_Document.Document oNucleusDocument;
+        private Nucleus_Utility.Utility oUtility;
+        private Nucleus_FileManager.FileManager oNucleusFileManager;
+        private Nucleus_WorkBreakdownStructure.WorkBreakdownStructure oNucleusWorkBreakdownStructure;
+        private Nucleus_Project.Project oNucleusProject;
+        private Nucleus_NumberGenerator.NumberGenerator oNucleusNumberGenerator;
+        private Nucleus_Workflow.Workflow oNucleusWorkflow;
+        #endregion
+
+        #region CONSTRUCTORS
+        public Nucleus_GateWay() : this("ADMIN")
+        {
+        }
+
+        /// <summary>
+        /// Binds every service proxy to the server URL of the configuration and takes a token for
+        /// the login.
+        /// </summary>
+        public Nucleus_GateWay(string sLoginName)
+        {
+            oTools = new SchedulerTools().oTools;
+            oNucleusMail = Proxy<Nucleus_Mail.Mail>("WrenchENTService.asmx");
+            oNucleusDocument = Proxy<Nucleus_Document.Document>("WrenchENTService.asmx");
+            oUtility = Proxy<Nucleus_Utility.Utility>("WrenchENTService.asmx");
+            oNucleusFileManager = Proxy<Nucleus_FileManager.FileManager>("FileManager.asmx");
+            oNucleusWorkBreakdownStructure = Proxy<Nucleus_WorkBreakdownStructure.WorkBreakdownStructure>("WrenchENTService.asmx");
+            oNucleusProject = Proxy<Nucleus_Project.Project>("WrenchENTService.asmx");
+            oNucleusNumberGenerator = Proxy<Nucleus_NumberGenerator.NumberGenerator>("WrenchENTService.asmx");
+            oNucleusWorkflow = Proxy<Nucleus_Workflow.Workflow>("WrenchENTService.asmx");
+            sToken = GenerateToken(oTools.ServerID.ToString(), "-1", sLoginName, GetMachineIp());
+        }
+
+        private T Proxy<T>(string sService) where T : System.Web.Services.Protocols.SoapHttpClientProtocol, new()
+        {
+            T oProxy = new T();
+            oProxy.Url = System.Text.RegularExpressions.Regex.Replace(oTools.ServerURL ?? string.Empty, "WrenchENTService.asmx", sService, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            oProxy.Credentials = oTools.oCredentials;
+            return oProxy;
+        }
+        #endregion
+
+        #region TOKEN
+        /// <summary>
+        /// The token is "server|user|login|machine|UTC time", encrypted; an empty string when it
+        /// cannot be encrypted.
+        /// </summary>
+        public string GenerateToken(string sServerId, string sUserId, string sLoginName, string sMachineIp)
+        {
+            string sEncrypted = string.Empty;
+            string sErr = string.Empty;
+            string sPlain = sServerId + "|" + sUserId + "|" + sLoginName + "|" + sMachineIp + "|" + DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss:ff");
+            return Shared.Cryptography.Encrypt_String(sPlain, ref sEncrypted, ref sErr) == 1 ? sEncrypted : string.Empty;
+        }
+
+        /// <summary>
+        /// The first IPv4 address of this machine, or the loopback address when it has none.
+        /// </summary>
+        public string GetMachineIp()
+        {
+            foreach (System.Net.IPAddress oAddress in System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName()))
+                if (oAddress.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                    return oAddress.ToString();
+            return System.Net.IPAddress.Loopback.ToString();
+        }
+        #endregion
+
         #region MAIL
         /// <summary>
         /// This is the gateway wrapper. Any exception is turned into the first message slot, and
@@ -47,6 +116,29 @@ namespace ZenteVik
             try
             {
                 iRetVal = oNucleusMail.DeleteMailFromMailServer(ref sToken, ref oDsInput, ref sMsg);
+            }
+            catch (Exception ex)
+            {
+                if (sMsg == null || sMsg.Length == 0)
+                    sMsg = new string[1];
+
+                sMsg[0] = ex.Message;
+            }
+            finally
+            {
+                rsError = RemoveMessageTag(sMsg);
+                sMsg = null;
+            }
+
+            return (Enumerators.NucleusEnumerators.ReturnCode_Nucleus)iRetVal;
+        }
+        public Enumerators.NucleusEnumerators.ReturnCode_Nucleus GetSchemaDeleteMailFromMailServer(ref DataSet oDsInput, ref string rsError)
+        {
+            int iRetVal = -1;
+            string[] sMsg = new string[1];
+            try
+            {
+                iRetVal = oNucleusMail.GetSchemaDeleteMailFromMailServer(ref sToken, ref oDsInput, ref sMsg);
             }
             catch (Exception ex)
             {
@@ -125,6 +217,18 @@ namespace ZenteVik
         #endregion
 
         #region UTILITY
+
+        /// <summary>
+        /// The scheduler's mails name their recipients by LOGIN_NAME (and CC) only, so every
+        /// recipient is an internal user; the mail then goes out as SendMail_Nucleus_InternalorExternal
+        /// sends it.
+        /// </summary>
+        public bool SendMail_Nucleus(int iRoutingId, int iSubRoutingId, Enumerators.Objects eObjectType, int iObjectId, Enumerators.ExternalMailList eMailList, DataSet oDsMailDetails, string sFrom, string sSubject, string sContent, DataSet oDsAttachments, int iPriority, ref List<string> sError, int iMailType)
+        {
+            if (oDsMailDetails != null && oDsMailDetails.Tables.Count > 0 && !oDsMailDetails.Tables[0].Columns.Contains("EXT_USER"))
+                oDsMailDetails.Tables[0].Columns.Add("EXT_USER", typeof(int), "0");
+            return SendMail_Nucleus_InternalorExternal(iRoutingId, eObjectType, iObjectId, eMailList, oDsMailDetails, sFrom, sSubject, sContent, oDsAttachments, iPriority, ref sError);
+        }
 
 
         /// <summary>

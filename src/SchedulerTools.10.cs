@@ -34,7 +34,7 @@ namespace ZenteVik
             DataSet oDataSet = new DataSet();
             try
             {
-                string sHour = (oDatabaseType == DatabaseType.Sql) ? "hour" : "'h'";
+                string sHour = (oDatabaseType == DatabaseType.SQLServer) ? "hour" : "'h'";
 
                 // Two result sets are returned: table 0 holds one row per notification and table 1
                 // holds one row per recipient. Both alias CORR_ID as MAIL_ID, which lets the

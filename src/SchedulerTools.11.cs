@@ -1,6 +1,4 @@
-using Nucleus.Data;
 using Nucleus_GateWay;
-using Rebex.Mail;
 using Shared;
 using System;
 using System.Collections.Generic;
@@ -47,7 +45,7 @@ namespace ZenteVik
                                         WHERE WDSS.STATUS= 0");
                 iRetVal = GetData(vasSqls, ref roDS, ref sErr);
                 Nucleus_GateWay oGateWay = new Nucleus_GateWay();
-                int iNativeServerID = oGateWay.GetNativeServerID();
+                int iNativeServerID = GetNativeServerID();
                 // Both the pending-row query and a positive native server ID are required;
                 // otherwise the method returns -1 and changes nothing.
                 if (iRetVal == 1 && iNativeServerID > 0)
@@ -498,7 +496,7 @@ namespace ZenteVik
                 try
                 {
                     Nucleus_GateWay oGateWay = new Nucleus_GateWay();
-                    iServerID = oGateWay.GetNativeServerID(); 
+                    iServerID = GetNativeServerID(); 
 
                     roData = new DataSet();
                     vasSqls = new string[1];

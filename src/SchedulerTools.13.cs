@@ -2,6 +2,7 @@ using Nucleus_GateWay;
 using Rebex.Net;
 using System;
 using System.Data;
+using Shared;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.IO;
@@ -247,7 +248,7 @@ namespace ZenteVik
         {
             // BugID:49061 :START.
             Nucleus_GateWay nucleus_GateWay = new Nucleus_GateWay();
-            Int32 iThisNativeServerID = nucleus_GateWay.GetNativeServerID();
+            Int32 iThisNativeServerID = GetNativeServerID();
 
             string[] sSQLArr = new string[1];
             int[] iTempArr = new int[1];

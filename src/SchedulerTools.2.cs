@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using MailBee;
-using MailBee.Mime;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 

@@ -1,18 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using Enumerators;
+using static ZenteVik.Enumerators;
 using System.IO;
 using System.Web.Services.Protocols;
 using System.Web;
 using System.Net.Mail;
-using MailBee.Mime;
-using MailBee.Pop3;
-using MailBee.ImapMail;
-using MailBee.SmtpMail;
 using WMsg;
-using static Nucleus_GateWay.Nucleus_GateWay;
-using Nucleus = Nucleus_GateWay.Nucleus_GateWay;
+using static ZenteVik.Nucleus_GateWay;
+using Nucleus = ZenteVik.Nucleus_GateWay;
 
 namespace ZenteVik
 {
@@ -44,7 +40,7 @@ namespace ZenteVik
             int iCorr_ID = -1;
             int[] oLog = new int[1];
             int iObjectID = -1;
-            Nucleus_GateWay.Nucleus_GateWay Nucleus_GateWayobj = new Nucleus_GateWay.Nucleus_GateWay();
+            Nucleus_GateWay Nucleus_GateWayobj = new Nucleus_GateWay();
             DataSet oDbDataSet = new DataSet();
             DataRow oDataRow = null;
 

@@ -1,7 +1,3 @@
-using MailBee.ImapMail;
-using MailBee.Mime;
-using MailBee.Pop3Mail;
-using MailBee.SmtpMail;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Nucleus_GateWay;

@@ -1,4 +1,3 @@
-using Nucleus.GateWay.CryptoUtility;
 using Shared;
 using System;
 using System.Data.SqlClient;

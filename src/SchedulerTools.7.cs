@@ -3,7 +3,6 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using System.Windows.Forms;
-using Attributes = Nucleus_GateWay.Attributes;
 using System.Net.Mail;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -3,7 +3,6 @@ using System.Data;
 using Shared;
 using System;
 using System.IO;
-using MailBee;
 using System.Data.Common;
 
 #endregion

@@ -503,8 +503,8 @@ namespace ZenteVik
             DataSet ods_Check = new DataSet();	
 			try
 			{
-                string sQualifierHours = (oDatabaseType == DatabaseType.MsSql) ? "hour" : "'h'";
-                string sQualifierDay = (oDatabaseType == DatabaseType.MsSql) ? "day" : "'dd'";
+                string sQualifierHours = (oDatabaseType == DatabaseType.SQLServer) ? "hour" : "'h'";
+                string sQualifierDay = (oDatabaseType == DatabaseType.SQLServer) ? "day" : "'dd'";
 				// MAIL_DATE = SENT_DATE + TIME_ALLOT + NOTIFICATION_DUE_HOURS. Each value is read
 				// as hours before the dot and minutes after it. For example, TIME_ALLOT 2.30 is
 				// 150 minutes and NOTIFICATION_DUE_HOURS 1.15 is 75 minutes, so MAIL_DATE is
@@ -664,7 +664,7 @@ namespace ZenteVik
             DataSet ods_Escal = new DataSet(); 	
 			try
 			{
-                string sQualifier = (oDatabaseType == DatabaseType.MsSql) ? "hour" : "'h'";
+                string sQualifier = (oDatabaseType == DatabaseType.SQLServer) ? "hour" : "'h'";
 
 				// An item qualifies while now + ALERT_INTERVAL hours >= COMP_DATE. For example,
 				// with an interval of 24 and a completion date two days away, it starts qualifying

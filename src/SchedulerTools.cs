@@ -3,10 +3,7 @@ using System.IO;
 using System.Data;
 using System.Windows.Forms;
 
-using Nucleus.Server.Constants;
 
-using Rebex.Mail;
-using MailBee.Pop3Mail;
 
 
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Web.Services;
+using Nucleus_GateWay.Utilities;
 
 namespace ZenteVik.Meeting
 {

@@ -1,0 +1,11 @@
+#!/usr/bin/env bash
+# Builds the scheduler and starts it with the given job names (every scheduled job when none is
+# named). The database "wrench" of the loopback PostgreSQL server is created on first use.
+set -euo pipefail
+source "$(dirname "$0")/services.sh"
+cd "$ROOT"
+dotnet build src/WrenchScheduler.csproj -c Release -nologo -v q -clp:ErrorsOnly
+start_postgres
+create_database wrench keep
+cd src/bin/Release/net48
+MONO_IOMAP=all exec xvfb-run -a mono WrenchScheduler.exe "$@"

@@ -1,0 +1,170 @@
+// Stand-in for the application server's Shared.Tools data gateway. The server's native database
+// is PostgreSQL here: the code's SQL Server statements are translated by SqlServerDialect and run
+// through Npgsql. The connection string is the encrypted "Native DB Connect String" of
+// EPCSysConfig.xml in ApplicationPath, read when Initilise is called.
+using System;
+using System.Data;
+using System.IO;
+using System.Net;
+using System.Text.RegularExpressions;
+using Npgsql;
+
+namespace Shared
+{
+    public class Tools
+    {
+        public class ToolsArgs : EventArgs
+        {
+            public bool Busy { get; set; }
+        }
+
+        public delegate void DelegateCallLights(object Sender, ToolsArgs e);
+
+        public event DelegateCallLights CallLights;
+
+        public string ApplicationName { get; set; }
+        public string LoginName { get; set; }
+        public string ApplicationPath { get; set; }
+        public string ServerURL { get; set; }
+        public string ProxyURL { get; set; }
+        public string ProxyUserName { get; set; }
+        public string ProxyPassword { get; set; }
+        public int ServerID { get; set; } = -1;
+        public int LocalServerID { get; set; } = -1;
+        public string sToken { get; set; } = string.Empty;
+        public ICredentials oCredentials { get; set; } = CredentialCache.DefaultCredentials;
+
+        /// <summary>
+        /// The connection string of the native database.
+        /// </summary>
+        public string Native { get; private set; }
+
+        public int Initilise()
+        {
+            string sErr = string.Empty;
+            string sEncrypted = string.Empty;
+            string sConnection = string.Empty;
+            try
+            {
+                DataSet oDs = new DataSet();
+                oDs.ReadXml(Path.Combine(ApplicationPath, "EPCSysConfig.xml"), XmlReadMode.ReadSchema);
+                DataRow oRow = oDs.Tables["CONFIG_DATA"].Rows.Find(new object[] { "OPTIONS", "Native DB Connect String" });
+                if (oRow == null || Cryptography.Decrypt_String(oRow["KEY_VALUE"].ToString(), ref sConnection, ref sErr) != 1)
+                    return -1;
+                Native = sConnection.Replace("\0", "");
+                return 1;
+            }
+            catch (Exception)
+            {
+                return -1;
+            }
+        }
+
+        public string CompileSQL(string sText)
+        {
+            return sText == null ? sText : sText.Trim().Replace("'", "''");
+        }
+
+        public int GetDate(ref string sDate, ref string rsErr)
+        {
+            DataSet oDs = null;
+            if (GetData(Native, new[] { "*, SELECT GETDATE()" }, ref oDs, ref rsErr) != 1)
+                return -1;
+            sDate = Convert.ToDateTime(oDs.Tables[0].Rows[0][0]).ToString("yyyy-MM-dd HH:mm:ss");
+            return 1;
+        }
+
+        /// <summary>
+        /// Each statement is "&lt;table name&gt;, &lt;SQL&gt;" ("*" for the default name) and fills one
+        /// table of a new DataSet, in order. "GET_NEXT_ID column, table" returns the counter and
+        /// increments it.
+        /// </summary>
+        public int GetData(string sNative, string[] vsSqls, ref DataSet roDS, ref string rsErr)
+        {
+            Lights(true);
+            try
+            {
+                DataSet oDs = new DataSet();
+                using (NpgsqlConnection oConn = Open(sNative))
+                using (NpgsqlTransaction oTran = oConn.BeginTransaction())
+                {
+                    for (int i = 0; i < vsSqls.Length; i++)
+                    {
+                        int iComma = vsSqls[i].IndexOf(',');
+                        string sName = vsSqls[i].Substring(0, iComma).Trim();
+                        string sSql = vsSqls[i].Substring(iComma + 1).Trim();
+                        DataTable oTable = new DataTable(sName == "*" ? "Table" + (i == 0 ? "" : i.ToString()) : sName);
+                        Match oNext = Regex.Match(sSql, @"^GET_NEXT_ID\s+(\w+)\s*,\s*(\w+)$", RegexOptions.IgnoreCase);
+                        if (oNext.Success)
+                            sSql = string.Format("UPDATE {1} SET {0} = {0} + 1 RETURNING {0} - 1 AS {0}", oNext.Groups[1].Value, oNext.Groups[2].Value);
+                        else
+                            sSql = SqlServerDialect.Translate(sSql);
+                        using (NpgsqlCommand oCmd = new NpgsqlCommand(sSql, oConn, oTran))
+                        using (NpgsqlDataReader oReader = oCmd.ExecuteReader())
+                            oTable.Load(oReader);
+                        foreach (DataColumn oColumn in oTable.Columns)
+                            oColumn.ColumnName = oColumn.ColumnName.ToUpperInvariant();
+                        oDs.Tables.Add(oTable);
+                    }
+                    oTran.Commit();
+                }
+                oDs.AcceptChanges();
+                roDS = oDs;
+                return 1;
+            }
+            catch (Exception ex)
+            {
+                rsErr = ex.Message;
+                return -1;
+            }
+            finally
+            {
+                Lights(false);
+            }
+        }
+
+        /// <summary>
+        /// Runs the batch in one transaction; returns the number of statements run, or -1 with the
+        /// database's message after rolling the batch back.
+        /// </summary>
+        public int ExecuteSQL(string sNative, string[] vsSqls, ref string[] vasMsg, ref string rsErr)
+        {
+            Lights(true);
+            try
+            {
+                using (NpgsqlConnection oConn = Open(sNative))
+                using (NpgsqlTransaction oTran = oConn.BeginTransaction())
+                {
+                    foreach (string sSql in vsSqls)
+                        using (NpgsqlCommand oCmd = new NpgsqlCommand(SqlServerDialect.Translate(sSql), oConn, oTran))
+                            oCmd.ExecuteNonQuery();
+                    oTran.Commit();
+                }
+                return vsSqls.Length;
+            }
+            catch (Exception ex)
+            {
+                rsErr = ex.Message;
+                return -1;
+            }
+            finally
+            {
+                Lights(false);
+            }
+        }
+
+        private static NpgsqlConnection Open(string sNative)
+        {
+            if (string.IsNullOrEmpty(sNative))
+                throw new InvalidOperationException("The native database is not configured (EPCSysConfig.xml, Native DB Connect String).");
+            NpgsqlConnection oConn = new NpgsqlConnection(sNative);
+            oConn.Open();
+            return oConn;
+        }
+
+        private void Lights(bool bBusy)
+        {
+            CallLights?.Invoke(this, new ToolsArgs { Busy = bBusy });
+        }
+    }
+}

@@ -1,0 +1,44 @@
+using System.Collections.Generic;
+using Xunit;
+
+namespace ZenteVik.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void OpenConfigReadsAndDecryptsTheConfiguration()
+        {
+            TestDatabase.Reset("INSERT INTO SYS_CONFIG (NATIVE_SERVER_ID, DB_TYPE) VALUES (7, 'SQL_SERVER')");
+            SchedulerTools oTools = new SchedulerTools();
+            Assert.Equal("http://127.0.0.1:8085/Wrench/WrenchENTService.asmx", oTools.oTools.ServerURL);
+            Assert.Equal("ADMIN", oTools.oTools.LoginName);
+            Assert.Equal(TestDatabase.ConnectionString, oTools.oTools.Native);
+            Assert.Equal(7, oTools.oTools.ServerID);
+            Assert.Equal(-1, oTools.oTools.LocalServerID);
+        }
+
+        [Fact]
+        public void AlignTextPadsLabelsToTheLongestAndUpperCasesTheFirstValue()
+        {
+            string sText = Nucleus_GateWay.AlignText(new List<string> { "Name:abc", "Project:xyz", "", "plain line" });
+            Assert.Equal("NAME    :     ABC            \nPROJECT :     xyz            \nplain line", sText);
+        }
+
+        [Fact]
+        public void RemoveMessageTagStripsIdTagsAndSkipsNulls()
+        {
+            Assert.Equal("Failed to save\nplain", Nucleus_GateWay.RemoveMessageTag(new[] { "<ID 12>Failed to save", null, "plain" }));
+            Assert.Equal(string.Empty, Nucleus_GateWay.RemoveMessageTag(null));
+        }
+
+        [Fact]
+        public void GetObjectTypeCodeMapsNamesAndAbbreviations()
+        {
+            Assert.Equal((int)Enumerators.Objects.Document, Enumerators.GetObjectTypeCode("doc"));
+            Assert.Equal((int)Enumerators.Objects.Task, Enumerators.GetObjectTypeCode("TASK"));
+            Assert.Equal((int)Enumerators.Objects.ChangeRequest, Enumerators.GetObjectTypeCode("Change Request"));
+            Assert.Equal((int)Enumerators.Objects.ProductStructure, Enumerators.GetObjectTypeCode("BOM"));
+            Assert.Equal("Object type undefined!", Assert.Throws<System.Exception>(() => Enumerators.GetObjectTypeCode("PRODUCTSTRUCTURE")).Message);
+        }
+    }
+}
