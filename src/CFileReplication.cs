@@ -238,7 +238,7 @@ namespace ZenteVik
             int iRetVal = -1;
             string sTargetPath = string.Empty;
             string[] sStatement = new string[2];
-            int[] iParam = null;
+            int[] iParam = new int[1];
             string sErr = string.Empty;
 
             try

@@ -44,7 +44,7 @@ namespace ZenteVik
             int iObjType = 0;
             int iObjID = 0;
             int iPriority = 0;
-            int[] iRetVal = null;
+            int[] iRetVal = new int[1];
             int iSendMailExternally = 2; //NULL = 2, Yes =1, NO =0
             string[] sSQLSave = null;
             string reu = "";
@@ -182,7 +182,7 @@ namespace ZenteVik
             int iObjType = 0;
             int iObjID = 0;
             int iPriority = 0;
-            int[] iRetVal = null;
+            int[] iRetVal = new int[1];
             int iSendMailExternally = 2; //NULL = 2, Yes =1, NO =0
             string[] sSQLSave = null;
             string reu = "";

@@ -16,7 +16,7 @@ namespace Shared
         public static string Translate(string sSql)
         {
             List<string> oLiterals = new List<string>();
-            string s = Regex.Replace(sSql, @"\bN?('(?:[^']|'')*')", m =>
+            string s = Regex.Replace(sSql, @"(?:\bN)?('(?:[^']|'')*')", m =>
             {
                 oLiterals.Add(m.Groups[1].Value);
                 return Mark + (oLiterals.Count - 1).ToString() + Mark;

@@ -76,8 +76,8 @@ namespace Shared
 
         /// <summary>
         /// Each statement is "&lt;table name&gt;, &lt;SQL&gt;" ("*" for the default name) and fills one
-        /// table of a new DataSet, in order. "GET_NEXT_ID column, table" returns the counter and
-        /// increments it.
+        /// table of a new DataSet, in order; empty slots of the array are skipped. "GET_NEXT_ID
+        /// column, table" returns the counter and increments it.
         /// </summary>
         public int GetData(string sNative, string[] vsSqls, ref DataSet roDS, ref string rsErr)
         {
@@ -90,6 +90,8 @@ namespace Shared
                 {
                     for (int i = 0; i < vsSqls.Length; i++)
                     {
+                        if (string.IsNullOrWhiteSpace(vsSqls[i]))
+                            continue;
                         int iComma = vsSqls[i].IndexOf(',');
                         string sName = vsSqls[i].Substring(0, iComma).Trim();
                         string sSql = vsSqls[i].Substring(iComma + 1).Trim();
@@ -124,8 +126,8 @@ namespace Shared
         }
 
         /// <summary>
-        /// Runs the batch in one transaction; returns the number of statements run, or -1 with the
-        /// database's message after rolling the batch back.
+        /// Runs the batch (empty slots skipped) in one transaction; returns 1 when it is committed,
+        /// or -1 with the database's message after rolling the batch back.
         /// </summary>
         public int ExecuteSQL(string sNative, string[] vsSqls, ref string[] vasMsg, ref string rsErr)
         {
@@ -136,11 +138,12 @@ namespace Shared
                 using (NpgsqlTransaction oTran = oConn.BeginTransaction())
                 {
                     foreach (string sSql in vsSqls)
-                        using (NpgsqlCommand oCmd = new NpgsqlCommand(SqlServerDialect.Translate(sSql), oConn, oTran))
-                            oCmd.ExecuteNonQuery();
+                        if (!string.IsNullOrWhiteSpace(sSql))
+                            using (NpgsqlCommand oCmd = new NpgsqlCommand(SqlServerDialect.Translate(sSql), oConn, oTran))
+                                oCmd.ExecuteNonQuery();
                     oTran.Commit();
                 }
-                return vsSqls.Length;
+                return 1;
             }
             catch (Exception ex)
             {

@@ -83,3 +83,11 @@ CREATE FUNCTION obsolete_object(p_object_type text) RETURNS void
     LANGUAGE sql AS 'SELECT';
 CREATE FUNCTION auto_archival() RETURNS void
     LANGUAGE sql AS 'SELECT';
+
+-- SQL Server converts between text and numbers where a statement mixes them.
+CREATE FUNCTION text_eq_int(text, int) RETURNS boolean
+    LANGUAGE sql IMMUTABLE AS 'SELECT $1 = $2::text';
+CREATE FUNCTION int_eq_text(int, text) RETURNS boolean
+    LANGUAGE sql IMMUTABLE AS 'SELECT $1::text = $2';
+CREATE OPERATOR = (LEFTARG = text, RIGHTARG = int, FUNCTION = text_eq_int);
+CREATE OPERATOR = (LEFTARG = int, RIGHTARG = text, FUNCTION = int_eq_text);
