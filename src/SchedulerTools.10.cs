@@ -84,8 +84,9 @@ namespace ZenteVik
 
                                 if (nReturnStatus == -1)
                                 {
-                                    sLogMessage = sLogMessage + "Failed: " + rsErr + "\n";
+                                    sLogMessage = sLogMessage + "Failed: " + sParamValue + "\n";
                                 }
+                                else nResult++;
                             }
                         }
                     }
@@ -111,8 +112,9 @@ namespace ZenteVik
 
                                         if (nReturnStatus == -1)
                                         {
-                                            sLogMessage = sLogMessage + "Failed: " + rsErr + "\n";
+                                            sLogMessage = sLogMessage + "Failed: " + sParamValue + "\n";
                                         }
+                                        else nResult++;
                                     }
                                 }
                             }
@@ -134,8 +136,9 @@ namespace ZenteVik
 
                                         if (nReturnStatus == -1)
                                         {
-                                            sLogMessage = sLogMessage + "Failed: " + rsErr + "\n";
+                                            sLogMessage = sLogMessage + "Failed: " + sParamValue + "\n";
                                         }
+                                        else nResult++;
                                     }
                                 }
                             }

@@ -708,7 +708,7 @@ namespace ZenteVik
                     // Any result other than 1 is logged as an error.
                     if (iRetVal != 1)
                     {
-                        sLogMessage = sLogMessage + "Error occured: " + rsErr + "\n";
+                        sLogMessage = sLogMessage + "Error occured: " + sLogInfo + "\n";
                     }
                     else if (iRetVal == 1)
                     {
@@ -789,7 +789,7 @@ namespace ZenteVik
                     // nor counted.
                     if (iRetVal == -1)
                     {
-                        sLogMessage = sLogMessage + "Error occured: " + rsErr + "\n";
+                        sLogMessage = sLogMessage + "Error occured: " + sLogInfo + "\n";
                     }
                     else if (iRetVal == 1)
                     {
@@ -869,7 +869,7 @@ namespace ZenteVik
                     iRetVal = SendMail(sMailID, sSubject, sMsg, sQuery, Enumerators.ExternalMailList.WBS_Days_BeforeFinish, ref sLogInfo);
                     if (iRetVal == -1)
                     {
-                        sLogMessage = sLogMessage + "Failed: " + rsErr + "\n";
+                        sLogMessage = sLogMessage + "Failed: " + sLogInfo + "\n";
                     }
                     else if (iRetVal == 1)
                     {

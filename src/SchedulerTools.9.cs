@@ -84,7 +84,7 @@ namespace ZenteVik
                         iReturn = SendMail(sEmailId,sSubject,sMessage,sExtraSQL,Enumerators.ExternalMailList.WBS_Days_AfterStart,ref sMessageId);
 					    if (iReturn==GlobalValues.FUNCTION_FAILURE)
 					    {
-						    sLogMessage  = sLogMessage  + "Failed: " +rsErr  +"\n";
+						    sLogMessage  = sLogMessage  + "Failed: " +sMessageId  +"\n";
 					    }
 					    else if (iReturn ==  GlobalValues.FUNCTION_SUCCESS)
 					    {
@@ -167,7 +167,7 @@ namespace ZenteVik
                         iReturn = SendMail(sEmailId,sSubject,sMessage,sExtraSQL,Enumerators.ExternalMailList.WBS_Days_AfterFinish,ref sMessageId);
 					    if (iReturn==GlobalValues.FUNCTION_FAILURE)
 					    {
-						    sLogMessage  = sLogMessage  + "Failed: " +rsErr  +"\n";
+						    sLogMessage  = sLogMessage  + "Failed: " +sMessageId  +"\n";
 					    }
 					    else if (iReturn ==  GlobalValues.FUNCTION_SUCCESS)
 					    {
@@ -302,7 +302,7 @@ namespace ZenteVik
                     iReturn  = SendMail(sEmailId,sSubject,sMessage,Enumerators.ExternalMailList.Workflow_AlertUnguided,ref sMessageId);
 					if (iReturn==GlobalValues.FUNCTION_FAILURE)
 					{
-						sLogMessage  = sLogMessage  + "Failed: " +rsErr  +"\n";
+						sLogMessage  = sLogMessage  + "Failed: " +sMessageId  +"\n";
 					}
 					else if (iReturn ==  GlobalValues.FUNCTION_SUCCESS)
 					{
@@ -442,7 +442,7 @@ namespace ZenteVik
                     iReturn  = SendMail(sEmailId,sSubject,sMessage,Enumerators.ExternalMailList.Workflow_AlertGuided,ref sMessageId);
 					if (iReturn==GlobalValues.FUNCTION_FAILURE)
 					{
-						sLogMessage  = sLogMessage  + "Failed: " +rsErr  +"\n";
+						sLogMessage  = sLogMessage  + "Failed: " +sMessageId  +"\n";
 					}
 					else if (iReturn ==  GlobalValues.FUNCTION_SUCCESS)
 					{
@@ -597,7 +597,7 @@ namespace ZenteVik
                         sMessage = " This is an automated mail set for the " + sObjectName + ". \r\n" +
                             " The " + sObjectName + " was scheduled to get advanced"
                             + "  to the next stage of the workflow on " + dr["MAIL_DATE"].ToString() + ". \r\n" +
-                            " DELAY IN DAYS : " + dr["ESC_DAYS"].ToString()
+                            " DELAY IN DAYS : " + (DateTime.Now - Convert.ToDateTime(dr["MAIL_DATE"])).Days
                             + ". \r\n";
 
                         iReturn = Get_ObjectDetails(iObjectId, dr["OBJECT_TYPE"].ToString(), ref sMessage, ref rsErr);
@@ -615,7 +615,7 @@ namespace ZenteVik
                     iReturn = SendMail(sEmailId, sSubject, sMessage, Enumerators.ExternalMailList.Workflow_EscalUsers, ref sMessageId);
                     if (iReturn == GlobalValues.FUNCTION_FAILURE)
                     {
-                        sLogMessage = sLogMessage + "Failed: " + rsErr + "\n";
+                        sLogMessage = sLogMessage + "Failed: " + sMessageId + "\n";
                     }
                     else if (iReturn == GlobalValues.FUNCTION_SUCCESS)
                     {
@@ -707,7 +707,7 @@ namespace ZenteVik
                         iReturn  = SendMail(sEmailId,sSubject,sMessage,Enumerators.ExternalMailList.MOM_EscalUsers,ref sMessageId);
 					    if (iReturn==GlobalValues.FUNCTION_FAILURE)
 					    {
-						    sLogMessage  = sLogMessage  + "Failed: " +rsErr  +"\n";
+						    sLogMessage  = sLogMessage  + "Failed: " +sMessageId  +"\n";
 					    }
 					    else if (iReturn ==  GlobalValues.FUNCTION_SUCCESS)
 					    {

@@ -70,9 +70,9 @@ namespace ZenteVik
                 iReturn = GetData(sSQLCheckIfExternalsend, ref oDs, ref reu);
                 // The user setting takes precedence over the general one. A user value of "0"
                 // turns external sending off, and the general value is consulted only when the
-                // user value is empty. Only "0" changes the flag. Any other value, or a failed
-                // lookup, leaves it at 2.
-                if (iReturn == 1)
+                // user value is empty. Only "0" changes the flag. Any other value, a failed
+                // lookup or no setting for the user leaves it at 2.
+                if (iReturn == 1 && oDs.Tables[0].Rows.Count > 0)
                 {
                     if (oDs.Tables[0].Rows[0]["SEND_MAIL_USER"].ToString() == String.Empty)
                     {
@@ -204,7 +204,7 @@ namespace ZenteVik
                   " FROM CONFIG_EXTERNAL_MAIL " +
                   " WHERE LOGIN_NAME ='" + CompileSingleQuoteForQuery(sTo) + "' AND OPERATION_id = " + ((int)eMailOption).ToString();
                 iReturn = GetData(sSQLCheckIfExternalsend, ref oDs, ref reu);
-                if (iReturn == 1)
+                if (iReturn == 1 && oDs.Tables[0].Rows.Count > 0)
                 {
                     if (oDs.Tables[0].Rows[0]["SEND_MAIL_USER"].ToString() == String.Empty)
                     {

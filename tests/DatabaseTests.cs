@@ -24,7 +24,7 @@ namespace ZenteVik.Tests
         [Fact]
         public void GetNextIdGivesConsecutiveIds()
         {
-            TestDatabase.Reset("INSERT INTO SYS_COUNTERS (NEXT_FILE_ID, NEXT_DOC_ID) VALUES (41, 7)");
+            TestDatabase.Reset("UPDATE SYS_COUNTERS SET NEXT_FILE_ID = 41, NEXT_DOC_ID = 7");
             SchedulerTools oTools = new SchedulerTools();
             int iFirst = 0, iSecond = 0;
             string sErr = "";
@@ -51,7 +51,7 @@ namespace ZenteVik.Tests
         [Fact]
         public void NativeServerAndDatabaseTypeComeFromSysConfig()
         {
-            TestDatabase.Reset();
+            TestDatabase.Reset("DELETE FROM SYS_CONFIG");
             SchedulerTools oTools = new SchedulerTools();
             string sErr = "";
             Assert.Equal(-1, oTools.GetNativeServerID());

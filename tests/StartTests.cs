@@ -8,7 +8,7 @@ namespace ZenteVik.Tests
         [Fact]
         public void OpenConfigReadsAndDecryptsTheConfiguration()
         {
-            TestDatabase.Reset("INSERT INTO SYS_CONFIG (NATIVE_SERVER_ID, DB_TYPE) VALUES (7, 'SQL_SERVER')");
+            TestDatabase.Reset("UPDATE SYS_CONFIG SET NATIVE_SERVER_ID = 7");
             SchedulerTools oTools = new SchedulerTools();
             Assert.Equal("http://127.0.0.1:8085/Wrench/WrenchENTService.asmx", oTools.oTools.ServerURL);
             Assert.Equal("ADMIN", oTools.oTools.LoginName);

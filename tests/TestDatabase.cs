@@ -31,14 +31,35 @@ namespace ZenteVik.Tests
         }
 
         /// <summary>
-        /// Empties every table, then runs the given statements.
+        /// Empties every table but for the counters and system settings of db/schema.sql, then
+        /// runs the given statements.
         /// </summary>
         public static void Reset(params string[] asSql)
         {
             Configure();
-            Exec("DO $$ DECLARE t text; BEGIN FOR t IN SELECT tablename FROM pg_tables WHERE schemaname = 'public' LOOP EXECUTE 'TRUNCATE TABLE ' || quote_ident(t) || ' RESTART IDENTITY'; END LOOP; END $$");
+            Exec("DO $$ DECLARE t text; BEGIN FOR t IN SELECT tablename FROM pg_tables WHERE schemaname = 'public' LOOP EXECUTE 'TRUNCATE TABLE ' || quote_ident(t); END LOOP; END $$");
+            Exec("INSERT INTO SYS_COUNTERS (NEXT_DOC_ID, NEXT_FILE_ID, NEXT_MAIL_ID, NEXT_PROJECT_MAIL_DETAILS_ID) VALUES (1, 1, 1, 1)");
+            Exec("INSERT INTO SYS_CONFIG (NATIVE_SERVER_ID, DB_TYPE, IS_SMTP_AUTH_ENABLED, SSL_MODE) VALUES (1, 'SQL_SERVER', 0, 0)");
             foreach (string sSql in asSql)
                 Exec(sSql);
+        }
+
+        /// <summary>
+        /// Runs a job as the program does; returns its result, with its log and error.
+        /// </summary>
+        public static int Run(string sJob, out string sLog, out string sErr)
+        {
+            sLog = string.Empty;
+            sErr = string.Empty;
+            return Program.RunJob(sJob, ref sLog, ref sErr);
+        }
+
+        /// <summary>
+        /// The internal mails, one row a recipient: MAIL_TO, SUBJECT, MESSAGE, in mail order.
+        /// </summary>
+        public static DataTable Mails()
+        {
+            return Query("SELECT MR.MAIL_TO, MB.SUBJECT, MB.MESSAGE, MR.FOLDER_ID, MR.EXT_MAIL_PENDING FROM MAIL_BOX MB JOIN MAIL_RECIPIENTS MR ON MR.MAIL_ID = MB.MAIL_ID ORDER BY MB.MAIL_ID, MR.MAIL_TO");
         }
 
         public static void Exec(string sSql)
