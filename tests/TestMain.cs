@@ -23,7 +23,7 @@ namespace ZenteVik.Tests
                     Console.WriteLine("FAIL " + info.TestDisplayName + "\n" + info.ExceptionMessage + "\n" + info.ExceptionStackTrace);
                 };
                 oRunner.OnExecutionComplete = info => oDone.Set();
-                oRunner.Start(args.Length > 0 ? args[0] : null, parallel: false);
+                oRunner.Start(args.Length > 0 ? "ZenteVik.Tests." + args[0] : null, parallel: false);
                 oDone.WaitOne();
                 while (oRunner.Status != AssemblyRunnerStatus.Idle)
                     Thread.Sleep(100);
