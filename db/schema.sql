@@ -1,7 +1,7 @@
 -- Tables and columns of the server's native database that the scheduler's SQL names.
 
 CREATE TABLE BB_CONFIGURATION (
-
+    BB_ALLOW_SEND_INVITE int
 );
 
 CREATE TABLE BB_SESSIONS (
@@ -9,15 +9,20 @@ CREATE TABLE BB_SESSIONS (
     MAIL_NOTIFY int,
     SESSION_CREATED_BY varchar(255),
     SESSION_EXPIRY timestamp,
-    SESSION_ID int
+    SESSION_ID varchar(255),
+    SESSION_NAME varchar(255)
 );
 
 CREATE TABLE BB_SESSIONS_USERS (
-
+    EXT_USER int,
+    MAILID varchar(255),
+    SESSION_ID varchar(255),
+    USER_NAME varchar(255)
 );
 
 CREATE TABLE BB_SESSION_OBJECTS (
-    IDOC_ID int
+    IDOC_ID int,
+    SESSION_ID varchar(255)
 );
 
 CREATE TABLE BOM_HDR (
@@ -43,7 +48,7 @@ CREATE TABLE CONFIG_JVUE (
 );
 
 CREATE TABLE CONFIG_LIVE_COMMENT_SESSION (
-
+    VIEWER_TYPE_ID int
 );
 
 CREATE TABLE CONFIG_TRANSPORT (
@@ -288,11 +293,13 @@ CREATE TABLE LIVE_COMMENT_SESSION (
     EXPIRY_MAIL_SEND_DATE timestamp,
     MAIL_NOTIFY int,
     REMINDER_DAYS int,
-    SESSION_ID int
+    SESSION_ID int,
+    SESSION_NAME varchar(255)
 );
 
 CREATE TABLE LIVE_COMMENT_SESSION_FILES (
-    RELATED_IDOC_ID int
+    RELATED_IDOC_ID int,
+    SESSION_ID int
 );
 
 CREATE TABLE LIVE_COMMENT_SESSION_RESOURCES (
@@ -662,9 +669,11 @@ CREATE TABLE WBS_NOTIFICATION (
     ESCALATION_CC_USER varchar(255),
     ESC_CC varchar(255),
     LOGIN_NAME varchar(255),
+    ONCOMPLETION int,
     ONCOMPLETION_STATUS int,
     ONDELAY int,
     ONDELAY_STATUS int,
+    ONSTART int,
     ONSTART_STATUS int,
     TASK_ID int
 );

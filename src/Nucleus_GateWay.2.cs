@@ -105,6 +105,7 @@ namespace ZenteVik
                         {
                             for (int Row = 0; Row < ds.Tables[0].Rows.Count; Row++)
                             {
+                                bAlertCondition = false;
                                 // First trigger: the expected reply date is today and the
                                 // correspondence is set to mail on the reply date, which is flag
                                 // value "1".
@@ -118,11 +119,10 @@ namespace ZenteVik
                                     bAlertCondition = true;
 
                                 //Alert user 
-                                if (schTime.Date.CompareTo(System.DateTime.Now.Date) > 1)
+                                if (schTime.Date.CompareTo(System.DateTime.Now.Date) > 0 && (System.DateTime.Now.Date).Equals(schTime.AddDays(-double.Parse((ds.Tables[0].Rows[Row]["DAYS_BEFORE_REPLY_DATE"]).ToString()))))
                                     bAlertCondition = true;
 
-                                // Any of the checks above can set the flag. It is cleared only
-                                // after a send inside the recipient branch.
+                                // Any of the checks above can set the flag for this row.
                                 if (bAlertCondition)
                                 {
                                     // All notification users of this correspondence are read as
@@ -334,9 +334,9 @@ namespace ZenteVik
                                     // ESCALATION 1 marks the configured escalation branches.
                                     // ESCALATION 0 is the stage resource's own delay notice.
                                     if (ds.Tables[0].Rows[Row]["ESCALATION"].ToString() == "1")
-                                        sSection = "The following task is escalated to you based on Forecast Completion date";
+                                        sSection = "The following task is escalated to you based on Planned Completion date";
                                     else
-                                        sSection = "The following task is delayed based on Forecast Completion date";
+                                        sSection = "The following task is delayed based on Planned Completion date";
 
                                     sSqlMail = new List<string>();
                                     sSqlMail.Add(sSection);
@@ -364,7 +364,7 @@ namespace ZenteVik
                                     {
                                         // The comma-joined CC logins from the query are split back
                                         // into separate copy recipients with CC 1.
-                                        string[] _arUser = ds.Tables[0].Rows[Row]["ESCALATION_CC_USER"].ToString().Split(',');
+                                        string[] _arUser = ds.Tables[0].Rows[Row]["ESCALATION_CC_USER"].ToString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                                         if (_arUser != null && _arUser.Length > 0)
                                         {
                                             for (int Mail = 0; Mail < _arUser.Length; Mail++)
@@ -525,7 +525,7 @@ namespace ZenteVik
                                     oMailDs.Tables[0].Rows.Add(oDrow);
                                     if (ds.Tables[0].Columns.Contains("ESCALATION_CC_USER"))
                                     {
-                                        string[] _arUser = ds.Tables[0].Rows[Row]["ESCALATION_CC_USER"].ToString().Split(',');
+                                        string[] _arUser = ds.Tables[0].Rows[Row]["ESCALATION_CC_USER"].ToString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                                         if (_arUser != null && _arUser.Length > 0)
                                         {
                                             for (int Mail = 0; Mail < _arUser.Length; Mail++)
@@ -967,7 +967,7 @@ namespace ZenteVik
                                         "WHERE  OBJECT_ID = " + ds.Tables[0].Rows[Row]["TASK_ID"].ToString() + " AND OBJECT_TYPE = 'TSK' ");
                                 sSql.Add("*, SELECT  MAIL_SUBJECT,  MAIL_MESSAGE \r\n" +
                                         "FROM   WBS_NOTIFICATION_CONTENTS \r\n" +
-                                        "WHERE  MAIL_EVENT = 7 \r\n" +
+                                        "WHERE  MAIL_EVENT = 1 \r\n" +
                                         "AND WBS_ID = " + ds.Tables[0].Rows[Row]["WBS_ID"].ToString());
                                 iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
                                 sSql = null;

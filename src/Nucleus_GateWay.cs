@@ -221,13 +221,17 @@ namespace ZenteVik
         /// <summary>
         /// The scheduler's mails name their recipients by LOGIN_NAME (and CC) only, so every
         /// recipient is an internal user; the mail then goes out as SendMail_Nucleus_InternalorExternal
-        /// sends it.
+        /// sends it, and the recipients are cleared for the next mail.
         /// </summary>
         public bool SendMail_Nucleus(int iRoutingId, int iSubRoutingId, Enumerators.Objects eObjectType, int iObjectId, Enumerators.ExternalMailList eMailList, DataSet oDsMailDetails, string sFrom, string sSubject, string sContent, DataSet oDsAttachments, int iPriority, ref List<string> sError, int iMailType)
         {
             if (oDsMailDetails != null && oDsMailDetails.Tables.Count > 0 && !oDsMailDetails.Tables[0].Columns.Contains("EXT_USER"))
                 oDsMailDetails.Tables[0].Columns.Add("EXT_USER", typeof(int), "0");
-            return SendMail_Nucleus_InternalorExternal(iRoutingId, eObjectType, iObjectId, eMailList, oDsMailDetails, sFrom, sSubject, sContent, oDsAttachments, iPriority, ref sError);
+            bool bSent = SendMail_Nucleus_InternalorExternal(iRoutingId, eObjectType, iObjectId, eMailList, oDsMailDetails, sFrom, sSubject, sContent, oDsAttachments, iPriority, ref sError);
+            // The callers add the next mail's recipients to the same table.
+            if (oDsMailDetails != null && oDsMailDetails.Tables.Count > 0)
+                oDsMailDetails.Tables[0].Clear();
+            return bSent;
         }
 
 

@@ -427,7 +427,7 @@ namespace ZenteVik
                                     if (roRows.Length < 1)
                                     {
                                         roRows = roApplySecurity.Tables["INPUT_DIRECTORY"].Select("_PROCESS_STATUS_ = 1");
-                                        Result[i] = "UPDATE WRENCH_DRIVE_AFFECTIVITY_STATUS SET STATUS = 1 WHERE WS_ID = " + roRows[0]["WS_ID"] + " AND SERVER_ID = " + roRows[0]["SERVER_ID"];
+                                        Result[i] = "UPDATE WRENCH_DRIVE_AFFECTIVITY_STATUS SET STATUS = 1 WHERE WS_ID = " + lstServer[i] + " AND SERVER_ID = " + roRows[0]["SERVER_ID"];
                                     }
                                 }
                                 iRetVal = ExecuteSQL(Result, ref iStatus, ref sErr);

@@ -37,6 +37,7 @@ namespace ZenteVik.Tests
         public static void Reset(params string[] asSql)
         {
             Configure();
+            File.Delete(ZenteVik.Nucleus_Common.NucleusService.JournalPath);
             Exec("DO $$ DECLARE t text; BEGIN FOR t IN SELECT tablename FROM pg_tables WHERE schemaname = 'public' LOOP EXECUTE 'TRUNCATE TABLE ' || quote_ident(t); END LOOP; END $$");
             Exec("INSERT INTO SYS_COUNTERS (NEXT_DOC_ID, NEXT_FILE_ID, NEXT_MAIL_ID, NEXT_PROJECT_MAIL_DETAILS_ID) VALUES (1, 1, 1, 1)");
             Exec("INSERT INTO SYS_CONFIG (NATIVE_SERVER_ID, DB_TYPE, IS_SMTP_AUTH_ENABLED, SSL_MODE) VALUES (1, 'SQL_SERVER', 0, 0)");
@@ -52,6 +53,15 @@ namespace ZenteVik.Tests
             sLog = string.Empty;
             sErr = string.Empty;
             return Program.RunJob(sJob, ref sLog, ref sErr);
+        }
+
+        /// <summary>
+        /// The calls recorded by the Nucleus service stand-ins since the last Reset.
+        /// </summary>
+        public static string Journal()
+        {
+            string sPath = ZenteVik.Nucleus_Common.NucleusService.JournalPath;
+            return File.Exists(sPath) ? File.ReadAllText(sPath) : string.Empty;
         }
 
         /// <summary>

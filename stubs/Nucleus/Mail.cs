@@ -1,42 +1,89 @@
-// Stand-in for the application server's Nucleus Mail web service, called in process.
+// Stand-in for the application server's Nucleus mail web service, called in process. Internal
+// mail (operation 0) is stored as MAIL_BOX and MAIL_RECIPIENTS rows as the server does; every
+// other operation is recorded in the journal.
 using System;
 using System.Data;
 using System.Web.Services;
-using System.Web.Services.Protocols;
+using ZenteVik.Nucleus_Common;
 
 namespace ZenteVik.Nucleus_Mail
 {
     [WebServiceBinding(Name = "MailSoap", Namespace = "http://tempuri.org/")]
-    public class Mail : SoapHttpClientProtocol
+    public class Mail : NucleusService
     {
-        public int FetchMail(ref string sToken, ref DataSet oDsInput, ref DataSet oDsMailDetails, ref string[] sMsg)
+        private const int SendInternalMail = 0;
+
+        public int GetSchema(ref string sToken, ref int iOperation, ref DataSet oDsSchema, ref string[] sMsg)
         {
-            throw new NotImplementedException("Nucleus service stand-ins: issue 5");
+            oDsSchema = Schema("INPUT_MAIN:PROCESS_ID,MAIL_ID,SUBJECT,MESSAGE,OBJECT_ID,OBJECT_TYPE,PRIORITY,OPERATION_ID,EXT_MAIL_TYPE,SEND_RECEIVE",
+                "INPUT_MAIL_RECIPIENTS_INTERNAL:PROCESS_ID,LOGIN_NAME,MAIL_MODE,SL_NO",
+                "INPUT_MAIL_RECIPIENTS_EXTERNAL:PROCESS_ID,EXTERNAL_MAIL_ID,MAIL_MODE,SL_NO",
+                "INPUT_MAIL_ATTACHMENT:PROCESS_ID,IDOC_ID,REV_NO,DOC_ASSODOC");
+            return 1;
         }
 
-        public int DeleteMailFromMailServer(ref string sToken, ref DataSet oDsInput, ref string[] sMsg)
+        /// <summary>
+        /// Sends internal mail: one MAIL_BOX row for each INPUT_MAIN process, from the token's
+        /// login, and one MAIL_RECIPIENTS row for each of its recipients (external ones left
+        /// pending for the external mailer).
+        /// </summary>
+        public int MailOperations(ref string sToken, ref int iOperation, ref DataSet oDsInput, ref string[] sMsg)
         {
-            throw new NotImplementedException("Nucleus service stand-ins: issue 5");
+            if (oDsInput == null || !oDsInput.Tables.Contains("INPUT_MAIN"))
+                return Fail(ref sMsg, "The mail input has no INPUT_MAIN table.");
+            if (iOperation != SendInternalMail)
+                return Journal("MailOperations", iOperation, oDsInput);
+            foreach (DataRow oMain in oDsInput.Tables["INPUT_MAIN"].Rows)
+            {
+                int iMailId = Convert.ToInt32(Database.Query("UPDATE SYS_COUNTERS SET NEXT_MAIL_ID = NEXT_MAIL_ID + 1 RETURNING NEXT_MAIL_ID - 1").Rows[0][0]);
+                Database.Execute("INSERT INTO MAIL_BOX (MAIL_ID, MAIL_FROM, SUBJECT, MESSAGE, DATE_SENT, OBJECT_TYPE, OBJECT_ID, PRIORITY, OPERATION_ID)"
+                    + " VALUES (@p0, @p1, @p2, @p3, localtimestamp, @p4, @p5, @p6, @p7)", iMailId, Login(sToken), oMain["SUBJECT"].ToString(),
+                    oMain["MESSAGE"].ToString(), Number(oMain["OBJECT_TYPE"]), Number(oMain["OBJECT_ID"]), Number(oMain["PRIORITY"]), Number(oMain["OPERATION_ID"]));
+                string sProcess = "PROCESS_ID = '" + oMain["PROCESS_ID"] + "'";
+                foreach (DataRow oTo in Select(oDsInput, "INPUT_MAIL_RECIPIENTS_INTERNAL", sProcess))
+                    AddRecipient(iMailId, oTo["LOGIN_NAME"].ToString(), oTo["MAIL_MODE"], 0);
+                foreach (DataRow oTo in Select(oDsInput, "INPUT_MAIL_RECIPIENTS_EXTERNAL", sProcess))
+                    AddRecipient(iMailId, oTo["EXTERNAL_MAIL_ID"].ToString(), oTo["MAIL_MODE"], 1);
+            }
+            return 1;
         }
 
         public int GetSchemaDeleteMailFromMailServer(ref string sToken, ref DataSet oDsInput, ref string[] sMsg)
         {
-            throw new NotImplementedException("Nucleus service stand-ins: issue 5");
+            oDsInput = Schema("INPUT_MAIN:PROCESS_ID,OBJECT_TYPE,OBJECT_ID", "INPUT_MAIL_DETAILS:PROCESS_ID,MAIL_SERVER_UID");
+            return 1;
+        }
+
+        public int DeleteMailFromMailServer(ref string sToken, ref DataSet oDsInput, ref string[] sMsg)
+        {
+            return Journal("DeleteMailFromMailServer", oDsInput);
+        }
+
+        public int FetchMail(ref string sToken, ref DataSet oDsInput, ref DataSet oDsMailDetails, ref string[] sMsg)
+        {
+            return Journal("FetchMail", oDsInput);
         }
 
         public int GetMailDetails(ref string sToken, int[] iMailIds, ref DataSet oDsMailDetails, ref string[] sMsg)
         {
-            throw new NotImplementedException("Nucleus service stand-ins: issue 5");
+            return Journal("GetMailDetails", string.Join(",", iMailIds ?? new int[0]));
         }
 
-        public int GetSchema(ref string sToken, ref int iOperation, ref DataSet oDsSchema, ref string[] sMsg)
+        private void AddRecipient(int iMailId, string sTo, object oMode, int iExternal)
         {
-            throw new NotImplementedException("Nucleus service stand-ins: issue 5");
+            Database.Execute("INSERT INTO MAIL_RECIPIENTS (MAIL_ID, MAIL_TO, FOLDER_ID, MAIL_MODE, MAIL_STATUS, EXT_MAIL_PENDING) VALUES (@p0, @p1, 1, @p2, 0, @p3)",
+                iMailId, sTo, Number(oMode) ?? 0, iExternal);
         }
 
-        public int MailOperations(ref string sToken, ref int iOperation, ref DataSet oDsInput, ref string[] sMsg)
+        private static DataRow[] Select(DataSet oDs, string sTable, string sFilter)
         {
-            throw new NotImplementedException("Nucleus service stand-ins: issue 5");
+            return oDs.Tables.Contains(sTable) ? oDs.Tables[sTable].Select(sFilter) : new DataRow[0];
+        }
+
+        private static object Number(object oValue)
+        {
+            int iValue;
+            return int.TryParse(oValue.ToString(), out iValue) ? (object)iValue : null;
         }
     }
 }

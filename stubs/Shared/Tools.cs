@@ -104,8 +104,7 @@ namespace Shared
                         using (NpgsqlCommand oCmd = new NpgsqlCommand(sSql, oConn, oTran))
                         using (NpgsqlDataReader oReader = oCmd.ExecuteReader())
                             oTable.Load(oReader);
-                        foreach (DataColumn oColumn in oTable.Columns)
-                            oColumn.ColumnName = oColumn.ColumnName.ToUpperInvariant();
+                        UpperCase(oTable);
                         oDs.Tables.Add(oTable);
                     }
                     oTran.Commit();
@@ -154,6 +153,48 @@ namespace Shared
             {
                 Lights(false);
             }
+        }
+
+        /// <summary>
+        /// Runs a PostgreSQL query for the other stand-ins, its values passed as parameters @p0,
+        /// @p1, ...; the columns come back upper-case, as GetData gives them.
+        /// </summary>
+        internal DataTable Query(string sSql, params object[] aoValues)
+        {
+            using (NpgsqlConnection oConn = Open(Native))
+            using (NpgsqlCommand oCmd = Command(sSql, oConn, aoValues))
+            using (NpgsqlDataReader oReader = oCmd.ExecuteReader())
+            {
+                DataTable oTable = new DataTable();
+                oTable.Load(oReader);
+                UpperCase(oTable);
+                return oTable;
+            }
+        }
+
+        /// <summary>
+        /// Runs a PostgreSQL statement for the other stand-ins, its values passed as parameters;
+        /// returns the number of rows it changed.
+        /// </summary>
+        internal int Execute(string sSql, params object[] aoValues)
+        {
+            using (NpgsqlConnection oConn = Open(Native))
+            using (NpgsqlCommand oCmd = Command(sSql, oConn, aoValues))
+                return oCmd.ExecuteNonQuery();
+        }
+
+        private static void UpperCase(DataTable oTable)
+        {
+            foreach (DataColumn oColumn in oTable.Columns)
+                oColumn.ColumnName = oColumn.ColumnName.ToUpperInvariant();
+        }
+
+        private static NpgsqlCommand Command(string sSql, NpgsqlConnection oConn, object[] aoValues)
+        {
+            NpgsqlCommand oCmd = new NpgsqlCommand(sSql, oConn);
+            for (int i = 0; i < aoValues.Length; i++)
+                oCmd.Parameters.AddWithValue("p" + i, aoValues[i] ?? DBNull.Value);
+            return oCmd;
         }
 
         private static NpgsqlConnection Open(string sNative)
