@@ -10,7 +10,8 @@ CREATE TABLE BB_SESSIONS (
     SESSION_CREATED_BY varchar(255),
     SESSION_EXPIRY timestamp,
     SESSION_ID varchar(255),
-    SESSION_NAME varchar(255)
+    SESSION_NAME varchar(255),
+    SESSION_REMARKS varchar(4000)
 );
 
 CREATE TABLE BB_SESSIONS_USERS (
@@ -292,6 +293,7 @@ CREATE TABLE LIVE_COMMENT_SESSION (
     EXPIRY_DATE timestamp,
     EXPIRY_MAIL_SEND_DATE timestamp,
     MAIL_NOTIFY int,
+    REMARKS varchar(4000),
     REMINDER_DAYS int,
     SESSION_ID int,
     SESSION_NAME varchar(255)
@@ -370,7 +372,7 @@ CREATE TABLE NGEN_BLOCK_MASTER (
     BLOCK_CODE varchar(255),
     BLOCK_DESC varchar(255),
     BLOCK_ID int,
-    BLOCK_TYPE int,
+    BLOCK_TYPE varchar(50),
     DATA_TYPE int,
     DATE_FORMAT varchar(50),
     DEFAULT_VALUE varchar(255),

@@ -46,7 +46,7 @@ namespace ZenteVik.Nucleus_Utility
 
         public int GetSchemaApplyWindowsSecurityToDirectory(ref string sToken, ref DataSet oDsSchema, ref string[] sMsg)
         {
-            oDsSchema = Schema("!INPUT_DIRECTORY:PROCESS_ID,DIRECTORY_PATH", "INPUT_USER_SECURITY:PROCESS_ID,WINDOWS_USER_NAME,WINDOWS_RIGHT,ACCESS_TYPE");
+            oDsSchema = Schema("!INPUT_DIRECTORY:PROCESS_ID#,DIRECTORY_PATH", "INPUT_USER_SECURITY:PROCESS_ID#,WINDOWS_USER_NAME,WINDOWS_RIGHT,ACCESS_TYPE");
             return 1;
         }
 
