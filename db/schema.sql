@@ -188,7 +188,7 @@ CREATE TABLE DOC_INFO_ASSO (
     LAST_EDITED_ON timestamp,
     LINK_OBJECT_ID int,
     LINK_OBJECT_REV_NO int,
-    LINK_OBJECT_TYPE int,
+    LINK_OBJECT_TYPE varchar(50),
     LINK_OBJECT_VER_NO int,
     ORIGINAL_F_NAME varchar(255),
     REMARKS varchar(4000),

@@ -4,6 +4,8 @@
 set -euo pipefail
 source "$(dirname "$0")/services.sh"
 cd "$ROOT"
+# The code keeps its temporary files in %TEMP%, as on Windows.
+export TEMP="${TEMP:-/tmp}"
 dotnet build src/WrenchScheduler.csproj -c Release -nologo -v q -clp:ErrorsOnly
 start_postgres
 create_database wrench keep

@@ -4,6 +4,8 @@
 set -euo pipefail
 source "$(dirname "$0")/services.sh"
 cd "$ROOT"
+# The code keeps its temporary files in %TEMP%, as on Windows.
+export TEMP="${TEMP:-/tmp}"
 dotnet build tests/Tests.csproj -c Release -nologo -v q -clp:ErrorsOnly
 trap stop_services EXIT
 start_postgres

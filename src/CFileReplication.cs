@@ -1309,9 +1309,6 @@ namespace ZenteVik
                     }
                     else
                     {
-                        // An empty deletion list is counted as an error, so this method returns -1
-                        // and HandleReplication reports a failure.
-                        iErrors++;
                         CTools.WriteLog("There are no DELETION requests to process.");
                     }
                 }

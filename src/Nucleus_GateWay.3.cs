@@ -948,8 +948,7 @@ namespace ZenteVik
                     if (!(UploadFile_InChunks(sTargetFilePath, sServerFilePath, sTempFilePath, iChunkSize, ref rsErr) > 0))
                     {//try once again if the error is XML format issue
                         // Only this specific message gets a single retry; any other chunked-upload
-                        // failure falls through without returning -1 and still reaches the final
-                        // return of 1.
+                        // failure returns -1.
                         if (rsErr.Contains("Response is not well-formed XML"))
                         {
                             if (!(UploadFile_InChunks(sTargetFilePath, sServerFilePath, sTempFilePath, iChunkSize, ref rsErr) > 0))
@@ -957,6 +956,7 @@ namespace ZenteVik
                                 return -1;
                             }
                         }
+                        else return -1;
                     }
                 }
                 else if (iFileTransport == 2 || iFileTransport == 3)
@@ -977,6 +977,7 @@ namespace ZenteVik
             catch (Exception )
             {
                 rsErr = MsgManager.GetMessage("M_6246");
+                return -1;
             }
             finally
             {
@@ -989,8 +990,7 @@ namespace ZenteVik
                 ods = null;
                 sErr = null;
             }
-            // Reached both after a successful upload and after the catch sets rsErr, so a caller
-            // must check rsErr rather than the return value to detect a late failure.
+            // Reached after a successful upload; the catch returns -1.
             return 1;
         }
 

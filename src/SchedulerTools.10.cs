@@ -881,7 +881,7 @@ namespace ZenteVik
                                     // The name is the file id followed by a fixed suffix; for file
                                     // 42 it is "42thumbnail.jpeg".
                                     sTnnailName = fileId1.ToString() + "thumbnail.jpeg";
-                                    sTnnailPath = srvPath + "\\" + sTnnailName;
+                                    sTnnailPath = System.IO.Path.Combine(srvPath, sTnnailName);
                                     Bit.Save(sTnnailPath);
 
                                 }

@@ -255,13 +255,13 @@ namespace ZenteVik
                 // An empty vault path therefore stops the method before any copy or insert
                 // happens.
                 if (sPath.Equals(string.Empty)) throw new Exception("Server settings are missing or not yet configured, Please contact your administrator");
-                // A failure while encrypting or copying is caught here and only recorded in
-                // ErrorOnFailure. Execution then continues to the FILE_INDEX insert below.
+                // A failure while encrypting or copying stops the method before the FILE_INDEX
+                // insert below.
                 try
                 {
                     if (IsGenoSecure() == 1)
                     {
-                        FileEncrypt(SourceFileName, DestinationFileName, FileID, sServerUrl, ref ErrorOnFailure);
+                        if (FileEncrypt(SourceFileName, DestinationFileName, FileID, sServerUrl, ref ErrorOnFailure) != 1) throw new Exception(ErrorOnFailure);
                         iFileEnrypted = 1;
                     }
                     else
@@ -273,7 +273,7 @@ namespace ZenteVik
                 }
                 catch (Exception ex)
                 {
-                    ErrorOnFailure = ex.Message;
+                    throw;
                 }
 
                 // IS_ENCRYPTED stores 1 only when the encrypt branch ran without throwing.

@@ -563,7 +563,7 @@ namespace ZenteVik
                     string sFilePath3 = string.Empty;
                     sFilePath3 = sTempFolderName + @"\" + fileID.ToString() + "_" + System.IO.Path.GetFileName(sFilePath);
 
-                    Cryptography.Encrypt_File(sFilePath2, sFilePath3, ref rsErr);
+                    if (Cryptography.Encrypt_File(sFilePath2, sFilePath3, ref rsErr) <= 0) throw new Exception(rsErr);
 
                     // vsVaultPath is the full target file name. Copy does not overwrite, so an
                     // existing vault file makes the method return -1 and leaves both temporary

@@ -125,8 +125,9 @@ namespace Shared
         }
 
         /// <summary>
-        /// Runs the batch (empty slots skipped) in one transaction; returns 1 when it is committed,
-        /// or -1 with the database's message after rolling the batch back.
+        /// Runs the batch (empty slots skipped, a leading "*," marker dropped) in one transaction;
+        /// returns 1 when it is committed, or -1 with the database's message after rolling the
+        /// batch back.
         /// </summary>
         public int ExecuteSQL(string sNative, string[] vsSqls, ref string[] vasMsg, ref string rsErr)
         {
@@ -138,7 +139,7 @@ namespace Shared
                 {
                     foreach (string sSql in vsSqls)
                         if (!string.IsNullOrWhiteSpace(sSql))
-                            using (NpgsqlCommand oCmd = new NpgsqlCommand(SqlServerDialect.Translate(sSql), oConn, oTran))
+                            using (NpgsqlCommand oCmd = new NpgsqlCommand(SqlServerDialect.Translate(Regex.Replace(sSql, @"^\s*\*\s*,", "")), oConn, oTran))
                                 oCmd.ExecuteNonQuery();
                     oTran.Commit();
                 }
