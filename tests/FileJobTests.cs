@@ -251,14 +251,15 @@ namespace ZenteVik.Tests
         {
             string sFolder = Folder("encrypt");
             string sFile = Write(Path.Combine(sFolder, "plan.txt"), "plan of the harbour");
-            string sVaultFile = Path.Combine(sFolder, "7_plan.txt");
+            int iFileId = new Random().Next(1000, 1000000);
+            string sVaultFile = Path.Combine(sFolder, iFileId + "_plan.txt");
             TestDatabase.Reset();
             string sErr = "";
 
-            Assert.Equal(1, new SchedulerTools().FileEncrypt(sFile, sVaultFile, 7, "", ref sErr));
+            Assert.Equal(1, new SchedulerTools().FileEncrypt(sFile, sVaultFile, iFileId, "", ref sErr));
             Assert.NotEqual(File.ReadAllBytes(sFile), File.ReadAllBytes(sVaultFile));
-            Assert.Equal(-1, new SchedulerTools().FileEncrypt(sFile, sVaultFile, 7, "", ref sErr));
-            Assert.Contains("7_plan.txt", sErr);
+            Assert.Equal(-1, new SchedulerTools().FileEncrypt(sFile, sVaultFile, iFileId, "", ref sErr));
+            Assert.Contains(iFileId + "_plan.txt", sErr);
         }
     }
 }
