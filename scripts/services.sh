@@ -2,6 +2,7 @@
 # application server's hosts, and stops the ones it started.
 ROOT=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
 PG_STARTED=""
+POP3_STARTED=""
 
 # The Debian PostgreSQL 15 cluster "main" (it listens on localhost only), with the scheduler's role.
 start_postgres() {
@@ -25,6 +26,20 @@ create_database() {
         -f "$ROOT/db/schema.sql" -f "$ROOT/stubs/db/functions.sql" >/dev/null
 }
 
+# Dovecot's POP3 service on 127.0.0.1:1110 (scripts/pop3), with an empty maildir for each user.
+start_pop3() {
+    dovecot -c "$ROOT/scripts/pop3/dovecot.conf" stop 2>/dev/null || true
+    mkdir -p /tmp/wrench-pop3/run /tmp/wrench-pop3/state
+    cp "$ROOT/scripts/pop3/users" /tmp/wrench-pop3/users
+    for user in $(cut -d: -f1 "$ROOT/scripts/pop3/users"); do
+        mkdir -p /tmp/wrench-pop3/mail/"$user"/Maildir/{new,cur,tmp}
+    done
+    chmod -R a+rwX /tmp/wrench-pop3/mail
+    dovecot -c "$ROOT/scripts/pop3/dovecot.conf"
+    POP3_STARTED=1
+}
+
 stop_services() {
     if [ -n "$PG_STARTED" ]; then pg_ctlcluster 15 main stop; fi
+    if [ -n "$POP3_STARTED" ]; then dovecot -c "$ROOT/scripts/pop3/dovecot.conf" stop; fi
 }

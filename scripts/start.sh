@@ -9,5 +9,6 @@ export TEMP="${TEMP:-/tmp}"
 dotnet build src/WrenchScheduler.csproj -c Release -nologo -v q -clp:ErrorsOnly
 start_postgres
 create_database wrench keep
+start_pop3
 cd src/bin/Release/net48
 MONO_IOMAP=all exec xvfb-run -a mono WrenchScheduler.exe "$@"

@@ -10,5 +10,6 @@ dotnet build tests/Tests.csproj -c Release -nologo -v q -clp:ErrorsOnly
 trap stop_services EXIT
 start_postgres
 create_database wrench_test
+start_pop3
 export WRENCH_TEST_DB="Host=127.0.0.1;Port=5432;Database=wrench_test;Username=wrench;Password=wrench"
 MONO_IOMAP=all xvfb-run -a mono tests/bin/Release/net48/WrenchScheduler.Tests.exe "$@"

@@ -119,7 +119,7 @@ namespace ZenteVik
 
                         if (iSourceCorres == 1)
                         {
-                            if (oDS != null && oDS.Tables.Count > 1 && oDS.Tables[2].Rows.Count > 0)
+                            if (oDS != null && oDS.Tables.Count > 2 && oDS.Tables[2].Rows.Count > 0)
                             {
                                 if (oDS.Tables[2].Rows[0]["FETCH_CORRES_AS_DRAFT"] != null && oDS.Tables[2].Rows[0]["FETCH_CORRES_AS_DRAFT"].ToString().Trim() != string.Empty && oDS.Tables[2].Rows[0]["FETCH_CORRES_AS_DRAFT"].ToString().Trim() == "1")
                                     iAddAsRelease = 0;
@@ -540,7 +540,7 @@ namespace ZenteVik
                                 strFileName = CompileSQL(_dr["Subject"].ToString());
                                 strFileName = RemoveIllegalCharacters_In_FileNames(strFileName);
                                 if (strFileName.Length > 100)
-                                    strFileName = strFileName.Substring(1, 100);
+                                    strFileName = strFileName.Substring(0, 100);
 
                                 strExt = System.IO.Path.GetExtension(strFileName);
                                 strFileName += ".html";
@@ -629,35 +629,6 @@ namespace ZenteVik
                             else
                             {
                                 sLog = sLog + "Mail Already existing in Wrench";
-                                if (iDeleteMails == 1)
-                                {
-                                    if (oNucleus_GateWay.GetSchemaDeleteMailFromMailServer(ref odsDoc, ref sErr) != Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success)
-                                    {
-                                        sLog = sLog + "Failed to delete mail from server. " + sErr;
-                                        
-                                    }
-
-                                    oRow = odsDoc.Tables["INPUT_MAIN"].NewRow();
-
-                                    oRow["PROCESS_ID"] = 1;
-                                    oRow["OBJECT_TYPE"] = iObjectType;
-                                    oRow["OBJECT_ID"] = iObjectId;
-                                    odsDoc.Tables["INPUT_MAIN"].Rows.Add(oRow);
-                                    odsDoc.AcceptChanges();
-
-                                    oRow = null;
-                                    oRow = odsDoc.Tables["INPUT_MAIL_DETAILS"].NewRow();
-                                    oRow["PROCESS_ID"] = 1;
-                                    oRow["MAIL_SERVER_UID"] = _dr["UNIQUE_MAIL_ID"];
-                                    odsDoc.Tables["INPUT_MAIL_DETAILS"].Rows.Add(oRow);
-                                    odsDoc.AcceptChanges();
-
-                                    if (oNucleus_GateWay.DeleteMailFromMailServer(ref odsDoc, ref sErr) != Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success)
-                                    {
-                                        sLog = sLog + "Failed to delete mail from server. " + sErr;
-                                        
-                                    }
-                                }
                             }
                         }
                         strTargetLocation = string.Empty;

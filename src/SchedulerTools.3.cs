@@ -102,7 +102,7 @@ namespace ZenteVik
                         }
                         if (iCorrSource == 1)
                         {
-                            if (oDsGenoProject != null && oDsGenoProject.Tables.Count > 1 && oDsGenoProject.Tables[2].Rows.Count > 0)
+                            if (oDsGenoProject != null && oDsGenoProject.Tables.Count > 2 && oDsGenoProject.Tables[2].Rows.Count > 0)
                             {
                                 if (oDsGenoProject.Tables[2].Rows[0]["FETCH_CORRES_AS_DRAFT"] != null && oDsGenoProject.Tables[2].Rows[0]["FETCH_CORRES_AS_DRAFT"].ToString().Trim() != string.Empty && oDsGenoProject.Tables[2].Rows[0]["FETCH_CORRES_AS_DRAFT"].ToString().Trim() == "1")
                                     fetchMeailAsReleased = 0;
@@ -357,8 +357,8 @@ namespace ZenteVik
                                 oDatarow["AGEING_DAYS_PRIORITY"] = 2;
                                 oDatarow["MAIL_SUBJECT"] = sSubject;
                                 oDatarow["MAIL_DIRECTION"] = 0;
-                                oDatarow["LETTER_DATE"] = Convert.ToDateTime(oDsPOP3Mails.Tables["MailDetails"].Rows[0]["RECEIVEDTIME"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
-                                oDatarow["CORR_RECEIPT_DATE"] = Convert.ToDateTime(oDsPOP3Mails.Tables["MailDetails"].Rows[0]["RECEIVEDTIME"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
+                                oDatarow["LETTER_DATE"] = Convert.ToDateTime(dr["RECEIVEDTIME"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
+                                oDatarow["CORR_RECEIPT_DATE"] = Convert.ToDateTime(dr["RECEIVEDTIME"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
                                 oDatarow["UNIQUE_MAIL_ID"] = dr["UNIQUE_MAIL_ID"].ToString();
 
                                 if (iCorrSource == 1)
@@ -539,35 +539,6 @@ namespace ZenteVik
                             else
                             {
                                 sLog = sLog + "Mail Already existing in Wrench";
-
-                                if (iDeleteMails == 1)
-                                {
-
-                                    if (Nucleus_GateWayobj.GetSchemaDeleteMailFromMailServer(ref oDbDataSet, ref sErr) != Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success)
-                                    {
-                                        sLog = sLog + "Failed to delete mail from server. " + sErr;
-                                    }
-
-                                    oDataRow = oDbDataSet.Tables["INPUT_MAIN"].NewRow();
-                                    oDataRow["PROCESS_ID"] = 1;
-                                    oDataRow["OBJECT_TYPE"] = iObjectType;
-                                    oDataRow["OBJECT_ID"] = iObjectID;
-                                    oDbDataSet.Tables["INPUT_MAIN"].Rows.Add(oDataRow);
-                                    oDbDataSet.AcceptChanges();
-
-                                    oDataRow = null;
-                                    oDataRow = oDbDataSet.Tables["INPUT_MAIL_DETAILS"].NewRow();
-                                    oDataRow["PROCESS_ID"] = 1;
-                                    oDataRow["MAIL_SERVER_UID"] = dr["UNIQUE_MAIL_ID"];
-                                    oDbDataSet.Tables["INPUT_MAIL_DETAILS"].Rows.Add(oDataRow);
-                                    oDbDataSet.AcceptChanges();
-
-                                    if (Nucleus_GateWayobj.DeleteMailFromMailServer(ref oDbDataSet, ref sErr) != Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success)
-                                    {
-                                        sLog = sLog + "Failed to delete mail from server. " + sErr;
-                                    }
-
-                                }
                             }
                         }
                         strFName = string.Empty;

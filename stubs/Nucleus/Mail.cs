@@ -1,8 +1,11 @@
 // Stand-in for the application server's Nucleus mail web service, called in process. Internal
-// mail (operation 0) is stored as MAIL_BOX and MAIL_RECIPIENTS rows as the server does; every
-// other operation is recorded in the journal.
+// mail (operation 0) is stored as MAIL_BOX and MAIL_RECIPIENTS rows as the server does; mails are
+// deleted from a project's or genealogy's POP3 mailbox; every other call is recorded in the
+// journal.
 using System;
+using System.Collections.Generic;
 using System.Data;
+using MailKit.Net.Pop3;
 using System.Web.Services;
 using ZenteVik.Nucleus_Common;
 
@@ -54,9 +57,43 @@ namespace ZenteVik.Nucleus_Mail
             return 1;
         }
 
+        /// <summary>
+        /// Deletes the INPUT_MAIL_DETAILS mails (by their POP3 unique id) from the mailbox of the
+        /// INPUT_MAIN project (object type 5) or genealogy (10), on the server of SYS_CONFIG.
+        /// </summary>
         public int DeleteMailFromMailServer(ref string sToken, ref DataSet oDsInput, ref string[] sMsg)
         {
-            return Journal("DeleteMailFromMailServer", oDsInput);
+            if (!HasRows(oDsInput, "INPUT_MAIN") || !HasRows(oDsInput, "INPUT_MAIL_DETAILS"))
+                return Fail(ref sMsg, "No mailbox or mail is given.");
+            DataRow oMain = oDsInput.Tables["INPUT_MAIN"].Rows[0];
+            DataTable oBox = Database.Query(oMain["OBJECT_TYPE"].ToString() == "5"
+                ? "SELECT MAIL_ID, MAIL_PASSWORD FROM ORDER_MASTER WHERE ORDER_ID = CAST(@p0 AS int)"
+                : "SELECT IN_MAIL_ID, PASSWORD FROM DP_LEVEL_DOC WHERE GENO_KEY = CAST(@p0 AS int)", oMain["OBJECT_ID"].ToString());
+            DataTable oServer = Database.Query("SELECT MAIL_FETCH_SERVER_NAME, MAIL_FETCH_PORT FROM SYS_CONFIG");
+            if (oBox.Rows.Count == 0 || oServer.Rows.Count == 0)
+                return Fail(ref sMsg, "The mailbox of object " + oMain["OBJECT_ID"] + " is not configured.");
+            try
+            {
+                using (Pop3Client oPop3 = new Pop3Client())
+                {
+                    oPop3.Connect(oServer.Rows[0][0].ToString(), Convert.ToInt32(oServer.Rows[0][1]), MailKit.Security.SecureSocketOptions.None);
+                    oPop3.Authenticate(oBox.Rows[0][0].ToString(), oBox.Rows[0][1].ToString());
+                    IList<string> asUids = oPop3.GetMessageUids();
+                    int iDeleted = 0;
+                    foreach (DataRow oMail in oDsInput.Tables["INPUT_MAIL_DETAILS"].Rows)
+                        if (asUids.Contains(oMail["MAIL_SERVER_UID"].ToString()))
+                        {
+                            oPop3.DeleteMessage(asUids.IndexOf(oMail["MAIL_SERVER_UID"].ToString()));
+                            iDeleted++;
+                        }
+                    oPop3.Disconnect(true);
+                    return iDeleted > 0 ? 1 : Fail(ref sMsg, "The mail is no longer on the server.");
+                }
+            }
+            catch (Exception ex)
+            {
+                return Fail(ref sMsg, ex.Message);
+            }
         }
 
         public int FetchMail(ref string sToken, ref DataSet oDsInput, ref DataSet oDsMailDetails, ref string[] sMsg)
