@@ -8,7 +8,7 @@ POP3_STARTED=""
 start_postgres() {
     pg_lsclusters -h | grep -q '^15 main' || pg_createcluster 15 main >/dev/null
     if ! pg_lsclusters -h | awk '$1 == 15 && $2 == "main" { print $4 }' | grep -q online; then
-        pg_ctlcluster 15 main start
+        pg_ctlcluster 15 main start </dev/null >/dev/null 2>&1
         PG_STARTED=1
     fi
     runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 -c \
@@ -35,7 +35,7 @@ start_pop3() {
         mkdir -p /tmp/wrench-pop3/mail/"$user"/Maildir/{new,cur,tmp}
     done
     chmod -R a+rwX /tmp/wrench-pop3/mail
-    dovecot -c "$ROOT/scripts/pop3/dovecot.conf"
+    dovecot -c "$ROOT/scripts/pop3/dovecot.conf" </dev/null >/dev/null 2>&1
     POP3_STARTED=1
 }
 
