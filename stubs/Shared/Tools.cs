@@ -81,47 +81,28 @@ namespace Shared
         /// </summary>
         public int GetData(string sNative, string[] vsSqls, ref DataSet roDS, ref string rsErr)
         {
-            Lights(true);
-            try
+            DataSet oDs = new DataSet();
+            int iRet = Batch(sNative, vsSqls, ref rsErr, (oCommand, i) =>
             {
-                DataSet oDs = new DataSet();
-                using (NpgsqlConnection oConn = Open(sNative))
-                using (NpgsqlTransaction oTran = oConn.BeginTransaction())
-                {
-                    for (int i = 0; i < vsSqls.Length; i++)
-                    {
-                        if (string.IsNullOrWhiteSpace(vsSqls[i]))
-                            continue;
-                        int iComma = vsSqls[i].IndexOf(',');
-                        string sName = vsSqls[i].Substring(0, iComma).Trim();
-                        string sSql = vsSqls[i].Substring(iComma + 1).Trim();
-                        DataTable oTable = new DataTable(sName == "*" ? "Table" + (i == 0 ? "" : i.ToString()) : sName);
-                        Match oNext = Regex.Match(sSql, @"^GET_NEXT_ID\s+(\w+)\s*,\s*(\w+)$", RegexOptions.IgnoreCase);
-                        if (oNext.Success)
-                            sSql = string.Format("UPDATE {1} SET {0} = {0} + 1 RETURNING {0} - 1 AS {0}", oNext.Groups[1].Value, oNext.Groups[2].Value);
-                        else
-                            sSql = SqlServerDialect.Translate(sSql);
-                        using (NpgsqlCommand oCmd = new NpgsqlCommand(sSql, oConn, oTran))
-                        using (NpgsqlDataReader oReader = oCmd.ExecuteReader())
-                            oTable.Load(oReader);
-                        UpperCase(oTable);
-                        oDs.Tables.Add(oTable);
-                    }
-                    oTran.Commit();
-                }
+                int iComma = vsSqls[i].IndexOf(',');
+                string sName = vsSqls[i].Substring(0, iComma).Trim();
+                string sSql = vsSqls[i].Substring(iComma + 1).Trim();
+                DataTable oTable = new DataTable(sName == "*" ? "Table" + (i == 0 ? "" : i.ToString()) : sName);
+                Match oNext = Regex.Match(sSql, @"^GET_NEXT_ID\s+(\w+)\s*,\s*(\w+)$", RegexOptions.IgnoreCase);
+                oCommand.CommandText = oNext.Success
+                    ? string.Format("UPDATE {1} SET {0} = {0} + 1 RETURNING {0} - 1 AS {0}", oNext.Groups[1].Value, oNext.Groups[2].Value)
+                    : SqlServerDialect.Translate(sSql);
+                using (NpgsqlDataReader oReader = oCommand.ExecuteReader())
+                    oTable.Load(oReader);
+                UpperCase(oTable);
+                oDs.Tables.Add(oTable);
+            });
+            if (iRet == 1)
+            {
                 oDs.AcceptChanges();
                 roDS = oDs;
-                return 1;
             }
-            catch (Exception ex)
-            {
-                rsErr = ex.Message;
-                return -1;
-            }
-            finally
-            {
-                Lights(false);
-            }
+            return iRet;
         }
 
         /// <summary>
@@ -131,16 +112,28 @@ namespace Shared
         /// </summary>
         public int ExecuteSQL(string sNative, string[] vsSqls, ref string[] vasMsg, ref string rsErr)
         {
+            return Batch(sNative, vsSqls, ref rsErr, (oCommand, i) =>
+            {
+                oCommand.CommandText = SqlServerDialect.Translate(Regex.Replace(vsSqls[i], @"^\s*\*\s*,", ""));
+                oCommand.ExecuteNonQuery();
+            });
+        }
+
+        /// <summary>
+        /// Runs oStatement for each statement of the batch that is not empty, in one transaction.
+        /// </summary>
+        private int Batch(string sNative, string[] vsSqls, ref string rsErr, Action<NpgsqlCommand, int> oStatement)
+        {
             Lights(true);
             try
             {
                 using (NpgsqlConnection oConn = Open(sNative))
                 using (NpgsqlTransaction oTran = oConn.BeginTransaction())
                 {
-                    foreach (string sSql in vsSqls)
-                        if (!string.IsNullOrWhiteSpace(sSql))
-                            using (NpgsqlCommand oCmd = new NpgsqlCommand(SqlServerDialect.Translate(Regex.Replace(sSql, @"^\s*\*\s*,", "")), oConn, oTran))
-                                oCmd.ExecuteNonQuery();
+                    for (int i = 0; i < vsSqls.Length; i++)
+                        if (!string.IsNullOrWhiteSpace(vsSqls[i]))
+                            using (NpgsqlCommand oCommand = new NpgsqlCommand(string.Empty, oConn, oTran))
+                                oStatement(oCommand, i);
                     oTran.Commit();
                 }
                 return 1;
