@@ -79,7 +79,7 @@ namespace ZenteVik
                 }
                 oDsPop3Mails.AcceptChanges();
                 sLog = sLog + oMails.Rows.Count + " mails read from " + SUserName + " (" + sFolderName + "). ";
-                return moHandle.SaveMailDetails(0, ref oPop3, ref oDsPop3Mails, iGenokey, iObjectType, iProjectID, iLinkReply, iDeleteMails, SUserName, 0, ref sLog, ref rsErr);
+                return moHandle.SaveMailDetails(0, ref oPop3, ref oDsPop3Mails, iGenokey, iObjectType, iProjectID, 0, iDeleteMails, SUserName, 0, ref sLog, ref rsErr);
             }
             catch (Exception ex)
             {

@@ -292,6 +292,7 @@ namespace ZenteVik
                                             "INNER JOIN WBS_TASK_RULES WFST ON WFST.TASK_ID = WBS_DET.TASK_ID      " +
                                             "INNER JOIN WF_RUN ON WF_RUN.OBJECT_ID=WBS_DET.TASK_ID AND WF_RUN.OBJECT_TYPE='TSK' AND WF_RUN.STATUS=0      " +
                                             "INNER JOIN  WF_RUN_ROUTING_HISTORY WRRH ON WF_RUN.RUN_ID = WRRH.RUN_ID       " +
+                                            "AND WRRH.STATUS = 0 AND WRRH.GUIDED_UNGUIDED = 1      " +
                                             "INNER JOIN WF_TEAM_STAGE_DET WFTS ON WFTS.WF_TEAM_ID = WF_RUN.WF_TEAM_ID AND WFTS.STAGE_NAME=WFST.STAGE_NAME      " +
                                             "INNER JOIN WF_MAIL_CONFIG WMC ON WMC.WF_TEAM_ID=WFTS.WF_TEAM_ID AND WMC.DESTINATION_STAGE_ID=WFTS.STAGE_ID AND WMC.MAIL_OPERATION_ID = 23\r\n" +
                                             "                        AND WMC.OBJECT_TYPE=CASE WHEN WF_RUN.OBJECT_TYPE='DOC' THEN 0 WHEN  WF_RUN.OBJECT_TYPE='TSK' THEN 1 END \r\n" +
@@ -460,6 +461,7 @@ namespace ZenteVik
                                             "INNER JOIN WBS_TASK_RULES WFST ON WFST.TASK_ID = WBS_DET.TASK_ID      " +
                                             "INNER JOIN WF_RUN ON WF_RUN.OBJECT_ID=WBS_DET.TASK_ID AND WF_RUN.OBJECT_TYPE='TSK' AND WF_RUN.STATUS=0      " +
                                             "INNER JOIN  WF_RUN_ROUTING_HISTORY WRRH ON WF_RUN.RUN_ID = WRRH.RUN_ID       " +
+                                            "AND WRRH.STATUS = 0 AND WRRH.GUIDED_UNGUIDED = 1      " +
                                             "INNER JOIN WF_TEAM_STAGE_DET WFTS ON WFTS.WF_TEAM_ID = WF_RUN.WF_TEAM_ID AND WFTS.STAGE_NAME=WFST.STAGE_NAME      " +
                                             "INNER JOIN WF_MAIL_CONFIG WMC ON WMC.WF_TEAM_ID=WFTS.WF_TEAM_ID AND WMC.DESTINATION_STAGE_ID=WFTS.STAGE_ID AND WMC.MAIL_OPERATION_ID = 23\r\n" +
                                             "                        AND WMC.OBJECT_TYPE=CASE WHEN WF_RUN.OBJECT_TYPE='DOC' THEN 0 WHEN  WF_RUN.OBJECT_TYPE='TSK' THEN 1 END \r\n" +

@@ -819,9 +819,9 @@ namespace ZenteVik
                 if (nReturnStatus == 1 && nReturnStatusReplica == 1)
                 {
 
-                    // If either table is empty, nothing runs, including files on server 1.
+                    // Files on server 1 need no replica row; other files take their path from one.
                     if (oDsfileIndex != null && oDsfileReplica != null && oDsfileIndex.Tables.Count > 0 &&
-                        oDsfileReplica.Tables.Count > 0 && oDsfileIndex.Tables[0].Rows.Count > 0 && oDsfileReplica.Tables[0].Rows.Count > 0)
+                        oDsfileReplica.Tables.Count > 0 && oDsfileIndex.Tables[0].Rows.Count > 0)
                     {
 
                         foreach (System.Data.DataRow dr in oDsfileIndex.Tables[0].Rows)

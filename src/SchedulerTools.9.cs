@@ -12,7 +12,7 @@ namespace ZenteVik
         #region "WBS Notification"
 		/// <summary>
 		/// Mails each subscriber in WBS_NOTIFICATION whose task's actual start date has been
-		/// reached, allowing DAYS_AFTER_START days of lead. Each row is mailed once, because its
+		/// passed by DAYS_AFTER_START days. Each row is mailed once, because its
 		/// DAYS_AFTER_START_STATUS is set to 1 and the query only reads rows still at 0. The return
 		/// is -1 when the read fails; the result of each send is only logged and counted.
 		/// </summary>
@@ -31,8 +31,8 @@ namespace ZenteVik
             DataSet ods_WBS = new DataSet(); 	
 			try
 			{
-				// A row qualifies once now >= ACT_START_DATE - DAYS_AFTER_START. For example, with
-				// a start date of the 10th and 2 days, it becomes due on the 8th and stays due
+				// A row qualifies once now >= ACT_START_DATE + DAYS_AFTER_START. For example, with
+				// a start date of the 10th and 2 days, it becomes due on the 12th and stays due
 				// until its status flag is set.
 				sQuery[0]="*, SELECT WBS_NOTIFICATION.LOGIN_NAME, WBS_DETAILS.TASK_NAME, WBS_NOTIFICATION.TASK_ID " +
 					" ,WBS_HEADER.WBS_REF_NO,  WBS_HEADER.WBS_NAME,   ORDER_MASTER.ORDER_DESCRIPTION AS ORDER_NAME, "+
@@ -41,7 +41,7 @@ namespace ZenteVik
 					" INNER JOIN WBS_HEADER  ON WBS_DETAILS.WBS_ID = WBS_HEADER.WBS_ID "+
 					" INNER JOIN ORDER_MASTER ON "+
 					" ORDER_MASTER.ORDER_ID=WBS_HEADER.ORDER_ID "+
-					" AND getdate() >= (WBS_DETAILS.ACT_START_DATE - WBS_NOTIFICATION.DAYS_AFTER_START) "+
+					" AND getdate() >= (WBS_DETAILS.ACT_START_DATE + WBS_NOTIFICATION.DAYS_AFTER_START) "+
 					" AND  WBS_NOTIFICATION.DAYS_AFTER_START_STATUS = 0" ;
 					iReturn = GetData(sQuery,ref ods_WBS,ref rsErr);
 					
@@ -132,7 +132,7 @@ namespace ZenteVik
 					" INNER JOIN WBS_HEADER  ON WBS_DETAILS.WBS_ID = WBS_HEADER.WBS_ID "+
 					" INNER JOIN ORDER_MASTER ON "+
 					" ORDER_MASTER.ORDER_ID=WBS_HEADER.ORDER_ID "+
-					" AND getdate() >= (WBS_DETAILS.ACT_FINISH_DATE - WBS_NOTIFICATION.DAYS_AFTER_FINISH) "+
+					" AND getdate() >= (WBS_DETAILS.ACT_FINISH_DATE + WBS_NOTIFICATION.DAYS_AFTER_FINISH) "+
 					" AND  WBS_NOTIFICATION.DAYS_AFTER_FINISH_STATUS = 0" ;
 					iReturn = GetData(sQuery,ref ods_WBS,ref rsErr);
 					

@@ -105,7 +105,7 @@ namespace ZenteVik.Tests
             Write(Path.Combine(sVault, "notes.txt"), "not an image");
             TestDatabase.Reset(
                 "INSERT INTO FILE_INDEX (FILE_ID, SERVER_ID, VAULT_PATH, TN_STATUS) VALUES (5, 1, '" + sVault + "\\plan.png', 0), (6, 1, '" + sVault + "\\notes.txt', 0)",
-                "INSERT INTO FILE_REPLICA (FILE_ID, SERVER_ID, STATUS) VALUES (9, 2, 2)");
+                "INSERT INTO FILE_REPLICA (FILE_ID, SERVER_ID, STATUS) VALUES (5, 2, 1)");
 
             Assert.Equal(1, TestDatabase.Run("GenerateThumbNails", out _, out _));
 

@@ -62,14 +62,14 @@ namespace ZenteVik.Tests
         }
 
         [Theory]
-        [InlineData("WBS_Days_BeforeStart_Notification", "DAYS_BEFORE_START", "Task start notification")]
-        [InlineData("WBS_Days_BeforeFinish_Notification", "DAYS_BEFORE_FINISH", "Task completion notification")]
-        [InlineData("WBS_Days_AfterStart_Notification", "DAYS_AFTER_START", "Task started")]
-        [InlineData("WBS_Days_AfterFinish_Notification", "DAYS_AFTER_FINISH", "Task completed")]
-        public void WbsDaysNotificationsMailEachDueRowOnce(string sJob, string sDays, string sSubject)
+        [InlineData("WBS_Days_BeforeStart_Notification", "DAYS_BEFORE_START", "Task start notification", 0)]
+        [InlineData("WBS_Days_BeforeFinish_Notification", "DAYS_BEFORE_FINISH", "Task completion notification", 0)]
+        [InlineData("WBS_Days_AfterStart_Notification", "DAYS_AFTER_START", "Task started", 5)]
+        [InlineData("WBS_Days_AfterFinish_Notification", "DAYS_AFTER_FINISH", "Task completed", 5)]
+        public void WbsDaysNotificationsMailEachDueRowOnce(string sJob, string sDays, string sSubject, int iNotDueDays)
         {
             TestDatabase.Reset(Project, Task,
-                "INSERT INTO WBS_NOTIFICATION (TASK_ID, LOGIN_NAME, " + sDays + ", " + sDays + "_STATUS) VALUES (10, 'ann', 2, 0), (10, 'bob', 2, 1)");
+                "INSERT INTO WBS_NOTIFICATION (TASK_ID, LOGIN_NAME, " + sDays + ", " + sDays + "_STATUS) VALUES (10, 'ann', 2, 0), (10, 'bob', 2, 1), (10, 'cid', " + iNotDueDays + ", 0)");
 
             Assert.Equal(1, TestDatabase.Run(sJob, out _, out _));
             Assert.Equal(1, TestDatabase.Run(sJob, out _, out _));

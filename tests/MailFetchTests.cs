@@ -53,7 +53,7 @@ namespace ZenteVik.Tests
                 "INSERT INTO SERVER_MST (SERVER_ID, SERVER_VAULT_PATH, SERVER_URL) VALUES (1, '" + sVault + "', 'http://localhost/Wrench/WrenchENTService.asmx')",
                 "INSERT INTO CUSTOMER_MSTR (CUSTOMER_CODE, NAME) VALUES ('C1', 'Port authority')",
                 "INSERT INTO ORDER_MASTER (ORDER_ID, ORDER_NO, CUSTOMER, AUTO_FETCH_MAILS, ORDER_STATUS, MAIL_GENO_KEY, LINK_REPLY, MAIL_ID, MAIL_PASSWORD, DELETE_MAILS)"
-                + " VALUES (5, 'P-5', 'C1', 1, 0, 3, 0, '" + Project + "', '" + sPassword + "', " + iDeleteMails + ")",
+                + " VALUES (5, 'P-5', 'C1', 1, 0, 3, 1, '" + Project + "', '" + sPassword + "', " + iDeleteMails + ")",
                 "INSERT INTO DP_LEVEL_DOC (GENO_KEY, ADD_AS_RELEASED) VALUES (3, 1)",
                 "INSERT INTO ORDER_RESOURCES (ORDER_ID, LOGIN_NAME) VALUES (5, 'ADMIN')",
                 "INSERT INTO USER_MSTR (LOGIN_NAME, EXT_MAIL_ID, USERDISABLED) VALUES ('bob', 'bob@wrench.test', 0)" };
@@ -77,6 +77,7 @@ namespace ZenteVik.Tests
             Assert.Equal(2L, TestDatabase.Scalar("SELECT COUNT(*) FROM PROJECT_MAIL_DETAILS WHERE ORDER_ID = 5 AND EMAIL_ID = '" + Project + "'"));
             Assert.Equal(2L, TestDatabase.Scalar("SELECT COUNT(*) FROM DOC_CORRESPONDENCE_DET WHERE OBJECT_TYPE = 5 AND OBJECT_ID = 5"));
             Assert.NotEqual(DBNull.Value, TestDatabase.Scalar("SELECT MAIL_FETCH_ON FROM ORDER_RESOURCES"));
+            Assert.DoesNotContain("<PARENT_CORR_ID>", TestDatabase.Journal());
         }
 
         [Fact]

@@ -77,19 +77,21 @@ namespace ZenteVik.Tests
                 "INSERT INTO WF_RUN (RUN_ID, WF_TEAM_ID, OBJECT_TYPE, OBJECT_ID, STATUS) VALUES (1, 7, 'TSK', 10, 0)",
                 "INSERT INTO WF_TEAM_STAGE_DET (WF_TEAM_ID, STAGE_ID, STAGE_NAME, ESC_MAIL_MODE) VALUES (7, 2, 'Review', 1)",
                 "INSERT INTO WF_RUN_STAGE_RES_LIST (RUN_ID, STAGE_ID, LOGIN_NAME) VALUES (1, 2, 'bob')",
-                "INSERT INTO WF_RUN_ROUTING_HISTORY (RUN_ID, ROUTING_ID, ROUTING_SUB_ID, STATUS, GUIDED_UNGUIDED, SENT_TO, SENT_TO_STAGE_ID, ROUTE_SUB_TYPE) VALUES (1, 50, 0, 0, 1, 'bob', 2, 0)",
+                "INSERT INTO WF_RUN_ROUTING_HISTORY (RUN_ID, ROUTING_ID, ROUTING_SUB_ID, STATUS, GUIDED_UNGUIDED, SENT_TO, SENT_TO_STAGE_ID, ROUTE_SUB_TYPE) VALUES"
+                + " (1, 50, 0, 0, 1, 'bob', 2, 0), (1, 48, 0, 1, 1, 'bob', 2, 0), (1, 49, 0, 1, 1, 'bob', 2, 0)",
                 "INSERT INTO WF_MAIL_CONFIG (WF_MAIL_CONFIG_ID, WF_TEAM_ID, DESTINATION_STAGE_ID, MAIL_OPERATION_ID, OBJECT_TYPE, NOTIFICATION_DUE_HOURS) VALUES (9, 7, 2, 23, 1, 2), (8, 7, 2, 23, 1, 1)",
-                "INSERT INTO WF_MAIL_NOTIFICATION_RESOURCE (WF_MAIL_CONFIG_ID, RESOURCE_TYPE, NOTIFICATION_RESOURCE_ID) VALUES (9, 1, 11), (8, 1, 12)");
+                "INSERT INTO WF_MAIL_NOTIFICATION_RESOURCE (WF_MAIL_CONFIG_ID, RESOURCE_TYPE, NOTIFICATION_RESOURCE_ID) VALUES (9, 1, 11), (8, 1, 12), (9, 2, 5)",
+                "INSERT INTO USERS_IN_GROUP (GROUP_CODE, LOGIN_NAME) VALUES (5, 'gus')", "INSERT INTO ORDER_RESOURCES (ORDER_ID, LOGIN_NAME) VALUES (5, 'gus')");
 
             Assert.True(Run("GetMail_Nucleus.WF_Escalations"));
             Assert.True(Run("GetMail_Nucleus.WF_Escalations"));
 
             DataTable oMails = TestDatabase.Mails();
-            Assert.Equal(new[] { "bob", "boss", "chief", "chief" }, Recipients(oMails).OrderBy(s => s));
+            Assert.Equal(new[] { "bob", "boss", "chief", "chief", "gus" }, Recipients(oMails).OrderBy(s => s));
             Assert.Equal("The following task is delayed based on Planned Completion date",
                 oMails.Rows.Cast<DataRow>().First(r => r["MAIL_TO"].ToString() == "bob").ItemArray[1]);
             Assert.Contains("Send for your information", oMails.Rows.Cast<DataRow>().Select(r => r["SUBJECT"].ToString()));
-            Assert.Equal(3L, TestDatabase.Scalar("SELECT COUNT(*) FROM WF_MAIL_ESCAL_USERS WHERE MAIL_TYPE = 1 AND PLAN_ID = 70"));
+            Assert.Equal(4L, TestDatabase.Scalar("SELECT COUNT(*) FROM WF_MAIL_ESCAL_USERS WHERE MAIL_TYPE = 1 AND PLAN_ID = 70"));
         }
 
         [Theory]
