@@ -2,8 +2,7 @@
 // A number is made from the blocks of its NGEN template in POSITION order: a block with a running
 // number takes NEXT_NO (padded to LENGTH, then counted on), a DATE block today's date, any other
 // block the value given for it or its DEFAULT_VALUE; the SEPERATOR of a block stands between it
-// and the next. The
-// number is written back to INPUT_MAIN.GEN_NO.
+// and the next. The number is written back to INPUT_MAIN.GEN_NO.
 using System;
 using System.Data;
 using System.Text;
