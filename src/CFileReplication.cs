@@ -125,6 +125,7 @@ namespace ZenteVik
                 {
                     rsMsg = rsMsg + "\nFile Replication Aborted. Failed to read replication requests. ERROR : " + sErr;
                     CTools.WriteLog(rsMsg);
+                    iErrors++;
                     goto ExitLn;
                 }
                 else
@@ -337,7 +338,7 @@ namespace ZenteVik
                             {
                                 // File.Copy without overwrite throws if the target file already
                                 // exists. The catch block then turns that into a failed transfer,
-                                // and the temp file is not deleted.
+                                // and the finally block deletes the temp file.
                                 File.Copy(sTempPath, sPath);
                                 File.Delete(sTempPath);
                                 iOperationStatus = 1;
@@ -439,6 +440,10 @@ namespace ZenteVik
             {
                 ErrorOnFailure = "File transfer failed. ERROR : " + exp.ToString();
             }
+            finally
+            {
+                if (sTempPath != string.Empty && File.Exists(sTempPath)) File.Delete(sTempPath);
+            }
             
             return iOperationStatus;
         }
@@ -520,9 +525,8 @@ namespace ZenteVik
 
                                 // bFlag1 is true only for the chunk that reaches the end of the
                                 // file. With 600000 bytes, the second chunk is the last one
-                                // because 300000 + 300000 is not less than 600000. For an empty
-                                // file, nothing is read and PutFileNew2 is never called, yet the
-                                // method still returns 1.
+                                // because 300000 + 300000 is not less than 600000. An empty file
+                                // goes up as one empty last chunk.
                                 if (iCummulativeLen + miFileChunkSize < iTotalLen)
                                     bFlag1 = false;
                                 else
@@ -532,7 +536,7 @@ namespace ZenteVik
                                 bufferChunk = new byte[iChunkLength];
 
                                 iActualLen = oFileStream.Read(bufferChunk, 0, iChunkLength);
-                                if (iActualLen != 0)
+                                if (iActualLen != 0 || iTotalLen == 0)
                                 {
                                     // Every chunk is written under the temporary name from
                                     // ConstructTempPath, and vsTargetPath is passed along with it.
@@ -730,8 +734,7 @@ namespace ZenteVik
 
             try
             {
-                oSrv = new SatelliteServer.WrenchServer();
-                oSrv.Url = ServerURL.ToString();
+                InitialiseSatelliteServer(ServerURL.ToString(), ref oSrv, ref rsErr);
                 sBaseDir = AppDomain.CurrentDomain.BaseDirectory;
 
 
@@ -758,14 +761,14 @@ namespace ZenteVik
 
                     sUploadPath = sBaseDir + "\\TEMP\\" + Path.GetFileName(sServerPath);
                     // File.Copy throws if a file with this name is already in the local TEMP
-                    // folder. The copy is deleted only after the server has cloned it into the
-                    // vault.
+                    // folder. The copy is deleted once it has been posted.
                     File.Copy(vsLocalPath, sUploadPath);
 
                     UploadFile oUpload = new UploadFile();
 
                     oUpload.UploadFile(sTargetFolder, sUploadPath);
                     oUpload = null;
+                    File.Delete(sUploadPath);
                     if (oSrv.GetFileInfo(sServerPath, ref sFileName, ref sFilePath, ref lLen, ref rsErr) == 1)
                     {
                         if (lLen == lFileLength)
@@ -774,7 +777,6 @@ namespace ZenteVik
                             {
                                 iRetVal = 1;
                                 oSrv.KillFile(vsToken, sServerPath, ref rsErr);
-                                File.Delete(sUploadPath);
                                 
                             }
                             else
@@ -985,7 +987,7 @@ namespace ZenteVik
                 {
                     // The server temp copy is removed in finally, so it is also attempted after a
                     // failed download.
-                    if (sTempPath != string.Empty && File.Exists(sTempPath))
+                    if (sTempPath != string.Empty && oSrv.IsFileExists(vsToken, sTempPath))
                     {
                         oSrv.KillFile(vsToken, sTempPath,ref sFilePath);
                     }

@@ -946,8 +946,8 @@ namespace ZenteVik
 
 		/// <summary>
 		/// This is the reverse of the overload above, and it is case-insensitive because of
-		/// ToUpper. A null argument throws NullReferenceException, and an unknown code throws. The
-		/// -1 start value is never returned.
+		/// ToUpper; every code that overload gives maps back. A null argument throws
+		/// NullReferenceException, and an unknown code throws. The -1 start value is never returned.
 		/// </summary>
 		public static int GetObjectTypeCode(string sObjectType)
         {
@@ -976,6 +976,7 @@ namespace ZenteVik
                     }
 
                 case "DCR":
+                case "CR":
                 case "CHANGE REQUEST":
                 case "CHANGEREQUEST":
                     {
@@ -984,6 +985,7 @@ namespace ZenteVik
                     }
 
                 case "DCN":
+                case "CN":
                 case "CHANGE NOTE":
                 case "CHANGENOTE":
                     {
@@ -1060,6 +1062,60 @@ namespace ZenteVik
                 case "MAIL":
                     {
                         iObjectType = (int)Objects.Mail;
+                        break;
+                    }
+
+                case "MST":
+                    {
+                        iObjectType = (int)Objects.Masters;
+                        break;
+                    }
+
+                case "WFL":
+                    {
+                        iObjectType = (int)Objects.Workflow;
+                        break;
+                    }
+
+                case "TST":
+                    {
+                        iObjectType = (int)Objects.TimeSheet;
+                        break;
+                    }
+
+                case "NON":
+                    {
+                        iObjectType = (int)Objects.None;
+                        break;
+                    }
+
+                case "RPT":
+                    {
+                        iObjectType = (int)Objects.Reports;
+                        break;
+                    }
+
+                case "CBS":
+                    {
+                        iObjectType = (int)Objects.CertificationBreakdownStructure;
+                        break;
+                    }
+
+                case "DBD":
+                    {
+                        iObjectType = (int)Objects.DashBoard;
+                        break;
+                    }
+
+                case "FO1":
+                    {
+                        iObjectType = (int)Objects.FactoryOrder;
+                        break;
+                    }
+
+                case "PLF":
+                    {
+                        iObjectType = (int)Objects.PersonalFolder;
                         break;
                     }
 

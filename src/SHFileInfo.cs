@@ -9,7 +9,7 @@ public struct SHFILEINFO
 {
 	public nint hIcon;
 
-	public nint iIcon;
+	public int iIcon;
 
 	public uint dwAttributes;
 

@@ -127,8 +127,7 @@ namespace ZenteVik
         /// </summary>
         public DataSet ConvertDataListToDataSet(Dictionary<string, List<List<BaseDataType>>> oDataList)
         {
-            // Stays null when the input is null. Any exception is swallowed, and the set built so
-            // far is returned, so a failure can silently drop tables.
+            // Stays null when the input is null. Any exception is thrown to the caller.
             DataSet oDataSource = null;
             DataTable item = null;
             DataColumn column = null;
@@ -205,6 +204,7 @@ namespace ZenteVik
             }
             catch (Exception)
             {
+                throw;
             }
             return oDataSource;
         }

@@ -38,6 +38,8 @@ namespace ZenteVik.Tests
             Assert.Equal((int)Enumerators.Objects.Task, Enumerators.GetObjectTypeCode("TASK"));
             Assert.Equal((int)Enumerators.Objects.ChangeRequest, Enumerators.GetObjectTypeCode("Change Request"));
             Assert.Equal((int)Enumerators.Objects.ProductStructure, Enumerators.GetObjectTypeCode("BOM"));
+            foreach (Enumerators.Objects eObject in new[] { Enumerators.Objects.ChangeRequest, Enumerators.Objects.Workflow, Enumerators.Objects.Masters, Enumerators.Objects.TimeSheet })
+                Assert.Equal((int)eObject, Enumerators.GetObjectTypeCode(Enumerators.GetObjectTypeCode(eObject, Enumerators.Nucleus_Modules.MinutesOfMeeting)));
             Assert.Equal("Object type undefined!", Assert.Throws<System.Exception>(() => Enumerators.GetObjectTypeCode("PRODUCTSTRUCTURE")).Message);
         }
     }

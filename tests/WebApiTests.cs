@@ -100,6 +100,9 @@ namespace ZenteVik.Tests
             Assert.Equal(6, oDs.Tables["MAILS"].Rows[1]["MAIL_ID"]);
             Assert.Equal(DBNull.Value, oDs.Tables["MAILS"].Rows[1]["SUBJECT"]);
             Assert.Empty(oDs.Tables["EMPTY"].Columns);
+
+            oList["MAILS"].Add(new List<BaseDataType> { new BaseDataType { FieldName = "SENDER", ValueType = DataType.String, Value = "ann" } });
+            Assert.ThrowsAny<Exception>(() => new cWebAPI(ref oTools).ConvertDataListToDataSet(oList));
         }
     }
 }
