@@ -33,8 +33,6 @@ namespace ZenteVik
 
             List<string> sSql;
             List<string> sSqlMail;
-            // Receives the workflow error messages when WFProcess returns -1.
-            string[] sSqlError = new string[1];
             string sSqlStatement = string.Empty;
             string sAppName = string.Empty;
             string sSection = string.Empty;
@@ -191,7 +189,7 @@ namespace ZenteVik
 
                         // An empty result ends the whole call with true. Nothing else in this case
                         // runs after the loop anyway.
-                        if ((iRetVal > 0 && ds == null) || ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
+                        if (ds == null || ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
                             return true;
 
                         for (int Row = 0; Row < ds.Tables[0].Rows.Count; Row++)
@@ -640,14 +638,14 @@ namespace ZenteVik
                             }
 
                             // All flagged rows go to the workflow in one WFProcess call after the
-                            // loop. A failure there is copied into sSqlError and does not throw.
+                            // loop. A failure there is added to sError and does not throw.
                             if (oDsInput.Tables["INPUT_MAIN"].Rows.Count > 0)
                             {
                                 int process = 16;
                                 iRetVal = oNucleusWorkflow.WFProcess(ref sToken, ref process, ref oDsInput, ref sErrMsg);
                                 if (iRetVal == -1)
                                 {
-                                    sSqlError = sErrMsg;
+                                    sError.AddRange(sErrMsg);
                                 }
                             }
 
@@ -723,7 +721,7 @@ namespace ZenteVik
                                 iRetVal = oNucleusWorkflow.WFProcess(ref sToken, ref process, ref oDsInput, ref sErrMsg);
                                 if (iRetVal == -1)
                                 {
-                                    sSqlError = sErrMsg;
+                                    sError.AddRange(sErrMsg);
                                 }
                             }
 

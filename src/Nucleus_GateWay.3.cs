@@ -104,6 +104,7 @@ namespace ZenteVik
 
                 iRetVal = oNucleusMail.MailOperations(ref sToken, ref iOperationTypeCode, ref oDs, ref sValues);
             }
+            if (iRetVal != 1) sSendError = sValues;
 
 
             return iRetVal;
@@ -758,13 +759,13 @@ namespace ZenteVik
                 // A null path throws here and ends up as the exception message in rsError.
                 if (sSourceFilePath.Length == 0)
                 {
-                    rsError = "Program Error.Invalid Parameter.";
+                    sRetArg[0] = "Program Error.Invalid Parameter.";
                     return -1;
                 }
 
                 if (!System.IO.File.Exists(sSourceFilePath))
                 {
-                    rsError = "File does not exist.";
+                    sRetArg[0] = "File does not exist.";
                     return -1;
                 }
                 // Same naming scheme as the other overload; the time uses a 12-hour clock with no
@@ -777,7 +778,7 @@ namespace ZenteVik
                 // A non-positive area key skips IsGenoSecure and always uploads unencrypted.
                 if (iGenoKey > 0 && IsGenoSecure(iGenoKey) == 1)
                 {
-                    if (!(FileEncrypt(sSourceFilePath, sTargetFilePath, ref rsError) > 0)) return -1;
+                    if (!(FileEncrypt(sSourceFilePath, sTargetFilePath, ref sRetArg[0]) > 0)) return -1;
                     iEncrypted = 1;
                 }
                 else
@@ -790,8 +791,6 @@ namespace ZenteVik
                     File.Copy(sSourceFilePath, sTargetFilePath);
                 }
 
-                // The temp copy is never deleted in this overload, so every call leaves a file in
-                // TEMP.
                 iRetVal = oNucleusFileManager.CopyFile(ref sToken, sTargetFilePath, oNucleusFileManager.Url, ref sFileUrl, ref sRetArg);
             }
             catch (Exception oe)
@@ -801,10 +800,14 @@ namespace ZenteVik
             }
             finally
             {
-                // Runs after the early returns too, so rsError is overwritten from sRetArg even
-                // when a validation message was set above.
+                // Runs after the early returns too, so their messages are also put in sRetArg. The
+                // temp copy is deleted whatever the outcome.
                 rsError = RemoveMessageTag(sRetArg);
                 sRetArg = null;
+                if (File.Exists(sTargetFilePath))
+                {
+                    File.Delete(sTargetFilePath);
+                }
             }
 
             return iRetVal;
@@ -908,30 +911,30 @@ namespace ZenteVik
 
                 try
                 {
-                    sTempDir = oNucleusFileManager.GetTempFilePath(ref sToken, ref sErr);
-                    // The token is checked after the call, so an empty token is regenerated for
-                    // later calls but this GetTempFilePath call has already used it.
+                    // An empty token is made before the call that uses it.
                     if (sToken.Length == 0)
                     {
-                        GenerateToken(oTools.ServerID.ToString(), "-1", "ADMIN", GetMachineIp());
+                        sToken = GenerateToken(oTools.ServerID.ToString(), "-1", "ADMIN", GetMachineIp());
                     }
+                    sTempDir = oNucleusFileManager.GetTempFilePath(ref sToken, ref sErr);
                 }
                 catch(Exception)
                 {
                     // Falls back to the external server URL only when the primary GetTempFilePath
-                    // throws; if no external URL is configured the exception is swallowed and
-                    // sTempDir stays empty, so sServerFilePath becomes just "\" plus the name.
+                    // throws; if no external URL is configured the exception is thrown on and
+                    // the upload fails.
                     if (ods.Tables[3].Columns.Contains("EXT_SERVER_URL") && ods.Tables[3].Rows[0]["EXT_SERVER_URL"].ToString().Length > 0)
                     {
                         sTempFilePath = ods.Tables[3].Rows[0]["EXT_SERVER_URL"].ToString();
                         oNucleusFileManager.Credentials = oTools.oCredentials;
                         oNucleusFileManager.Url = Regex.Replace(sTempFilePath.ToString(), "WrenchENTService.asmx", "FileManager.asmx", RegexOptions.IgnoreCase);
-                        sTempDir = oNucleusFileManager.GetTempFilePath(ref sToken, ref sErr);
                         if (sToken.Length == 0)
                         {
-                            GenerateToken(oTools.ServerID.ToString(), "-1", "ADMIN", GetMachineIp());
+                            sToken = GenerateToken(oTools.ServerID.ToString(), "-1", "ADMIN", GetMachineIp());
                         }
+                        sTempDir = oNucleusFileManager.GetTempFilePath(ref sToken, ref sErr);
                     }
+                    else throw;
                 }
 
                 sServerFilePath = sTempDir + "\\" + sName;

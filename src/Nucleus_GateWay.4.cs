@@ -326,13 +326,13 @@ namespace ZenteVik
                 oNucleusFileManager.Url = Regex.Replace(sServerURL.ToString(), "WrenchENTService.asmx", "FileManager.asmx", RegexOptions.IgnoreCase);
 
                 // The server reports its temp folder path. The local file name is appended to find
-                // the uploaded copy.
-                sVaultPath = oNucleusFileManager.GetTempFilePath(ref sToken, ref sErrors);
-
+                // the uploaded copy. A token is made first when this instance has none.
                 if (sToken.Length == 0)
                     {
                     sToken = GenerateToken(oTools.ServerID.ToString(), "-1", "ADMIN", GetMachineIp());
                     }
+                sVaultPath = oNucleusFileManager.GetTempFilePath(ref sToken, ref sErrors);
+
                 sVaultPath += Path.GetFileName(sLocalPath);
                 iFilePathResult = oNucleusFileManager.GetFileInfo(ref sToken, sVaultPath, ref sDestFilePath, ref sMachineName, ref iFileSizeIN_Vault, ref sErrors);
 
@@ -393,12 +393,19 @@ namespace ZenteVik
                     }
 
                 // Closing the request stream ends the request body. It runs even when an exception
-                // occurred partway through the upload.
-                if (httpRequestStream != null)
+                // occurred partway through the upload; closing a body cut short throws, which must
+                // not replace the result.
+                try
                     {
-                    httpRequestStream.Flush();
-                    httpRequestStream.Close();
-                    httpRequestStream = null;
+                    if (httpRequestStream != null)
+                        {
+                        httpRequestStream.Flush();
+                        httpRequestStream.Close();
+                        httpRequestStream = null;
+                        }
+                    }
+                catch
+                    {
                     }
                 if (fs != null)
                     {
@@ -637,6 +644,7 @@ namespace ZenteVik
             catch (Exception Ex)
                 {
                 rsErr = Ex.Message.ToString();
+                iReturn = Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Failure;
                 }
 
 
@@ -757,6 +765,7 @@ namespace ZenteVik
             catch (Exception Ex)
                 {
                 sError = Ex.Message;
+                iReturn = -1;
                 }
             finally
                 {
@@ -857,7 +866,7 @@ namespace ZenteVik
         public int GetSchemaApplyWindowsSecurity(ref System.Data.DataSet roDsSecurity, ref string rsError)
             {
             string[] sErr = new string[1];
-            int iReturn = 1;
+            int iReturn = -1;
             try
                 {
                 iReturn = oUtility.GetSchemaApplyWindowsSecurityToDirectory(ref sToken, ref roDsSecurity, ref sErr);

@@ -38,7 +38,7 @@ namespace ZenteVik
             AND ISNULL(WRRH.PLAN_DATE, GETDATE()) < CONVERT(DATE, GETDATE())";
 
 				rsTasksSuitableToExec = new DataSet();
-				oTools.GetData(sQuery, ref rsTasksSuitableToExec, ref sError);
+				if (oTools.GetData(sQuery, ref rsTasksSuitableToExec, ref sError) != 1) rsError = new[] { sError };
 				if (rsTasksSuitableToExec != null && rsTasksSuitableToExec.Tables.Count > 0 && rsTasksSuitableToExec.Tables[0].Rows.Count > 0)
 				{
 					// tasks list group by initator user
@@ -87,13 +87,16 @@ namespace ZenteVik
 						i++;
 
 					}
+					// Every task that was sent is marked as attempted, so it is not sent again.
+					sUpdQuery[0] = "UPDATE WF_RUN_ROUTING_HISTORY SET AUTO_CLOSE_ATTEMPT = 1 WHERE ROUTING_ID IN (" + string.Join(",", rsTasksSuitableToExec.Tables[0].AsEnumerable().Select(r => Convert.ToInt32(r["ROUTING_ID"]))) + ")";
 					oTools.ExecuteSQL(sUpdQuery, ref iEffRows, ref sError);
 				}
 
 			}
 			catch (Exception ex)
 			{
-				rsError[i] = ex.Message;
+				if (rsError != null && i < rsError.Length) rsError[i] = ex.Message;
+				else rsError = (rsError ?? new string[0]).Concat(new[] { ex.Message }).ToArray();
 			}
 			finally
 			{

@@ -1,6 +1,5 @@
 // Stand-in for the application server's Nucleus workflow web service, called in process.
-// Process 16 writes the routing columns it is given; process 20 (auto-send) records the attempt
-// on each routing so that it is not sent again; every call is recorded in the journal.
+// Process 16 writes the routing columns it is given; every call is recorded in the journal.
 using System.Data;
 using System.Web.Services;
 using ZenteVik.Nucleus_Common;
@@ -29,13 +28,7 @@ namespace ZenteVik.Nucleus_Workflow
             if (!HasRows(oDsInput, "INPUT_MAIN"))
                 return Fail(ref sMsg, "The workflow input has no INPUT_MAIN rows.");
             Journal("WFProcess", iProcess, oDsInput);
-            if (iProcess == AutoSend)
-            {
-                foreach (DataRow oRow in oDsInput.Tables["INPUT_MAIN"].Rows)
-                    Database.Execute("UPDATE WF_RUN_ROUTING_HISTORY SET AUTO_CLOSE_ATTEMPT = 1 WHERE RUN_ID = CAST(@p0 AS int) AND ROUTING_ID = CAST(@p1 AS int)",
-                        oRow["RUN_ID"].ToString(), oRow["ROUTING_ID"].ToString());
-            }
-            else if (iProcess == UpdateRouting && oDsInput.Tables.Contains("INPUT_ROUTING_DETAILS"))
+            if (iProcess == UpdateRouting && oDsInput.Tables.Contains("INPUT_ROUTING_DETAILS"))
             {
                 foreach (DataRow oRow in oDsInput.Tables["INPUT_ROUTING_DETAILS"].Rows)
                 {
