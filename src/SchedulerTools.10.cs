@@ -150,7 +150,7 @@ namespace ZenteVik
             catch (Exception Ex)
             {
                 rsErr = Ex.Message;
-                return nReturnStatus;
+                return -1;
             }
             nReturnStatus = 1;
             return nReturnStatus;
@@ -217,8 +217,7 @@ namespace ZenteVik
         /// </summary>
         public int HandlePDFQueue(ref string sLogData, ref string rsErr)
         {
-            // The queue run's error text stays in the local sErr, and rsErr is left as it was
-            // passed in.
+            // A failed queue run passes its error text on in rsErr.
             sLogData = string.Empty;
             string sErr = string.Empty;
             int N = this.ProcessDocumentQueue(ref sLogData, ref sErr);
@@ -229,6 +228,7 @@ namespace ZenteVik
 
             else
             {
+                rsErr = sErr;
                 return -1;
             }
         }
@@ -275,11 +275,13 @@ namespace ZenteVik
                     }
                 }
                 // The result is 1 even when the query fails or finds no servers. Only an exception
-                // returns -1, and that exception also skips the servers still left in the loop.
+                // returns -1, with its message, and that exception also skips the servers still
+                // left in the loop.
                 iReturn = 1;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                sErr = ex.Message;
             }
             return iReturn;
         }
@@ -885,6 +887,7 @@ namespace ZenteVik
                                     Bit.Save(sTnnailPath);
 
                                 }
+                                Bit.Dispose();
 
                                 // sTnnailPath is reset for every row, so the status is updated
                                 // only when a thumbnail was saved for this file. If the update

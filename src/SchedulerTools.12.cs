@@ -359,6 +359,7 @@ namespace ZenteVik
             string SatelServerURL;
             int SatelServerID = -1;
             string SecurityToken;
+            string sLocalPath = string.Empty;
 
             ZenteVik.SatelliteServer.WrenchServer mosSatelliteServer = null;
 
@@ -407,18 +408,19 @@ namespace ZenteVik
                                 {
                                     // miFileTransportMode was loaded by GetFileTransportDetails
                                     // just above. A value of 1 pulls the file in chunks and 2 over
-                                    // HTTP; anything else aborts.
+                                    // HTTP; anything else aborts. The download lands in a local
+                                    // temp file, which is then moved to the destination.
                                     if (miFileTransportMode == 1)
                                     {
                                         if (GetFile_InChunks(SecurityToken, sOriginalStoragePath,
-                                                            SatelServerURL, ref DestinationFileName,
-                                                            ref ErrorOnFailure) == 1) iRetVal = 1;
+                                                            SatelServerURL, ref sLocalPath,
+                                                            ref ErrorOnFailure) == 1) { File.Move(sLocalPath, DestinationFileName); iRetVal = 1; }
                                     }
                                     else if (miFileTransportMode == 2)
                                     {
                                         if (GetFile_WebRequest(SecurityToken, sOriginalStoragePath,
-                                                            SatelServerURL, ref DestinationFileName,
-                                                            ref ErrorOnFailure) == 1) iRetVal = 1;
+                                                            SatelServerURL, ref sLocalPath,
+                                                            ref ErrorOnFailure) == 1) { File.Move(sLocalPath, DestinationFileName); iRetVal = 1; }
                                     }
                                     else
                                     {
@@ -719,12 +721,13 @@ namespace ZenteVik
                                 else iCount = iThresholdLimit;
                                 abData = null;
                                 abData = new byte[iCount];
-                                // Only a chunk shorter than the limit is flagged as last, so in
-                                // that example only the 5,000,000-byte call carries true.
-                                if (iCount < iThresholdLimit) bIsLastChunk = true;
+                                // The chunk that reaches the end of the file is flagged as
+                                // last, so in that example only the 5,000,000-byte call carries
+                                // true; an empty file goes up as one empty last chunk.
+                                if (iTotalRead + iCount >= iFileLength) bIsLastChunk = true;
                                 else bIsLastChunk = false;
                                 iRead = foFile.Read(abData, 0, iCount);
-                                if (iRead != 0)
+                                if (iRead != 0 || iFileLength == 0)
                                 {
                                     // Every chunk names the same temp file and target path and
                                     // carries the full length. A -1 from the server is raised so
@@ -758,6 +761,9 @@ namespace ZenteVik
                                 using (foFile = System.IO.File.OpenRead(vsLocalPath))
                                 {
                                     iFileLength = (Int32)foFile.Length;
+                                    // The retry sends the whole file again from its start.
+                                    iRead = 1;
+                                    iTotalRead = 0;
                                     while (iRead > 0)
                                     {
                                         iCount = (((iFileLength - iTotalRead) > iThresholdLimit) ? iThresholdLimit : (iFileLength - iTotalRead));
@@ -765,10 +771,10 @@ namespace ZenteVik
                                         else iCount = iThresholdLimit;
                                         abData = null;
                                         abData = new byte[iCount];
-                                        if (iCount < iThresholdLimit) bIsLastChunk = true;
+                                        if (iTotalRead + iCount >= iFileLength) bIsLastChunk = true;
                                         else bIsLastChunk = false;
                                         iRead = foFile.Read(abData, 0, iCount);
-                                        if (iRead != 0)
+                                        if (iRead != 0 || iFileLength == 0)
                                         {
                                             if (mosSatelliteServer.PutFileNew2(vsToken, vsTargetPath, sTempFileName, abData, bIsLastChunk, iFileLength, ref rsErr) == -1)
                                                 throw new Exception(rsErr);

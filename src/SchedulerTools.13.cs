@@ -147,6 +147,7 @@ namespace ZenteVik
                             iStatus = (int)ReplicationStatus.Failed;
                             nRemark = "Replication Failed";
                             sLogData += sTempVaultPath + System.Environment.NewLine;
+                            UpdateReplicationStatus(iFileID, iTargetServerID, iStatus, ref sRetVal);
 
                             continue;
                         }
@@ -165,6 +166,7 @@ namespace ZenteVik
                         if (ExecuteSQL(arrUSQLs, ref arrRetVal, ref sTempVaultPath) < 1)
                         {
                             sLogData += sTempVaultPath + System.Environment.NewLine;
+                            UpdateReplicationStatus(iFileID, iTargetServerID, (int)ReplicationStatus.Failed, ref sRetVal);
                             continue;
                         }
                     }
@@ -410,6 +412,7 @@ namespace ZenteVik
                     loDataSet.RemotingFormat = System.Data.SerializationFormat.Binary;
 
                     deserializer = new BinaryFormatter();
+                    deserializer.Binder = new DataSetBinder();
                     loDataSet = (System.Data.DataSet)deserializer.Deserialize(loMSUnzipped);
                 }
                 else
@@ -430,6 +433,24 @@ namespace ZenteVik
                 deserializer = null;
             }
             return loDataSet;
+        }
+
+        /// <summary>
+        /// Lets the formatter build only the types that a DataSet's binary form is made of: the
+        /// System.Data classes, the collections they keep, and plain values and arrays of them.
+        /// </summary>
+        private sealed class DataSetBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type oType = Type.GetType(typeName + ", " + assemblyName);
+                Type oValue = (oType != null && oType.IsArray) ? oType.GetElementType() : oType;
+                if (oValue == null || !((oValue.Namespace ?? string.Empty).StartsWith("System.Data") || oValue.IsPrimitive
+                    || Array.IndexOf(new[] { typeof(string), typeof(decimal), typeof(DateTime), typeof(TimeSpan), typeof(DateTimeOffset), typeof(Guid), typeof(Version),
+                        typeof(System.Collections.ArrayList), typeof(System.Collections.BitArray), typeof(System.Collections.Hashtable) }, oValue) >= 0))
+                    throw new System.Runtime.Serialization.SerializationException("Unexpected type in the data: " + typeName);
+                return oType;
+            }
         }
 
         private Int32 ReadFullStream(Stream voStream, ref MemoryStream roMSUnzipped)
@@ -507,7 +528,8 @@ namespace ZenteVik
             int rec_affac = -1;
             try
             {
-                if (miDataTransportMode == 0)
+                // A mode that could not be read (-1) is read again on the next call.
+                if (miDataTransportMode <= 0)
                 {
                     miDataTransportMode = GetTransportMode(sToken, TransportModes.Data);
                 }
@@ -541,7 +563,7 @@ namespace ZenteVik
                 {
                     if (ex.Message.ToString().Contains("Response is not well-formed XML.")) //Call again
                     {
-                        if (miDataTransportMode == 0)
+                        if (miDataTransportMode <= 0)
                         {
                             miDataTransportMode = GetTransportMode(sToken, TransportModes.Data);
                         }

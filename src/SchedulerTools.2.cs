@@ -359,6 +359,7 @@ namespace ZenteVik
                                 #region InputMainRow
                                 ba.Tables["INPUT_MAIN"].Rows.Clear();
                                 ba.Tables["INPUT_DOC_CORRESPONDENCE"].Rows.Clear();
+                                ba.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Clear();
 
                                 oDr = ba.Tables["INPUT_MAIN"].NewRow();
                                 
@@ -580,7 +581,8 @@ namespace ZenteVik
 
                                 if (iObjectType == 5 || iObjectType == 1)
                                 {
-                                    LinkCorrespondenceToProject(iProjectID, iCorrDocID, "",ref  sErr);
+                                    if (LinkCorrespondenceToProject(iProjectID, iCorrDocID, "",ref  sErr) != 1)
+                                        throw new ApplicationException(sErr);
                                     _dr["COR_MAIL_ID"] = iCorrDocID;
 
                                     sSQL = new string[1];
@@ -636,7 +638,7 @@ namespace ZenteVik
                         strHtmlExtn = string.Empty;
                         oDsPOP3Mails.Tables[0].AcceptChanges();
                     }
-                    if (iDeleteMails == 1)
+                    if (iDeleteMails == 1 && _dr["MAILID"].ToString().Trim().Length > 0)
                     {
                         if (oNucleus_GateWay.GetSchemaDeleteMailFromMailServer(ref odsDoc, ref sErr) != Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success)
                         {
@@ -699,7 +701,7 @@ namespace ZenteVik
                 sErr = ex.Message.ToString();
 
                 sLog = sLog + sErr.ToString();
-
+                iRet = -1;
             }
             return iRet;
 

@@ -315,6 +315,7 @@ namespace ZenteVik
 
                                 oDsSchema.Tables["INPUT_MAIN"].Rows.Clear();
                                 oDsSchema.Tables["INPUT_DOC_CORRESPONDENCE"].Rows.Clear();
+                                oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Clear();
 
                                 DataRow oDatarow = oDsSchema.Tables["INPUT_MAIN"].NewRow();
 
@@ -491,7 +492,8 @@ namespace ZenteVik
                                 }
                                 if ((iObjectType == 5) || (iObjectType == 1))
                                 {
-                                    LinkCorrespondenceToProject(iProjectID, iCorr_ID, "", ref sErr);
+                                    if (LinkCorrespondenceToProject(iProjectID, iCorr_ID, "", ref sErr) != 1)
+                                        throw new ApplicationException(sErr);
 
                                     dr["COR_MAIL_ID"] = iCorr_ID;
 
@@ -546,7 +548,7 @@ namespace ZenteVik
 
                         oDsPOP3Mails.Tables[0].AcceptChanges();
                     }
-                    if (iDeleteMails == 1)
+                    if (iDeleteMails == 1 && dr["MAILID"].ToString().Trim().Length > 0)
                     {
                         if (Nucleus_GateWayobj.GetSchemaDeleteMailFromMailServer(ref oDbDataSet, ref sErr) != Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success)
                         {
@@ -606,6 +608,7 @@ namespace ZenteVik
             {
                 sErr = Ex.Message.ToString();
                 sLog = sLog + sErr.ToString();
+                iRetVal = -1;
             }
             finally
             {

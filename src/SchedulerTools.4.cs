@@ -54,7 +54,7 @@ namespace ZenteVik
                 // The leading "*," is part of the statement format that GetData expects.
                 aStmts[0] = "*,SELECT SMTP_SERVER_NAME,SMTP_PORT,SMTP_SENDER_ID,IS_SMTP_AUTH_ENABLED,EMAIL_PASSWORD,SSL_MODE FROM SYS_CONFIG";
 
-                // Only a return of 1 goes on. Any other result leaves sLog unchanged.
+                // Only a return of 1 goes on. Any other result logs the query's error.
                 iRetVal = GetData(aStmts, ref oDsMailMstr, ref sMessage);
                 if (iRetVal == 1)
                 {
@@ -267,6 +267,7 @@ namespace ZenteVik
                                             foreach (DataRow drObjects in oDs.Tables[2].Select("SESSION_ID ='" + drSelectedSession["SESSION_ID"]?.ToString() + "'"))
                                             {
                                                 sdtt = string.Empty;
+                                                stempLinks = string.Empty;
                                                 // This plain text names the document, its internal
                                                 // revision and its version. It is encrypted, then
                                                 // URL-encoded, and passed to MAIL_MAPPING_LINKS to
@@ -289,9 +290,8 @@ namespace ZenteVik
                                                     throw new ApplicationException(sMessage);
                                                 if (oDsURL != null && oDsURL.Tables.Count > 0 && oDsURL.Tables[0].Rows.Count > 0)
                                                 {
-                                                    // An empty result from the procedure keeps the
-                                                    // previous document's link in stempLinks, which is
-                                                    // not reset per row.
+                                                    // An empty result from the procedure leaves this
+                                                    // row's link cell empty.
                                                     if (oDsURL.Tables[0].Rows[0][0].ToString() != "''")
                                                     {
                                                         stempLinks = oDsURL.Tables[0].Rows[0][0].ToString();
@@ -331,16 +331,15 @@ namespace ZenteVik
 
 
                                             if (oDsSys_Config.Tables[0].Rows.Count > 0)
-                                                bSend = oWrench_Application.SendMail_Nucleus_InternalorExternal(0, Enumerators.Objects.Document, 0, Enumerators.ExternalMailList.Live_Commenting_Expiry_Alert, oDsSys_Config, drSelectedSession["SESSION_CREATED_BY"].ToString(), Subject, sHTML, null, 0, ref slstUserMailBox);
+                                                bSend = oWrench_Application.SendMail_Nucleus_InternalorExternal(0, Enumerators.Objects.Document, 0, Enumerators.ExternalMailList.Live_Commenting_Expiry_Alert, oDsSys_Config, drSelectedSession["SESSION_CREATED_BY"].ToString(), Subject, sHTML, null, 0, ref slstUserMailBox) && (bSend || oDsMails.Tables[0].Rows.Count == 0);
                                         }
                                         else
                                             bSend = oWrench_Application.SendMail_Nucleus_InternalorExternal(0, Enumerators.Objects.Document, 0, Enumerators.ExternalMailList.Live_Commenting_Expiry_Alert, oDsMails, drSelectedSession["SESSION_CREATED_BY"].ToString(), Subject, ssHTMLRole, null, 0, ref slstUserMailBox);
 
 
 
-                                        // A session is marked as notified only when the last send
-                                        // call returns true. With two recipient groups, the second
-                                        // call's result overwrites the first.
+                                        // A session is marked as notified only when every send call
+                                        // made for it returns true.
                                         if (bSend)
                                         {
 
@@ -432,6 +431,7 @@ namespace ZenteVik
                                             foreach (DataRow drObjects in oDs.Tables[2].Select("SESSION_ID ='" + drSelectedSession["SESSION_ID"]?.ToString() + "'"))
                                             {
                                                 sdtt = string.Empty;
+                                                stempLinks = string.Empty;
                                                 sURL = "DocumnetID=" + drObjects["IDOC_ID"].ToString() + "_ATOM_RevisionNo=" + drObjects["INT_REV_NO"].ToString() + "_ATOM_GenoKey=-1_ATOM_ViewID=-1_ATOM_VersionNo=" + drObjects["VERSION_NO"].ToString() + "";
                                                 Cryptography.Encrypt_String(sURL, ref sURL, ref sMessage);
                                                 sLinksUrl = System.Web.HttpUtility.UrlEncode(sURL);
@@ -493,6 +493,10 @@ namespace ZenteVik
                         sLog = sLog + sMessage;
                     }
                 }
+                else
+                {
+                    sLog = sLog + sMessage;
+                }
 
             }
             catch (Exception exp)
@@ -503,8 +507,8 @@ namespace ZenteVik
         }
 
         /// <summary>
-        /// Builds a Tools instance from WrenchConfig.xml in the startup folder. Every exception is
-        /// swallowed, so a caller has to check the state of roTools rather than rely on an error.
+        /// Builds a Tools instance from WrenchConfig.xml in the startup folder. A missing or invalid
+        /// configuration is thrown to the caller.
         /// </summary>
         private void OpenConfig(ref Tools roTools)
         {
@@ -616,7 +620,7 @@ namespace ZenteVik
             }
             catch (Exception err)
             {
-
+                throw;
             }
         }
 
@@ -631,8 +635,8 @@ namespace ZenteVik
 
         /// <summary>
         /// Adds one INPUT_MAIN row for the order, and an ATTACH_CORRESPONDENCE row when the schema
-        /// has that table, then submits them as process 1. It returns -1 on a failed call. After an
-        /// exception it still returns 1, with the message in rsErr.
+        /// has that table, then submits them as process 1. It returns -1 on a failed call or an
+        /// exception, with the message in rsErr.
         /// </summary>
         private int LinkCorrespondenceToProject(int iOrderID, int iCorrespondenceId , string sGroupCaption, ref string rsErr)
         {
@@ -679,6 +683,7 @@ namespace ZenteVik
             catch(Exception ex)
             {
                 rsErr = ex.Message.ToString ();
+                return -1;
             }
             finally
             {

@@ -161,9 +161,8 @@ namespace ZenteVik
                         throw new Exception("Create a template for generating Number");
                     }
                 }
-                // This is reached even when GetData returned -1, so the result is 1 in that case
-                // too.
-                iOutPut = 1;
+                // A failed read returns -1, with its message in rsErr.
+                if (iRet != -1) iOutPut = 1;
             }
             catch (Exception ex)
             {
@@ -222,6 +221,7 @@ namespace ZenteVik
                 if (FileID <= 0)
                 {
                     iRetVal = GetNextID("NEXT_FILE_ID", "SYS_COUNTERS", ref FileID, ref ErrorOnFailure);
+                    if (iRetVal != 1) throw new Exception(ErrorOnFailure);
                 }
                 string sPath = string.Empty, sServerUrl = string.Empty;
                 int iFileEnrypted = 0;
@@ -503,7 +503,7 @@ namespace ZenteVik
                     // CAST fail in the database.
                     strSQL[0] = "*,SELECT MAX(CAST(SUBSTRING(DOC_NO,LEN('" + strPrfxSql + "')+1,LEN(DOC_NO)-LEN('" + strPrfxSql + "')+1) AS INT))+1 AS DOC_REF FROM DOC_INFO WHERE DOC_NO LIKE '" + strPrfxSql + "%'";
                     iRetVal = GetData(strSQL, ref ds, ref rsErr);
-                    // If the query fails, rsDocRefNo stays empty, yet the method still returns 1.
+                    // If the query fails, the method returns -1 with its message.
                     if (iRetVal != -1)
                     {
                         if (ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
@@ -524,6 +524,7 @@ namespace ZenteVik
                             rsDocRefNo = strPrfx + "1";
                         }
                     }
+                    else throw new Exception(rsErr);
                 }
                 return 1;
             }
@@ -731,6 +732,7 @@ namespace ZenteVik
                             rsDocRefNo = strPrfx + "1";
                         }
                     }
+                    else throw new Exception(rsErr);
                 }
                 return 1;
             }

@@ -841,7 +841,7 @@ namespace ZenteVik
                 if ( m_bIsCreateForm == 1 )
                     {
                     // This filter uses the same view and view type as the other property reads.
-                    dRow = oDsDOCpropCommon.Tables[0].Select( "FIELD_NAME='MAIL_DIRECTION' AND VIEW_ID=" + iPropertyViewValue.ToString() + " AND VIEW_TYPE=" + iViewType.ToString() );
+                    dRow = ( oDsDOCpropCommon != null && oDsDOCpropCommon.Tables.Count > 0 ) ? oDsDOCpropCommon.Tables[0].Select( "FIELD_NAME='MAIL_DIRECTION' AND VIEW_ID=" + iPropertyViewValue.ToString() + " AND VIEW_TYPE=" + iViewType.ToString() ) : null;
                     if ( dRow != null && dRow.Length > 0 )
                         strMailDirection = dRow[0]["DEFAULT_VALUE"].ToString();
 
@@ -898,7 +898,7 @@ namespace ZenteVik
 
                 // DOC_ORIGIN_CODE is written only when the level query ran and returned the joined
                 // origin code column.
-                if(m_oDs_Default != null && m_oDs_Default.Tables.Count > 0 && m_oDs_Default.Tables[ "LEVEL_CODE_INFO" ].Rows.Count > 0)
+                if(m_oDs_Default != null && m_oDs_Default.Tables.Count > 1 && m_oDs_Default.Tables[ "LEVEL_CODE_INFO" ].Rows.Count > 0)
                     {
                     
                     if(m_oDs_Default.Tables[ "LEVEL_CODE_INFO" ].Columns.Contains("DOC_ORIGIN_CODE") == true)

@@ -556,6 +556,7 @@ namespace ZenteVik
 
                     else { System.IO.File.Copy(sFilePath, sFilePath2); }
                 }
+                else throw new Exception("Given file does not exists");
 
                 if (System.IO.File.Exists(sFilePath2))
                 {

@@ -226,12 +226,10 @@ namespace ZenteVik
 					" WF_RUN_ROUTING_HISTORY.GUIDED_UNGUIDED = 0 " ;
 
 					iReturn  = GetData(sData_Query,ref ods_Workflow ,ref rsErr);
-					// Here a failed read is logged as "no notification pending" and returns
-					// success. WF_Alerts_Guided returns -1 in the same case.
+					// A failed read is logged and returns -1, as in WF_Alerts_Guided.
 					if (iReturn  == -1)
 					{
-						iReturn = GlobalValues.FUNCTION_SUCCESS;
-						sLogMessage  = sLogMessage  + "Status : No active notification pending.\n";
+						sLogMessage  = sLogMessage  + "Failed: " + rsErr + "\n";
 						return iReturn;
 					}
 					if ( ods_Workflow == null ||
@@ -635,9 +633,10 @@ namespace ZenteVik
                     sLogMessage = sLogMessage + "Mails Send : " + iCntEscalUsers.ToString() + "\n";
                 }
 		   }
-           catch
+           catch (Exception e)
            {
-
+               rsErr = e.Message;
+               return GlobalValues.FUNCTION_FAILURE;
            }
 		   iReturn = GlobalValues.FUNCTION_SUCCESS;
 
@@ -792,7 +791,7 @@ namespace ZenteVik
                     iReturn = ExecuteSQL(sQuery, ref iRows, ref rsErr);
                     // A failed update is turned into FUNCTION_FAILURE, with the message in rsErr.
                     if (iReturn == GlobalValues.FUNCTION_FAILURE)
-                        throw new Exception("Updation failed.");
+                        throw new Exception(rsErr);
                 }
                 return GlobalValues.FUNCTION_SUCCESS;
             }

@@ -231,18 +231,22 @@ namespace ZenteVik.Tests
         }
 
         [Fact]
-        public void AddAssociatedRefusesReadOnlyAndEmptyFiles()
+        public void AddAssociatedRefusesReadOnlyAndEmptyFilesAndFilesWithoutAnId()
         {
             string sFolder = Folder("associate-refused");
             string sReadOnly = Write(Path.Combine(sFolder, "locked.txt"), "locked");
             File.SetAttributes(sReadOnly, FileAttributes.ReadOnly);
             string sEmpty = Write(Path.Combine(sFolder, "empty.txt"), "");
-            TestDatabase.Reset();
+            string sPhoto = Write(Path.Combine(sFolder, "photo.txt"), "photo");
+            TestDatabase.Reset("UPDATE SYS_COUNTERS SET NEXT_FILE_ID = NULL",
+                "INSERT INTO SERVER_MST (SERVER_ID, SERVER_VAULT_PATH) VALUES (1, '" + Folder("vault-refused") + "')");
             DataSet oDs = Association("DOC");
             string sErr = "";
 
             Assert.Contains("'ReadOnly'", Assert.Throws<Exception>(() => new SchedulerTools().Add_Associated(sReadOnly, ref oDs, ref sErr)).Message);
             Assert.Equal("You cannot add a blank file.Please select another file.", Assert.Throws<Exception>(() => new SchedulerTools().Add_Associated(sEmpty, ref oDs, ref sErr)).Message);
+            Assert.Equal(-1, new SchedulerTools().Add_Associated(sPhoto, ref oDs, ref sErr));
+            Assert.Contains("Failed to generate new object id", sErr);
             Assert.Equal(0L, TestDatabase.Scalar("SELECT COUNT(*) FROM FILE_INDEX"));
         }
 

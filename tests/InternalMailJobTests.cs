@@ -43,6 +43,17 @@ namespace ZenteVik.Tests
         }
 
         [Fact]
+        public void CorrespondenceNotificationFailsOnANotificationWithoutItsDays()
+        {
+            TestDatabase.Reset("INSERT INTO DOC_CORRESPONDENCE (CORR_ID, REPLY_REQUIRED, REPLY_STATUS, EXPECTED_REPLY_RECEIPT_DATE) VALUES (1, 1, 0, localtimestamp - interval '3 day')",
+                "INSERT INTO CORR_NOTIFICATION (CORR_ID, ON_REPLY_DATE, SUBJECT, MESSGE) VALUES (1, 0, 'Reply late', 'Late')",
+                "INSERT INTO CORR_NOTIFICATION_USERS (CORR_ID, LOGIN_NAME) VALUES (1, 'ann')");
+
+            Assert.Equal(-1, TestDatabase.Run("CorrespondenceNotification", out _, out string sErr));
+            Assert.NotEmpty(sErr);
+        }
+
+        [Fact]
         public void WbsDelayNotificationMailsOnceAndSetsItsStatus()
         {
             TestDatabase.Reset(Project, Task,

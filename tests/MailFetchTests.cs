@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace ZenteVik.Tests
@@ -130,36 +131,96 @@ namespace ZenteVik.Tests
             Assert.Contains("Fetchmail Finished", sLog);
         }
 
+        /// <summary>
+        /// The fetched-mail tables of CreateMailDataSet with one mail to bob for each subject, as
+        /// FetchMail fills them.
+        /// </summary>
+        private static DataSet FetchedMails(SchedulerTools oTools, params string[] asSubjects)
+        {
+            DataSet oMails = new DataSet();
+            typeof(SchedulerTools).GetMethod("CreateMailDataSet", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(oTools, new object[] { oMails, "" });
+            oMails.Tables["MailDetails"].Columns.Add("SHORT_MESSAGE");
+            for (int i = 0; i < asSubjects.Length; i++)
+            {
+                string sBody = Path.Combine(Path.GetTempPath(), "wrench-tests", "body" + i + ".html");
+                File.WriteAllText(sBody, "<p>Quay wall</p>");
+                DataRow oMail = oMails.Tables["MailDetails"].NewRow();
+                oMail["MailID"] = i + 1;
+                oMail["UNIQUE_MAIL_ID"] = "uid-" + i;
+                oMail["SenderName"] = "office@harbour.test";
+                oMail["Subject"] = asSubjects[i];
+                oMail["TO"] = "bob@wrench.test";
+                oMail["CC"] = "";
+                oMail["RECEIVEDTIME"] = "2026-12-07 10:15:0" + i;
+                oMail["SentOn"] = new DateTime(2026, 12, 7, 10, 15, i);
+                oMail["MAILFILEPATH"] = sBody;
+                oMail["SHORT_MESSAGE"] = "Quay wall";
+                oMails.Tables["MailDetails"].Rows.Add(oMail);
+            }
+            return oMails;
+        }
+
+        /// <summary>
+        /// For each AddDocument call in the journal, the process ids of its correspondence recipients.
+        /// </summary>
+        private static string[] RecipientProcessIds()
+        {
+            return TestDatabase.Journal().Split(new[] { "=== " }, StringSplitOptions.RemoveEmptyEntries).Where(s => s.Contains("Document.AddDocument"))
+                .Select(s => string.Join(",", Regex.Matches(s, @"<CORRESPONDENCE_RECIPIENTS>\s*<PROCESS_ID>(\d+)<").Cast<Match>().Select(m => m.Groups[1].Value).Distinct())).ToArray();
+        }
+
         [Fact]
         public void SaveMailDetails1StoresTheFetchedMailsToo()
         {
             TestDatabase.Reset(Setup(0));
             SchedulerTools oTools = new SchedulerTools();
-            DataSet oMails = new DataSet();
+            DataSet oMails = FetchedMails(oTools, "Quay wall drawings");
             string sErr = "", sLog = "";
-            typeof(SchedulerTools).GetMethod("CreateMailDataSet", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(oTools, new object[] { oMails, sErr });
-            oMails.Tables["MailDetails"].Columns.Add("SHORT_MESSAGE");
-            string sBody = Path.Combine(Path.GetTempPath(), "wrench-tests", "body.html");
-            File.WriteAllText(sBody, "<p>Quay wall</p>");
-            DataRow oMail = oMails.Tables["MailDetails"].NewRow();
-            oMail["MailID"] = 1;
-            oMail["UNIQUE_MAIL_ID"] = "uid-1";
-            oMail["SenderName"] = "office@harbour.test";
-            oMail["Subject"] = "Quay wall drawings";
-            oMail["TO"] = "bob@wrench.test";
-            oMail["CC"] = "";
-            oMail["RECEIVEDTIME"] = "2026-12-07 10:15:00";
-            oMail["SentOn"] = new DateTime(2026, 12, 7, 10, 15, 0);
-            oMail["MAILFILEPATH"] = sBody;
-            oMail["SHORT_MESSAGE"] = "Quay wall";
-            oMails.Tables["MailDetails"].Rows.Add(oMail);
             Rebex.Net.Pop3 oPop3 = new Rebex.Net.Pop3();
 
             Assert.Equal(1, oTools.SaveMailDetails1(0, ref oPop3, ref oMails, 3, 5, 5, 0, Project, ref sLog, ref sErr));
 
             Assert.Equal(new object[] { "CORR-P-5-1", "Quay wall drawings" }, TestDatabase.Query("SELECT DI.DOC_NO, DC.MAIL_SUBJECT FROM DOC_INFO DI JOIN DOC_CORRESPONDENCE DC ON DC.IDOC_ID = DI.IDOC_ID").Rows[0].ItemArray);
             Assert.Equal(1L, TestDatabase.Scalar("SELECT COUNT(*) FROM PROJECT_MAIL_DETAILS"));
+        }
+
+        [Fact]
+        public void EachSavedMailGoesToTheDocumentServiceWithItsOwnRecipients()
+        {
+            string[] asGenealogy = Setup(1).Concat(new[] {
+                "INSERT INTO DP_LEVEL_DOC (GENO_KEY, AUTO_FETCH_MAILS, IN_MAIL_ID, PASSWORD, DELETE_MAILS, GENO_CORRES, ADD_AS_RELEASED, CORR_SOURCE)"
+                + " VALUES (4, 1, '" + Genealogy + "', 'genealogy-secret', 1, 1, 0, 1)",
+                "INSERT INTO GENEALOGY (GENO_KEY, LEVEL_CODE) VALUES (4, 'G4')", "UPDATE ORDER_MASTER SET AUTO_FETCH_MAILS = 0" }).ToArray();
+            TestDatabase.Reset(asGenealogy);
+            Mailbox(Genealogy, Plain, WithAttachment);
+
+            Assert.Equal(1, TestDatabase.Run("AutoFetchMails", out _, out _));
+            Assert.Equal(new[] { "1", "2" }, RecipientProcessIds());
+
+            TestDatabase.Reset(asGenealogy);
+            SchedulerTools oTools = new SchedulerTools();
+            DataSet oMails = FetchedMails(oTools, "Quay wall drawings", "Survey report");
+            string sErr = "", sLog = "";
+            Rebex.Net.Pop3 oPop3 = new Rebex.Net.Pop3();
+
+            Assert.Equal(1, oTools.SaveMailDetails1(0, ref oPop3, ref oMails, 4, 10, 5, 0, Genealogy, ref sLog, ref sErr));
+            Assert.Equal(new[] { "1", "2" }, RecipientProcessIds());
+        }
+
+        [Fact]
+        public void SavingAMailFailsWhenItsDocumentNumberCannotBeMade()
+        {
+            TestDatabase.Reset(Setup(0).Concat(new[] { "INSERT INTO DOC_INFO (IDOC_ID, ORDER_ID, DOC_NO) VALUES (1, 5, 'Temporary-CORR-P-5-1A'), (2, 5, 'CORR-P-5-1A')" }).ToArray());
+            SchedulerTools oTools = new SchedulerTools();
+            DataSet oMails = FetchedMails(oTools, "Quay wall drawings"), oMails1 = FetchedMails(oTools, "Quay wall drawings");
+            string sErr = "", sErr1 = "", sLog = "";
+            Rebex.Net.Pop3 oPop3 = new Rebex.Net.Pop3();
+
+            Assert.Equal(-1, oTools.SaveMailDetails(0, ref oPop3, ref oMails, 3, 5, 5, 0, 0, Project, 0, ref sLog, ref sErr));
+            Assert.Equal(-1, oTools.SaveMailDetails1(0, ref oPop3, ref oMails1, 3, 5, 5, 0, Project, ref sLog, ref sErr1));
+            Assert.Equal(new[] { "Failed to generate correspondence document number." }, new[] { sErr, sErr1 }.Distinct());
+            Assert.Equal(2L, TestDatabase.Scalar("SELECT COUNT(*) FROM DOC_INFO"));
         }
     }
 }

@@ -18,6 +18,22 @@ namespace ZenteVik.Tests
         }
 
         [Fact]
+        public void AJobWithoutItsConfigurationFileFailsWithTheReason()
+        {
+            string sConfig = System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "WrenchConfig.xml");
+            System.IO.File.Move(sConfig, sConfig + ".away");
+            try
+            {
+                Assert.Equal(-1, TestDatabase.Run("CorrespondenceNotification", out _, out string sErr));
+                Assert.Contains("Configuration file is missing", sErr);
+            }
+            finally
+            {
+                System.IO.File.Move(sConfig + ".away", sConfig);
+            }
+        }
+
+        [Fact]
         public void AlignTextPadsLabelsToTheLongestAndUpperCasesTheFirstValue()
         {
             string sText = Nucleus_GateWay.AlignText(new List<string> { "Name:abc", "Project:xyz", "", "plain line" });
