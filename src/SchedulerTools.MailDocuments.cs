@@ -224,7 +224,7 @@ namespace ZenteVik
                     if (iRetVal != 1) throw new Exception(ErrorOnFailure);
                 }
                 string sPath = string.Empty, sServerUrl = string.Empty;
-                int iFileEnrypted = 0;
+                int iFileEncrypted = 0;
                 strSQL[0] = "*,SELECT SERVER_VAULT_PATH,SERVER_URL FROM SERVER_MST WHERE SERVER_ID = 1";
                 iRetVal = GetData(strSQL, ref ds, ref ErrorOnFailure);
                 if (iRetVal != -1)
@@ -262,7 +262,7 @@ namespace ZenteVik
                     if (IsGenoSecure() == 1)
                     {
                         if (FileEncrypt(SourceFileName, DestinationFileName, FileID, sServerUrl, ref ErrorOnFailure) != 1) throw new Exception(ErrorOnFailure);
-                        iFileEnrypted = 1;
+                        iFileEncrypted = 1;
                     }
                     else
                     {
@@ -279,7 +279,7 @@ namespace ZenteVik
                 // IS_ENCRYPTED stores 1 only when the encrypt branch ran without throwing.
                 // Otherwise it stores 0. The path goes through CompileSQL before it is placed
                 // inside quotes.
-                strSQL[0] = "INSERT INTO FILE_INDEX (FILE_ID, VAULT_PATH, SERVER_ID,IS_ENCRYPTED) VALUES(" + FileID.ToString() + ", '" + CompileSQL(DestinationFileName) + "', 1," + iFileEnrypted + ")";
+                strSQL[0] = "INSERT INTO FILE_INDEX (FILE_ID, VAULT_PATH, SERVER_ID,IS_ENCRYPTED) VALUES(" + FileID.ToString() + ", '" + CompileSQL(DestinationFileName) + "', 1," + iFileEncrypted + ")";
                 if (ExecuteSQL(strSQL, ref iRows, ref ErrorOnFailure) < 1) throw new Exception(ErrorOnFailure);
                 return 1;
             }
@@ -466,10 +466,10 @@ namespace ZenteVik
                 {
                     DataSet dsMFValues1 = new DataSet();
                     GetmappingFieldName(iGenokey, ref iProjectID, ref dsMFValues1);
-                    // Object type 5 takes its code from the order number of iProjectID. Every
-                    // other type takes it from the genealogy LEVEL_CODE. If no row is found, the
+                    // A project takes its code from the order number of iProjectID. Every other
+                    // object type takes it from the genealogy LEVEL_CODE. If no row is found, the
                     // prefix stays empty.
-                    if (iObjectType == 5)//Planning.
+                    if (iObjectType == (int)Enumerators.Objects.Project)
                     {
                         strSQL[0] = "*,SELECT ORDER_NO FROM ORDER_MASTER WHERE ORDER_ID = " + iProjectID.ToString();
                         iRetVal = GetData(strSQL, ref ds, ref rsErr);
@@ -681,9 +681,9 @@ namespace ZenteVik
 
                 if (rsDocRefNo.Trim().Length == 0)
                 {
-                    // Object type 5 uses the ORDER_NO of iProjectID. Other types use the genealogy
-                    // LEVEL_CODE. With no row, the prefix stays empty.
-                    if (iObjectType == 5)//Planning.
+                    // A project uses the ORDER_NO of iProjectID. Other object types use the
+                    // genealogy LEVEL_CODE. With no row, the prefix stays empty.
+                    if (iObjectType == (int)Enumerators.Objects.Project)
                     {
                         strSQL[0] = "*,SELECT ORDER_NO FROM ORDER_MASTER WHERE ORDER_ID = " + iProjectID.ToString();
                         iRetVal = GetData(strSQL, ref ds, ref rsErr);

@@ -37,7 +37,7 @@ namespace ZenteVik
             string strTo = string.Empty;
             string strCc = string.Empty;
             string strSubject = string.Empty;
-            string strMialBody = string.Empty;
+            string strMailBody = string.Empty;
             DataRow oDr = null;
             int iFileId = -1;
             int iDocId = -1;
@@ -49,7 +49,7 @@ namespace ZenteVik
             int iCorrDocID = -1;
             int iVersionNo = 0;
             string strTargetLocation = string.Empty;
-            int[] iError = new int[1];
+            int[] iRows = new int[1];
             int i = -1;
             DataSet ods = new DataSet();
             DataSet odsDoc = new DataSet();
@@ -63,11 +63,11 @@ namespace ZenteVik
             DataRow oRow = null;
             try
             {
-                if (iObjectType == 5)
+                if (iObjectType == (int)Enumerators.Objects.Project)
                 {
                     iObjectId = iProjectID;
                 }
-                else if (iObjectType == 10)
+                else if (iObjectType == (int)Enumerators.Objects.Genealogy)
                 {
                     iObjectId = iGenokey;
                 }
@@ -84,8 +84,8 @@ namespace ZenteVik
                 }
 
                 Nucleus_GateWay oGateWay = new Nucleus_GateWay();
-                DataSet ba = null;
-                if (oGateWay.GetSchema_AddDocument(ref ba, ref sErr) != 1)
+                DataSet oDsSchema = null;
+                if (oGateWay.GetSchema_AddDocument(ref oDsSchema, ref sErr) != 1)
                 {
                     throw new Exception(sErr);
                 }
@@ -162,7 +162,7 @@ namespace ZenteVik
                     {
                         iProcessId = iProcessId + 1;
                         
-                        if (iObjectType == 5)
+                        if (iObjectType == (int)Enumerators.Objects.Project)
                         {
                             sSQL[0] = "*,SELECT count(*) MAIL_ID FROM DOC_CORRESPONDENCE INNER JOIN DOC_INFO ON DOC_CORRESPONDENCE.IDOC_ID=DOC_INFO.IDOC_ID WHERE MAIL_FROM = N'" + CompileSQuote(_dr["SenderName"].ToString()) + "' AND MAIL_SUBJECT = N'" + CompileSQuote(_dr["Subject"].ToString()) + "' AND convert(varchar,MAIL_RECEIPT_DATE,20)='" + Convert.ToDateTime(_dr["ReceivedTime"].ToString()).ToString("yyyy-MM-dd HH:mm:ss") + "' AND ORDER_ID=" + iProjectID;
                         }
@@ -247,7 +247,7 @@ namespace ZenteVik
                                 strSubject = string.Empty;
                                 strTo = string.Empty;
                                 strCc = string.Empty;
-                                strMialBody = string.Empty;
+                                strMailBody = string.Empty;
                                 if (_dr["To"].ToString() != string.Empty)
                                 {
                                     strTo = _dr["To"].ToString();
@@ -258,7 +258,7 @@ namespace ZenteVik
                                 }
                                 if (_dr["SHORT_MESSAGE"].ToString() != string.Empty)
                                 {
-                                    strMialBody = _dr["SHORT_MESSAGE"].ToString();
+                                    strMailBody = _dr["SHORT_MESSAGE"].ToString();
                                     
                                 }
                                 if (_dr["Subject"].ToString() != string.Empty)
@@ -357,15 +357,15 @@ namespace ZenteVik
                                 #endregion
 
                                 #region InputMainRow
-                                ba.Tables["INPUT_MAIN"].Rows.Clear();
-                                ba.Tables["INPUT_DOC_CORRESPONDENCE"].Rows.Clear();
-                                ba.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Clear();
+                                oDsSchema.Tables["INPUT_MAIN"].Rows.Clear();
+                                oDsSchema.Tables["INPUT_DOC_CORRESPONDENCE"].Rows.Clear();
+                                oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Clear();
 
-                                oDr = ba.Tables["INPUT_MAIN"].NewRow();
+                                oDr = oDsSchema.Tables["INPUT_MAIN"].NewRow();
                                 
                                 _dr["PROCESS_ID"] = iProcessId;
                                 oDr["PROCESS_ID"] = iProcessId;
-                                oDr["DOC_TYPE"] = 2;
+                                oDr["DOC_TYPE"] = (int)Enumerators.NucleusEnumerators.Document.DocumentType.Correspondence;
                                 oDr["GENO_KEY"] = iGenokey;
                                 oDr["DOC_NO"] = strDocNo;
                                 oDr["DOC_DESCRIPTION"] = _dr["Subject"].ToString();
@@ -375,21 +375,21 @@ namespace ZenteVik
                                 oDr["ORDER_ID"] = iProjectID;
                                 oDr["REV_SERIES_ID"] = iRevisionSeriesId;
                                 oDr["REV_NO_INDEX"] = 0;
-                                oDr["FILE_COMPOSITION"] = 0;
+                                oDr["FILE_COMPOSITION"] = (int)Enumerators.NucleusEnumerators.Document.FileComposition.File;
                                 oDr["DOC_WF_TEAM_ID"] = -1;
-                                ba.Tables["INPUT_MAIN"].Rows.Add(oDr);
+                                oDsSchema.Tables["INPUT_MAIN"].Rows.Add(oDr);
                                 #endregion
 
                                 #region InputDocCorrespondenceRow
-                                oDr = ba.Tables["INPUT_DOC_CORRESPONDENCE"].NewRow();
+                                oDr = oDsSchema.Tables["INPUT_DOC_CORRESPONDENCE"].NewRow();
 
                                 oDr["PROCESS_ID"] = iProcessId;
 
                                 oDr["MAIL_FROM"] = _dr["SenderName"].ToString();
 
-                                if (strMialBody.Length > 0)
+                                if (strMailBody.Length > 0)
                                 {
-                                    oDr["SHORT_MESSAGE"]= strMialBody;
+                                    oDr["SHORT_MESSAGE"]= strMailBody;
                                 }
 
                                 if (strUsers.Length > 0)
@@ -434,14 +434,14 @@ namespace ZenteVik
                                 else
                                     oDr["IS_CONFIDENTIAL"] = 0;
 
-                                if(ba.Tables["INPUT_DOC_CORRESPONDENCE"].Columns.Contains("FETCH_MODE"))
-                                oDr["FETCH_MODE"] =2;
+                                if(oDsSchema.Tables["INPUT_DOC_CORRESPONDENCE"].Columns.Contains("FETCH_MODE"))
+                                oDr["FETCH_MODE"] = (int)Enumerators.NucleusEnumerators.Correspondence.CorrespondenceFetchMode.Auto;
 
                                 oDr["FETCH_MAIL_INFO_ID"] = iFetchId;
                                 
                                 if (iCorrId >0 )
                                     oDr["PARENT_CORR_ID"] = iCorrId;
-                                ba.Tables["INPUT_DOC_CORRESPONDENCE"].Rows.Add(oDr);
+                                oDsSchema.Tables["INPUT_DOC_CORRESPONDENCE"].Rows.Add(oDr);
                                 if(iSourceCorres == 1) // Fetch mail source
                                 {
                                     int iFlag = iProcessId;
@@ -453,41 +453,41 @@ namespace ZenteVik
                                         {
                                             DataRow oDrChild;
                                             DataRow[] odr1=null;
-                                            oDrChild = ba.Tables["CORRESPONDENCE_RECIPIENTS"].NewRow();
+                                            oDrChild = oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].NewRow();
                                             oDrChild["PROCESS_ID"] = iFlag;
-                                            oDrChild["RECIPIENTS_TYPE"] = 0; //To
-                                            oDrChild["GROUP_TYPE"] = 1;
+                                            oDrChild["RECIPIENTS_TYPE"] = (int)Enumerators.NucleusEnumerators.Correspondence.CorrespondenceRecipientType.To;
+                                            oDrChild["GROUP_TYPE"] = (int)Enumerators.NucleusEnumerators.Correspondence.CorrespondenceRecipientGroupType.None;
                                             string[] strUsersTo2 = oTools.CompileSQL(strUsersTo[k].ToString()).Trim().Split(new char[] { '(' }, StringSplitOptions.RemoveEmptyEntries);
                                             oDrChild["RECIPIENTS"] = strUsersTo2[0].ToString();
-                                            oDrChild["READ_STATUS"] = 0;
-                                            if (ba.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Count > 0)
+                                            oDrChild["READ_STATUS"] = (int)Enumerators.NucleusEnumerators.Correspondence.CorrespondenceReadStatus.UnRead;
+                                            if (oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Count > 0)
                                             {
-                                                odr1=ba.Tables["CORRESPONDENCE_RECIPIENTS"].Select("RECIPIENTS ='" + strUsersTo2[0].ToString()+"'");
+                                                odr1=oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].Select("RECIPIENTS ='" + strUsersTo2[0].ToString()+"'");
                                             }
 
                                             oDrChild["RECIPIENTS_MODE"] = 1;
                                             if (odr1==null || (odr1.Length==0))
-                                            ba.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Add(oDrChild);
+                                            oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Add(oDrChild);
                                         }
                                         else
                                         {
                                             DataRow oDrChild;
                                             DataRow[] odr1 = null;
-                                            oDrChild = ba.Tables["CORRESPONDENCE_RECIPIENTS"].NewRow();
+                                            oDrChild = oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].NewRow();
                                             oDrChild["PROCESS_ID"] = iFlag;
-                                            oDrChild["RECIPIENTS_TYPE"] = 0; //To
+                                            oDrChild["RECIPIENTS_TYPE"] = (int)Enumerators.NucleusEnumerators.Correspondence.CorrespondenceRecipientType.To;
                                             oDrChild["RECIPIENTS"] = strUsersTo[k].ToString();
                                             oDrChild["RECIPIENTS_MODE"] = 2;
                                             oDrChild["GROUP_ID"] = 0;
-                                            oDrChild["GROUP_TYPE"] = 1;
+                                            oDrChild["GROUP_TYPE"] = (int)Enumerators.NucleusEnumerators.Correspondence.CorrespondenceRecipientGroupType.None;
                                           
-                                            if (ba.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Count > 0)
+                                            if (oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Count > 0)
                                             {
-                                                odr1 = ba.Tables["CORRESPONDENCE_RECIPIENTS"].Select("RECIPIENTS ='" + strUsersTo[k].ToString().ToLower() + "'");
+                                                odr1 = oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].Select("RECIPIENTS ='" + strUsersTo[k].ToString().ToLower() + "'");
                                             }
 
                                             if (odr1 == null || (odr1.Length == 0))
-                                            ba.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Add(oDrChild);
+                                            oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Add(oDrChild);
                                         }
                                     }
                                     string[] strUsersCC = oTools.CompileSQL(strUsers1).Trim().Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
@@ -496,9 +496,9 @@ namespace ZenteVik
                                         
                                         DataRow oDrChild;
                                         DataRow[] odr1 = null;
-                                        oDrChild = ba.Tables["CORRESPONDENCE_RECIPIENTS"].NewRow();
+                                        oDrChild = oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].NewRow();
                                         oDrChild["PROCESS_ID"] = iFlag;
-                                        oDrChild["RECIPIENTS_TYPE"] = 1; //CC
+                                        oDrChild["RECIPIENTS_TYPE"] = (int)Enumerators.NucleusEnumerators.Correspondence.CorrespondenceRecipientType.Cc;
                                         string[] strUserCc = oTools.CompileSQL(strUsersCC[j].ToString().Replace(";","")).Trim().Split(new char[] { '(' }, StringSplitOptions.RemoveEmptyEntries);
                                         if (!strUsersCC[j].Contains("@"))
                                         {
@@ -511,20 +511,20 @@ namespace ZenteVik
                                             oDrChild["RECIPIENTS"] = strUsersCC[j].ToString();
                                         }
                                         oDrChild["GROUP_ID"] = 0;
-                                        oDrChild["GROUP_TYPE"] = 1;
-                                        oDrChild["READ_STATUS"] = 0;
-                                        if (ba.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Count > 0)
+                                        oDrChild["GROUP_TYPE"] = (int)Enumerators.NucleusEnumerators.Correspondence.CorrespondenceRecipientGroupType.None;
+                                        oDrChild["READ_STATUS"] = (int)Enumerators.NucleusEnumerators.Correspondence.CorrespondenceReadStatus.UnRead;
+                                        if (oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Count > 0)
                                         {
-                                            odr1 = ba.Tables["CORRESPONDENCE_RECIPIENTS"].Select("RECIPIENTS ='" + strUserCc[0].ToString() + "'");
+                                            odr1 = oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].Select("RECIPIENTS ='" + strUserCc[0].ToString() + "'");
                                         }
                                         
                                         if (odr1 == null || (odr1.Length == 0))
-                                        ba.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Add(oDrChild);
+                                        oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Add(oDrChild);
                                     }
                                 }
                                 #endregion
 
-                                if (oGateWay.AddDocument(ref ba, ref sErr) != 1)
+                                if (oGateWay.AddDocument(ref oDsSchema, ref sErr) != 1)
                                 {
                                     throw new ApplicationException(sErr);
                                 }
@@ -548,9 +548,9 @@ namespace ZenteVik
 
                                 strHtmlExtn = ".html";
 
-                                Int32.TryParse(ba.Tables[0].Rows[0]["FILE_ID"].ToString(), out iFileId);
-                                Int32.TryParse(ba.Tables[0].Rows[0]["IDOC_ID"].ToString(), out iDocId);
-                                Int32.TryParse(ba.Tables[0].Rows[0]["CORR_ID"].ToString(), out iCorrDocID);
+                                Int32.TryParse(oDsSchema.Tables[0].Rows[0]["FILE_ID"].ToString(), out iFileId);
+                                Int32.TryParse(oDsSchema.Tables[0].Rows[0]["IDOC_ID"].ToString(), out iDocId);
+                                Int32.TryParse(oDsSchema.Tables[0].Rows[0]["CORR_ID"].ToString(), out iCorrDocID);
 
                                 _dr["IDOC_ID"] = iDocId;
                                 _dr["CORR_ID"] = iCorrDocID;
@@ -579,7 +579,7 @@ namespace ZenteVik
                                     AddAttachmentsAsAssociated(iDocId, 0, dr);
                                 }
 
-                                if (iObjectType == 5 || iObjectType == 1)
+                                if (iObjectType == (int)Enumerators.Objects.Project || iObjectType == (int)Enumerators.Objects.Task)
                                 {
                                     if (LinkCorrespondenceToProject(iProjectID, iCorrDocID, "",ref  sErr) != 1)
                                         throw new ApplicationException(sErr);
@@ -590,7 +590,7 @@ namespace ZenteVik
                                         " WHERE LOGIN_NAME = 'ADMIN' AND ORDER_ID=" + iProjectID;
                                 
                                    
-                                    if (ExecuteSQL(sSQL, ref iError, ref sErr) < 0)
+                                    if (ExecuteSQL(sSQL, ref iRows, ref sErr) < 0)
                                     {
                                         throw new Exception("Error while updating data ");
                                     }
@@ -604,7 +604,7 @@ namespace ZenteVik
                                         " WHERE LOGIN_NAME = 'ADMIN' AND GENO_KEY =" + iGenokey + 
                                         " ELSE INSERT INTO GENO_FETCH_MAIL (GENO_KEY, MAIL_FETCH_ON, LOGIN_NAME) VALUES (" + 
                                         iGenokey + ", " + strSentOn + ",'ADMIN')";
-                                    if (ExecuteSQL(sSQL, ref iError, ref sErr) < 0)
+                                    if (ExecuteSQL(sSQL, ref iRows, ref sErr) < 0)
                                     {
                                         throw new Exception("Error while updating data ");
                                     }
@@ -622,7 +622,7 @@ namespace ZenteVik
                                 sSQL = new string[1];
                                 sSQL[0] = "INSERT INTO PROJECT_MAIL_DETAILS ( CORR_ID , EMAIL_ID , UNIQUE_ID , ORDER_ID , ID )\r\n                                                VALUES ( " + _dr["CORR_ID"].ToString() + ", '" + CompileSQuote(SUserName) + "' , '" + CompileSQuote(_dr["UNIQUE_MAIL_ID"].ToString()) + "' , " + iProjectID + "," + iMailId + " )";
                                 
-                                if (ExecuteSQL(sSQL, ref iError, ref sErr) != 1)
+                                if (ExecuteSQL(sSQL, ref iRows, ref sErr) != 1)
                                     throw new ApplicationException(sErr);
 
                                 i = 1;
@@ -698,9 +698,9 @@ namespace ZenteVik
             }
             catch (Exception ex)
             {
-                sErr = ex.Message.ToString();
+                sErr = ex.Message;
 
-                sLog = sLog + sErr.ToString();
+                sLog = sLog + sErr;
                 iRet = -1;
             }
             return iRet;

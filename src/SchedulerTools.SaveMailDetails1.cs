@@ -8,7 +8,6 @@ using System.Web;
 using System.Net.Mail;
 using WMsg;
 using static ZenteVik.Nucleus_GateWay;
-using Nucleus = ZenteVik.Nucleus_GateWay;
 
 namespace ZenteVik
 {
@@ -23,39 +22,39 @@ namespace ZenteVik
         {
 
             int iRetVal = -1;
-            int iAddCorrToAllLevelDocs = -1;
-            int i_tmpvar = 0;
+            int iCorrNumber = -1;
+            int iProcessId = 0;
             string[] sSQL = new string[3];
-            DataSet oDsCallFunctionSchemaErrorLog = null;
+            DataSet oDsMailCount = null;
             int iRevision_Series = -1;
             int iCorrSource = 0;
-            int confidential = 0;
+            int iIsConfidential = 0;
             DataSet oDsGenoProject = new DataSet();
-            int fetchMeailAsReleased = 1;
+            int iAddAsRelease = 1;
             string sFilePath = string.Empty;
             string sMail_Fetch_On = string.Empty;
             string sMail_Date = string.Empty;
             string strFName = string.Empty;
             string strFExt = string.Empty;
             int iCorr_ID = -1;
-            int[] oLog = new int[1];
+            int[] iRows = new int[1];
             int iObjectID = -1;
-            Nucleus_GateWay Nucleus_GateWayobj = new Nucleus_GateWay();
+            Nucleus_GateWay oNucleus_GateWay = new Nucleus_GateWay();
             DataSet oDbDataSet = new DataSet();
             DataRow oDataRow = null;
 
             try
             {
-                if (iObjectType == 5)
+                if (iObjectType == (int)Objects.Project)
                 {
                     iObjectID = iProjectID;
                 }
-                else if (iObjectType == 10)
+                else if (iObjectType == (int)Objects.Genealogy)
                 {
                     iObjectID = iGenokey;
                 }
 
-                if (GenerateCorrespondenceDocumentNumber(true, ref iAddCorrToAllLevelDocs, ref sErr) != 1)
+                if (GenerateCorrespondenceDocumentNumber(true, ref iCorrNumber, ref sErr) != 1)
                     throw new Exception(sErr);
                 if (!oDsPOP3Mails.Tables[0].Columns.Contains("PROCESS_ID"))
                     oDsPOP3Mails.Tables[0].Columns.Add("PROCESS_ID",typeof(System.Int32));
@@ -64,10 +63,10 @@ namespace ZenteVik
                     oDsPOP3Mails.Tables[0].Columns.Remove("PROCESS_ID");
                     oDsPOP3Mails.Tables[0].Columns.Add("PROCESS_ID", typeof(System.Int32));
                 }
-                Nucleus oFileUpload = new Nucleus();
+                Nucleus_GateWay oGateWay = new Nucleus_GateWay();
                 DataSet oDsSchema = null;
 
-                if (oFileUpload.GetSchema_AddDocument(ref oDsSchema, ref sErr) != 1)
+                if (oGateWay.GetSchema_AddDocument(ref oDsSchema, ref sErr) != 1)
                 {
                     throw new Exception(sErr);
                 }                
@@ -93,36 +92,36 @@ namespace ZenteVik
                                 int.TryParse(oDsGenoProject.Tables[0].Rows[0]["CORR_SOURCE"].ToString(), out iCorrSource);
 
                             if (oDsGenoProject.Tables[0].Rows[0]["ADD_AS_RELEASED"] != null && oDsGenoProject.Tables[0].Rows[0]["ADD_AS_RELEASED"].ToString().Trim() != string.Empty)
-                                int.TryParse(oDsGenoProject.Tables[0].Rows[0]["ADD_AS_RELEASED"].ToString(), out fetchMeailAsReleased);
+                                int.TryParse(oDsGenoProject.Tables[0].Rows[0]["ADD_AS_RELEASED"].ToString(), out iAddAsRelease);
                         }
                         if (oDsGenoProject != null && oDsGenoProject.Tables.Count > 1 && oDsGenoProject.Tables[1].Rows.Count > 0)
                         {
                             if (oDsGenoProject.Tables[1].Rows[0]["CONFIDENTIAL"] != null && oDsGenoProject.Tables[1].Rows[0]["CONFIDENTIAL"].ToString().Trim() != string.Empty)
-                                int.TryParse(oDsGenoProject.Tables[1].Rows[0]["CONFIDENTIAL"].ToString().Trim(), out confidential);
+                                int.TryParse(oDsGenoProject.Tables[1].Rows[0]["CONFIDENTIAL"].ToString().Trim(), out iIsConfidential);
                         }
                         if (iCorrSource == 1)
                         {
                             if (oDsGenoProject != null && oDsGenoProject.Tables.Count > 2 && oDsGenoProject.Tables[2].Rows.Count > 0)
                             {
                                 if (oDsGenoProject.Tables[2].Rows[0]["FETCH_CORRES_AS_DRAFT"] != null && oDsGenoProject.Tables[2].Rows[0]["FETCH_CORRES_AS_DRAFT"].ToString().Trim() != string.Empty && oDsGenoProject.Tables[2].Rows[0]["FETCH_CORRES_AS_DRAFT"].ToString().Trim() == "1")
-                                    fetchMeailAsReleased = 0;
+                                    iAddAsRelease = 0;
                                 else
                                 {
                                     if (oDsGenoProject.Tables[0].Rows.Count > 0)
                                     {
                                         if (oDsGenoProject.Tables[0].Rows[0]["FETCH_MAIL_AS_WORK_IN_PROGRESS"] != null && oDsGenoProject.Tables[0].Rows[0]["FETCH_MAIL_AS_WORK_IN_PROGRESS"].ToString().Trim() != string.Empty && oDsGenoProject.Tables[0].Rows[0]["FETCH_MAIL_AS_WORK_IN_PROGRESS"].ToString().Trim() == "1")
-                                            fetchMeailAsReleased = 0;
+                                            iAddAsRelease = 0;
                                         else
-                                            fetchMeailAsReleased = 1;
+                                            iAddAsRelease = 1;
                                     }
                                 }
                             }
                             else if (oDsGenoProject != null && oDsGenoProject.Tables.Count > 0 && oDsGenoProject.Tables[0].Rows.Count > 0)
                             {
                                 if (oDsGenoProject.Tables[0].Rows[0]["FETCH_MAIL_AS_WORK_IN_PROGRESS"] != null && oDsGenoProject.Tables[0].Rows[0]["FETCH_MAIL_AS_WORK_IN_PROGRESS"].ToString().Trim() != string.Empty && oDsGenoProject.Tables[0].Rows[0]["FETCH_MAIL_AS_WORK_IN_PROGRESS"].ToString().Trim() == "1")
-                                    fetchMeailAsReleased = 0;
+                                    iAddAsRelease = 0;
                                 else
-                                    fetchMeailAsReleased = 1;
+                                    iAddAsRelease = 1;
                             }
                         }
                     }
@@ -146,21 +145,21 @@ namespace ZenteVik
                 {
                     if (dr["MAILID"].ToString().Trim().Length > 0)
                     {
-                        i_tmpvar++;                        
-                        if (iObjectType == 5)
+                        iProcessId++;                        
+                        if (iObjectType == (int)Objects.Project)
                             sSQL[0] = "*,SELECT count(*) MAIL_ID FROM DOC_CORRESPONDENCE INNER JOIN DOC_INFO ON DOC_CORRESPONDENCE.IDOC_ID=DOC_INFO.IDOC_ID WHERE MAIL_FROM = N'" + CompileSQuote(dr["SenderName"].ToString()) + "' AND MAIL_SUBJECT = N'" + CompileSQuote(dr["Subject"].ToString()) + "' AND convert(varchar,MAIL_RECEIPT_DATE,20)='" + Convert.ToDateTime(dr["ReceivedTime"].ToString()).ToString("yyyy-MM-dd HH:mm:ss") + "' AND ORDER_ID=" + iProjectID.ToString();
                         else
                             sSQL[0] = "*,SELECT count(*) MAIL_ID FROM DOC_CORRESPONDENCE INNER JOIN DOC_INFO ON DOC_CORRESPONDENCE.IDOC_ID=DOC_INFO.IDOC_ID WHERE MAIL_FROM = N'" + CompileSQuote(dr["SenderName"].ToString()) + "' AND MAIL_SUBJECT = N'" + CompileSQuote(dr["Subject"].ToString()) + "' AND convert(varchar,MAIL_RECEIPT_DATE,20)='" + Convert.ToDateTime(dr["ReceivedTime"].ToString()).ToString("yyyy-MM-dd HH:mm:ss") + "' AND GENO_KEY =" + iGenokey.ToString();
 
 
-                        if (GetData(sSQL, ref oDsCallFunctionSchemaErrorLog, ref sErr) != 1)
+                        if (GetData(sSQL, ref oDsMailCount, ref sErr) != 1)
                             throw new ApplicationException(sErr);
 
 
                         sSQL[0] = null;
-                        if (oDsCallFunctionSchemaErrorLog != null && oDsCallFunctionSchemaErrorLog.Tables.Count > 0 && oDsCallFunctionSchemaErrorLog.Tables[0].Rows.Count > 0)
+                        if (oDsMailCount != null && oDsMailCount.Tables.Count > 0 && oDsMailCount.Tables[0].Rows.Count > 0)
                         {
-                            if (Convert.ToInt32(oDsCallFunctionSchemaErrorLog.Tables[0].Rows[0]["MAIL_ID"].ToString()) == 0)
+                            if (Convert.ToInt32(oDsMailCount.Tables[0].Rows[0]["MAIL_ID"].ToString()) == 0)
                             {
                                 if (dr["SentOn"] != null && dr["SentOn"].ToString() != string.Empty)
                                     sMail_Fetch_On = "'" + DateTime.Parse(dr["SentOn"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss") + "'";
@@ -170,8 +169,8 @@ namespace ZenteVik
 
 
                                 OpenConfig(ref oTools);
-                                string oId = string.Empty;
-                                iRetVal = GenerateDocumentNo(iObjectType, iGenokey, ref iProjectID, ref oId, ref sErr);
+                                string strDocNo = string.Empty;
+                                iRetVal = GenerateDocumentNo(iObjectType, iGenokey, ref iProjectID, ref strDocNo, ref sErr);
                                 if (iRetVal == -1)
                                 {
                                     throw new Exception("Failed to generate correspondence document number.");
@@ -319,19 +318,19 @@ namespace ZenteVik
 
                                 DataRow oDatarow = oDsSchema.Tables["INPUT_MAIN"].NewRow();
 
-                                dr["PROCESS_ID"] = i_tmpvar;
-                                oDatarow["PROCESS_ID"] = i_tmpvar;
-                                oDatarow["DOC_TYPE"] = 2;
+                                dr["PROCESS_ID"] = iProcessId;
+                                oDatarow["PROCESS_ID"] = iProcessId;
+                                oDatarow["DOC_TYPE"] = (int)NucleusEnumerators.Document.DocumentType.Correspondence;
                                 oDatarow["GENO_KEY"] = iGenokey;
-                                oDatarow["DOC_NO"] = oId;
+                                oDatarow["DOC_NO"] = strDocNo;
                                 oDatarow["DOC_DESCRIPTION"] = dr["Subject"].ToString();
-                                oDatarow["IS_RELEASED"] = fetchMeailAsReleased;
+                                oDatarow["IS_RELEASED"] = iAddAsRelease;
                                 oDatarow["SHEET_NO"] = 1;
                                 oDatarow["NO_OF_SHEETS"] = 1;
                                 oDatarow["ORDER_ID"] = iProjectID;
                                 oDatarow["REV_SERIES_ID"] = iRevision_Series;
                                 oDatarow["REV_NO_INDEX"] = 0;
-                                oDatarow["FILE_COMPOSITION"] = 0;
+                                oDatarow["FILE_COMPOSITION"] = (int)NucleusEnumerators.Document.FileComposition.File;
                                 oDatarow["DOC_WF_TEAM_ID"] = -1;
                                 oDsSchema.Tables["INPUT_MAIN"].Rows.Add(oDatarow);
 
@@ -339,7 +338,7 @@ namespace ZenteVik
                                 
                                 oDatarow = oDsSchema.Tables["INPUT_DOC_CORRESPONDENCE"].NewRow();
                                                                
-                                oDatarow["PROCESS_ID"] = i_tmpvar;
+                                oDatarow["PROCESS_ID"] = iProcessId;
                                 oDatarow["MAIL_FROM"] = dr["SenderName"].ToString();
                                 if (sShortMessage.Length > 0)
                                 {                                   
@@ -369,20 +368,20 @@ namespace ZenteVik
                                 else
                                     oDatarow["CORR_SOURCE"] = DBNull.Value;
 
-                                if (iCorrSource == 1 && confidential == 1)
+                                if (iCorrSource == 1 && iIsConfidential == 1)
                                     oDatarow["IS_CONFIDENTIAL"] = 1;
                                 else
                                     oDatarow["IS_CONFIDENTIAL"] = 0;
 
                                 if (oDsSchema.Tables["INPUT_DOC_CORRESPONDENCE"].Columns.Contains("FETCH_MODE"))
-                                    oDatarow["FETCH_MODE"] = 2;
+                                    oDatarow["FETCH_MODE"] = (int)NucleusEnumerators.Correspondence.CorrespondenceFetchMode.Auto;
 
                                 oDsSchema.Tables["INPUT_DOC_CORRESPONDENCE"].Rows.Add(oDatarow);
 
 
                                 if (iCorrSource == 1)
                                 {
-                                    int iProcessRecipientID = i_tmpvar;
+                                    int iProcessRecipientID = iProcessId;
 
                                     string[] recipient = oTools.CompileSQL(toUserList).Trim().Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -392,23 +391,23 @@ namespace ZenteVik
                                         {
                                             DataRow oDataRow_CorrRec = oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].NewRow();
                                             oDataRow_CorrRec["PROCESS_ID"] = iProcessRecipientID;
-                                            oDataRow_CorrRec["RECIPIENTS_TYPE"] = 0;
+                                            oDataRow_CorrRec["RECIPIENTS_TYPE"] = (int)NucleusEnumerators.Correspondence.CorrespondenceRecipientType.To;
                                             string[] userid = oTools.CompileSQL(recipient[irec].ToString()).Trim().Split(new char[] { '(' }, StringSplitOptions.RemoveEmptyEntries);
                                             oDataRow_CorrRec["RECIPIENTS"] = userid[0].ToString();
                                             oDataRow_CorrRec["RECIPIENTS_MODE"] = 1;
                                             oDataRow_CorrRec["GROUP_ID"] = 0;
-                                            oDataRow_CorrRec["GROUP_TYPE"] = 1;
-                                            oDataRow_CorrRec["READ_STATUS"] = 0;
+                                            oDataRow_CorrRec["GROUP_TYPE"] = (int)NucleusEnumerators.Correspondence.CorrespondenceRecipientGroupType.None;
+                                            oDataRow_CorrRec["READ_STATUS"] = (int)NucleusEnumerators.Correspondence.CorrespondenceReadStatus.UnRead;
                                             oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Add(oDataRow_CorrRec);
                                         }
                                         else
                                         {
                                             DataRow oDataRow_CorrRec = oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].NewRow();
                                             oDataRow_CorrRec["PROCESS_ID"] = iProcessRecipientID;
-                                            oDataRow_CorrRec["RECIPIENTS_TYPE"] = 0;
+                                            oDataRow_CorrRec["RECIPIENTS_TYPE"] = (int)NucleusEnumerators.Correspondence.CorrespondenceRecipientType.To;
                                             oDataRow_CorrRec["RECIPIENTS_MODE"] = 2;
                                             oDataRow_CorrRec["GROUP_ID"] = 0;
-                                            oDataRow_CorrRec["GROUP_TYPE"] = 1;
+                                            oDataRow_CorrRec["GROUP_TYPE"] = (int)NucleusEnumerators.Correspondence.CorrespondenceRecipientGroupType.None;
                                             oDataRow_CorrRec["RECIPIENTS"] = recipient[irec].ToString();
                                             oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Add(oDataRow_CorrRec);
                                         }
@@ -420,7 +419,7 @@ namespace ZenteVik
                                     {
                                         DataRow oDataRow_CorrRec = oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].NewRow();
                                         oDataRow_CorrRec["PROCESS_ID"] = iProcessRecipientID;
-                                        oDataRow_CorrRec["RECIPIENTS_TYPE"] = 1;
+                                        oDataRow_CorrRec["RECIPIENTS_TYPE"] = (int)NucleusEnumerators.Correspondence.CorrespondenceRecipientType.Cc;
                                         string[] userid = oTools.CompileSQL(ccrecipient[icc].ToString().Replace(";", "")).Trim().Split(new char[] { '(' }, StringSplitOptions.RemoveEmptyEntries);
 
                                         if (!ccrecipient[icc].Contains("@"))
@@ -436,8 +435,8 @@ namespace ZenteVik
 
 
                                         oDataRow_CorrRec["GROUP_ID"] = 0;
-                                        oDataRow_CorrRec["GROUP_TYPE"] = 1;
-                                        oDataRow_CorrRec["READ_STATUS"] = 0;
+                                        oDataRow_CorrRec["GROUP_TYPE"] = (int)NucleusEnumerators.Correspondence.CorrespondenceRecipientGroupType.None;
+                                        oDataRow_CorrRec["READ_STATUS"] = (int)NucleusEnumerators.Correspondence.CorrespondenceReadStatus.UnRead;
                                         oDsSchema.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Add(oDataRow_CorrRec);
                                     }
                                 }
@@ -445,14 +444,14 @@ namespace ZenteVik
 
 
 
-                                if (oFileUpload.AddDocument(ref oDsSchema, ref sErr) != 1)
+                                if (oGateWay.AddDocument(ref oDsSchema, ref sErr) != 1)
                                 {
                                     throw new ApplicationException(sErr);
                                 }
 
                                 int iFileID = -1, iIDOC_ID = -1;
                                 int iVersion = 0;
-                                string vid = string.Empty, strFP = string.Empty; DataRow[] oDataRows = null;
+                                string strTargetLocation = string.Empty, strFileLocation = string.Empty; DataRow[] oDataRows = null;
                                 strFName = dr["Subject"].ToString();
                                 strFName = CompileSQL(strFName);
                                 strFName = RemoveIllegalCharacters_In_FileNames(strFName);
@@ -472,9 +471,9 @@ namespace ZenteVik
                                 dr["GENO_KEY"] = iGenokey;                               
                                 dr["REVISION_NO"] = iVersion;
 
-                                vid = "";
-                                strFP = dr["MailFilePath"].ToString();
-                                if (oFileUpload.ManageFile(ref iFileID, strFName, strFP, vid, iVersion, ref sErr, strFExt, NucleusEnumerators.Document.DocumentType.Correspondence, 0) != 1)
+                                strTargetLocation = "";
+                                strFileLocation = dr["MailFilePath"].ToString();
+                                if (oGateWay.ManageFile(ref iFileID, strFName, strFileLocation, strTargetLocation, iVersion, ref sErr, strFExt, NucleusEnumerators.Document.DocumentType.Correspondence, 0) != 1)
                                 {
                                     throw new ApplicationException(sErr);
                                 }
@@ -490,7 +489,7 @@ namespace ZenteVik
                                 {
                                     AddAttachmentsAsAssociated(iIDOC_ID, 0, oDataRows);
                                 }
-                                if ((iObjectType == 5) || (iObjectType == 1))
+                                if ((iObjectType == (int)Objects.Project) || (iObjectType == (int)Objects.Task))
                                 {
                                     if (LinkCorrespondenceToProject(iProjectID, iCorr_ID, "", ref sErr) != 1)
                                         throw new ApplicationException(sErr);
@@ -499,7 +498,7 @@ namespace ZenteVik
 
                                     sSQL = new string[1];
                                     sSQL[0] = "Update ORDER_RESOURCES set MAIL_FETCH_ON =" + sMail_Fetch_On + " WHERE LOGIN_NAME = 'ADMIN' AND ORDER_ID=" + iProjectID.ToString();
-                                    if (this.ExecuteSQL(sSQL, ref oLog, ref sErr) < 0)
+                                    if (this.ExecuteSQL(sSQL, ref iRows, ref sErr) < 0)
                                     {
                                         throw new Exception("Error while updating data ");
                                     }
@@ -512,7 +511,7 @@ namespace ZenteVik
                                     sSQL[0] = "IF EXISTS (SELECT * FROM GENO_FETCH_MAIL WHERE LOGIN_NAME = 'ADMIN' AND GENO_KEY =" + iGenokey.ToString() +
                                             ") Update GENO_FETCH_MAIL set MAIL_FETCH_ON =" + sMail_Fetch_On + " WHERE LOGIN_NAME = 'ADMIN' AND GENO_KEY =" + iGenokey.ToString() +
                                         " ELSE INSERT INTO GENO_FETCH_MAIL (GENO_KEY, MAIL_FETCH_ON, LOGIN_NAME) VALUES (" + iGenokey.ToString() + ", " + sMail_Fetch_On + ",'ADMIN')";
-                                    if (this.ExecuteSQL(sSQL, ref oLog, ref sErr) < 0)
+                                    if (this.ExecuteSQL(sSQL, ref iRows, ref sErr) < 0)
                                     {
                                         throw new Exception("Error while updating data ");
                                     }
@@ -532,7 +531,7 @@ namespace ZenteVik
                                 sSQL[0] = "INSERT INTO PROJECT_MAIL_DETAILS" + @" ( CORR_ID , EMAIL_ID , UNIQUE_ID , ORDER_ID , ID )
                                                 VALUES ( " + dr["CORR_ID"].ToString() + ", '" + (SUserName ?? string.Empty).Replace("'", "''") + "' , '" + dr["UNIQUE_MAIL_ID"].ToString().Replace("'", "''") + "' , " + iProjectID.ToString() + "," + iEasyFeed_ID.ToString() + " )";
 
-                                if (ExecuteSQL(sSQL, ref oLog, ref sErr) != 1)
+                                if (ExecuteSQL(sSQL, ref iRows, ref sErr) != 1)
                                     throw new ApplicationException(sErr);
 
                                 dr["MAIL_ADDED"] = 1;
@@ -550,7 +549,7 @@ namespace ZenteVik
                     }
                     if (iDeleteMails == 1 && dr["MAILID"].ToString().Trim().Length > 0)
                     {
-                        if (Nucleus_GateWayobj.GetSchemaDeleteMailFromMailServer(ref oDbDataSet, ref sErr) != Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success)
+                        if (oNucleus_GateWay.GetSchemaDeleteMailFromMailServer(ref oDbDataSet, ref sErr) != Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success)
                         {
                             sLog = sLog + "Failed to delete mail from server. " + sErr;
                         }
@@ -569,7 +568,7 @@ namespace ZenteVik
                         oDbDataSet.Tables["INPUT_MAIL_DETAILS"].Rows.Add(oDataRow);
                         oDbDataSet.AcceptChanges();
 
-                        if (Nucleus_GateWayobj.DeleteMailFromMailServer(ref oDbDataSet, ref sErr) != Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success)
+                        if (oNucleus_GateWay.DeleteMailFromMailServer(ref oDbDataSet, ref sErr) != Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success)
                         {
                             sLog = sLog + "Failed to delete mail from server. " + sErr;
                         }
@@ -606,8 +605,8 @@ namespace ZenteVik
             }
             catch (Exception Ex)
             {
-                sErr = Ex.Message.ToString();
-                sLog = sLog + sErr.ToString();
+                sErr = Ex.Message;
+                sLog = sLog + sErr;
                 iRetVal = -1;
             }
             finally

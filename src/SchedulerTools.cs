@@ -47,7 +47,7 @@ namespace ZenteVik
             int[] iRetVal = new int[1];
             int iSendMailExternally = 2; //NULL = 2, Yes =1, NO =0
             string[] sSQLSave = null;
-            string reu = "";
+            string sErr = "";
             string From = "Wrench Admin";
             System.Data.DataSet oDs = new System.Data.DataSet();
             string[] sSQLCheckIfExternalsend = new string[1];
@@ -59,15 +59,15 @@ namespace ZenteVik
 
                 // The id is taken from the counter before anything is written, so a later failure
                 // leaves that id unused.
-                iReturn = GetNewMailID(ref iMailID, ref reu);
+                iReturn = GetNewMailID(ref iMailID, ref sErr);
                 if (iReturn != 1)
-                    throw new Exception("Failed to get mail id. " + reu);
+                    throw new Exception("Failed to get mail id. " + sErr);
 
                 sSQLCheckIfExternalsend[0] =
                   "*,SELECT SEND_MAIL_GENERAL,SEND_MAIL_USER  " +
                   " FROM CONFIG_EXTERNAL_MAIL " +
                   " WHERE LOGIN_NAME ='" + CompileSingleQuoteForQuery(sTo) + "' AND OPERATION_id = " + ((int)eMailOption).ToString();
-                iReturn = GetData(sSQLCheckIfExternalsend, ref oDs, ref reu);
+                iReturn = GetData(sSQLCheckIfExternalsend, ref oDs, ref sErr);
                 // The user setting takes precedence over the general one. A user value of "0"
                 // turns external sending off, and the general value is consulted only when the
                 // user value is empty. Only "0" changes the flag. Any other value, a failed
@@ -154,9 +154,9 @@ namespace ZenteVik
                     sSQLSave[2] = sUpdateSql;
                 }
 
-                iReturn = ExecuteSQL(sSQLSave, ref iRetVal, ref reu);
+                iReturn = ExecuteSQL(sSQLSave, ref iRetVal, ref sErr);
                 if (iReturn != 1)
-                    throw new Exception("Unable to send mail. " + reu);
+                    throw new Exception("Unable to send mail. " + sErr);
 
                 return 1;
             }
@@ -185,7 +185,7 @@ namespace ZenteVik
             int[] iRetVal = new int[1];
             int iSendMailExternally = 2; //NULL = 2, Yes =1, NO =0
             string[] sSQLSave = null;
-            string reu = "";
+            string sErr = "";
             string From = "Wrench Admin";
             string[] sSQLCheckIfExternalsend = new string[1];
             System.Data.DataSet oDs = new System.Data.DataSet();
@@ -195,15 +195,15 @@ namespace ZenteVik
                 if (sTo == "")
                     throw new Exception("Recipient name not specified.");
 
-                iReturn = GetNewMailID(ref iMailID, ref reu);
+                iReturn = GetNewMailID(ref iMailID, ref sErr);
                 if (iReturn != 1)
-                    throw new Exception("Failed to get mail id. " + reu);
+                    throw new Exception("Failed to get mail id. " + sErr);
 
                 sSQLCheckIfExternalsend[0] =
                   "*,SELECT SEND_MAIL_GENERAL,SEND_MAIL_USER  " +
                   " FROM CONFIG_EXTERNAL_MAIL " +
                   " WHERE LOGIN_NAME ='" + CompileSingleQuoteForQuery(sTo) + "' AND OPERATION_id = " + ((int)eMailOption).ToString();
-                iReturn = GetData(sSQLCheckIfExternalsend, ref oDs, ref reu);
+                iReturn = GetData(sSQLCheckIfExternalsend, ref oDs, ref sErr);
                 if (iReturn == 1 && oDs.Tables[0].Rows.Count > 0)
                 {
                     if (oDs.Tables[0].Rows[0]["SEND_MAIL_USER"].ToString() == String.Empty)
@@ -274,9 +274,9 @@ namespace ZenteVik
                 iMailType.ToString() + "," +
                 "0," + iSendMailExternally.ToString() + ")";
 
-                iReturn = ExecuteSQL(sSQLSave, ref iRetVal, ref reu);
+                iReturn = ExecuteSQL(sSQLSave, ref iRetVal, ref sErr);
                 if (iReturn != 1)
-                    throw new Exception("Unable to send mail. " + reu);
+                    throw new Exception("Unable to send mail. " + sErr);
 
                 return 1;
             }
@@ -760,8 +760,8 @@ namespace ZenteVik
             System.Data.DataSet oDsGen = new System.Data.DataSet();
             System.Data.DataSet oDsUser = new System.Data.DataSet();
 
-            string sMfp3Server = string.Empty;
-            int iMfp3Port = 110;
+            string sPop3Server = string.Empty;
+            int iPop3Port = 110;
 
             DataSet oDsOrderProjectType = new DataSet();
             DataSet oDsServerInfo = new DataSet();
@@ -846,7 +846,7 @@ namespace ZenteVik
                         sPopServer = oDsMailServer.Tables[0].Rows[0]["MAIL_FETCH_SERVER_NAME"].ToString();
                         // TryParse sets the port to 0 when the value is empty or not a number. The
                         // default 110 survives only when SYS_CONFIG has no row or the query fails.
-                        Int32.TryParse(oDsMailServer.Tables[0].Rows[0]["MAIL_FETCH_PORT"].ToString(), out iMfp3Port);
+                        Int32.TryParse(oDsMailServer.Tables[0].Rows[0]["MAIL_FETCH_PORT"].ToString(), out iPop3Port);
                     }
                 }
                 #endregion
@@ -854,7 +854,7 @@ namespace ZenteVik
                 #region Project dependent properties
                 if (blnProjectDependent)
                 {
-                    iMailclientType = 5;
+                    iMailclientType = (int)Enumerators.Objects.Project;
 
                     #region Project Details                
 
@@ -910,7 +910,7 @@ namespace ZenteVik
                 #region Non Project dependent
                 else
                 {
-                    iMailclientType = 10;
+                    iMailclientType = (int)Enumerators.Objects.Genealogy;
 
                     sSQL[0] = "*,SELECT * FROM DP_LEVEL_DOC WHERE GENO_KEY = " + iGenokey.ToString();
                     iReturn = GetData(sSQL, ref oDsOrderProp, ref rsErr);
@@ -944,7 +944,7 @@ namespace ZenteVik
                 #endregion
 
                 DataSet oDsMails = new DataSet();
-                iReturn = FetchPop3Mails(ref oDsMails, sMailId, sPassword, sPopServer, iMfp3Port, iGenokey,
+                iReturn = FetchPop3Mails(ref oDsMails, sMailId, sPassword, sPopServer, iPop3Port, iGenokey,
                                          iMailclientType, iProjectID, iDelMailCount, ref sLog, ref rsErr);
 
                 // Success is judged only by the returned dataset having at least one row. The
