@@ -41,10 +41,10 @@ namespace ZenteVik
             int smiAuthenticateSMTP = -1;
             int miSSLState = 3;
             bool bKey = false;
-            Nucleus_GateWay oWrench_Application = new Nucleus_GateWay();
+            Nucleus_GateWay oGateWay = new Nucleus_GateWay();
             DataSet oDsMails = null;
             DataTable dt = null;
-            DataSet oDsSys_Config = null;
+            DataSet oDsInviteMails = null;
             DataRow dr = null;
 
             //Sending Mail for Session Expiry Alert
@@ -70,23 +70,23 @@ namespace ZenteVik
                         string smsPwd = string.Empty;
                         string sMode = string.Empty;
                         string sHTML = string.Empty;
-                        // stop20 opens the document table and sbottom closes it. sLinks is the
-                        // header row placed between them before the data rows.
-                        string stop20 = "<style type='text/css'>.mail_tble td{padding:5px;max-width:250px;word-wrap:break-word;}*{font-family:Verdana, Geneva, Tahoma,sans-serif;} </style> <table class='mail_tble' style='table-layout: auto; border-collapse: collapse' border='1'> ";
-                        string sbottom = "</table>";
+                        // sTableTop opens the document table and sTableBottom closes it. sHeaderRow is
+                        // the header row placed between them before the data rows.
+                        string sTableTop = "<style type='text/css'>.mail_tble td{padding:5px;max-width:250px;word-wrap:break-word;}*{font-family:Verdana, Geneva, Tahoma,sans-serif;} </style> <table class='mail_tble' style='table-layout: auto; border-collapse: collapse' border='1'> ";
+                        string sTableBottom = "</table>";
 
-                        string sdcn = string.Empty;
+                        string sRows = string.Empty;
                         string sLinksUrl = string.Empty;
-                        string stempdcn = string.Empty;
-                        string stempLinks = string.Empty;
-                        string sLinks = string.Empty;
-                        string sdtt = string.Empty;
-                        string sdes = string.Empty;
-                        string sdrn = string.Empty;
+                        string sJoinLink = string.Empty;
+                        string sWebLink = string.Empty;
+                        string sHeaderRow = string.Empty;
+                        string sRow = string.Empty;
+                        string sJoinUrl = string.Empty;
+                        string sTable = string.Empty;
                         string sSubject = string.Empty;
                         string sHeader = string.Empty;
                         string snSmtpServerName = string.Empty;
-                        string ssHTMLRole = string.Empty;
+                        string sMailsHTML = string.Empty;
                         string GetURLSQL;
                         DataSet oDsURL;
                         bool bSend = false;
@@ -97,7 +97,7 @@ namespace ZenteVik
                         int iSSLMode = 0;
 
                         List<string> slstUserMailBox = new List<string>();
-                        sLinks = "<tr style= 'background-color:#ADD8E6;font-weight: bold; text-transform: none;   font-style: normal; font-variant: normal'>"
+                        sHeaderRow = "<tr style= 'background-color:#ADD8E6;font-weight: bold; text-transform: none;   font-style: normal; font-variant: normal'>"
                         + "  <td style='min-width: 200px'>Document Number</td> "
                         + "<td style='min-width: 300px'>Document Description</td> "
                         + "<td style='min-width: 100px'>Revision Number</td> "
@@ -153,7 +153,7 @@ namespace ZenteVik
                             // VIEWER_TYPE_ID is read only from the first configuration row. Value
                             // 1 uses the BB_* tables and value 3 uses the LIVE_COMMENT_SESSION
                             // tables. Any other value sends nothing.
-                            if (oDsSessionConfig.Tables[0].Rows[0]["VIEWER_TYPE_ID"].ToString() == 1.ToString())
+                            if (oDsSessionConfig.Tables[0].Rows[0]["VIEWER_TYPE_ID"].ToString() == ((int)Enumerators.ViewerType.Bluebeam).ToString())
                             {
                                 aStmts = new string[4];
                                 // The alert date is the expiry date minus EXPIRY_REMIND days, with
@@ -193,13 +193,13 @@ namespace ZenteVik
                                     dt.AcceptChanges();
 
                                     oDsMails = new DataSet();
-                                    oDsSys_Config = new DataSet();
+                                    oDsInviteMails = new DataSet();
                                     oDsMails.Tables.Add(dt);
                                     oDsMails.AcceptChanges();
-                                    // Clone copies only the schema, so oDsSys_Config starts with
+                                    // Clone copies only the schema, so oDsInviteMails starts with
                                     // the same four columns and no rows.
-                                    oDsSys_Config = oDsMails.Clone();
-                                    oDsSys_Config.AcceptChanges();
+                                    oDsInviteMails = oDsMails.Clone();
+                                    oDsInviteMails.AcceptChanges();
 
                                     if (oDs.Tables[3].Rows.Count > 0)
                                     {
@@ -223,7 +223,7 @@ namespace ZenteVik
                                             {
                                                 // When BB_ALLOW_SEND_INVITE is 0, users with
                                                 // EXT_USER 0 go to oDsMails and get the body without
-                                                // the join link. Everyone else goes to oDsSys_Config
+                                                // the join link. Everyone else goes to oDsInviteMails
                                                 // and gets the body with the link. For any other
                                                 // value, every user goes to oDsMails.
                                                 if (iBBSessionSendInvite == 0)
@@ -240,12 +240,12 @@ namespace ZenteVik
                                                     }
                                                     else
                                                     {
-                                                        dr = oDsSys_Config.Tables[0].NewRow();
+                                                        dr = oDsInviteMails.Tables[0].NewRow();
                                                         dr["LOGIN_NAME"] = drUserDetails["USER_NAME"].ToString();
                                                         dr["CC"] = 0;
                                                         dr["EXT_USER"] = Convert.ToInt32(drUserDetails["EXT_USER"]);
                                                         dr["EXT_EMAIL_ID"] = drUserDetails["MAILID"].ToString();
-                                                        oDsSys_Config.Tables[0].Rows.Add(dr);
+                                                        oDsInviteMails.Tables[0].Rows.Add(dr);
                                                     }
                                                 }
                                                 else
@@ -266,8 +266,8 @@ namespace ZenteVik
                                         {
                                             foreach (DataRow drObjects in oDs.Tables[2].Select("SESSION_ID ='" + drSelectedSession["SESSION_ID"]?.ToString() + "'"))
                                             {
-                                                sdtt = string.Empty;
-                                                stempLinks = string.Empty;
+                                                sRow = string.Empty;
+                                                sWebLink = string.Empty;
                                                 // This plain text names the document, its internal
                                                 // revision and its version. It is encrypted, then
                                                 // URL-encoded, and passed to MAIL_MAPPING_LINKS to
@@ -294,47 +294,47 @@ namespace ZenteVik
                                                     // row's link cell empty.
                                                     if (oDsURL.Tables[0].Rows[0][0].ToString() != "''")
                                                     {
-                                                        stempLinks = oDsURL.Tables[0].Rows[0][0].ToString();
+                                                        sWebLink = oDsURL.Tables[0].Rows[0][0].ToString();
                                                     }
                                                 }
 
-                                                sdtt = "<tr><td style=\"font-family:Tahoma;font-size:10pt\">" + System.Web.HttpUtility.HtmlEncode(drObjects["Doc_No"].ToString()) + "</td>" + "<td style=\"font-family:Tahoma;font-size:10pt\">" + System.Web.HttpUtility.HtmlEncode(drObjects["Doc_Description"].ToString()) + "</td>" + "<td style=\"font-family:Tahoma;font-size:10pt\">" + System.Web.HttpUtility.HtmlEncode(drObjects["USER_REV_NO_VALUE"].ToString()) + "</td>" + "<td style=\"font-family:Tahoma;font-size:10pt\">" + stempLinks + "</td></tr>";
-                                                sdcn += sdtt;
+                                                sRow = "<tr><td style=\"font-family:Tahoma;font-size:10pt\">" + System.Web.HttpUtility.HtmlEncode(drObjects["Doc_No"].ToString()) + "</td>" + "<td style=\"font-family:Tahoma;font-size:10pt\">" + System.Web.HttpUtility.HtmlEncode(drObjects["Doc_Description"].ToString()) + "</td>" + "<td style=\"font-family:Tahoma;font-size:10pt\">" + System.Web.HttpUtility.HtmlEncode(drObjects["USER_REV_NO_VALUE"].ToString()) + "</td>" + "<td style=\"font-family:Tahoma;font-size:10pt\">" + sWebLink + "</td></tr>";
+                                                sRows += sRow;
                                             }
 
-                                            // sdrn is only set when SESSION_OBJECTS has rows.
+                                            // sTable is only set when SESSION_OBJECTS has rows.
                                             // Otherwise it keeps whatever it held, which is empty
                                             // after the reset at the end of each session.
-                                            sdrn = stop20 + sLinks + sdcn + sbottom;
+                                            sTable = sTableTop + sHeaderRow + sRows + sTableBottom;
                                         }
 
                                         Subject = "Bluebeam session '" + drSelectedSession["SESSION_NAME"]?.ToString() + "' is expiring soon";
 
-                                        sdes = "https://studio.bluebeam.com/join.html?ID=" + drSelectedSession["SESSION_ID"]?.ToString();
+                                        sJoinUrl = "https://studio.bluebeam.com/join.html?ID=" + drSelectedSession["SESSION_ID"]?.ToString();
                                         if (iBBSessionSendInvite == 0)
                                         {
-                                            stempdcn = "Please join the session using the following link : <a href=\"" + sdes + "\">" + sdes + "</a>";
+                                            sJoinLink = "Please join the session using the following link : <a href=\"" + sJoinUrl + "\">" + sJoinUrl + "</a>";
                                             sHeader = "Kindly login to Wrench workspace and join the Bluebeam session for starting the review and commenting.";
-                                            sHTML = "<br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>Greetings, <br><br> This Bluebeam session is expiring on " + Convert.ToDateTime(drSelectedSession["SESSION_EXPIRY"]).ToShortDateString() + ". Please finish your review before the expiry date, please ignore if you have already completed your review.<br><br> Session Name/ ID:  " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["SESSION_NAME"].ToString()) + " <br><br> Created by : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"].ToString()) + " <br><br> Session remarks : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["SESSION_REMARKS"].ToString()) + "</td><br><br>" + sdrn + "<br><br><style=\"font-family:Tahoma;font-size:12pt\"><br>" + stempdcn + " <br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>With Regards,<br>" + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"]?.ToString()) + "</td>";
-                                            ssHTMLRole = "<br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>Greetings, <br><br> This Bluebeam session is expiring on " + Convert.ToDateTime(drSelectedSession["SESSION_EXPIRY"]).ToShortDateString() + ". Please finish your review before the expiry date, please ignore if you have already completed your review.<br><br> Session Name/ ID:  " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["SESSION_NAME"].ToString()) + " <br><br> Created by : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"].ToString()) + " <br><br> Session remarks : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["SESSION_REMARKS"].ToString()) + "</td><br><br>" + sdrn + "<br><br><style=\"font-family:Tahoma;font-size:12pt\"><br>" + sHeader + " <br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>With Regards,<br>" + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"]?.ToString()) + "</td>";
+                                            sHTML = "<br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>Greetings, <br><br> This Bluebeam session is expiring on " + Convert.ToDateTime(drSelectedSession["SESSION_EXPIRY"]).ToShortDateString() + ". Please finish your review before the expiry date, please ignore if you have already completed your review.<br><br> Session Name/ ID:  " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["SESSION_NAME"].ToString()) + " <br><br> Created by : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"].ToString()) + " <br><br> Session remarks : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["SESSION_REMARKS"].ToString()) + "</td><br><br>" + sTable + "<br><br><style=\"font-family:Tahoma;font-size:12pt\"><br>" + sJoinLink + " <br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>With Regards,<br>" + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"]?.ToString()) + "</td>";
+                                            sMailsHTML = "<br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>Greetings, <br><br> This Bluebeam session is expiring on " + Convert.ToDateTime(drSelectedSession["SESSION_EXPIRY"]).ToShortDateString() + ". Please finish your review before the expiry date, please ignore if you have already completed your review.<br><br> Session Name/ ID:  " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["SESSION_NAME"].ToString()) + " <br><br> Created by : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"].ToString()) + " <br><br> Session remarks : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["SESSION_REMARKS"].ToString()) + "</td><br><br>" + sTable + "<br><br><style=\"font-family:Tahoma;font-size:12pt\"><br>" + sHeader + " <br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>With Regards,<br>" + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"]?.ToString()) + "</td>";
                                         }
                                         else
                                         {
-                                            sHTML = "Please join the session using the following link : <a href=\"" + sdes + "\">" + sdes + "</a>";
-                                            ssHTMLRole = "<br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>Greetings, <br><br> This Bluebeam session is expiring on " + Convert.ToDateTime(drSelectedSession["SESSION_EXPIRY"]).ToShortDateString() + ". Please finish your review before the expiry date, please ignore if you have already completed your review.<br><br> Session Name/ ID:  " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["SESSION_NAME"].ToString()) + " <br><br> Created by : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"].ToString()) + " <br><br> Session remarks : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["SESSION_REMARKS"].ToString()) + "</td><br><br>" + sdrn + "<br><br><style=\"font-family:Tahoma;font-size:12pt\"><br>" + sHTML + " <br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>With Regards,<br>" + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"]?.ToString()) + "</td>";
+                                            sHTML = "Please join the session using the following link : <a href=\"" + sJoinUrl + "\">" + sJoinUrl + "</a>";
+                                            sMailsHTML = "<br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>Greetings, <br><br> This Bluebeam session is expiring on " + Convert.ToDateTime(drSelectedSession["SESSION_EXPIRY"]).ToShortDateString() + ". Please finish your review before the expiry date, please ignore if you have already completed your review.<br><br> Session Name/ ID:  " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["SESSION_NAME"].ToString()) + " <br><br> Created by : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"].ToString()) + " <br><br> Session remarks : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["SESSION_REMARKS"].ToString()) + "</td><br><br>" + sTable + "<br><br><style=\"font-family:Tahoma;font-size:12pt\"><br>" + sHTML + " <br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>With Regards,<br>" + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"]?.ToString()) + "</td>";
                                         }
 
                                         if (iBBSessionSendInvite == 0)
                                         {
                                             if (oDsMails.Tables[0].Rows.Count > 0)
-                                                bSend = oWrench_Application.SendMail_Nucleus_InternalorExternal(0, Enumerators.Objects.Document, 0, Enumerators.ExternalMailList.Live_Commenting_Expiry_Alert, oDsMails, drSelectedSession["SESSION_CREATED_BY"].ToString(), Subject, ssHTMLRole, null, 0, ref slstUserMailBox);
+                                                bSend = oGateWay.SendMail_Nucleus_InternalorExternal(0, Enumerators.Objects.Document, 0, Enumerators.ExternalMailList.Live_Commenting_Expiry_Alert, oDsMails, drSelectedSession["SESSION_CREATED_BY"].ToString(), Subject, sMailsHTML, null, 0, ref slstUserMailBox);
 
 
-                                            if (oDsSys_Config.Tables[0].Rows.Count > 0)
-                                                bSend = oWrench_Application.SendMail_Nucleus_InternalorExternal(0, Enumerators.Objects.Document, 0, Enumerators.ExternalMailList.Live_Commenting_Expiry_Alert, oDsSys_Config, drSelectedSession["SESSION_CREATED_BY"].ToString(), Subject, sHTML, null, 0, ref slstUserMailBox) && (bSend || oDsMails.Tables[0].Rows.Count == 0);
+                                            if (oDsInviteMails.Tables[0].Rows.Count > 0)
+                                                bSend = oGateWay.SendMail_Nucleus_InternalorExternal(0, Enumerators.Objects.Document, 0, Enumerators.ExternalMailList.Live_Commenting_Expiry_Alert, oDsInviteMails, drSelectedSession["SESSION_CREATED_BY"].ToString(), Subject, sHTML, null, 0, ref slstUserMailBox) && (bSend || oDsMails.Tables[0].Rows.Count == 0);
                                         }
                                         else
-                                            bSend = oWrench_Application.SendMail_Nucleus_InternalorExternal(0, Enumerators.Objects.Document, 0, Enumerators.ExternalMailList.Live_Commenting_Expiry_Alert, oDsMails, drSelectedSession["SESSION_CREATED_BY"].ToString(), Subject, ssHTMLRole, null, 0, ref slstUserMailBox);
+                                            bSend = oGateWay.SendMail_Nucleus_InternalorExternal(0, Enumerators.Objects.Document, 0, Enumerators.ExternalMailList.Live_Commenting_Expiry_Alert, oDsMails, drSelectedSession["SESSION_CREATED_BY"].ToString(), Subject, sMailsHTML, null, 0, ref slstUserMailBox);
 
 
 
@@ -357,16 +357,16 @@ namespace ZenteVik
                                         // cleared before the next one. Otherwise rows, recipients
                                         // and table HTML from one session carry into the next
                                         // mail.
-                                        sdrn = string.Empty;
-                                        sdcn = string.Empty;
+                                        sTable = string.Empty;
+                                        sRows = string.Empty;
                                         oDsMails.Clear();
-                                        oDsSys_Config.Clear();
+                                        oDsInviteMails.Clear();
 
                                     }
                                 }
 
                             }
-                            else if (oDsSessionConfig.Tables[0].Rows[0]["VIEWER_TYPE_ID"].ToString() == 3.ToString())
+                            else if (oDsSessionConfig.Tables[0].Rows[0]["VIEWER_TYPE_ID"].ToString() == ((int)Enumerators.ViewerType.WrenchViewer).ToString())
                             {
                                 aStmts = new string[3];
                                 // This uses the same alert-date rule as the other viewer type, but
@@ -430,8 +430,8 @@ namespace ZenteVik
                                         {
                                             foreach (DataRow drObjects in oDs.Tables[2].Select("SESSION_ID ='" + drSelectedSession["SESSION_ID"]?.ToString() + "'"))
                                             {
-                                                sdtt = string.Empty;
-                                                stempLinks = string.Empty;
+                                                sRow = string.Empty;
+                                                sWebLink = string.Empty;
                                                 sURL = "DocumnetID=" + drObjects["IDOC_ID"].ToString() + "_ATOM_RevisionNo=" + drObjects["INT_REV_NO"].ToString() + "_ATOM_GenoKey=-1_ATOM_ViewID=-1_ATOM_VersionNo=" + drObjects["VERSION_NO"].ToString() + "";
                                                 Cryptography.Encrypt_String(sURL, ref sURL, ref sMessage);
                                                 sLinksUrl = System.Web.HttpUtility.UrlEncode(sURL);
@@ -448,26 +448,26 @@ namespace ZenteVik
                                                 {
                                                     if (oDsURL.Tables[0].Rows[0][0].ToString() != "''")
                                                     {
-                                                        stempLinks = oDsURL.Tables[0].Rows[0][0].ToString();
+                                                        sWebLink = oDsURL.Tables[0].Rows[0][0].ToString();
                                                     }
                                                 }
 
-                                                sdtt = "<tr><td style=\"font-family:Tahoma;font-size:10pt\">" + System.Web.HttpUtility.HtmlEncode(drObjects["Doc_No"].ToString()) + "</td>" + "<td style=\"font-family:Tahoma;font-size:10pt\">" + System.Web.HttpUtility.HtmlEncode(drObjects["Doc_Description"].ToString()) + "</td>" + "<td style=\"font-family:Tahoma;font-size:10pt\">" + System.Web.HttpUtility.HtmlEncode(drObjects["USER_REV_NO_VALUE"].ToString()) + "</td>" + "<td style=\"font-family:Tahoma;font-size:10pt\">" + stempLinks + "</td></tr>";
-                                                sdcn += sdtt;
+                                                sRow = "<tr><td style=\"font-family:Tahoma;font-size:10pt\">" + System.Web.HttpUtility.HtmlEncode(drObjects["Doc_No"].ToString()) + "</td>" + "<td style=\"font-family:Tahoma;font-size:10pt\">" + System.Web.HttpUtility.HtmlEncode(drObjects["Doc_Description"].ToString()) + "</td>" + "<td style=\"font-family:Tahoma;font-size:10pt\">" + System.Web.HttpUtility.HtmlEncode(drObjects["USER_REV_NO_VALUE"].ToString()) + "</td>" + "<td style=\"font-family:Tahoma;font-size:10pt\">" + sWebLink + "</td></tr>";
+                                                sRows += sRow;
                                             }
 
-                                            sdrn = stop20 + sLinks + sdcn + sbottom;
+                                            sTable = sTableTop + sHeaderRow + sRows + sTableBottom;
                                         }
 
 
                                         Subject = "Session '" + drSelectedSession["SESSION_NAME"]?.ToString() + "' is expiring soon";
-                                        // stempdcn is only ever assigned in the viewer-type 1
+                                        // sJoinLink is only ever assigned in the viewer-type 1
                                         // branch, so here it holds whatever that branch left,
                                         // which is empty when it did not run.
-                                        sHTML = "<br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>Greetings, <br><br> This session is expiring on " + Convert.ToDateTime(drSelectedSession["EXPIRY_DATE"]).ToShortDateString() + ". Please finish your review before the expiry date, please ignore if you have already completed your review.<br><br> Session Name/ ID:  " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["SESSION_NAME"].ToString()) + " <br><br> Created by : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"].ToString()) + " <br><br> Session remarks : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["REMARKS"].ToString()) + "</td><br><br>" + sdrn + "<br><br><style=\"font-family:Tahoma;font-size:12pt\"><br>" + stempdcn + " <br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>With Regards,<br>" + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"]?.ToString()) + "</td>";
+                                        sHTML = "<br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>Greetings, <br><br> This session is expiring on " + Convert.ToDateTime(drSelectedSession["EXPIRY_DATE"]).ToShortDateString() + ". Please finish your review before the expiry date, please ignore if you have already completed your review.<br><br> Session Name/ ID:  " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["SESSION_NAME"].ToString()) + " <br><br> Created by : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"].ToString()) + " <br><br> Session remarks : " + System.Web.HttpUtility.HtmlEncode(drSelectedSession["REMARKS"].ToString()) + "</td><br><br>" + sTable + "<br><br><style=\"font-family:Tahoma;font-size:12pt\"><br>" + sJoinLink + " <br><td><style=\"font-family:Tahoma;font-size:12pt\"><br>With Regards,<br>" + System.Web.HttpUtility.HtmlEncode(drSelectedSession["USER_NAME"]?.ToString()) + "</td>";
                                         // This passes the creator's USER_NAME as the sender. The
                                         // viewer-type 1 path passes SESSION_CREATED_BY.
-                                        bSend = oWrench_Application.SendMail_Nucleus_InternalorExternal(0, Enumerators.Objects.Document, 0, Enumerators.ExternalMailList.Live_Commenting_Expiry_Alert, oDsMails, drSelectedSession["USER_NAME"].ToString(), Subject, sHTML, null, 0, ref slstUserMailBox);
+                                        bSend = oGateWay.SendMail_Nucleus_InternalorExternal(0, Enumerators.Objects.Document, 0, Enumerators.ExternalMailList.Live_Commenting_Expiry_Alert, oDsMails, drSelectedSession["USER_NAME"].ToString(), Subject, sHTML, null, 0, ref slstUserMailBox);
 
                                         if (bSend)
                                         {
@@ -479,7 +479,7 @@ namespace ZenteVik
                                             if (ExecuteSQL(aStmts, ref AffectedRows, ref sMessage) < 1)
                                                 sLog = sLog + sMessage;
                                         }
-                                        sdrn = string.Empty; sdcn = string.Empty;
+                                        sTable = string.Empty; sRows = string.Empty;
                                         oDsMails.Clear();
 
                                     }
@@ -640,17 +640,17 @@ namespace ZenteVik
         /// </summary>
         private int LinkCorrespondenceToProject(int iOrderID, int iCorrespondenceId , string sGroupCaption, ref string rsErr)
         {
-            Nucleus_GateWay oNGW = new Nucleus_GateWay();
+            Nucleus_GateWay oGateWay = new Nucleus_GateWay();
             DataSet oDsUpdateSchema = new DataSet();
             int[] axOutputIds;
             DataRow dr;
             int iRetVal = -1;
             try
             {
-                // Output id 23 selects the project-update schema that is requested. The schema is
-                // expected to contain an INPUT_MAIN table.
-                axOutputIds = new int[] { 23};
-                iRetVal = oNGW.GetSchemaUpdateProject(ref oDsUpdateSchema, axOutputIds, ref rsErr);
+                // The Correspondence property selects the project-update schema that is requested.
+                // The schema is expected to contain an INPUT_MAIN table.
+                axOutputIds = new int[] { (int)Enumerators.NucleusEnumerators.Project.ProjectProperties.Correspondence };
+                iRetVal = oGateWay.GetSchemaUpdateProject(ref oDsUpdateSchema, axOutputIds, ref rsErr);
                 if (iRetVal != 1)
                     return -1;
                 if (oDsUpdateSchema == null ||
@@ -676,18 +676,18 @@ namespace ZenteVik
                     oDsUpdateSchema.Tables["ATTACH_CORRESPONDENCE"].Rows.Add(dr);
                     oDsUpdateSchema.AcceptChanges();
                 }
-                iRetVal = oNGW.UpdateProject(ref oDsUpdateSchema, ref rsErr);
+                iRetVal = oGateWay.UpdateProject(ref oDsUpdateSchema, ref rsErr);
                 if (iRetVal != 1)
                     return -1;
             }
             catch(Exception ex)
             {
-                rsErr = ex.Message.ToString ();
+                rsErr = ex.Message;
                 return -1;
             }
             finally
             {
-                oNGW = null ;
+                oGateWay = null ;
                 oDsUpdateSchema = null ;
                 axOutputIds = null ;
                 dr = null ;
@@ -708,16 +708,16 @@ namespace ZenteVik
             string sEmailID = sIncoming;
             string sEMailPassword = sMailPassword;
             string[] aStmts = new string[1];
-            SchedulerTools sHandle = new SchedulerTools();
+            SchedulerTools oSchTools = new SchedulerTools();
             DataSet oDsMailFolder = new DataSet();
             String[] aFetchStmts = new String[6];
             string sSql = String.Empty;
             
             try
-            {   sHandle.sWebAPIURL = sWebAPIURL;
-                sHandle.oTools = oTools;
+            {   oSchTools.sWebAPIURL = sWebAPIURL;
+                oSchTools.oTools = oTools;
                 CreateMailDataSet(ref oDsPop3Mails, ref rsErr);
-                FetchMail foFetchMail = new FetchMail(ref sHandle);
+                FetchMail foFetchMail = new FetchMail(ref oSchTools);
                 foFetchMail.SUserName = sEmailID;
                 foFetchMail.SPassword = sEMailPassword;
                 foFetchMail.SServerName = sPOP3Server;
@@ -727,7 +727,7 @@ namespace ZenteVik
 
                 // Connect to the Database and fetch the latest details
              
-                if (iObjectType == 10)
+                if (iObjectType == (int)Enumerators.Objects.Genealogy)
                     aStmts[0] = "*,SELECT FOLDER_NAME FROM OBJECT_MAIL_FOLDER WHERE OBJECT_TYPE = " + iObjectType.ToString() + "AND OBJECT_ID = " + iGenokey.ToString();
                 else
                     aStmts[0] = "*,SELECT FOLDER_NAME FROM OBJECT_MAIL_FOLDER WHERE OBJECT_TYPE = " + iObjectType.ToString() + "AND OBJECT_ID = " + iProjectID.ToString();
@@ -735,7 +735,7 @@ namespace ZenteVik
 
                 // Anything other than 1 is treated as a failure, and the message from GetData is
                 // added to the exception text.
-                if (sHandle.GetData(aStmts, ref oDsMailFolder, ref sMessage) != 1)
+                if (oSchTools.GetData(aStmts, ref oDsMailFolder, ref sMessage) != 1)
                 {
                     throw new System.ApplicationException("Failed to get previous mail details." + sMessage);
                 }
@@ -759,7 +759,7 @@ namespace ZenteVik
             }
             catch (Exception foEx)
             {
-                rsErr = "Fetch Mail operation failed. Kindly check your Incoming Mail Server settings and E-mail Account settings." + foEx.Message.ToString();
+                rsErr = "Fetch Mail operation failed. Kindly check your Incoming Mail Server settings and E-mail Account settings." + foEx.Message;
                 return -1;
             }
             finally
