@@ -25,20 +25,18 @@ namespace ZenteVik
             // is discarded. This is also why the table-creation check further down always finds no
             // tables.
             oDsMapFields = new DataSet();
-            int iDOCGENO_Key = -1;
-            iDOCGENO_Key = iDOC_GENO_Key;
 
-            // Set to 1, this selects the create-form field set at 376 and the template lookup at
-            // 839. The block guarded by 282 writes its fields only when this is 0.
-            int m_bIsCreateForm = 1;
+            // Set to 1, this selects the create-form field set and the template lookup below.
+            // The non-create field set writes its fields only when this is 0.
+            int iIsCreateForm = 1;
 
-            DataSet m_oDs_Default = new DataSet();
+            DataSet oDsDefault = new DataSet();
 
-            DataSet m_oDsLevelCodeInfo = new DataSet();
-            DataSet m_oDsDISPLNCodeInfo = new DataSet();
+            DataSet oDsLevelCodeInfo = new DataSet();
+            DataSet oDsDISPLNCodeInfo = new DataSet();
 
             // Slot 0 always holds the discipline query. Slot 1 is filled only when a genealogy key
-            // is given, and the names at 80 and 82 assume this same order.
+            // is given, and the table names given below assume this same order.
             string[] arrSql = new string[2];
             string strErrorMessage = string.Empty;
 
@@ -90,15 +88,15 @@ namespace ZenteVik
 
                 // The tables are renamed only when GetData returns 1. The later lookups by name
                 // depend on that rename having happened.
-                if ( GetData( arrSql, ref m_oDs_Default, ref strErrorMessage )==1 )
+                if ( GetData( arrSql, ref oDsDefault, ref strErrorMessage )==1 )
                     {
-                    if ( m_oDs_Default != null && m_oDs_Default.Tables.Count > 0 )
+                    if ( oDsDefault != null && oDsDefault.Tables.Count > 0 )
                         {
-                        m_oDs_Default.Tables[0].TableName = "DISPLN_CODE_INFO";
+                        oDsDefault.Tables[0].TableName = "DISPLN_CODE_INFO";
                         // With no genealogy key only one table comes back, so LEVEL_CODE_INFO
                         // exists only when slot 1 was queried.
-                        if ( m_oDs_Default.Tables.Count > 1 )
-                            m_oDs_Default.Tables[1].TableName = "LEVEL_CODE_INFO";
+                        if ( oDsDefault.Tables.Count > 1 )
+                            oDsDefault.Tables[1].TableName = "LEVEL_CODE_INFO";
                         }
                     }
                 DataRow[] dRow = null;
@@ -120,7 +118,7 @@ namespace ZenteVik
                     dRow = oDsDOCpropCommon.Tables[0].Select( "FIELD_NAME='ORDER_ID'AND VIEW_ID=" + iPropertyViewValue.ToString() + " AND VIEW_TYPE=" + iViewType.ToString() );
                     if ( dRow != null && dRow.Length > 0 )
                         {
-                        // This value is provisional. A row found in ORDER_MASTER at 196 overrides
+                        // This value is provisional. A row found in ORDER_MASTER below overrides
                         // it.
                         strProjNO = dRow[0]["DEFAULT_VALUE"].ToString();
                         // The internal value replaces the project id only while the id is not
@@ -225,7 +223,7 @@ namespace ZenteVik
                     }
 
                 // The project id is -2 when none was found, and the ORDER_MASTER lookup then
-                // returns no row, so the property value from 99 is kept.
+                // returns no row, so the ORDER_ID property value read above is kept.
                 arrSql[0] = string.Format("*,SELECT ORDER_NO FROM ORDER_MASTER WHERE ORDER_ID={0}", iProjectID);
 
                 if ( GetData( arrSql, ref oDSProjNo, ref strErrorMessage )==1 )
@@ -247,7 +245,7 @@ namespace ZenteVik
                 strInitSql[0] = "*, SELECT INITIAL FROM USER_MSTR WHERE LOGIN_NAME = '" + strLoginName + "'";
 
                 // The result code is not checked. An empty or failed lookup leaves the initial
-                // empty, and INITIAL is then skipped at 549.
+                // empty, and INITIAL is then skipped below.
                 iResult = GetData( strInitSql, ref oDSInit, ref strInitErrMsg );
 
                 if ( oDSInit != null && oDSInit.Tables.Count > 0 )
@@ -264,7 +262,7 @@ namespace ZenteVik
                 bool bExists;
 
                 // GROUP_CODE is looked up only for a positive task key. Otherwise it stays empty
-                // and is not written at 354.
+                // and is not written below.
                 if ( nTKey > 0 )
                     {
                     strInitSql = new string[1];
@@ -290,12 +288,12 @@ namespace ZenteVik
 
                 // Each field listed in the level info is copied from the view's custom properties.
                 // ISNULL treats a missing IS_CUSTOM as 0, so only rows flagged 1 match.
-                if ( m_oDsLevelCodeInfo != null &&
-                    m_oDsLevelCodeInfo.Tables.Count > 0 &&
-                    m_oDsLevelCodeInfo.Tables[0].Rows.Count > 0 )
+                if ( oDsLevelCodeInfo != null &&
+                    oDsLevelCodeInfo.Tables.Count > 0 &&
+                    oDsLevelCodeInfo.Tables[0].Rows.Count > 0 )
                     {
 
-                    foreach ( DataRow dr in m_oDsLevelCodeInfo.Tables[0].Rows )
+                    foreach ( DataRow dr in oDsLevelCodeInfo.Tables[0].Rows )
                         {
                         DataRow[] drMatched = oDsDOCpropCommon.Tables[0].Select( "FIELD_NAME='" + dr["FIELD_NAME"].ToString() + "' AND ISNULL(IS_CUSTOM,0)=1 AND VIEW_ID=" + iPropertyViewValue.ToString() + " AND VIEW_TYPE=" + iViewType.ToString() );
 
@@ -332,7 +330,7 @@ namespace ZenteVik
 
                 // This is the field set for the non-create case: revision, user revision, agency
                 // transmittal number and date, and the group code.
-                if ( m_bIsCreateForm == 0 )
+                if ( iIsCreateForm == 0 )
                     {
                     /***************/
                     // REVISION_NO
@@ -435,7 +433,7 @@ namespace ZenteVik
 
                 // This is the field set for the create case: reply, correspondence, date and
                 // initial fields. The date fields are copied exactly as the properties hold them.
-                if ( m_bIsCreateForm == 1 )
+                if ( iIsCreateForm == 1 )
                     {
                     //EXPECTED_REPLY_DATE
                     drFound = null;
@@ -639,7 +637,7 @@ namespace ZenteVik
                     {
                     oFieldRow = oDsMapFields.Tables[0].NewRow();
                     oFieldRow["FIELD_NAME"] = "PROJ_NO";
-                    oFieldRow["VALUE"] = strProjNO.ToString().Trim();
+                    oFieldRow["VALUE"] = strProjNO.Trim();
                     oDsMapFields.Tables[0].Rows.Add( oFieldRow );
                     oDsMapFields.AcceptChanges();
                     }
@@ -682,7 +680,7 @@ namespace ZenteVik
                         DataSet oDSView = new DataSet();
                         DataSet oResult = new DataSet();
                         int Vid = -2;
-                        arrViewSql[0] = "*,SELECT DISTINCT VIEW_ID FROM OBJECT_GENO_FIELDS WHERE CUSTOMIZE_OBJECT=0 AND IS_SELECTED_VIEW=1 AND DISPLAY=1 AND GENO_KEY = " + iDOCGENO_Key.ToString();
+                        arrViewSql[0] = "*,SELECT DISTINCT VIEW_ID FROM OBJECT_GENO_FIELDS WHERE CUSTOMIZE_OBJECT=0 AND IS_SELECTED_VIEW=1 AND DISPLAY=1 AND GENO_KEY = " + iDOC_GENO_Key.ToString();
                         iRetStatus = GetData( arrViewSql, ref oDSView, ref strErrorMessage );
                         // A failed query throws here. The outer catch then ends the method, so
                         // none of the fields after DOC_ORIGIN are written.
@@ -691,7 +689,7 @@ namespace ZenteVik
                         if ( oDSView != null && oDSView.Tables.Count > 0 && oDSView.Tables[0].Rows.Count > 0 )
                             int.TryParse(oDSView.Tables[0].Rows[0]["VIEW_ID"].ToString(),out Vid);
 
-                        arrViewSql[0] = "*,SELECT DEFAULT_VALUE_INTERNAL FROM OBJECT_GENO_FIELDS WHERE FIELD_NAME = 'DOC_ORIGIN' AND CUSTOMIZE_OBJECT=0 AND GENO_KEY=" + iDOCGENO_Key.ToString() + " AND VIEW_ID= " + Vid.ToString();
+                        arrViewSql[0] = "*,SELECT DEFAULT_VALUE_INTERNAL FROM OBJECT_GENO_FIELDS WHERE FIELD_NAME = 'DOC_ORIGIN' AND CUSTOMIZE_OBJECT=0 AND GENO_KEY=" + iDOC_GENO_Key.ToString() + " AND VIEW_ID= " + Vid.ToString();
                         iRetStatus = GetData( arrViewSql, ref oResult, ref strErrorMessage );
                         if ( iRetStatus!=1 )
                               throw new Exception(strErrorMessage);
@@ -701,26 +699,26 @@ namespace ZenteVik
                             if ( oResult.Tables[0].Rows[0]["DEFAULT_VALUE_INTERNAL"] != DBNull.Value && oResult.Tables[0].Rows[0]["DEFAULT_VALUE_INTERNAL"] != (object)String.Empty )
                                 strOriginatorCode = oResult.Tables[0].Rows[0]["DEFAULT_VALUE_INTERNAL"].ToString();
                         }
-                    drFound["VALUE"] = strOriginatorCode.ToString();
+                    drFound["VALUE"] = strOriginatorCode;
                     oDsMapFields.AcceptChanges();
                     }
                 else
                     {
-                    // This is the same fallback as at 610, used when DOC_ORIGIN is not yet in the
-                    // map.
+                    // This is the same fallback as in the branch above, used when DOC_ORIGIN is
+                    // not yet in the map.
                     if ( strOriginatorCode == "" )
                         {
                         string[] arrViewSql = new string[1];
                         DataSet oDSView = new DataSet();
                         DataSet oResult = new DataSet();
                         int Vid = -2;
-                        arrViewSql[0] = "*,SELECT DISTINCT VIEW_ID FROM OBJECT_GENO_FIELDS WHERE CUSTOMIZE_OBJECT=0 AND IS_SELECTED_VIEW=1 AND DISPLAY=1 AND GENO_KEY = " + iDOCGENO_Key.ToString();
+                        arrViewSql[0] = "*,SELECT DISTINCT VIEW_ID FROM OBJECT_GENO_FIELDS WHERE CUSTOMIZE_OBJECT=0 AND IS_SELECTED_VIEW=1 AND DISPLAY=1 AND GENO_KEY = " + iDOC_GENO_Key.ToString();
                         iRetStatus = GetData( arrViewSql, ref oDSView, ref strErrorMessage );
                         if (iRetStatus!=1)
                             throw new Exception(strErrorMessage);
                         if ( oDSView != null && oDSView.Tables.Count > 0 && oDSView.Tables[0].Rows.Count > 0 )
                             int.TryParse(oDSView.Tables[0].Rows[0]["VIEW_ID"].ToString(),out Vid);
-                        arrViewSql[0] = "*,SELECT DEFAULT_VALUE_INTERNAL FROM OBJECT_GENO_FIELDS WHERE FIELD_NAME = 'DOC_ORIGIN' AND CUSTOMIZE_OBJECT=0 AND GENO_KEY=" + iDOCGENO_Key.ToString() + " AND VIEW_ID= " + Vid.ToString();
+                        arrViewSql[0] = "*,SELECT DEFAULT_VALUE_INTERNAL FROM OBJECT_GENO_FIELDS WHERE FIELD_NAME = 'DOC_ORIGIN' AND CUSTOMIZE_OBJECT=0 AND GENO_KEY=" + iDOC_GENO_Key.ToString() + " AND VIEW_ID= " + Vid.ToString();
 
                         iRetStatus = GetData( arrViewSql, ref oResult, ref strErrorMessage );
                         if (iRetStatus!=1)
@@ -731,7 +729,7 @@ namespace ZenteVik
                         }
                     oFieldRow = oDsMapFields.Tables[0].NewRow();
                     oFieldRow["FIELD_NAME"] = "DOC_ORIGIN";
-                    oFieldRow["VALUE"] = strOriginatorCode.ToString();
+                    oFieldRow["VALUE"] = strOriginatorCode;
                     oDsMapFields.Tables[0].Rows.Add( oFieldRow );
                     oDsMapFields.AcceptChanges();
                     }
@@ -741,14 +739,14 @@ namespace ZenteVik
                 drFound = oDsMapFields.Tables[0].Rows.Find( "SHEET_NO" );
                 if ( drFound != null )
                     {
-                    drFound["VALUE"] = strSheetNo.ToString();
+                    drFound["VALUE"] = strSheetNo;
                     oDsMapFields.AcceptChanges();
                     }
                 else
                     {
                     oFieldRow = oDsMapFields.Tables[0].NewRow();
                     oFieldRow["FIELD_NAME"] = "SHEET_NO";
-                    oFieldRow["VALUE"] = strSheetNo.ToString();
+                    oFieldRow["VALUE"] = strSheetNo;
                     oDsMapFields.Tables[0].Rows.Add( oFieldRow );
                     oDsMapFields.AcceptChanges();
                     }
@@ -804,9 +802,9 @@ namespace ZenteVik
                     {
                     string strLeafLevel = string.Empty;
 
-                    if ( m_oDs_Default != null && m_oDs_Default.Tables.Count > 1 && m_oDs_Default.Tables[ "LEVEL_CODE_INFO" ].Rows.Count > 0)
+                    if ( oDsDefault != null && oDsDefault.Tables.Count > 1 && oDsDefault.Tables[ "LEVEL_CODE_INFO" ].Rows.Count > 0)
                         {
-                        strLeafLevel = m_oDs_Default.Tables[ "LEVEL_CODE_INFO" ].Rows[ 0 ][ "LEVEL_CODE" ].ToString();
+                        strLeafLevel = oDsDefault.Tables[ "LEVEL_CODE_INFO" ].Rows[ 0 ][ "LEVEL_CODE" ].ToString();
                         }
                     //LEAF_LEVEL
                     drFound = null;
@@ -829,16 +827,16 @@ namespace ZenteVik
                 // no custom flow and nDocTKey is -1. Otherwise they stay -1.
                 if ( iDOC_GENO_Key != -1 && nDocTKey == -1  && !bIsPropertyCustomFlow)
                     {
-                    if ( m_oDs_Default != null && m_oDs_Default.Tables.Count > 1 && m_oDs_Default.Tables[ "LEVEL_CODE_INFO" ].Rows.Count > 0 )
+                    if ( oDsDefault != null && oDsDefault.Tables.Count > 1 && oDsDefault.Tables[ "LEVEL_CODE_INFO" ].Rows.Count > 0 )
                         {
                         // A value that does not parse becomes 0 through TryParse, not -1.
-                        int.TryParse( m_oDs_Default.Tables[ "LEVEL_CODE_INFO" ].Rows[ 0 ][ "CAN_CHANGE_NUM_LOGIC" ].ToString(), out iCodeMode );
-                        int.TryParse( m_oDs_Default.Tables[ "LEVEL_CODE_INFO" ].Rows[ 0 ][ "DOC_NUM_TMPL_ID" ].ToString(), out iCodeTmplID );
+                        int.TryParse( oDsDefault.Tables[ "LEVEL_CODE_INFO" ].Rows[ 0 ][ "CAN_CHANGE_NUM_LOGIC" ].ToString(), out iCodeMode );
+                        int.TryParse( oDsDefault.Tables[ "LEVEL_CODE_INFO" ].Rows[ 0 ][ "DOC_NUM_TMPL_ID" ].ToString(), out iCodeTmplID );
                         }
 
                     }
 
-                if ( m_bIsCreateForm == 1 )
+                if ( iIsCreateForm == 1 )
                     {
                     // This filter uses the same view and view type as the other property reads.
                     dRow = ( oDsDOCpropCommon != null && oDsDOCpropCommon.Tables.Count > 0 ) ? oDsDOCpropCommon.Tables[0].Select( "FIELD_NAME='MAIL_DIRECTION' AND VIEW_ID=" + iPropertyViewValue.ToString() + " AND VIEW_TYPE=" + iViewType.ToString() ) : null;
@@ -870,11 +868,11 @@ namespace ZenteVik
 
                 // DISPLN_CODE comes from the login's user row and is written only when that row
                 // exists.
-                if ( m_oDs_Default != null && m_oDs_Default.Tables.Count > 0 && m_oDs_Default.Tables[ "DISPLN_CODE_INFO" ].Rows.Count > 0 )
+                if ( oDsDefault != null && oDsDefault.Tables.Count > 0 && oDsDefault.Tables[ "DISPLN_CODE_INFO" ].Rows.Count > 0 )
                     {
                     string strDisciplineCode = string.Empty;
 
-                    strDisciplineCode = m_oDs_Default.Tables[ "DISPLN_CODE_INFO" ].Rows[ 0 ][ "DISPLN_CODE" ].ToString();
+                    strDisciplineCode = oDsDefault.Tables[ "DISPLN_CODE_INFO" ].Rows[ 0 ][ "DISPLN_CODE" ].ToString();
 
                     //DISPLN_CODE
                     drFound = null;
@@ -898,12 +896,12 @@ namespace ZenteVik
 
                 // DOC_ORIGIN_CODE is written only when the level query ran and returned the joined
                 // origin code column.
-                if(m_oDs_Default != null && m_oDs_Default.Tables.Count > 1 && m_oDs_Default.Tables[ "LEVEL_CODE_INFO" ].Rows.Count > 0)
+                if(oDsDefault != null && oDsDefault.Tables.Count > 1 && oDsDefault.Tables[ "LEVEL_CODE_INFO" ].Rows.Count > 0)
                     {
                     
-                    if(m_oDs_Default.Tables[ "LEVEL_CODE_INFO" ].Columns.Contains("DOC_ORIGIN_CODE") == true)
+                    if(oDsDefault.Tables[ "LEVEL_CODE_INFO" ].Columns.Contains("DOC_ORIGIN_CODE") == true)
                         {
-                        strOriginCode = m_oDs_Default.Tables[ "LEVEL_CODE_INFO" ].Rows[ 0 ][ "DOC_ORIGIN_CODE" ].ToString();
+                        strOriginCode = oDsDefault.Tables[ "LEVEL_CODE_INFO" ].Rows[ 0 ][ "DOC_ORIGIN_CODE" ].ToString();
 
                         //DOC_ORIGIN_CODE
                         drFound = null;
@@ -925,16 +923,17 @@ namespace ZenteVik
                     }
 
                 // The outer condition is skipped only when there is a project number, no template,
-                // and a non-create form. With the create flag at 1 it always passes, and 841
-                // rereads the mode and template, even for a custom-flow project.
-                if ( !( ( strProjNO.Length > 0 ) && ( iCodeTmplID <= 0 && m_bIsCreateForm != 1 ) ) )
+                // and a non-create form. With the create flag at 1 it always passes, and the
+                // create-form branch rereads the mode and template, even for a custom-flow
+                // project.
+                if ( !( ( strProjNO.Length > 0 ) && ( iCodeTmplID <= 0 && iIsCreateForm != 1 ) ) )
                     {
-                    if ( m_bIsCreateForm == 1 )
+                    if ( iIsCreateForm == 1 )
                         {
-                        if ( m_oDs_Default != null && m_oDs_Default.Tables.Count > 1 && m_oDs_Default.Tables[ "LEVEL_CODE_INFO" ].Rows.Count > 0 )
+                        if ( oDsDefault != null && oDsDefault.Tables.Count > 1 && oDsDefault.Tables[ "LEVEL_CODE_INFO" ].Rows.Count > 0 )
                             {
-                            int.TryParse( m_oDs_Default.Tables[ "LEVEL_CODE_INFO" ].Rows[ 0 ][ "CAN_CHANGE_NUM_LOGIC" ].ToString(), out iCodeMode );
-                            int.TryParse( m_oDs_Default.Tables[ "LEVEL_CODE_INFO" ].Rows[ 0 ][ "DOC_NUM_TMPL_ID" ].ToString(), out iCodeTmplID );
+                            int.TryParse( oDsDefault.Tables[ "LEVEL_CODE_INFO" ].Rows[ 0 ][ "CAN_CHANGE_NUM_LOGIC" ].ToString(), out iCodeMode );
+                            int.TryParse( oDsDefault.Tables[ "LEVEL_CODE_INFO" ].Rows[ 0 ][ "DOC_NUM_TMPL_ID" ].ToString(), out iCodeTmplID );
                             }
                         }
                     }
