@@ -19,7 +19,7 @@ namespace ZenteVik
         private int iLinkReply = 0;
         private string sWebAPIURL = string.Empty;
         public Tools oTools = new Tools();
-        private ZenteVik.SatelliteServer.WrenchServer oTools1 = new ZenteVik.SatelliteServer.WrenchServer();
+        private ZenteVik.SatelliteServer.WrenchServer oWrenchServer = new ZenteVik.SatelliteServer.WrenchServer();
         private int miDataTransportMode = 0;
         private int miTransaction = -1;
         private string sServerToken_UserID = "----------";
@@ -151,7 +151,7 @@ namespace ZenteVik
         /// Rebuilds ASSOCIATION_STATUS for one document revision from the current DOC_INFO_ASSO
         /// rows. It returns 1 on success, or -1 with the message in rsErr.
         /// </summary>
-        private int ReCalulateAssociationStatus(int iDocID, int iRevisionNo, ref string rsErr)
+        private int ReCalculateAssociationStatus(int iDocID, int iRevisionNo, ref string rsErr)
         {
 
             try
@@ -212,7 +212,7 @@ namespace ZenteVik
         {
 
             int iRes = -1;
-            int iRetVal = 0;
+            int iDocIdAsso = 0;
             int iRevNo = 0;
             int iSheetNo = 0;
             int iLink_ID = 0;
@@ -229,7 +229,7 @@ namespace ZenteVik
 
 
             string[] SQL = new string[1];
-            int[] iRetVal1 = new int[1];
+            int[] iRows = new int[1];
             FileStream fStream = null;
 
             if (roDs == null)
@@ -316,7 +316,7 @@ namespace ZenteVik
             {
                 // The ID taken here becomes DOC_ID_ASSO for the insert and is written back into
                 // roDs. All checks on the dataset and the file run before this call.
-                iRes = GetNextID("NEXT_DOC_ID", "SYS_COUNTERS", ref iRetVal, ref rsErr);
+                iRes = GetNextID("NEXT_DOC_ID", "SYS_COUNTERS", ref iDocIdAsso, ref rsErr);
                 if (iRes != 1)
                 {
                     throw new Exception(rsErr);
@@ -332,8 +332,8 @@ namespace ZenteVik
             try
             {
 
-                int lFILE_ID = -1;
-                if (FileSave(ref lFILE_ID, vsAssociatedFilePath, ref rsErr) < 1) throw new Exception(rsErr);
+                int iFileID = -1;
+                if (FileSave(ref iFileID, vsAssociatedFilePath, ref rsErr) < 1) throw new Exception(rsErr);
 
 
                 iAssociationType = Convert.ToInt32(roDs.Tables[0].Rows[0]["ASSOCIATION_TYPE"].ToString());
@@ -359,18 +359,18 @@ namespace ZenteVik
                     "ASSO_VER_NO, LINK_OBJECT_ID, LINK_OBJECT_TYPE, LINK_OBJECT_REV_NO, LINK_OBJECT_VER_NO, " +
                     "RUN_ID, ROUTING_ID, ROUTING_SUB_ID, DESCRIPTION, ORIGINAL_F_NAME, FILE_ID, " +
                     "REMARKS, CREATED_BY, CREATED_ON, LAST_EDITED_BY, LAST_EDITED_ON,ASSOC_PURPOSE) Values" +
-                    "(" + iRetVal.ToString() + ", " + iAssociationType.ToString() + ", " + iSheetNo.ToString() +
+                    "(" + iDocIdAsso.ToString() + ", " + iAssociationType.ToString() + ", " + iSheetNo.ToString() +
                     ", " + iRevNo.ToString() + ", " + iLink_ID.ToString() + ", " +
                     "'" + CompileSQL(roDs.Tables[0].Rows[0]["LINK_OBJECT_TYPE"].ToString()) + "', " + iLink_ref.ToString() + ", " +
                     iLink_ver.ToString() + ", " + iRunID.ToString() + ", " + iRoutingID.ToString() +
                     ", " + iRoutingSubID.ToString() + ", " +
                     "'" + CompileSQL(roDs.Tables[0].Rows[0]["DESCRIPTION"].ToString()) + "', " +
-                    "'" + CompileSQL(sFileName) + "', " + lFILE_ID.ToString() + ", " +
+                    "'" + CompileSQL(sFileName) + "', " + iFileID.ToString() + ", " +
                     "'" + CompileSQL(roDs.Tables[0].Rows[0]["REMARKS"].ToString()) + "', " +
                     "'ADMIN', " + "GETDATE(), " + "'ADMIN', " +
                     "GETDATE(),'" + CompileSQL(sPurpose) + "')";
 
-                iRes = ExecuteSQL(SQL, ref iRetVal1, ref rsErr);
+                iRes = ExecuteSQL(SQL, ref iRows, ref rsErr);
                 if (iRes != 1)
                 {
                     throw new Exception(rsErr);
@@ -380,9 +380,9 @@ namespace ZenteVik
 
                 // AcceptChanges marks the filled-in row as unchanged, so the values written here
                 // are not treated as pending edits by a later update.
-                roDs.Tables[0].Rows[0]["DOC_ID_ASSO"] = iRetVal;
+                roDs.Tables[0].Rows[0]["DOC_ID_ASSO"] = iDocIdAsso;
                 roDs.Tables[0].Rows[0]["ORIGINAL_F_NAME"] = sFileName;
-                roDs.Tables[0].Rows[0]["FILE_ID"] = lFILE_ID;
+                roDs.Tables[0].Rows[0]["FILE_ID"] = iFileID;
                 roDs.Tables[0].Rows[0]["CREATED_BY"] = "ADMIN";
                 roDs.Tables[0].Rows[0]["CREATED_ON"] = Convert.ToDateTime(sCurrentDate);
                 roDs.Tables[0].Rows[0]["LAST_EDITED_BY"] = "ADMIN";
@@ -392,7 +392,7 @@ namespace ZenteVik
                 // result does not change the return value; any error from it is left in rsErr.
                 if (roDs.Tables[0].Rows[0]["LINK_OBJECT_TYPE"].ToString().Trim().Equals("DOC"))
                 {
-                    ReCalulateAssociationStatus(iLink_ID, iLink_ref, ref rsErr);
+                    ReCalculateAssociationStatus(iLink_ID, iLink_ref, ref rsErr);
                 }
 
                 return 1;
@@ -424,7 +424,7 @@ namespace ZenteVik
             // '-------Start--------Check For Associated Existance----------------
             DataSet oDsAssociated = new DataSet();
             DataSet oDSSchema = new DataSet();
-            Nucleus_GateWay oNG;
+            Nucleus_GateWay oGateWay;
             DataRow oDR = null;
             string sXMLSchema = String.Empty;
             int iProcess = 0;
@@ -441,8 +441,8 @@ namespace ZenteVik
 
 
                 // '-------Create Schema---------------------
-                oNG = new Nucleus_GateWay();
-                if (!(oNG.GetSchemaAddAssoDocument(ref oDSSchema, ref sXMLSchema) == 1))
+                oGateWay = new Nucleus_GateWay();
+                if (!(oGateWay.GetSchemaAddAssoDocument(ref oDSSchema, ref sXMLSchema) == 1))
                 {
                     throw new Exception(sXMLSchema);
                 }
@@ -470,7 +470,7 @@ namespace ZenteVik
                     oDR["PROCESS_ID"] = iProcess;
                     // Type 6 is the attachment type, which sets the 2 bit in the association
                     // status.
-                    oDR["ASSO_TYPE"] = 6; // Add/UpdateType.ATTACHMENTS
+                    oDR["ASSO_TYPE"] = (int)Enumerators.NucleusEnumerators.Document.AssociationType.Attachment;
                     oDR["SOURCE_LOCATION"] = r["AttachmentFilePath"].ToString();
                     sRemarks = r["FileName"].ToString();
                     sRemarks = sRemarks.Substring(sRemarks.IndexOf("_", 1) + 1);
@@ -491,7 +491,7 @@ namespace ZenteVik
                 }
 
                 //Call method in Nucleus GDI to Add Associated document   
-                oNG.AddAssociatedDocument(ref oDSSchema, ref sXMLSchema);
+                oGateWay.AddAssociatedDocument(ref oDSSchema, ref sXMLSchema);
 
 
 

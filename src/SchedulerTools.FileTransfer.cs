@@ -18,24 +18,24 @@ namespace ZenteVik
         /// </summary>
         private int getDocAccess(string sLoginName, int iDocId, string sRight, ref string rsErr)
         {
-            int getDocAccess = -1;
-            string vsLen;
+            int iAccess = -1;
+            string sPrefix;
             string[] vasDim = new string[1];
             string[] arrDim = new string[1];
             DataSet oDs = new DataSet();
 
             try
             {
-                vsLen = "DOC_";
+                sPrefix = "DOC_";
 
 
                 // Substring throws on a right shorter than four characters. The catch turns that
                 // into -1 with the exception text in rsErr.
-                if (sRight.Substring(0, 4).ToString() != vsLen)
+                if (sRight.Substring(0, 4) != sPrefix)
                 {
                     rsErr = "Specified security level can’t be used for a document";
-                    getDocAccess = -1;
-                    return getDocAccess;
+                    iAccess = -1;
+                    return iAccess;
                 }
                 // sRight is spliced into both queries as a column name, so only letters, digits
                 // and underscores get through. The login name goes in as a quoted literal with its
@@ -43,55 +43,55 @@ namespace ZenteVik
                 if (!Regex.IsMatch(sRight, "^[A-Za-z0-9_]+$"))
                 {
                     rsErr = "Specified security level can’t be used for a document";
-                    getDocAccess = -1;
-                    return getDocAccess;
+                    iAccess = -1;
+                    return iAccess;
                 }
                 if (sLoginName.Equals(""))
                 {
                     rsErr = "Invalid LoginName";
-                    getDocAccess = -1;
-                    return getDocAccess;
+                    iAccess = -1;
+                    return iAccess;
                 }
                 if (iDocId < 1)
                 {
                     rsErr = "Invalid Doc Id";
-                    getDocAccess = -1;
-                    return getDocAccess;
+                    iAccess = -1;
+                    return iAccess;
                 }
                 // Reads the right's column from the user's own row for the document's category.
                 // The login is compared in upper case on both sides.
                 vasDim[0] = "*,SELECT " + sRight + " FROM  SEC_DOC_UN INNER JOIN DOC_INFO ON  SEC_DOC_UN.CATE_CODE = DOC_INFO.DOC_CATE_CODE  WHERE DOC_INFO.IDOC_ID =" + iDocId.ToString() + " AND UPPER(SEC_DOC_UN.LOGIN_NAME) ='" + sLoginName.ToUpper().Replace("'", "''") + "'";
 
-                getDocAccess = this.GetData(vasDim, ref oDs, ref rsErr);
+                iAccess = this.GetData(vasDim, ref oDs, ref rsErr);
 
-                if (getDocAccess == -1)
+                if (iAccess == -1)
                 {
-                    getDocAccess = -1;
-                    return getDocAccess;
+                    iAccess = -1;
+                    return iAccess;
                 }
                 if (oDs == null || oDs.Tables.Count.Equals(0))
                 {
                     rsErr = "There is no such table";
-                    return getDocAccess;
+                    return iAccess;
                 }
 
                 if (oDs.Tables[0].Rows.Count > 0)
                 {
                     // A NULL in the right column becomes an empty string, which Convert.ToInt32
                     // rejects. The catch then returns -1 with the conversion message.
-                    getDocAccess = Convert.ToInt32(oDs.Tables[0].Rows[0][0].ToString());
+                    iAccess = Convert.ToInt32(oDs.Tables[0].Rows[0][0].ToString());
 
                 }
                 // A value outside 0..2 from the user row is treated as no access, not as an error.
-                if (getDocAccess < 0 || getDocAccess > 2)
+                if (iAccess < 0 || iAccess > 2)
                 {
-                    getDocAccess = 0;
-                    return getDocAccess;
+                    iAccess = 0;
+                    return iAccess;
                 }
 
                 // A user-level value of 2, or no user row at all, defers to the group rights. Only
                 // 0 and 1 from SEC_DOC_UN are final answers.
-                if (getDocAccess == 2 || oDs.Tables[0].Rows.Count.Equals(0))
+                if (iAccess == 2 || oDs.Tables[0].Rows.Count.Equals(0))
                 {
 
 
@@ -100,43 +100,43 @@ namespace ZenteVik
                     // document's category.
                     arrDim[0] = "*,SELECT  count(*) AS SEC_SETTING FROM  SEC_DOC_UG INNER JOIN DOC_INFO ON  SEC_DOC_UG.DOC_CATE_CODE = DOC_INFO.DOC_CATE_CODE  INNER JOIN USERS_IN_GROUP ON   SEC_DOC_UG.USER_GROUP_ID = USERS_IN_GROUP.GROUP_CODE  WHERE DOC_INFO.IDOC_ID =" + iDocId.ToString() + " AND  UPPER(USERS_IN_GROUP.LOGIN_NAME) ='" + sLoginName.ToUpper().Replace("'", "''") + "'  AND SEC_DOC_UG." + sRight + " = 1";
 
-                    getDocAccess = this.GetData(arrDim, ref oDs, ref rsErr);
-                    if (getDocAccess == -1)
+                    iAccess = this.GetData(arrDim, ref oDs, ref rsErr);
+                    if (iAccess == -1)
                     {
-                        getDocAccess = -1;
-                        return getDocAccess;
+                        iAccess = -1;
+                        return iAccess;
                     }
                     if (oDs == null || oDs.Tables.Count.Equals(0))
                     {
                         rsErr = "There is no such table";
-                        return getDocAccess;
+                        return iAccess;
                     }
                     if (oDs.Tables[0].Rows.Count.Equals(0) || oDs.Tables[0].Rows[0][0] == DBNull.Value)
                     {
-                        getDocAccess = 0;
-                        return getDocAccess;
+                        iAccess = 0;
+                        return iAccess;
                     }
-                    getDocAccess = Convert.ToInt32(oDs.Tables[0].Rows[0][0].ToString());
+                    iAccess = Convert.ToInt32(oDs.Tables[0].Rows[0][0].ToString());
                     // The group query counts the user's groups that grant the right, so any
                     // positive count collapses to 1. Two granting groups give a count of 2, which
                     // becomes 1; none leaves 0.
-                    if (getDocAccess > 0)
+                    if (iAccess > 0)
                     {
-                        getDocAccess = 1;
+                        iAccess = 1;
                     }
-                    if (getDocAccess < 0 || getDocAccess > 2)
+                    if (iAccess < 0 || iAccess > 2)
                     {
-                        getDocAccess = 0;
-                        return getDocAccess;
+                        iAccess = 0;
+                        return iAccess;
                     }
                 }
             }
             catch (Exception ex)
             {
                 rsErr = ex.Message;
-                getDocAccess = -1;
+                iAccess = -1;
             }
-            return getDocAccess;
+            return iAccess;
 
         }
         /// <summary>
@@ -230,7 +230,7 @@ namespace ZenteVik
         {
 
             String[] sArrDim = new String[1];
-            Enumerators.NucleusEnumerators.ReturnCode_Nucleus GetFieldValue = Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Failure;
+            Enumerators.NucleusEnumerators.ReturnCode_Nucleus eRetVal = Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Failure;
             int retVal = -1;
             DataSet dSet = null;
             iFieldValue = -1;
@@ -259,7 +259,7 @@ namespace ZenteVik
                             if (dSet.Tables[0].Rows[0].ItemArray[0].ToString() != string.Empty)
                             {
                                 iFieldValue = ConvertToInt(dSet.Tables[0].Rows[0].ItemArray[0].ToString());
-                                GetFieldValue = Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success;
+                                eRetVal = Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success;
                             }
                         }
                     }
@@ -275,7 +275,7 @@ namespace ZenteVik
                 dSet = null;
             }
 
-            return GetFieldValue;
+            return eRetVal;
         }
         /// <summary>
         /// Any text that does not parse as Int32, null included, gives 0, so a stored "0" and "abc"
@@ -306,7 +306,7 @@ namespace ZenteVik
         {
 
             String[] sArrDim = new String[1];
-            Enumerators.NucleusEnumerators.ReturnCode_Nucleus GetFieldValue = Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Failure;
+            Enumerators.NucleusEnumerators.ReturnCode_Nucleus eRetVal = Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Failure;
             int retVal = -1;
             DataSet dSet = null;
             srFieldValue = "";
@@ -330,7 +330,7 @@ namespace ZenteVik
                     if (dSet != null && dSet.Tables.Count > 0 && dSet.Tables[0].Rows.Count > 0)
                     {
                         srFieldValue = dSet.Tables[0].Rows[0].ItemArray[0].ToString();
-                        GetFieldValue = Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success;
+                        eRetVal = Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success;
                     }
                 }
             }
@@ -344,7 +344,7 @@ namespace ZenteVik
                 dSet = null;
             }
 
-            return GetFieldValue;
+            return eRetVal;
         }
         /// <summary>
         /// Copies a vault file to a destination whose folder must already exist. A replica on
@@ -361,7 +361,7 @@ namespace ZenteVik
             string SecurityToken;
             string sLocalPath = string.Empty;
 
-            ZenteVik.SatelliteServer.WrenchServer mosSatelliteServer = null;
+            ZenteVik.SatelliteServer.WrenchServer oSatelliteServer = null;
 
             // Get original file path for target file
             try
@@ -404,19 +404,19 @@ namespace ZenteVik
                                 // CreateToken throws without a license file, and the catch reports
                                 // that as an unexpected copy error.
                                 SecurityToken = CreateToken();
-                                if (InitialiseSatelliteServer(SatelServerURL, ref mosSatelliteServer, ref ErrorOnFailure) == 1)
+                                if (InitialiseSatelliteServer(SatelServerURL, ref oSatelliteServer, ref ErrorOnFailure) == 1)
                                 {
                                     // miFileTransportMode was loaded by GetFileTransportDetails
                                     // just above. A value of 1 pulls the file in chunks and 2 over
                                     // HTTP; anything else aborts. The download lands in a local
                                     // temp file, which is then moved to the destination.
-                                    if (miFileTransportMode == 1)
+                                    if (miFileTransportMode == (int)TransportModeFiles.ChunkBased)
                                     {
                                         if (GetFile_InChunks(SecurityToken, sOriginalStoragePath,
                                                             SatelServerURL, ref sLocalPath,
                                                             ref ErrorOnFailure) == 1) { File.Move(sLocalPath, DestinationFileName); iRetVal = 1; }
                                     }
-                                    else if (miFileTransportMode == 2)
+                                    else if (miFileTransportMode == (int)TransportModeFiles.WebRequest)
                                     {
                                         if (GetFile_WebRequest(SecurityToken, sOriginalStoragePath,
                                                             SatelServerURL, ref sLocalPath,
@@ -458,19 +458,19 @@ namespace ZenteVik
         {
             string vsRetVal = string.Empty;
             string vsErr = string.Empty;
-            string vsEncValut = string.Empty;
+            string vsEncValue = string.Empty;
             string vsDecValue = string.Empty;
-            if (CTools.ReadConfigData(ApplicationName, Key, ref vsEncValut, this.GetServiceInstalledPath() + "EPCSysConfig.xml", ref vsErr) == 1)
+            if (CTools.ReadConfigData(ApplicationName, Key, ref vsEncValue, this.GetServiceInstalledPath() + "EPCSysConfig.xml", ref vsErr) == 1)
             {
                 if (Decrypt)
                 {
                     // NUL characters are stripped from the decrypted text, as in OpenDatabase.
-                    if (Cryptography.Decrypt_String(vsEncValut, ref vsDecValue, ref vsErr) == 1)
+                    if (Cryptography.Decrypt_String(vsEncValue, ref vsDecValue, ref vsErr) == 1)
                         vsRetVal = vsDecValue.Replace("\0", string.Empty);
                 }
                 else
                 {
-                    vsRetVal = vsEncValut;
+                    vsRetVal = vsEncValue;
                 }
             }
             return vsRetVal;
@@ -510,7 +510,7 @@ namespace ZenteVik
         /// choose an upload, a download, or a relay through a local temp file. The method returns 1
         /// on success and -1 otherwise.
         /// </summary>
-        private int TransferFile(int SourceServerID, int TargetServerID, string SoruceServerURL, string TargetServerURL,
+        private int TransferFile(int SourceServerID, int TargetServerID, string SourceServerURL, string TargetServerURL,
                                 string SourceFileVaultPath, string TargetServerVaultPath, ref string ErrorOnFailure)
         {
             string SecurityToken = string.Empty;
@@ -537,11 +537,11 @@ namespace ZenteVik
                         // The target keeps the source's file name: "X:\old\a.pdf" sent to
                         // "D:\Vault" lands at "D:\Vault\a.pdf".
                         TargetFileLocalPath = TargetServerVaultPath + Path.GetFileName(SourceFileVaultPath);
-                        if (miFileTransportMode == 1)
+                        if (miFileTransportMode == (int)TransportModeFiles.ChunkBased)
                         {
                             if (PutFile_InChunks(SecurityToken, SourceFileVaultPath, TargetFileLocalPath, TargetServerURL, ref ErrorOnFailure) == 1) RetVal = 1;
                         }
-                        else if (miFileTransportMode == 2)
+                        else if (miFileTransportMode == (int)TransportModeFiles.WebRequest)
                         {
                             if (PutFile_WebRequest(SecurityToken, SourceFileVaultPath, TargetFileLocalPath, TargetServerURL, ref ErrorOnFailure) == 1) RetVal = 1;
                         }
@@ -558,15 +558,15 @@ namespace ZenteVik
                 // Satellite to Local
                 else if (SourceServerID != 1 && TargetServerID == 1)
                 {
-                    if (SoruceServerURL != string.Empty)
+                    if (SourceServerURL != string.Empty)
                     {
                         TargetFileLocalPath = TargetServerVaultPath + Path.GetFileName(SourceFileVaultPath);
-                        if (miFileTransportMode == 1)
+                        if (miFileTransportMode == (int)TransportModeFiles.ChunkBased)
                         {
                             // The download lands in a fresh local temp file whose path comes back
                             // in SourceFileLocalPath. That file is copied into the vault folder
                             // and then deleted.
-                            if (GetFile_InChunks(SecurityToken, SourceFileVaultPath, SoruceServerURL, ref SourceFileLocalPath, ref ErrorOnFailure) == 1)
+                            if (GetFile_InChunks(SecurityToken, SourceFileVaultPath, SourceServerURL, ref SourceFileLocalPath, ref ErrorOnFailure) == 1)
                             {
                                 // File.Copy does not overwrite. An existing file at the target
                                 // path raises an IOException, and the method returns -1.
@@ -575,9 +575,9 @@ namespace ZenteVik
                                 RetVal = 1;
                             }
                         }
-                        else if (miFileTransportMode == 2)
+                        else if (miFileTransportMode == (int)TransportModeFiles.WebRequest)
                         {
-                            if (GetFile_WebRequest(SecurityToken, SourceFileVaultPath, SoruceServerURL, ref SourceFileLocalPath, ref ErrorOnFailure) == 1)
+                            if (GetFile_WebRequest(SecurityToken, SourceFileVaultPath, SourceServerURL, ref SourceFileLocalPath, ref ErrorOnFailure) == 1)
                             {
                                 System.IO.File.Copy(SourceFileLocalPath, TargetFileLocalPath);
                                 RetVal = 1;
@@ -597,12 +597,12 @@ namespace ZenteVik
                 // Satellite to Satellite
                 else if (SourceServerID != 1 && !(TargetServerID == 1))
                 {
-                    if (SoruceServerURL != string.Empty && TargetServerURL != string.Empty)
+                    if (SourceServerURL != string.Empty && TargetServerURL != string.Empty)
                     {
                         TargetFileLocalPath = TargetServerVaultPath + Path.GetFileName(SourceFileVaultPath);
-                        if (miFileTransportMode == 1)
+                        if (miFileTransportMode == (int)TransportModeFiles.ChunkBased)
                         {
-                            if (GetFile_InChunks(SecurityToken, SourceFileVaultPath, SoruceServerURL, ref SourceFileLocalPath, ref ErrorOnFailure) == 1)
+                            if (GetFile_InChunks(SecurityToken, SourceFileVaultPath, SourceServerURL, ref SourceFileLocalPath, ref ErrorOnFailure) == 1)
                             {
                                 // Satellite-to-satellite goes through a local temp file, which is
                                 // deleted once the upload has been tried, whether it succeeded or
@@ -611,9 +611,9 @@ namespace ZenteVik
                                 System.IO.File.Delete(SourceFileLocalPath);
                             }
                         }
-                        else if (miFileTransportMode == 2)
+                        else if (miFileTransportMode == (int)TransportModeFiles.WebRequest)
                         {
-                            if (GetFile_WebRequest(SecurityToken, SourceFileVaultPath, SoruceServerURL, ref SourceFileLocalPath, ref ErrorOnFailure) == 1)
+                            if (GetFile_WebRequest(SecurityToken, SourceFileVaultPath, SourceServerURL, ref SourceFileLocalPath, ref ErrorOnFailure) == 1)
                             {
                                 if (PutFile_WebRequest(SecurityToken, SourceFileLocalPath, TargetFileLocalPath, TargetServerURL, ref ErrorOnFailure) == 1) RetVal = 1;
                                 System.IO.File.Delete(SourceFileLocalPath);
@@ -696,15 +696,15 @@ namespace ZenteVik
             string sTempFileName = string.Empty;
             string[] sArrDim = new string[1];
             System.IO.FileStream foFile = null;
-            WrenchServer mosSatelliteServer = null;
+            WrenchServer oSatelliteServer = null;
             byte[] abData = null;
             try
             {
-                if (InitialiseSatelliteServer(vsServerURL, ref mosSatelliteServer, ref rsErr) == 1)
+                if (InitialiseSatelliteServer(vsServerURL, ref oSatelliteServer, ref rsErr) == 1)
                 {
                     // PutFileNew2 writes into the temp name chosen here, beside the target, so
                     // this step must succeed first.
-                    if (ConstructTempPath(vsToken, vsTargetPath, ref sTempFileName, ref mosSatelliteServer, ref rsErr) == 1)
+                    if (ConstructTempPath(vsToken, vsTargetPath, ref sTempFileName, ref oSatelliteServer, ref rsErr) == 1)
                     {
                         using (foFile = System.IO.File.OpenRead(vsLocalPath))
                         {
@@ -732,7 +732,7 @@ namespace ZenteVik
                                     // Every chunk names the same temp file and target path and
                                     // carries the full length. A -1 from the server is raised so
                                     // that the catch below decides on a retry.
-                                    if (mosSatelliteServer.PutFileNew2(vsToken, vsTargetPath, sTempFileName, abData, bIsLastChunk, iFileLength, ref rsErr) == -1)
+                                    if (oSatelliteServer.PutFileNew2(vsToken, vsTargetPath, sTempFileName, abData, bIsLastChunk, iFileLength, ref rsErr) == -1)
                                         throw new Exception(rsErr);
                                 }
                                 iTotalRead += iRead;
@@ -750,13 +750,13 @@ namespace ZenteVik
                 // SOAP XML. Only then is the upload started once more, with a new proxy and a
                 // newly chosen temp name. Any other error, or a second failure, leaves -1 and
                 // rsErr set.
-                if (ex.Message.ToString().Contains("Response is not well-formed XML."))
+                if (ex.Message.Contains("Response is not well-formed XML."))
                 {
                     try
                     {
-                        if (InitialiseSatelliteServer(vsServerURL, ref mosSatelliteServer, ref rsErr) == 1)
+                        if (InitialiseSatelliteServer(vsServerURL, ref oSatelliteServer, ref rsErr) == 1)
                         {
-                            if (ConstructTempPath(vsToken, vsTargetPath, ref sTempFileName, ref mosSatelliteServer, ref rsErr) == 1)
+                            if (ConstructTempPath(vsToken, vsTargetPath, ref sTempFileName, ref oSatelliteServer, ref rsErr) == 1)
                             {
                                 using (foFile = System.IO.File.OpenRead(vsLocalPath))
                                 {
@@ -776,7 +776,7 @@ namespace ZenteVik
                                         iRead = foFile.Read(abData, 0, iCount);
                                         if (iRead != 0 || iFileLength == 0)
                                         {
-                                            if (mosSatelliteServer.PutFileNew2(vsToken, vsTargetPath, sTempFileName, abData, bIsLastChunk, iFileLength, ref rsErr) == -1)
+                                            if (oSatelliteServer.PutFileNew2(vsToken, vsTargetPath, sTempFileName, abData, bIsLastChunk, iFileLength, ref rsErr) == -1)
                                                 throw new Exception(rsErr);
                                         }
                                         iTotalRead += iRead;
@@ -800,7 +800,7 @@ namespace ZenteVik
             }
             sArrDim = null;
             foFile = null;
-            mosSatelliteServer = null;
+            oSatelliteServer = null;
             abData = null;
             return iRetVal;
         }
@@ -817,7 +817,7 @@ namespace ZenteVik
             string sLen = string.Empty;
             string sWorkspace = string.Empty;
             byte[] buffer = null;
-            WrenchServer mosSatelliteServer = null;
+            WrenchServer oSatelliteServer = null;
             Uri url = null;
             System.Net.HttpWebRequest req = null;
             System.IO.FileStream fileStream = null;
@@ -827,14 +827,14 @@ namespace ZenteVik
             System.IO.Stream resStream = null;
             try
             {
-                if (InitialiseSatelliteServer(vsServerURL, ref mosSatelliteServer, ref rsErr) == 1)
+                if (InitialiseSatelliteServer(vsServerURL, ref oSatelliteServer, ref rsErr) == 1)
                 {
-                    if (mosSatelliteServer.GetTempFilePath(vsToken, 1, Path.GetFileName(vsTargetPath), ref tmpFile, ref rsErr) == 1)
+                    if (oSatelliteServer.GetTempFilePath(vsToken, 1, Path.GetFileName(vsTargetPath), ref tmpFile, ref rsErr) == 1)
                     {
                         // The URL follows the same rule as in GetFile_WebRequest. The body is PUT
                         // straight into the satellite's TEMP folder under the temp name it handed
                         // out.
-                        sHost = Path.Combine(mosSatelliteServer.Url.Substring(0, mosSatelliteServer.Url.Length - Path.GetFileName(mosSatelliteServer.Url).Length), "TEMP/" + Path.GetFileName(tmpFile));
+                        sHost = Path.Combine(oSatelliteServer.Url.Substring(0, oSatelliteServer.Url.Length - Path.GetFileName(oSatelliteServer.Url).Length), "TEMP/" + Path.GetFileName(tmpFile));
                         url = new Uri(sHost);
                         boundary = "----------" + DateTime.Now.Ticks.ToString("x");
                         req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
@@ -871,17 +871,17 @@ namespace ZenteVik
                         requestStream.Close();
                         fileStream.Close();
                         req = null;
-                        if (mosSatelliteServer.GetFileInfo(tmpFile, ref sWorkspace, ref sLen, ref iFileSize, ref rsErr) == 1)
+                        if (oSatelliteServer.GetFileInfo(tmpFile, ref sWorkspace, ref sLen, ref iFileSize, ref rsErr) == 1)
                         {
                             // The server-side temp file is cloned into the vault path only when
                             // its size matches the local length. The temp copy is removed only
                             // after a successful clone.
                             if (iFileSize == iFileLength)
                             {
-                                if (mosSatelliteServer.CloneFile(vsToken, tmpFile, vsTargetPath, ref rsErr) == 1)
+                                if (oSatelliteServer.CloneFile(vsToken, tmpFile, vsTargetPath, ref rsErr) == 1)
                                 {
                                     iRetVal = 1;
-                                    mosSatelliteServer.KillFile(vsToken, tmpFile, ref rsErr);
+                                    oSatelliteServer.KillFile(vsToken, tmpFile, ref rsErr);
                                 }
                                 else
                                 {
@@ -928,7 +928,7 @@ namespace ZenteVik
             }
             return iRetVal;
         }
-        private int GetFile_InChunks(string vsToken, string sValutPath, string vsServerURL,
+        private int GetFile_InChunks(string vsToken, string sVaultPath, string vsServerURL,
                                     ref string rsLocalPath, ref string rsErr)
         {
             int iRetVal = -1;
@@ -938,12 +938,12 @@ namespace ZenteVik
             string Workspace = string.Empty;
             string sLen = string.Empty;
             Int64 iFileSize = 0;
-            WrenchServer mosSatelliteServer = null;
+            WrenchServer oSatelliteServer = null;
             Byte[] abData = new Byte[1];
             System.IO.FileInfo foFileInfo = null;
             try
             {
-                if (InitialiseSatelliteServer(vsServerURL, ref mosSatelliteServer, ref rsErr) == 1)
+                if (InitialiseSatelliteServer(vsServerURL, ref oSatelliteServer, ref rsErr) == 1)
                 {
                     if (GetTempFilePath(ref rsLocalPath, ref rsErr) == 1)
                     {
@@ -952,7 +952,7 @@ namespace ZenteVik
                         // bytes, and each piece is appended in order to the local temp file.
                         while (iLReadStat != 1)
                         {
-                            iLReadStat = mosSatelliteServer.GetFileNew(vsToken, sValutPath, ref abData, ref iCount, iThresholdLimit, ref rsErr);
+                            iLReadStat = oSatelliteServer.GetFileNew(vsToken, sVaultPath, ref abData, ref iCount, iThresholdLimit, ref rsErr);
                             if (iLReadStat == -1) throw new Exception(rsErr);
                             using (FileStream fs = new FileStream(rsLocalPath, FileMode.Append))
                             {
@@ -965,7 +965,7 @@ namespace ZenteVik
 
                         // Completeness is judged only by comparing the local length with the size
                         // GetFileInfo reports for the vault file.
-                        if (mosSatelliteServer.GetFileInfo(sValutPath, ref Workspace, ref sLen, ref iFileSize, ref rsErr) == 1)
+                        if (oSatelliteServer.GetFileInfo(sVaultPath, ref Workspace, ref sLen, ref iFileSize, ref rsErr) == 1)
                         {
                             foFileInfo = new System.IO.FileInfo(rsLocalPath);
                             if (foFileInfo.Length == iFileSize) iRetVal = 1;
@@ -982,7 +982,7 @@ namespace ZenteVik
             {
                 rsErr = ex.Message;
             }
-            mosSatelliteServer = null;
+            oSatelliteServer = null;
             abData = null;
             foFileInfo = null;
             return iRetVal;
@@ -992,7 +992,7 @@ namespace ZenteVik
         /// clone is fetched with a GET into a new local temp file, whose path comes back in
         /// rsLocalPath.
         /// </summary>
-        private int GetFile_WebRequest(string vsToken, string sValutPath, string vsServerURL,
+        private int GetFile_WebRequest(string vsToken, string sVaultPath, string vsServerURL,
                                     ref string rsLocalPath, ref string rsErr)
         {
             int iRetVal = -1;
@@ -1007,24 +1007,24 @@ namespace ZenteVik
             Stream outputStream = null;
             System.Net.WebRequest request = null;
             System.Net.WebResponse response = null;
-            WrenchServer mosSatelliteServer = null;
+            WrenchServer oSatelliteServer = null;
             byte[] buffer = null;
             System.IO.FileInfo foFileInfo = null;
             try
             {
-                if (InitialiseSatelliteServer(vsServerURL, ref mosSatelliteServer, ref rsErr) == 1)
+                if (InitialiseSatelliteServer(vsServerURL, ref oSatelliteServer, ref rsErr) == 1)
                 {
                     if (GetTempFilePath(ref rsLocalPath, ref rsErr) == 1)
                     {
-                        if (mosSatelliteServer.GetTempFilePath(vsToken, 2, string.Empty, ref tmpFile, ref rsErr) == 1)
+                        if (oSatelliteServer.GetTempFilePath(vsToken, 2, string.Empty, ref tmpFile, ref rsErr) == 1)
                         {
                             // This drops the service page from the URL and adds TEMP/ plus the
                             // temp file's name. A service at ".../ws/Svc.asmx" with temp "X.tmp"
                             // gives ".../ws/TEMP/X.tmp".
-                            sKey = Path.Combine(mosSatelliteServer.Url.Substring(0, mosSatelliteServer.Url.Length - Path.GetFileName(mosSatelliteServer.Url).Length), "TEMP/" + Path.GetFileName(tmpFile));
+                            sKey = Path.Combine(oSatelliteServer.Url.Substring(0, oSatelliteServer.Url.Length - Path.GetFileName(oSatelliteServer.Url).Length), "TEMP/" + Path.GetFileName(tmpFile));
 
                             //Copy the file as path                        
-                            if (mosSatelliteServer.CloneFile(vsToken, sValutPath, tmpFile, ref rsErr) == 1)
+                            if (oSatelliteServer.CloneFile(vsToken, sVaultPath, tmpFile, ref rsErr) == 1)
                             {
 
                                 request = System.Net.WebRequest.Create(sKey);
@@ -1052,7 +1052,7 @@ namespace ZenteVik
                                         // The size is checked against the original vault file, not
                                         // the temp clone. A mismatch returns -1 and leaves the
                                         // local file in place.
-                                        if (mosSatelliteServer.GetFileInfo(sValutPath, ref sWorkspace, ref sLen, ref iFileSize, ref rsErr) == 1)
+                                        if (oSatelliteServer.GetFileInfo(sVaultPath, ref sWorkspace, ref sLen, ref iFileSize, ref rsErr) == 1)
                                         {
                                             foFileInfo = new System.IO.FileInfo(rsLocalPath);
 
@@ -1095,7 +1095,7 @@ namespace ZenteVik
                     // replace the result.
                     if (tmpFile != string.Empty)
                     {
-                        mosSatelliteServer.KillFile(vsToken, tmpFile, ref sErrMessage);
+                        oSatelliteServer.KillFile(vsToken, tmpFile, ref sErrMessage);
                     }
                     if (outputStream != null) outputStream.Close();
                     if (response != null) response.Close();
@@ -1180,7 +1180,7 @@ namespace ZenteVik
             {
                 // The mode defaults to 1 (chunks) before the query, so any failure below leaves
                 // chunked transfer. miFileChunkSize instead keeps whatever it held before.
-                miFileTransportMode = 1;
+                miFileTransportMode = (int)TransportModeFiles.ChunkBased;
                 arDims[0] = "*,SELECT FILE_CHUNK_SIZE FROM SYS_CONFIG";
                 arDims[1] = "*,Select FILE_TRANSPORT from CONFIG_TRANSPORT";
                 // Both queries go in one GetData call and come back as tables 0 and 1, in that
@@ -1235,7 +1235,7 @@ namespace ZenteVik
         private int DeleteFile(int ServerID, int iServerType, string ServerURL, string FilePath, ref string ErrorOnFailure)
         {
             int iRetVal = -1;
-            WrenchServer mosSatelliteServer = null;
+            WrenchServer oSatelliteServer = null;
 
             try
             {
@@ -1251,11 +1251,11 @@ namespace ZenteVik
                 }
                 else
                 {
-                    if (InitialiseSatelliteServer(ServerURL, ref mosSatelliteServer, ref ErrorOnFailure) == 1)
+                    if (InitialiseSatelliteServer(ServerURL, ref oSatelliteServer, ref ErrorOnFailure) == 1)
                     {
                         // CreateToken throws when the license cannot be read, and the catch
                         // reports that as a deletion error.
-                        if (mosSatelliteServer.KillFile(CreateToken(), FilePath, ref ErrorOnFailure) == 1) iRetVal = 1;
+                        if (oSatelliteServer.KillFile(CreateToken(), FilePath, ref ErrorOnFailure) == 1) iRetVal = 1;
                     }
                 }
             }

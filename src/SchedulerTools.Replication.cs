@@ -14,7 +14,6 @@ using System.Runtime.Remoting.Messaging;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography.X509Certificates;
 using WMsg;
-using static ZenteVik.SchedulerTools;
 
 
 
@@ -135,17 +134,17 @@ namespace ZenteVik
 
 
                         string sOriginalURL = dr["ORIGINAL_SERVER_URL"].ToString().Trim();
-                        string sOriginal_VleetPath = dr["ORIGINAL_VAULT_PATH"].ToString().Trim();
+                        string sOriginalVaultPath = dr["ORIGINAL_VAULT_PATH"].ToString().Trim();
                         string sTargetVaultPath = dr["TARGET_VAULT_PATH"].ToString().Trim();
                         string sTargetURL = dr["TARGET_SERVER_URL"].ToString().Trim();
                         string sTempVaultPath = string.Empty;
                         Int32 iStatus = (int)ReplicationStatus.Processed;
-                        string nRemark = "Replicated automatically";
+                        string sRemark = "Replicated automatically";
 
-                        if (TransferFile(iOriginServerID, iTargetServerID, sOriginalURL, sTargetURL, sOriginal_VleetPath, sTargetVaultPath, ref sTempVaultPath) < 1)
+                        if (TransferFile(iOriginServerID, iTargetServerID, sOriginalURL, sTargetURL, sOriginalVaultPath, sTargetVaultPath, ref sTempVaultPath) < 1)
                         {
                             iStatus = (int)ReplicationStatus.Failed;
-                            nRemark = "Replication Failed";
+                            sRemark = "Replication Failed";
                             sLogData += sTempVaultPath + System.Environment.NewLine;
                             UpdateReplicationStatus(iFileID, iTargetServerID, iStatus, ref sRetVal);
 
@@ -155,9 +154,9 @@ namespace ZenteVik
                         if (!sTargetVaultPath[sTargetVaultPath.Length - 1].ToString().Equals("\\"))
                             sTargetVaultPath = sTargetVaultPath + "\\";
 
-                        string del_sOriginal_Vault_Path = sTargetVaultPath + System.IO.Path.GetFileName(sOriginal_VleetPath);
+                        string sNewVaultPath = sTargetVaultPath + System.IO.Path.GetFileName(sOriginalVaultPath);
 
-                        arrUSQLs[0] = "UPDATE FILE_REPLICA SET VAULT_PATH = '" + CompileSQL(del_sOriginal_Vault_Path) + "',  STATUS=" + iStatus.ToString() + ", REMARKS= '" + nRemark + "', PROCESSED_ON='" + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") +
+                        arrUSQLs[0] = "UPDATE FILE_REPLICA SET VAULT_PATH = '" + CompileSQL(sNewVaultPath) + "',  STATUS=" + iStatus.ToString() + ", REMARKS= '" + sRemark + "', PROCESSED_ON='" + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") +
                                       "'WHERE FILE_ID = " + iFileID.ToString() + " AND SERVER_ID = " + iTargetServerID.ToString();
 
                         arrUSQLs[1] = "UPDATE FILE_REPLICATION_LOG SET  STATUS=" + iStatus.ToString() + ", PROCESSED_ON='" + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") +
@@ -345,7 +344,7 @@ namespace ZenteVik
                 {
                     sSQLArr[0] = "*,Select " + sColumName + " from CONFIG_TRANSPORT";
 
-                    if (oTools1.GetData(vsToken, sSQLArr, 0, ref oDataSet, ref sDataSetName, ref iRecordsAffected) == 1)
+                    if (oWrenchServer.GetData(vsToken, sSQLArr, 0, ref oDataSet, ref sDataSetName, ref iRecordsAffected) == 1)
                     {
                         if (oDataSet != null && oDataSet.Tables.Count > 0 && oDataSet.Tables[0].Rows.Count > 0 && !(oDataSet.Tables[0].Rows[0][sColumName] is DBNull))
                         {
@@ -359,12 +358,12 @@ namespace ZenteVik
             {
                 try
                 {
-                    if (ex.Message.ToString().Contains("Response is not well-formed XML."))
+                    if (ex.Message.Contains("Response is not well-formed XML."))
                         if (sColumName != String.Empty)
                         {
                             sSQLArr[0] = "*,Select " + sColumName + " from CONFIG_TRANSPORT";
 
-                            if (oTools1.GetData(vsToken, sSQLArr, 0, ref oDataSet, ref sDataSetName, ref iRecordsAffected) == 1)
+                            if (oWrenchServer.GetData(vsToken, sSQLArr, 0, ref oDataSet, ref sDataSetName, ref iRecordsAffected) == 1)
                             {
                                 if (oDataSet != null && oDataSet.Tables.Count > 0 && oDataSet.Tables[0].Rows.Count > 0 && !(oDataSet.Tables[0].Rows[0][sColumName] is DBNull))
                                 {
@@ -523,9 +522,9 @@ namespace ZenteVik
         private int GetDataFromServer(string sToken, string[] vsSQL, ref System.Data.DataSet roDs, ref string rsErr)
         {
             int retVal = -1;
-            int iSucessStatus;
+            int iSuccessStatus;
             byte[] bData = null;
-            int rec_affac = -1;
+            int iRecordsAffected = -1;
             try
             {
                 // A mode that could not be read (-1) is read again on the next call.
@@ -534,19 +533,19 @@ namespace ZenteVik
                     miDataTransportMode = GetTransportMode(sToken, TransportModes.Data);
                 }
 
-                iSucessStatus = -1;
+                iSuccessStatus = -1;
                 if (miDataTransportMode == (Int32)TransportModeData.NotZipped)
                 {
-                    iSucessStatus = oTools1.GetData(sToken, vsSQL, miTransaction, ref roDs, ref rsErr, ref rec_affac);
+                    iSuccessStatus = oWrenchServer.GetData(sToken, vsSQL, miTransaction, ref roDs, ref rsErr, ref iRecordsAffected);
                 }
 
                 else if (miDataTransportMode == (Int32)TransportModeData.Zipped)
                 {
-                    if (oTools1.GetDataZipped(sToken, vsSQL, miTransaction, ref bData, ref rsErr) == 1)
+                    if (oWrenchServer.GetDataZipped(sToken, vsSQL, miTransaction, ref bData, ref rsErr) == 1)
                     {
                         roDs = UnzipToDataSet(bData, ref rsErr);
                         if (roDs != null)
-                            iSucessStatus = 1;
+                            iSuccessStatus = 1;
                     }
                 }
                 else
@@ -554,33 +553,33 @@ namespace ZenteVik
                     rsErr = MsgManager.GetMessage(MsgCodes.M_6540);
                 }
 
-                if (iSucessStatus == 1)
+                if (iSuccessStatus == 1)
                     retVal = 1;
             }
             catch (Exception ex)
             {
                 try
                 {
-                    if (ex.Message.ToString().Contains("Response is not well-formed XML.")) //Call again
+                    if (ex.Message.Contains("Response is not well-formed XML.")) //Call again
                     {
                         if (miDataTransportMode <= 0)
                         {
                             miDataTransportMode = GetTransportMode(sToken, TransportModes.Data);
                         }
 
-                        iSucessStatus = -1;
+                        iSuccessStatus = -1;
                         if (miDataTransportMode == (Int32)TransportModeData.NotZipped)
                         {
-                            iSucessStatus = oTools1.GetData(sToken, vsSQL, miTransaction, ref roDs, ref rsErr, ref rec_affac);
+                            iSuccessStatus = oWrenchServer.GetData(sToken, vsSQL, miTransaction, ref roDs, ref rsErr, ref iRecordsAffected);
                         }
 
                         else if (miDataTransportMode == (Int32)TransportModeData.Zipped)
                         {
-                            if (oTools1.GetDataZipped(sToken, vsSQL, miTransaction, ref bData, ref rsErr) == 1)
+                            if (oWrenchServer.GetDataZipped(sToken, vsSQL, miTransaction, ref bData, ref rsErr) == 1)
                             {
                                 roDs = UnzipToDataSet(bData, ref rsErr);
                                 if (roDs != null)
-                                    iSucessStatus = 1;
+                                    iSuccessStatus = 1;
                             }
                         }
                         else
@@ -588,7 +587,7 @@ namespace ZenteVik
                             rsErr = MsgManager.GetMessage(MsgCodes.M_6540);
                         }
 
-                        if (iSucessStatus == 1)
+                        if (iSuccessStatus == 1)
                             retVal = 1;
                     }
                     else

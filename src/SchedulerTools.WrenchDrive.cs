@@ -95,7 +95,7 @@ namespace ZenteVik
                                         // Single quotes are doubled because the domain name is
                                         // embedded in SQL string literals. For example, a'b
                                         // becomes a''b.
-                                        sDomain = System.Environment.UserDomainName.ToString().Replace("'", "''");
+                                        sDomain = System.Environment.UserDomainName.Replace("'", "''");
                                         // Document rows skip the user lookup because the gateway
                                         // handles them by file ID. Every other row needs a Windows
                                         // user name for the current domain. Without one, the row
@@ -672,8 +672,6 @@ namespace ZenteVik
         public int GetData(string[] vsSqls, ref DataSet roDS, ref string rsErr)
         {
             int iRetVal = -1;
-            int lServerId = oTools.ServerID;
-            string sServer_URL = oTools.ServerURL;
             // rsErr is cleared first, so a message left from an earlier call never survives a
             // successful one.
             rsErr = "";
