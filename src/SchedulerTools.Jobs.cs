@@ -28,7 +28,7 @@ namespace ZenteVik
         {
             int nReturnStatus = -1;
             int nResult = 0;
-            string sParamValue = "";
+            string sSendError = "";
             string[] sSQL = new string[2];
             int[] iOutRows = new int[1];
             DataSet oDataSet = new DataSet();
@@ -80,11 +80,11 @@ namespace ZenteVik
 
                             foreach (DataRow oDataRowArrayDisLis in oDataRowArray)
                             {
-                                nReturnStatus = SendMail(oDataRowArrayDisLis["LOGIN_NAME"].ToString().Trim(), oDataRow["SUBJECT"].ToString(), oDataRow["MESSGE"].ToString(), Enumerators.ExternalMailList.Correspondance_Notification, ref sParamValue);
+                                nReturnStatus = SendMail(oDataRowArrayDisLis["LOGIN_NAME"].ToString().Trim(), oDataRow["SUBJECT"].ToString(), oDataRow["MESSGE"].ToString(), Enumerators.ExternalMailList.Correspondance_Notification, ref sSendError);
 
                                 if (nReturnStatus == -1)
                                 {
-                                    sLogMessage = sLogMessage + "Failed: " + sParamValue + "\n";
+                                    sLogMessage = sLogMessage + "Failed: " + sSendError + "\n";
                                 }
                                 else nResult++;
                             }
@@ -108,11 +108,11 @@ namespace ZenteVik
                                 {
                                     foreach (DataRow oDataRowArrayDisLis in oDataRowArray)
                                     {
-                                        nReturnStatus = SendMail(oDataRowArrayDisLis["LOGIN_NAME"].ToString().Trim(), oDataRow["SUBJECT"].ToString(), oDataRow["MESSGE"].ToString(), Enumerators.ExternalMailList.Correspondance_Notification, ref sParamValue);
+                                        nReturnStatus = SendMail(oDataRowArrayDisLis["LOGIN_NAME"].ToString().Trim(), oDataRow["SUBJECT"].ToString(), oDataRow["MESSGE"].ToString(), Enumerators.ExternalMailList.Correspondance_Notification, ref sSendError);
 
                                         if (nReturnStatus == -1)
                                         {
-                                            sLogMessage = sLogMessage + "Failed: " + sParamValue + "\n";
+                                            sLogMessage = sLogMessage + "Failed: " + sSendError + "\n";
                                         }
                                         else nResult++;
                                     }
@@ -132,11 +132,11 @@ namespace ZenteVik
                                 {
                                     foreach (DataRow oDataRowArrayDisLis in oDataRowArray)
                                     {
-                                        nReturnStatus = SendMail(oDataRowArrayDisLis["LOGIN_NAME"].ToString().Trim(), oDataRow["SUBJECT"].ToString(), oDataRow["MESSGE"].ToString(), Enumerators.ExternalMailList.Correspondance_Notification, ref sParamValue);
+                                        nReturnStatus = SendMail(oDataRowArrayDisLis["LOGIN_NAME"].ToString().Trim(), oDataRow["SUBJECT"].ToString(), oDataRow["MESSGE"].ToString(), Enumerators.ExternalMailList.Correspondance_Notification, ref sSendError);
 
                                         if (nReturnStatus == -1)
                                         {
-                                            sLogMessage = sLogMessage + "Failed: " + sParamValue + "\n";
+                                            sLogMessage = sLogMessage + "Failed: " + sSendError + "\n";
                                         }
                                         else nResult++;
                                     }
@@ -164,12 +164,12 @@ namespace ZenteVik
         {
             string[] sSqlArray = new string[] { "EXEC OBSOLETE_OBJECT 'DOC'" };
             int[] iArrRows = new int[1];
-            int N = -1;
+            int iReturn = -1;
 
             try
             {
-                N = ExecuteSQL(sSqlArray, ref iArrRows, ref rsErr);
-                if (N != 1)
+                iReturn = ExecuteSQL(sSqlArray, ref iArrRows, ref rsErr);
+                if (iReturn != 1)
                 {
                     sLogMessage = sLogMessage + " Error occured: " + rsErr + "\n";
                     return -1;
@@ -191,13 +191,13 @@ namespace ZenteVik
         {
             string[] sSqlArray = new string[] { "EXEC AUTO_ARCHIVAL" };
             int[] iArrRows = new int[1];
-            int N = -1;
+            int iReturn = -1;
 
             try
             {
-                N = ExecuteSQL(sSqlArray, ref iArrRows, ref rsErr);
+                iReturn = ExecuteSQL(sSqlArray, ref iArrRows, ref rsErr);
                 // Any result other than 1 counts as failure, not just -1.
-                if (N != 1)
+                if (iReturn != 1)
                 {
                     sLogMessage = sLogMessage + " Error occured: " + rsErr + "\n";
                     return -1;
@@ -220,8 +220,8 @@ namespace ZenteVik
             // A failed queue run passes its error text on in rsErr.
             sLogData = string.Empty;
             string sErr = string.Empty;
-            int N = this.ProcessDocumentQueue(ref sLogData, ref sErr);
-            if (N == 1)
+            int iReturn = this.ProcessDocumentQueue(ref sLogData, ref sErr);
+            if (iReturn == 1)
             {
                 return 1;
             }
@@ -794,7 +794,7 @@ namespace ZenteVik
         public void GenerateThumbNails()
         {
             ThumbnailCreator oThumbnailCreator = new ThumbnailCreator();
-            Bitmap Bit=null;
+            Bitmap oThumbnail=null;
             DataSet oDsfileIndex = null;
             DataSet oDsfileReplica = null;
             string[] sSQL = new string[1];
@@ -805,8 +805,8 @@ namespace ZenteVik
             string sErrMsg = string.Empty;
             string srvPath = string.Empty;
             string sPath = string.Empty;
-            string sTnnailName = string.Empty;
-            string sTnnailPath = string.Empty;
+            string sThumbnailName = string.Empty;
+            string sThumbnailPath = string.Empty;
             int serId = -1;
             int fileId = -1;
             int fileId1 = -1;
@@ -829,7 +829,7 @@ namespace ZenteVik
                         foreach (System.Data.DataRow dr in oDsfileIndex.Tables[0].Rows)
                         {
                             sPath = string.Empty;
-                            sTnnailPath = string.Empty;
+                            sThumbnailPath = string.Empty;
                             int.TryParse(dr["FILE_ID"].ToString(), out fileId1);
 
                             // A non-numeric SERVER_ID parses to 0, so that file is looked up among
@@ -854,9 +854,9 @@ namespace ZenteVik
 
                             if (sPath != string.Empty)
                             {
-                                Bit = oThumbnailCreator.GetThumbnail(sPath);
+                                oThumbnail = oThumbnailCreator.GetThumbnail(sPath);
 
-                                if (Bit == null)
+                                if (oThumbnail == null)
                                 {
                                     continue;
                                 }
@@ -882,22 +882,22 @@ namespace ZenteVik
 
                                     // The name is the file id followed by a fixed suffix; for file
                                     // 42 it is "42thumbnail.jpeg".
-                                    sTnnailName = fileId1.ToString() + "thumbnail.jpeg";
-                                    sTnnailPath = System.IO.Path.Combine(srvPath, sTnnailName);
-                                    Bit.Save(sTnnailPath);
+                                    sThumbnailName = fileId1.ToString() + "thumbnail.jpeg";
+                                    sThumbnailPath = System.IO.Path.Combine(srvPath, sThumbnailName);
+                                    oThumbnail.Save(sThumbnailPath);
 
                                 }
-                                Bit.Dispose();
+                                oThumbnail.Dispose();
 
-                                // sTnnailPath is reset for every row, so the status is updated
+                                // sThumbnailPath is reset for every row, so the status is updated
                                 // only when a thumbnail was saved for this file. If the update
                                 // fails, the row keeps TN_STATUS <> 1 and is tried again on a
                                 // later run.
-                                if (sTnnailPath != null && sTnnailPath.Length > 0)
+                                if (sThumbnailPath != null && sThumbnailPath.Length > 0)
                                 {
                                     // Single quotes are doubled so the path stays inside the SQL
                                     // literal.
-                                    sSQL2[0] = "*, UPDATE FILE_INDEX SET TN_STATUS = 1, TN_FILE_PATH = '" + sTnnailPath.Replace("'", "''") + "' WHERE FILE_ID =" + fileId1;
+                                    sSQL2[0] = "*, UPDATE FILE_INDEX SET TN_STATUS = 1, TN_FILE_PATH = '" + sThumbnailPath.Replace("'", "''") + "' WHERE FILE_ID =" + fileId1;
                                     ExecuteSQL(sSQL2, ref nOutRows, ref sErrMsg);
                                 }
                             }

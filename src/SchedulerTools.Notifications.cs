@@ -21,7 +21,7 @@ namespace ZenteVik
 	        int iReturn= -1;
             int iCount = 0;
             
-            string sMessageId = "";
+            string sSendError = "";
             string sEmailId = "";
             string sMessage = "";
             string sSubject = "";
@@ -81,10 +81,10 @@ namespace ZenteVik
 
                         // Any result other than FUNCTION_SUCCESS or FUNCTION_FAILURE is neither
                         // logged nor counted.
-                        iReturn = SendMail(sEmailId,sSubject,sMessage,sExtraSQL,Enumerators.ExternalMailList.WBS_Days_AfterStart,ref sMessageId);
+                        iReturn = SendMail(sEmailId,sSubject,sMessage,sExtraSQL,Enumerators.ExternalMailList.WBS_Days_AfterStart,ref sSendError);
 					    if (iReturn==GlobalValues.FUNCTION_FAILURE)
 					    {
-						    sLogMessage  = sLogMessage  + "Failed: " +sMessageId  +"\n";
+						    sLogMessage  = sLogMessage  + "Failed: " +sSendError  +"\n";
 					    }
 					    else if (iReturn ==  GlobalValues.FUNCTION_SUCCESS)
 					    {
@@ -115,7 +115,7 @@ namespace ZenteVik
 	        int iReturn= -1;
             int iCount = 0;
             
-            string sMessageId = "";
+            string sSendError = "";
             string sEmailId = "";
             string sMessage = "";
             string sSubject = "";
@@ -164,10 +164,10 @@ namespace ZenteVik
                         // subscribers of the same task are still mailed.
                         string sExtraSQL="UPDATE WBS_NOTIFICATION SET DAYS_AFTER_FINISH_STATUS = 1 WHERE TASK_ID= "+dr["TASK_ID"].ToString()+" AND LOGIN_NAME='"+CompileSQL(dr["LOGIN_NAME"].ToString())+"'";
 
-                        iReturn = SendMail(sEmailId,sSubject,sMessage,sExtraSQL,Enumerators.ExternalMailList.WBS_Days_AfterFinish,ref sMessageId);
+                        iReturn = SendMail(sEmailId,sSubject,sMessage,sExtraSQL,Enumerators.ExternalMailList.WBS_Days_AfterFinish,ref sSendError);
 					    if (iReturn==GlobalValues.FUNCTION_FAILURE)
 					    {
-						    sLogMessage  = sLogMessage  + "Failed: " +sMessageId  +"\n";
+						    sLogMessage  = sLogMessage  + "Failed: " +sSendError  +"\n";
 					    }
 					    else if (iReturn ==  GlobalValues.FUNCTION_SUCCESS)
 					    {
@@ -200,7 +200,7 @@ namespace ZenteVik
             
             int[] iRows = new int[1];
             
-            string sMessageId = "";
+            string sSendError = "";
             string sEmailId = "";
             string sMessage = "";
             string sSubject = "";
@@ -297,17 +297,17 @@ namespace ZenteVik
                     }
                     sSubject= "Workflow Alert";     
                     sEmailId = dr["USERS"].ToString();
-                    iReturn  = SendMail(sEmailId,sSubject,sMessage,Enumerators.ExternalMailList.Workflow_AlertUnguided,ref sMessageId);
+                    iReturn  = SendMail(sEmailId,sSubject,sMessage,Enumerators.ExternalMailList.Workflow_AlertUnguided,ref sSendError);
 					if (iReturn==GlobalValues.FUNCTION_FAILURE)
 					{
-						sLogMessage  = sLogMessage  + "Failed: " +sMessageId  +"\n";
+						sLogMessage  = sLogMessage  + "Failed: " +sSendError  +"\n";
 					}
 					else if (iReturn ==  GlobalValues.FUNCTION_SUCCESS)
 					{
 						iCount++;
 					}
                  }
-                // Status is updated only if at least one mail jalderio out. The update is also
+                // Status is updated only if at least one mail went out. The update is also
                 // limited to the ids read above, so rows that became due after the read are left
                 // for the next run.
                 if (iCount > 0)
@@ -348,7 +348,7 @@ namespace ZenteVik
             
             int[] iRows = new int[1];
             
-            string sMessageId = "";
+            string sSendError = "";
             string sEmailId = "";
             string sMessage = "";
             string sSubject = "";
@@ -437,10 +437,10 @@ namespace ZenteVik
                     }
                     sSubject= "Workflow Alert";     
                     sEmailId = dr["USERS"].ToString();
-                    iReturn  = SendMail(sEmailId,sSubject,sMessage,Enumerators.ExternalMailList.Workflow_AlertGuided,ref sMessageId);
+                    iReturn  = SendMail(sEmailId,sSubject,sMessage,Enumerators.ExternalMailList.Workflow_AlertGuided,ref sSendError);
 					if (iReturn==GlobalValues.FUNCTION_FAILURE)
 					{
-						sLogMessage  = sLogMessage  + "Failed: " +sMessageId  +"\n";
+						sLogMessage  = sLogMessage  + "Failed: " +sSendError  +"\n";
 					}
 					else if (iReturn ==  GlobalValues.FUNCTION_SUCCESS)
 					{
@@ -481,11 +481,11 @@ namespace ZenteVik
 		{
 	        int iReturn= -1;
             int iCntEscalUsers = 0;
-            int iUserId = 0;
+            int iRoutingId = 0;
             
             int[] iRows = new int[1];
             
-            string sMessageId = "";
+            string sSendError = "";
             string sEmailId = "";
             string sMessage = "";
             string sSubject = "";
@@ -610,15 +610,15 @@ namespace ZenteVik
                     // back on its own.
                     if (sSubject == string.Empty) sSubject = "Workflow Escalation Alert";
                     sEmailId = dr["LOGIN_NAME"].ToString();
-                    iReturn = SendMail(sEmailId, sSubject, sMessage, Enumerators.ExternalMailList.Workflow_EscalUsers, ref sMessageId);
+                    iReturn = SendMail(sEmailId, sSubject, sMessage, Enumerators.ExternalMailList.Workflow_EscalUsers, ref sSendError);
                     if (iReturn == GlobalValues.FUNCTION_FAILURE)
                     {
-                        sLogMessage = sLogMessage + "Failed: " + sMessageId + "\n";
+                        sLogMessage = sLogMessage + "Failed: " + sSendError + "\n";
                     }
                     else if (iReturn == GlobalValues.FUNCTION_SUCCESS)
                     {
                         iCntEscalUsers++;
-                        iUserId = Convert.ToInt32(dr["ROUTING_ID"].ToString());
+                        iRoutingId = Convert.ToInt32(dr["ROUTING_ID"].ToString());
                         // This records the user against every open routing row of the same run,
                         // not just this one. Later rows of that run are therefore also skipped for
                         // this user by the count check.
@@ -654,7 +654,7 @@ namespace ZenteVik
             
             int[] iRows = new int[1];
             
-            string sMessageId = "";
+            string sSendError = "";
             string sEmailId = "";
             string sMessage = "";
             string sSubject = "";
@@ -703,10 +703,10 @@ namespace ZenteVik
                             "\r\n ITEM DESCRIPTION : "+dr["ITEM_DESCRIPTION"].ToString()+
                             "\r\n ACTIONEE : "+dr["ACTIONEE"].ToString()+
                             "\r\n SCHEDULED DATE : "+dr["COMP_DATE"].ToString();
-                        iReturn  = SendMail(sEmailId,sSubject,sMessage,Enumerators.ExternalMailList.MOM_EscalUsers,ref sMessageId);
+                        iReturn  = SendMail(sEmailId,sSubject,sMessage,Enumerators.ExternalMailList.MOM_EscalUsers,ref sSendError);
 					    if (iReturn==GlobalValues.FUNCTION_FAILURE)
 					    {
-						    sLogMessage  = sLogMessage  + "Failed: " +sMessageId  +"\n";
+						    sLogMessage  = sLogMessage  + "Failed: " +sSendError  +"\n";
 					    }
 					    else if (iReturn ==  GlobalValues.FUNCTION_SUCCESS)
 					    {
@@ -750,7 +750,7 @@ namespace ZenteVik
             int iMailIDFailed = 0;
             int iMailProcessedUpdate = 0;
             int[] iRows = new int[1];
-            string sMessageId = "";
+            string sSendError = "";
             string sMailIDHidden = "";
             string sRecordId = "";
             string sFromTo = "";
