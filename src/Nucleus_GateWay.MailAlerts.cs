@@ -20,7 +20,7 @@ namespace ZenteVik
         {
             // A single SchedulerTools instance serves every GetData and ExecuteSQL call in this
             // run.
-            SchedulerTools oSqlConnection = new SchedulerTools();
+            SchedulerTools oSchTools = new SchedulerTools();
 
             DataSet ds = null;
             DataSet dsSenderDetails = null;
@@ -32,7 +32,7 @@ namespace ZenteVik
             DataRow oDrow = null;
 
             List<string> sSql;
-            List<string> sSqlMail;
+            List<string> sMailLines;
             string sSqlStatement = string.Empty;
             string sAppName = string.Empty;
             string sSection = string.Empty;
@@ -41,7 +41,7 @@ namespace ZenteVik
             int iRetVal = -1;
             bool bReturn = false, bAlertCondition = false, bstate = false;
 
-            // Filled by GetSchema with the input tables that WFProcess expects for process 16.
+            // Filled by GetSchema with the input tables that WFProcess expects for UpdateRoutingDetails.
             DataSet oDsInput = new DataSet();
             string[] sErrMsg = null;
             // Links each INPUT_MAIN row to its INPUT_ROUTING_DETAILS row, so it must be unique
@@ -96,7 +96,7 @@ namespace ZenteVik
 
                         // GetData fills ds with one table per statement in the array. A return
                         // value above 0 is taken as success.
-                        iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref ds, ref sDbError);
+                        iRetVal = oSchTools.GetData(sSql.ToArray(), ref ds, ref sDbError);
                         sSql = null;
 
                         if (iRetVal > 0 && ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
@@ -133,7 +133,7 @@ namespace ZenteVik
                                     sSql.Add(sSqlStatement);
 
                                     //Get User Email Id
-                                    iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref dsEM, ref sDbError);
+                                    iRetVal = oSchTools.GetData(sSql.ToArray(), ref dsEM, ref sDbError);
 
                                     if (iRetVal > 0 && dsEM != null && dsEM.Tables.Count > 0 && dsEM.Tables[0].Rows.Count > 0)
                                     {
@@ -184,7 +184,7 @@ namespace ZenteVik
                                             "WHERE  MOM_ESCAL.STATUS = 1 AND  MOM_ESCAL.ALERT_COUNT < MOM_ESCAL.NO_OF_ALERTS";
                         sSql.Add(sSqlStatement);
 
-                        iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref ds, ref sDbError);
+                        iRetVal = oSchTools.GetData(sSql.ToArray(), ref ds, ref sDbError);
                         sSql = null;
 
                         // An empty result ends the whole call with true. Nothing else in this case
@@ -197,14 +197,14 @@ namespace ZenteVik
                             // COMP_DATE is parsed only for display in the mail body.
                             DateTime.TryParse((ds.Tables[0].Rows[Row]["COMP_DATE"]).ToString(), out schTime);
 
-                            sSqlMail = new List<string>();
-                            sSqlMail.Add("The following mom is delayed");
-                            sSqlMail.Add("ITEM DESCRIPTION: " + (ds.Tables[0].Rows[Row]["ITEM_DESCRIPTION"]).ToString());
-                            sSqlMail.Add("ACTIONEE:  " + (ds.Tables[0].Rows[Row]["ACTIONEE"]).ToString());
-                            sSqlMail.Add("SCHEDULED DATE : " + schTime.ToString("dd/MM/yyyy hh.mmtt"));
+                            sMailLines = new List<string>();
+                            sMailLines.Add("The following mom is delayed");
+                            sMailLines.Add("ITEM DESCRIPTION: " + (ds.Tables[0].Rows[Row]["ITEM_DESCRIPTION"]).ToString());
+                            sMailLines.Add("ACTIONEE:  " + (ds.Tables[0].Rows[Row]["ACTIONEE"]).ToString());
+                            sMailLines.Add("SCHEDULED DATE : " + schTime.ToString("dd/MM/yyyy hh.mmtt"));
                             // AlignText lines up the label parts of each line on the ":"
                             // separator.
-                            sMail_Body = AlignText(sSqlMail, ":");
+                            sMail_Body = AlignText(sMailLines, ":");
 
                             // The escalation contact (MOM_ESCAL.LOGIN_NAME) is the recipient. The
                             // actionee appears only in the body.
@@ -226,7 +226,7 @@ namespace ZenteVik
                                 sSql.Add("UPDATE MOM_ESCAL SET ALERT_COUNT = ALERT_COUNT + 1       " +
                                                 "WHERE MOM_ID=" + ds.Tables[0].Rows[Row]["MOM_ID"].ToString() + " AND ITEM_ID=" + ds.Tables[0].Rows[Row]["ITEM_ID"].ToString() + " AND LOGIN_NAME='" + ds.Tables[0].Rows[Row]["LOGIN_NAME"].ToString().Replace("'", "''") + "'");
 
-                                iRetVal = oSqlConnection.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
+                                iRetVal = oSchTools.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
                                 sSql = null;
                             }
                         }
@@ -234,7 +234,7 @@ namespace ZenteVik
                         break;
                     case Enumerators.MailOperation.WF_Escalations:
                         #region WF Escalation
-                        //Compiare Planned Finish Date with sysdate         
+                        //Compare Planned Finish Date with sysdate         
                         sProcessInfo = "Process : Checking whether the Workflow stages are completed on or before Planned Completion date\\n\\rProcess started at : " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
                         sSqlStatement = "*, SELECT DISTINCT WFST.TASK_ID,WBS_DET.TASK_NAME, WF_RUN.RUN_ID,WFST.STAGE_NAME,OM.ORDER_NO,OM.ORDER_SHORT_DESCRIPTION AS ORDER_DESC,\r\n                                            WSRL.LOGIN_NAME,NULL ESCALATION_CC_USER,WFST.PLAN_FINISH_DATE,      " +
                                             "WBS_DET.DOC_NO,WBS_DET.CLIENT_DOC_NO,      " +
@@ -309,7 +309,7 @@ namespace ZenteVik
 
                         // ds is reused for the forecast query further down, so this result must be
                         // fully processed first.
-                        iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref ds, ref sDbError);
+                        iRetVal = oSchTools.GetData(sSql.ToArray(), ref ds, ref sDbError);
                         sSql = null;
 
                         if (ds != null && ds.Tables.Count != 0 && ds.Tables[0].Rows.Count != 0)
@@ -318,13 +318,13 @@ namespace ZenteVik
                             {
                                 // Skip check. A row in WF_MAIL_ESCAL_USERS with MAIL_TYPE 1 for
                                 // this login, routing and plan means the planned-date mail already
-                                // jalderio out.
+                                // went out.
                                 sSqlStatement = "*, SELECT COUNT(*) FROM WF_MAIL_ESCAL_USERS WHERE LOGIN_NAME= '" + ds.Tables[0].Rows[Row]["LOGIN_NAME"].ToString().Replace("'", "''") + "' AND ROUTING_ID = " + ds.Tables[0].Rows[Row]["ROUTING_ID"].ToString() + " AND MAIL_TYPE = 1 AND PLAN_ID = " + ds.Tables[0].Rows[Row]["PLAN_ID"].ToString();
 
                                 sSql = new List<string>();
                                 sSql.Add(sSqlStatement);
 
-                                iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref oEscalDS, ref sDbError);
+                                iRetVal = oSchTools.GetData(sSql.ToArray(), ref oEscalDS, ref sDbError);
 
                                 // Mails only when the count query succeeded with exactly 1 and the
                                 // count is "0".
@@ -337,21 +337,21 @@ namespace ZenteVik
                                     else
                                         sSection = "The following task is delayed based on Planned Completion date";
 
-                                    sSqlMail = new List<string>();
-                                    sSqlMail.Add(sSection);
-                                    sSqlMail.Add("Project Number           : " + ds.Tables[0].Rows[Row]["ORDER_NO"].ToString());
-                                    sSqlMail.Add("Project Description      : " + ds.Tables[0].Rows[Row]["ORDER_DESC"].ToString());
-                                    sSqlMail.Add("Task Name                : " + ds.Tables[0].Rows[Row]["TASK_NAME"].ToString());
-                                    sSqlMail.Add("Task Genealogy           : " + ds.Tables[0].Rows[Row]["GENEALOGY"].ToString());
-                                    sSqlMail.Add("Workflow Stage Name      : " + ds.Tables[0].Rows[Row]["STAGE_NAME"].ToString());
-                                    sSqlMail.Add("Document Number          : " + ds.Tables[0].Rows[Row]["DOC_NO"].ToString());
-                                    sSqlMail.Add("Client Document Number   : " + ds.Tables[0].Rows[Row]["CLIENT_DOC_NO"].ToString());
+                                    sMailLines = new List<string>();
+                                    sMailLines.Add(sSection);
+                                    sMailLines.Add("Project Number           : " + ds.Tables[0].Rows[Row]["ORDER_NO"].ToString());
+                                    sMailLines.Add("Project Description      : " + ds.Tables[0].Rows[Row]["ORDER_DESC"].ToString());
+                                    sMailLines.Add("Task Name                : " + ds.Tables[0].Rows[Row]["TASK_NAME"].ToString());
+                                    sMailLines.Add("Task Genealogy           : " + ds.Tables[0].Rows[Row]["GENEALOGY"].ToString());
+                                    sMailLines.Add("Workflow Stage Name      : " + ds.Tables[0].Rows[Row]["STAGE_NAME"].ToString());
+                                    sMailLines.Add("Document Number          : " + ds.Tables[0].Rows[Row]["DOC_NO"].ToString());
+                                    sMailLines.Add("Client Document Number   : " + ds.Tables[0].Rows[Row]["CLIENT_DOC_NO"].ToString());
                                     // The planned date line is left out of the body when the value
                                     // does not parse.
                                     if (DateTime.TryParse((ds.Tables[0].Rows[Row]["PLAN_FINISH_DATE"]).ToString(), out delTime))
-                                        sSqlMail.Add("Planned Completion Date  : " + delTime.ToString("dd/MM/yyyy hh.mmtt"));
+                                        sMailLines.Add("Planned Completion Date  : " + delTime.ToString("dd/MM/yyyy hh.mmtt"));
 
-                                    sMail_Body = AlignText(sSqlMail, ":");
+                                    sMail_Body = AlignText(sMailLines, ":");
 
                                     oDrow = oMailDs.Tables[0].NewRow();
                                     oDrow["LOGIN_NAME"] = (ds.Tables[0].Rows[Row]["LOGIN_NAME"]).ToString();
@@ -391,14 +391,14 @@ namespace ZenteVik
                                         sSql = new List<string>();
                                         sSql.Add(sSqlStatement);
 
-                                        iRetVal = oSqlConnection.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
+                                        iRetVal = oSchTools.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
                                         sSql = null;
                                     }
                                 }
                             }
                         }
 
-                        //Compiare Forecast Finish Date with sysdate         
+                        //Compare Forecast Finish Date with sysdate         
                         sProcessInfo = "Process : Checking whether the Workflow stages are completed on or before Forecast Completion date\\n\\rProcess started at : " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
                         sSection = "MOM Delayed";
 
@@ -479,7 +479,7 @@ namespace ZenteVik
                         sSql = new List<string>();
                         sSql.Add(sSqlStatement);
 
-                        iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref ds, ref sDbError);
+                        iRetVal = oSchTools.GetData(sSql.ToArray(), ref ds, ref sDbError);
                         sSql = null;
 
                         if (ds != null && ds.Tables.Count != 0 && ds.Tables[0].Rows.Count != 0)
@@ -493,7 +493,7 @@ namespace ZenteVik
                                 sSql = new List<string>();
                                 sSql.Add(sSqlStatement);
 
-                                iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref oEscalDS, ref sDbError);
+                                iRetVal = oSchTools.GetData(sSql.ToArray(), ref oEscalDS, ref sDbError);
 
                                 if (iRetVal == 1 && oEscalDS != null && oEscalDS.Tables.Count > 0 && oEscalDS.Tables[0].Rows.Count > 0 && oEscalDS.Tables[0].Rows[0][0].ToString() == "0")
                                 {
@@ -502,22 +502,22 @@ namespace ZenteVik
                                     else
                                         sSection = "The following task is delayed based on Forecast Completion date";
 
-                                    sSqlMail = new List<string>();
-                                    sSqlMail.Add(sSection);
-                                    sSqlMail.Add("Project Number           : " + ds.Tables[0].Rows[Row]["ORDER_NO"].ToString());
-                                    sSqlMail.Add("Project Description      : " + ds.Tables[0].Rows[Row]["ORDER_DESC"].ToString());
-                                    sSqlMail.Add("Task Name                : " + ds.Tables[0].Rows[Row]["TASK_NAME"].ToString());
-                                    sSqlMail.Add("Task Genealogy           : " + ds.Tables[0].Rows[Row]["GENEALOGY"].ToString());
-                                    sSqlMail.Add("Workflow Stage Name      : " + ds.Tables[0].Rows[Row]["STAGE_NAME"].ToString());
-                                    sSqlMail.Add("Document Number          : " + ds.Tables[0].Rows[Row]["DOC_NO"].ToString());
-                                    sSqlMail.Add("Client Document Number   : " + ds.Tables[0].Rows[Row]["CLIENT_DOC_NO"].ToString());
+                                    sMailLines = new List<string>();
+                                    sMailLines.Add(sSection);
+                                    sMailLines.Add("Project Number           : " + ds.Tables[0].Rows[Row]["ORDER_NO"].ToString());
+                                    sMailLines.Add("Project Description      : " + ds.Tables[0].Rows[Row]["ORDER_DESC"].ToString());
+                                    sMailLines.Add("Task Name                : " + ds.Tables[0].Rows[Row]["TASK_NAME"].ToString());
+                                    sMailLines.Add("Task Genealogy           : " + ds.Tables[0].Rows[Row]["GENEALOGY"].ToString());
+                                    sMailLines.Add("Workflow Stage Name      : " + ds.Tables[0].Rows[Row]["STAGE_NAME"].ToString());
+                                    sMailLines.Add("Document Number          : " + ds.Tables[0].Rows[Row]["DOC_NO"].ToString());
+                                    sMailLines.Add("Client Document Number   : " + ds.Tables[0].Rows[Row]["CLIENT_DOC_NO"].ToString());
                                     // The forecast date line is left out of the body when the
                                     // value does not parse.
                                     if (DateTime.TryParse((ds.Tables[0].Rows[Row]["FORECAST_FINISH_DATE"]).ToString(), out delTime))
-                                        sSqlMail.Add("Forecast Completion Date : " + delTime.ToString("dd/MM/yyyy hh.mmtt"));
+                                        sMailLines.Add("Forecast Completion Date : " + delTime.ToString("dd/MM/yyyy hh.mmtt"));
 
 
-                                    sMail_Body = AlignText(sSqlMail, ":");
+                                    sMail_Body = AlignText(sMailLines, ":");
 
                                     oDrow = oMailDs.Tables[0].NewRow();
                                     oDrow["LOGIN_NAME"] = (ds.Tables[0].Rows[Row]["LOGIN_NAME"]).ToString();
@@ -555,7 +555,7 @@ namespace ZenteVik
                                         sSql = new List<string>();
                                         sSql.Add(sSqlStatement);
 
-                                        iRetVal = oSqlConnection.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
+                                        iRetVal = oSchTools.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
                                         sSql = null;
                                     }
                                 }
@@ -581,7 +581,7 @@ namespace ZenteVik
 
                         sSql.Add(sSqlStatement);
 
-                        iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref ds, ref sDbError);
+                        iRetVal = oSchTools.GetData(sSql.ToArray(), ref ds, ref sDbError);
                         sSql = null;
 
                         if (ds != null && ds.Tables.Count != 0 && ds.Tables[0].Rows.Count != 0)
@@ -589,7 +589,7 @@ namespace ZenteVik
 
                             // The workflow input schema is fetched only when there is something to
                             // update. The throw is caught below, logged and added to sError.
-                            iRetVal = oNucleusWorkflow.GetSchema(ref sToken, 16, ref oDsInput, ref sErrMsg);
+                            iRetVal = oNucleusWorkflow.GetSchema(ref sToken, (int)Enumerators.Workflow_Operations.UpdateRoutingDetails, ref oDsInput, ref sErrMsg);
 
                             if (iRetVal == -1)
                             {
@@ -641,7 +641,7 @@ namespace ZenteVik
                             // loop. A failure there is added to sError and does not throw.
                             if (oDsInput.Tables["INPUT_MAIN"].Rows.Count > 0)
                             {
-                                int process = 16;
+                                int process = (int)Enumerators.Workflow_Operations.UpdateRoutingDetails;
                                 iRetVal = oNucleusWorkflow.WFProcess(ref sToken, ref process, ref oDsInput, ref sErrMsg);
                                 if (iRetVal == -1)
                                 {
@@ -667,13 +667,13 @@ namespace ZenteVik
 
                         sSql.Add(sSqlStatement);
 
-                        iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref ds, ref sDbError);
+                        iRetVal = oSchTools.GetData(sSql.ToArray(), ref ds, ref sDbError);
                         sSql = null;
 
                         if (ds != null && ds.Tables.Count != 0 && ds.Tables[0].Rows.Count != 0)
                         {
 
-                            iRetVal = oNucleusWorkflow.GetSchema(ref sToken, 16, ref oDsInput, ref sErrMsg);
+                            iRetVal = oNucleusWorkflow.GetSchema(ref sToken, (int)Enumerators.Workflow_Operations.UpdateRoutingDetails, ref oDsInput, ref sErrMsg);
 
                             if (iRetVal == -1)
                             {
@@ -717,7 +717,7 @@ namespace ZenteVik
 
                             if (oDsInput.Tables["INPUT_MAIN"].Rows.Count > 0)
                             {
-                                int process = 16;
+                                int process = (int)Enumerators.Workflow_Operations.UpdateRoutingDetails;
                                 iRetVal = oNucleusWorkflow.WFProcess(ref sToken, ref process, ref oDsInput, ref sErrMsg);
                                 if (iRetVal == -1)
                                 {
@@ -762,7 +762,7 @@ namespace ZenteVik
 
                         sSql.Add(sSqlStatement);
 
-                        iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref ds, ref sDbError);
+                        iRetVal = oSchTools.GetData(sSql.ToArray(), ref ds, ref sDbError);
                         sSql = null;
                         if (ds != null && ds.Tables.Count != 0 && ds.Tables[0].Rows.Count != 0)
                         {
@@ -780,7 +780,7 @@ namespace ZenteVik
                                         "FROM   WBS_NOTIFICATION_CONTENTS \r\n" +
                                         "WHERE  MAIL_EVENT = 4 \r\n" +
                                         "AND WBS_ID = " + ds.Tables[0].Rows[Row]["WBS_ID"].ToString());
-                                iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
+                                iRetVal = oSchTools.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
                                 sSql = null;
 
                                 // Both tables must be present. Otherwise the row is not mailed and
@@ -798,17 +798,17 @@ namespace ZenteVik
                                     {
                                         // Default body with <<...>> placeholders. They are passed
                                         // through as text to SendMail_Nucleus.
-                                        sSqlMail = new List<string>();
-                                        sSqlMail.Add("The following task is forecasted to start on <<Forecasted  Start>>");
-                                        sSqlMail.Add("Task Name: <<Task Name>>");
-                                        sSqlMail.Add("Project ID: <<Project ID>>");
-                                        sSqlMail.Add("Project Description: <<Project Description>>");
-                                        sSqlMail.Add("Current Stage Name: <<Current Stage>>");
-                                        sSqlMail.Add("Current Stage Resources: <<Current Stage User>>");
-                                        sSqlMail.Add("Received on to current stage: <<Received On>>");
-                                        sSqlMail.Add("Forecasted start date: <<Forecasted  Start>>");
-                                        sSqlMail.Add("Forecasted finish date: <<Forecasted  Finish>>");
-                                        sMail_Body = AlignText(sSqlMail, ":");
+                                        sMailLines = new List<string>();
+                                        sMailLines.Add("The following task is forecasted to start on <<Forecasted  Start>>");
+                                        sMailLines.Add("Task Name: <<Task Name>>");
+                                        sMailLines.Add("Project ID: <<Project ID>>");
+                                        sMailLines.Add("Project Description: <<Project Description>>");
+                                        sMailLines.Add("Current Stage Name: <<Current Stage>>");
+                                        sMailLines.Add("Current Stage Resources: <<Current Stage User>>");
+                                        sMailLines.Add("Received on to current stage: <<Received On>>");
+                                        sMailLines.Add("Forecasted start date: <<Forecasted  Start>>");
+                                        sMailLines.Add("Forecasted finish date: <<Forecasted  Finish>>");
+                                        sMail_Body = AlignText(sMailLines, ":");
                                     }
                                     else
                                         sMail_Body = dsSenderDetails.Tables[1].Rows[0]["MAIL_MESSAGE"].ToString();
@@ -833,7 +833,7 @@ namespace ZenteVik
 
                                     sSql.Add(sSqlStatement);
 
-                                    iRetVal = oSqlConnection.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
+                                    iRetVal = oSchTools.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
 
                                     sSql = null;
                                 }
@@ -871,7 +871,7 @@ namespace ZenteVik
                         sSql = new List<string>();
                         sSql.Add(sSqlStatement);
 
-                        iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref ds, ref sDbError);
+                        iRetVal = oSchTools.GetData(sSql.ToArray(), ref ds, ref sDbError);
                         sSql = null;
 
                         if (ds != null && ds.Tables.Count != 0 && ds.Tables[0].Rows.Count != 0)
@@ -889,7 +889,7 @@ namespace ZenteVik
                                         "WHERE  MAIL_EVENT = 5 " +
                                         "AND WBS_ID = " + ds.Tables[0].Rows[Row]["WBS_ID"].ToString());
 
-                                iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
+                                iRetVal = oSchTools.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
                                 sSql = null;
                                 if (dsSenderDetails != null && dsSenderDetails.Tables.Count > 1)
                                 {
@@ -900,16 +900,16 @@ namespace ZenteVik
 
                                     if (dsSenderDetails.Tables[1].Rows.Count == 0 || dsSenderDetails.Tables[1].Rows[0]["MAIL_MESSAGE"].ToString().Length == 0)
                                     {
-                                        sSqlMail = new List<string>();
-                                        sSqlMail.Add("The following task is forecasted to finish on <<Forecasted  Finish>>");
-                                        sSqlMail.Add("Task Name: <<Task Name>>");
-                                        sSqlMail.Add("Project ID: <<Project ID>>");
-                                        sSqlMail.Add("Project Description: <<Project Description>>");
-                                        sSqlMail.Add("Current Stage Name: <<Current Stage>>");
-                                        sSqlMail.Add("Current Stage Resources: <<Current Stage User>>");
-                                        sSqlMail.Add("Received on to current stage: <<Received On>>");
-                                        sSqlMail.Add("Forecasted start date: <<Forecasted  Start>>");
-                                        sMail_Body = AlignText(sSqlMail, ":");
+                                        sMailLines = new List<string>();
+                                        sMailLines.Add("The following task is forecasted to finish on <<Forecasted  Finish>>");
+                                        sMailLines.Add("Task Name: <<Task Name>>");
+                                        sMailLines.Add("Project ID: <<Project ID>>");
+                                        sMailLines.Add("Project Description: <<Project Description>>");
+                                        sMailLines.Add("Current Stage Name: <<Current Stage>>");
+                                        sMailLines.Add("Current Stage Resources: <<Current Stage User>>");
+                                        sMailLines.Add("Received on to current stage: <<Received On>>");
+                                        sMailLines.Add("Forecasted start date: <<Forecasted  Start>>");
+                                        sMail_Body = AlignText(sMailLines, ":");
                                     }
                                     else
                                         sMail_Body = dsSenderDetails.Tables[1].Rows[0]["MAIL_MESSAGE"].ToString();
@@ -931,7 +931,7 @@ namespace ZenteVik
 
                                     sSql.Add(sSqlStatement);
 
-                                    iRetVal = oSqlConnection.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
+                                    iRetVal = oSchTools.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
 
                                     sSql = null;
                                 }
@@ -954,7 +954,7 @@ namespace ZenteVik
                         sSql = new List<string>();
                         sSql.Add(sSqlStatement);
 
-                        iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref ds, ref sDbError);
+                        iRetVal = oSchTools.GetData(sSql.ToArray(), ref ds, ref sDbError);
                         sSql = null;
                         if (ds != null && ds.Tables.Count != 0 && ds.Tables[0].Rows.Count != 0)
                         {
@@ -969,7 +969,7 @@ namespace ZenteVik
                                         "FROM   WBS_NOTIFICATION_CONTENTS \r\n" +
                                         "WHERE  MAIL_EVENT = 1 \r\n" +
                                         "AND WBS_ID = " + ds.Tables[0].Rows[Row]["WBS_ID"].ToString());
-                                iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
+                                iRetVal = oSchTools.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
                                 sSql = null;
 
                                 if (dsSenderDetails != null && dsSenderDetails.Tables.Count > 1)
@@ -981,17 +981,17 @@ namespace ZenteVik
 
                                     if (dsSenderDetails.Tables[1].Rows.Count == 0 || dsSenderDetails.Tables[1].Rows[0]["MAIL_MESSAGE"].ToString().Length == 0)
                                     {
-                                        sSqlMail = new List<string>();
-                                        sSqlMail.Add("The following task is started.");
-                                        sSqlMail.Add("Task Name: <<Task Name>>");
-                                        sSqlMail.Add("Project ID: <<Project ID>>");
-                                        sSqlMail.Add("Project Description: <<Project Description>>");
-                                        sSqlMail.Add("Scheduled By: <<Scheduled by>>");
+                                        sMailLines = new List<string>();
+                                        sMailLines.Add("The following task is started.");
+                                        sMailLines.Add("Task Name: <<Task Name>>");
+                                        sMailLines.Add("Project ID: <<Project ID>>");
+                                        sMailLines.Add("Project Description: <<Project Description>>");
+                                        sMailLines.Add("Scheduled By: <<Scheduled by>>");
                                         // Stamps the body with the time of this run.
                                         if (DateTime.TryParse((System.DateTime.Now).ToString(), out delTime))
-                                            sSqlMail.Add("Scheduled On: " + delTime.ToString("dd/MM/yyyy hh.mmtt"));
+                                            sMailLines.Add("Scheduled On: " + delTime.ToString("dd/MM/yyyy hh.mmtt"));
 
-                                        sMail_Body = AlignText(sSqlMail, ":");
+                                        sMail_Body = AlignText(sMailLines, ":");
                                     }
                                     else
                                         sMail_Body = dsSenderDetails.Tables[1].Rows[0]["MAIL_MESSAGE"].ToString();
@@ -1013,7 +1013,7 @@ namespace ZenteVik
 
                                     sSql.Add(sSqlStatement);
 
-                                    iRetVal = oSqlConnection.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
+                                    iRetVal = oSchTools.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
 
                                     sSql = null;
                                 }
@@ -1037,7 +1037,7 @@ namespace ZenteVik
                         sSql = new List<string>();
                         sSql.Add(sSqlStatement);
 
-                        iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref ds, ref sDbError);
+                        iRetVal = oSchTools.GetData(sSql.ToArray(), ref ds, ref sDbError);
                         sSql = null;
                         if (ds != null && ds.Tables.Count != 0 && ds.Tables[0].Rows.Count != 0)
                         {
@@ -1054,7 +1054,7 @@ namespace ZenteVik
                                         "WHERE  MAIL_EVENT = 2 " +
                                         "AND WBS_ID = " + ds.Tables[0].Rows[Row]["WBS_ID"].ToString());
 
-                                iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
+                                iRetVal = oSchTools.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
                                 sSql = null;
                                 if (dsSenderDetails != null && dsSenderDetails.Tables.Count > 1)
                                 {
@@ -1065,15 +1065,15 @@ namespace ZenteVik
 
                                     if (dsSenderDetails.Tables[1].Rows.Count == 0 || dsSenderDetails.Tables[1].Rows[0]["MAIL_MESSAGE"].ToString().Length == 0)
                                     {
-                                        sSqlMail = new List<string>();
-                                        sSqlMail.Add("The following task is completed.");
-                                        sSqlMail.Add("Task Name: <<Task Name>>");
-                                        sSqlMail.Add("Task Information: <<Task Information>>");
-                                        sSqlMail.Add("Project ID: <<Project ID>>");
-                                        sSqlMail.Add("Project Description: <<Project Description>>");
-                                        sSqlMail.Add("Completed By: <<Completed By>>");
-                                        sSqlMail.Add("Completed On: <<Completed On>>");
-                                        sMail_Body = AlignText(sSqlMail, ":");
+                                        sMailLines = new List<string>();
+                                        sMailLines.Add("The following task is completed.");
+                                        sMailLines.Add("Task Name: <<Task Name>>");
+                                        sMailLines.Add("Task Information: <<Task Information>>");
+                                        sMailLines.Add("Project ID: <<Project ID>>");
+                                        sMailLines.Add("Project Description: <<Project Description>>");
+                                        sMailLines.Add("Completed By: <<Completed By>>");
+                                        sMailLines.Add("Completed On: <<Completed On>>");
+                                        sMail_Body = AlignText(sMailLines, ":");
                                     }
                                     else
                                         sMail_Body = dsSenderDetails.Tables[1].Rows[0]["MAIL_MESSAGE"].ToString();
@@ -1095,7 +1095,7 @@ namespace ZenteVik
 
                                     sSql.Add(sSqlStatement);
 
-                                    iRetVal = oSqlConnection.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
+                                    iRetVal = oSchTools.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
 
                                     sSql = null;
                                 }
@@ -1133,7 +1133,7 @@ namespace ZenteVik
                         sSql = new List<string>();
                         sSql.Add(sSqlStatement);
 
-                        iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref ds, ref sDbError);
+                        iRetVal = oSchTools.GetData(sSql.ToArray(), ref ds, ref sDbError);
                         sSql = null;
                         if (ds != null && ds.Tables.Count != 0 && ds.Tables[0].Rows.Count != 0)
                         {
@@ -1149,7 +1149,7 @@ namespace ZenteVik
                                         "WHERE  MAIL_EVENT = 6 \r\n" +
                                         "AND WBS_ID = " + ds.Tables[0].Rows[Row]["WBS_ID"].ToString());
 
-                                iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
+                                iRetVal = oSchTools.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
                                 sSql = null;
                                 if (dsSenderDetails != null && dsSenderDetails.Tables.Count > 1)
                                 {
@@ -1160,19 +1160,19 @@ namespace ZenteVik
 
                                     if (dsSenderDetails.Tables[1].Rows.Count == 0 || dsSenderDetails.Tables[1].Rows[0]["MAIL_MESSAGE"].ToString().Length == 0)
                                     {
-                                        sSqlMail = new List<string>();
-                                        sSqlMail.Add("The following task started on <<Actual Start>>");
-                                        sSqlMail.Add("Task Name:<<Task Name>>");
-                                        sSqlMail.Add("Project ID:<<Project ID>>");
-                                        sSqlMail.Add("Project Description:<<Project Description>>");
-                                        sSqlMail.Add("Current Stage Name:<<Current Stage>>");
-                                        sSqlMail.Add("Current Stage Resources:<<Current Stage User>>");
-                                        sSqlMail.Add("Received on to current stage:<<Received On>>");
-                                        sSqlMail.Add("Forecasted start date:<<Forecasted  Start>>");
-                                        sSqlMail.Add("Forecasted finish date:<<Forecasted  Finish>>");
-                                        sSqlMail.Add("Actual start date:<<Actual start>>");
-                                        sSqlMail.Add("Actual finish date:<<Actual Finish>>");
-                                        sMail_Body = AlignText(sSqlMail, ":");
+                                        sMailLines = new List<string>();
+                                        sMailLines.Add("The following task started on <<Actual Start>>");
+                                        sMailLines.Add("Task Name:<<Task Name>>");
+                                        sMailLines.Add("Project ID:<<Project ID>>");
+                                        sMailLines.Add("Project Description:<<Project Description>>");
+                                        sMailLines.Add("Current Stage Name:<<Current Stage>>");
+                                        sMailLines.Add("Current Stage Resources:<<Current Stage User>>");
+                                        sMailLines.Add("Received on to current stage:<<Received On>>");
+                                        sMailLines.Add("Forecasted start date:<<Forecasted  Start>>");
+                                        sMailLines.Add("Forecasted finish date:<<Forecasted  Finish>>");
+                                        sMailLines.Add("Actual start date:<<Actual start>>");
+                                        sMailLines.Add("Actual finish date:<<Actual Finish>>");
+                                        sMail_Body = AlignText(sMailLines, ":");
                                     }
                                     else
                                         sMail_Body = dsSenderDetails.Tables[1].Rows[0]["MAIL_MESSAGE"].ToString();
@@ -1194,7 +1194,7 @@ namespace ZenteVik
 
                                     sSql.Add(sSqlStatement);
 
-                                    iRetVal = oSqlConnection.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
+                                    iRetVal = oSchTools.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
 
                                     sSql = null;
                                 }
@@ -1231,7 +1231,7 @@ namespace ZenteVik
                         sSql = new List<string>();
                         sSql.Add(sSqlStatement);
 
-                        iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref ds, ref sDbError);
+                        iRetVal = oSchTools.GetData(sSql.ToArray(), ref ds, ref sDbError);
                         sSql = null;
                         if (ds != null && ds.Tables.Count != 0 && ds.Tables[0].Rows.Count != 0)
                         {
@@ -1247,7 +1247,7 @@ namespace ZenteVik
                                         "WHERE  MAIL_EVENT = 7 \r\n" +
                                         "AND WBS_ID = " + ds.Tables[0].Rows[Row]["WBS_ID"].ToString());
 
-                                iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
+                                iRetVal = oSchTools.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
                                 sSql = null;
                                 if (dsSenderDetails != null && dsSenderDetails.Tables.Count > 1)
                                 {
@@ -1258,19 +1258,19 @@ namespace ZenteVik
 
                                     if (dsSenderDetails.Tables[1].Rows.Count == 0 || dsSenderDetails.Tables[1].Rows[0]["MAIL_MESSAGE"].ToString().Length == 0)
                                     {
-                                        sSqlMail = new List<string>();
-                                        sSqlMail.Add("The following task completed on <<Actual Finish>>");
-                                        sSqlMail.Add("Task Name: <<Task Name>>");
-                                        sSqlMail.Add("Project ID: <<Project ID>>");
-                                        sSqlMail.Add("Project Description: <<Project Description>>");
-                                        sSqlMail.Add("Received on to current stage: <<Received On>>");
-                                        sSqlMail.Add("Forecasted start date: <<Forecasted  Start>>");
-                                        sSqlMail.Add("Forecasted finish date: <<Forecasted  Finish>>");
-                                        sSqlMail.Add("Actual start date: <<Actual start>>");
-                                        sSqlMail.Add("Actual finish date: <<Actual Finish>>");
-                                        sSqlMail.Add("Completed By: <<Completed By>>");
-                                        sSqlMail.Add("Completed On: <<Completed On>>");
-                                        sMail_Body = AlignText(sSqlMail, ":");
+                                        sMailLines = new List<string>();
+                                        sMailLines.Add("The following task completed on <<Actual Finish>>");
+                                        sMailLines.Add("Task Name: <<Task Name>>");
+                                        sMailLines.Add("Project ID: <<Project ID>>");
+                                        sMailLines.Add("Project Description: <<Project Description>>");
+                                        sMailLines.Add("Received on to current stage: <<Received On>>");
+                                        sMailLines.Add("Forecasted start date: <<Forecasted  Start>>");
+                                        sMailLines.Add("Forecasted finish date: <<Forecasted  Finish>>");
+                                        sMailLines.Add("Actual start date: <<Actual start>>");
+                                        sMailLines.Add("Actual finish date: <<Actual Finish>>");
+                                        sMailLines.Add("Completed By: <<Completed By>>");
+                                        sMailLines.Add("Completed On: <<Completed On>>");
+                                        sMail_Body = AlignText(sMailLines, ":");
                                     }
                                     else
                                         sMail_Body = dsSenderDetails.Tables[1].Rows[0]["MAIL_MESSAGE"].ToString();
@@ -1292,7 +1292,7 @@ namespace ZenteVik
 
                                     sSql.Add(sSqlStatement);
 
-                                    iRetVal = oSqlConnection.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
+                                    iRetVal = oSchTools.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
 
                                     sSql = null;
                                 }
@@ -1315,7 +1315,7 @@ namespace ZenteVik
 
                         sSql.Add(sSqlStatement);
 
-                        iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref ds, ref sDbError);
+                        iRetVal = oSchTools.GetData(sSql.ToArray(), ref ds, ref sDbError);
                         sSql = null;
                         if (ds != null && ds.Tables.Count != 0 && ds.Tables[0].Rows.Count != 0)
                         {
@@ -1332,7 +1332,7 @@ namespace ZenteVik
                                         "WHERE  MAIL_EVENT = 3 " +
                                         "AND WBS_ID = " + ds.Tables[0].Rows[Row]["WBS_ID"].ToString());
 
-                                iRetVal = oSqlConnection.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
+                                iRetVal = oSchTools.GetData(sSql.ToArray(), ref dsSenderDetails, ref sDbError);
                                 sSql = null;
                                 if (dsSenderDetails != null && dsSenderDetails.Tables.Count > 1)
                                 {
@@ -1343,16 +1343,16 @@ namespace ZenteVik
 
                                     if (dsSenderDetails.Tables[1].Rows.Count == 0 || dsSenderDetails.Tables[1].Rows[0]["MAIL_MESSAGE"].ToString().Length == 0)
                                     {
-                                        sSqlMail = new List<string>();
-                                        sSqlMail.Add("The following task is delayed.");
-                                        sSqlMail.Add("Task Name: <<Task Name>>");
-                                        sSqlMail.Add("Project ID: <<Project ID>>");
-                                        sSqlMail.Add("Project Description: <<Project Description>>");
-                                        sSqlMail.Add("Current Stage Name: <<Current Stage>>");
-                                        sSqlMail.Add("Current Stage Resources: <<Current Stage User>>");
-                                        sSqlMail.Add("Received on to current stage: <<Received On>>");
-                                        sSqlMail.Add("Forecasted finish date: <<Forecasted  Finish>>");
-                                        sMail_Body = AlignText(sSqlMail, ":");
+                                        sMailLines = new List<string>();
+                                        sMailLines.Add("The following task is delayed.");
+                                        sMailLines.Add("Task Name: <<Task Name>>");
+                                        sMailLines.Add("Project ID: <<Project ID>>");
+                                        sMailLines.Add("Project Description: <<Project Description>>");
+                                        sMailLines.Add("Current Stage Name: <<Current Stage>>");
+                                        sMailLines.Add("Current Stage Resources: <<Current Stage User>>");
+                                        sMailLines.Add("Received on to current stage: <<Received On>>");
+                                        sMailLines.Add("Forecasted finish date: <<Forecasted  Finish>>");
+                                        sMail_Body = AlignText(sMailLines, ":");
                                     }
                                     else
                                         sMail_Body = dsSenderDetails.Tables[1].Rows[0]["MAIL_MESSAGE"].ToString();
@@ -1374,7 +1374,7 @@ namespace ZenteVik
 
                                     sSql.Add(sSqlStatement);
 
-                                    iRetVal = oSqlConnection.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
+                                    iRetVal = oSchTools.ExecuteSQL(sSql.ToArray(), ref iModified, ref sDbError);
 
                                     sSql = null;
                                 }
@@ -1392,7 +1392,7 @@ namespace ZenteVik
             {
                 // Exceptions are appended to a text log in the application's start-up folder and
                 // then added to sError for the caller.
-                File.AppendAllText(Path.Combine(Application.StartupPath, "Sendworkflowescalationslog.txt"), " Nucleus gateway : Escalation Exception :  " + e.Message.ToString() + Environment.NewLine);
+                File.AppendAllText(Path.Combine(Application.StartupPath, "Sendworkflowescalationslog.txt"), " Nucleus gateway : Escalation Exception :  " + e.Message + Environment.NewLine);
 
                 sError.Add(e.Message);
             }

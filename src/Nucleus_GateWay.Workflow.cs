@@ -12,18 +12,18 @@ namespace ZenteVik
 		/// </summary>
 		public int WorkflowAutoSend(ref string[] rsError)
 		{
-			SchedulerTools oTools = new SchedulerTools();
+			SchedulerTools oSchTools = new SchedulerTools();
 
 			DataSet oInput = null;
 			DataRow oRow = null;
 			string[] sQuery = new string[1];
 			string[] sUpdQuery = new string[1];
 			int[] iEffRows = new int[1];
-			DataSet rsTasksSuitableToExec = null;
+			DataSet oDsTasks = null;
 			string sError = string.Empty;
 			string[] sErrText = new string[1];
 			int iRes = -1;
-			int iResWF = -1;
+			int iWFProcess = -1;
 			int i = 0;
 
 			try
@@ -37,12 +37,12 @@ namespace ZenteVik
             AND ISNULL(AUTO_ROUTE,0) = 1  AND WRRH.PLAN_DATE IS NOT NULL AND WRRH.AUTO_CLOSE_ATTEMPT = 0
             AND ISNULL(WRRH.PLAN_DATE, GETDATE()) < CONVERT(DATE, GETDATE())";
 
-				rsTasksSuitableToExec = new DataSet();
-				if (oTools.GetData(sQuery, ref rsTasksSuitableToExec, ref sError) != 1) rsError = new[] { sError };
-				if (rsTasksSuitableToExec != null && rsTasksSuitableToExec.Tables.Count > 0 && rsTasksSuitableToExec.Tables[0].Rows.Count > 0)
+				oDsTasks = new DataSet();
+				if (oSchTools.GetData(sQuery, ref oDsTasks, ref sError) != 1) rsError = new[] { sError };
+				if (oDsTasks != null && oDsTasks.Tables.Count > 0 && oDsTasks.Tables[0].Rows.Count > 0)
 				{
 					// tasks list group by initator user
-					var initiatorsSentGroup = rsTasksSuitableToExec.Tables[0].AsEnumerable().Select(r => r["SENT_BY"]).Distinct().ToArray();
+					var initiatorsSentGroup = oDsTasks.Tables[0].AsEnumerable().Select(r => r["SENT_BY"]).Distinct().ToArray();
 					// There is one error slot per initiator, indexed by i, so a slot stays null
 					// when that initiator's batch succeeds.
 					rsError = new string[initiatorsSentGroup.Length];
@@ -50,11 +50,11 @@ namespace ZenteVik
 					{
 						// Narrows the view to this initiator's rows; ToTable below then copies
 						// only those rows.
-						rsTasksSuitableToExec.Tables[0].DefaultView.RowFilter = "SENT_BY = '" + initiator + "'";
+						oDsTasks.Tables[0].DefaultView.RowFilter = "SENT_BY = '" + initiator + "'";
 						oInput = new DataSet();
 						// A new schema is fetched for every initiator so that each batch starts
 						// with an empty INPUT_MAIN table.
-						iRes = oNucleusWorkflow.GetSchema(ref sToken, 20, ref oInput, ref sErrText);
+						iRes = oNucleusWorkflow.GetSchema(ref sToken, (int)Enumerators.Workflow_Operations.AutoSend, ref oInput, ref sErrText);
 
 						// A schema failure returns at once, so the initiators after this one are
 						// not processed.
@@ -63,22 +63,22 @@ namespace ZenteVik
 							rsError[i] = sErrText[(sErrText.Length - 1)];
 							return iRes;
 						}
-						for (int k = 0; k < rsTasksSuitableToExec.Tables[0].DefaultView.ToTable().Rows.Count; k++)
+						for (int k = 0; k < oDsTasks.Tables[0].DefaultView.ToTable().Rows.Count; k++)
 						{
 							oRow = oInput.Tables["INPUT_MAIN"].NewRow();
 							// PROCESS_ID restarts at 1 for each batch; three tasks are numbered 1,
 							// 2 and 3.
 							oRow["PROCESS_ID"] = k + 1;
-							oRow["RUN_ID"] = rsTasksSuitableToExec.Tables[0].DefaultView.ToTable().Rows[k]["RUN_ID"];
-							oRow["ROUTING_ID"] = rsTasksSuitableToExec.Tables[0].DefaultView.ToTable().Rows[k]["ROUTING_ID"];
+							oRow["RUN_ID"] = oDsTasks.Tables[0].DefaultView.ToTable().Rows[k]["RUN_ID"];
+							oRow["ROUTING_ID"] = oDsTasks.Tables[0].DefaultView.ToTable().Rows[k]["ROUTING_ID"];
 							oInput.Tables["INPUT_MAIN"].Rows.Add(oRow);
 						}
 
 						oInput.AcceptChanges();
 
-						iResWF = 20;
+						iWFProcess = (int)Enumerators.Workflow_Operations.AutoSend;
 						sErrText = new string[1];
-						iRes = oNucleusWorkflow.WFProcess(ref sToken, ref iResWF, ref oInput, ref sErrText);
+						iRes = oNucleusWorkflow.WFProcess(ref sToken, ref iWFProcess, ref oInput, ref sErrText);
 						// A processing failure is recorded, but the loop goes on to the next
 						// initiator.
 						if (iRes != 1 && sErrText != null && sErrText.Length > 0) { rsError[i] = (sErrText[(sErrText.Length - 1)]); }
@@ -88,8 +88,8 @@ namespace ZenteVik
 
 					}
 					// Every task that was sent is marked as attempted, so it is not sent again.
-					sUpdQuery[0] = "UPDATE WF_RUN_ROUTING_HISTORY SET AUTO_CLOSE_ATTEMPT = 1 WHERE ROUTING_ID IN (" + string.Join(",", rsTasksSuitableToExec.Tables[0].AsEnumerable().Select(r => Convert.ToInt32(r["ROUTING_ID"]))) + ")";
-					oTools.ExecuteSQL(sUpdQuery, ref iEffRows, ref sError);
+					sUpdQuery[0] = "UPDATE WF_RUN_ROUTING_HISTORY SET AUTO_CLOSE_ATTEMPT = 1 WHERE ROUTING_ID IN (" + string.Join(",", oDsTasks.Tables[0].AsEnumerable().Select(r => Convert.ToInt32(r["ROUTING_ID"]))) + ")";
+					oSchTools.ExecuteSQL(sUpdQuery, ref iEffRows, ref sError);
 				}
 
 			}
@@ -100,8 +100,8 @@ namespace ZenteVik
 			}
 			finally
 			{
-				rsTasksSuitableToExec = null;
-				oTools = null;
+				oDsTasks = null;
+				oSchTools = null;
 				sError = null;
 			}
 
@@ -120,7 +120,7 @@ namespace ZenteVik
 			try
 			{
 				iRes = oNucleusWorkflow.WFAlertBeforePlanFinish(ref sToken, true, ref sErrText);
-				if (iRes != 1 && sErrText != null && sErrText.Length > 0) { rsError = sErrText[(sErrText.Length - 1)]; };
+				if (iRes != 1 && sErrText != null && sErrText.Length > 0) { rsError = sErrText[(sErrText.Length - 1)]; }
 			}
 			catch (Exception ex)
 			{
@@ -142,7 +142,7 @@ namespace ZenteVik
 			try
 			{
 				iRes = oNucleusWorkflow.WFAlertAfterPlanFinish(ref sToken, true, ref sErrText);
-				if (iRes != 1 && sErrText != null && sErrText.Length > 0) { rsError = sErrText[(sErrText.Length - 1)]; };
+				if (iRes != 1 && sErrText != null && sErrText.Length > 0) { rsError = sErrText[(sErrText.Length - 1)]; }
 			}
 			catch (Exception ex)
 			{
