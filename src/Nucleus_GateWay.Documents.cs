@@ -98,8 +98,8 @@ namespace ZenteVik
                 DataRow oDrInput = oDs.Tables["INPUT_MAIN"].NewRow();
                 oDrInput["PROCESS_ID"] = 1;
                 oDrInput["MAIL_ID"] = -1;
-                oDrInput["EXT_MAIL_TYPE"] = 2;
-                oDrInput["SEND_RECEIVE"] = 0;
+                oDrInput["EXT_MAIL_TYPE"] = (int)Enumerators.ExternalMailType.AllExternalMails;
+                oDrInput["SEND_RECEIVE"] = (int)Enumerators.MailSend_Receive.Send;
                 oDs.Tables["INPUT_MAIN"].Rows.Add(oDrInput);
 
                 iRetVal = oNucleusMail.MailOperations(ref sToken, ref iOperationTypeCode, ref oDs, ref sValues);
@@ -751,7 +751,7 @@ namespace ZenteVik
             int iRetVal = -1;
             string[] sRetArg = new string[1];
             string sName = string.Empty;
-            string sDefaultWindows = string.Empty;
+            string sTempFolder = string.Empty;
             string sTargetFilePath = string.Empty;
 
             try
@@ -771,8 +771,8 @@ namespace ZenteVik
                 // Same naming scheme as the other overload; the time uses a 12-hour clock with no
                 // AM/PM, so the name relies on the random part to stay unique.
                 sName = DateTime.Now.ToString("yy_MMM_dd_hhmmss_") + System.IO.Path.GetRandomFileName() + ".txt";
-                sDefaultWindows = System.Environment.GetEnvironmentVariable("TEMP");
-                sTargetFilePath = sDefaultWindows + "\\" + sName;
+                sTempFolder = System.Environment.GetEnvironmentVariable("TEMP");
+                sTargetFilePath = sTempFolder + "\\" + sName;
 
                 SchedulerTools schedulerTools = new SchedulerTools();
                 // A non-positive area key skips IsGenoSecure and always uploads unencrypted.
@@ -822,9 +822,9 @@ namespace ZenteVik
         {
             string sName = string.Empty;
             DataSet ods = new DataSet();
-            string sDefaultWindows = string.Empty;
+            string sTempFolder = string.Empty;
             string sTargetFilePath = string.Empty;
-            string sTempFilePath = string.Empty;
+            string sServerURL = string.Empty;
             string sTempDir = string.Empty;
             string sServerFilePath = string.Empty;
             string[] sErr = null;
@@ -859,8 +859,8 @@ namespace ZenteVik
                 // The timestamp plus a random name keeps concurrent uploads apart in the shared
                 // TEMP folder; the .txt extension is always used whatever the source type.
                 sName = DateTime.Now.ToString("yy_MMM_dd_hhmmss_") + System.IO.Path.GetRandomFileName() + ".txt";
-                sDefaultWindows = System.Environment.GetEnvironmentVariable("TEMP");
-                sTargetFilePath = sDefaultWindows + "\\" + sName;
+                sTempFolder = System.Environment.GetEnvironmentVariable("TEMP");
+                sTargetFilePath = sTempFolder + "\\" + sName;
 
 
                 // Encryption is decided by the area settings; a missing table, no rows, an empty
@@ -903,11 +903,11 @@ namespace ZenteVik
                 }
 
                 //Get the server URL of the DOC_GENO from xml
-                sTempFilePath = ods.Tables[3].Rows[0]["SERVER_URL"].ToString();
+                sServerURL = ods.Tables[3].Rows[0]["SERVER_URL"].ToString();
                 oNucleusFileManager.Credentials = oTools.oCredentials;
                 // The document server URL points at the main service endpoint; swapping the page
                 // name, ignoring case, targets the file manager service on the same host.
-                oNucleusFileManager.Url = Regex.Replace(sTempFilePath.ToString(), "WrenchENTService.asmx", "FileManager.asmx", RegexOptions.IgnoreCase);
+                oNucleusFileManager.Url = Regex.Replace(sServerURL, "WrenchENTService.asmx", "FileManager.asmx", RegexOptions.IgnoreCase);
 
                 try
                 {
@@ -925,9 +925,9 @@ namespace ZenteVik
                     // the upload fails.
                     if (ods.Tables[3].Columns.Contains("EXT_SERVER_URL") && ods.Tables[3].Rows[0]["EXT_SERVER_URL"].ToString().Length > 0)
                     {
-                        sTempFilePath = ods.Tables[3].Rows[0]["EXT_SERVER_URL"].ToString();
+                        sServerURL = ods.Tables[3].Rows[0]["EXT_SERVER_URL"].ToString();
                         oNucleusFileManager.Credentials = oTools.oCredentials;
-                        oNucleusFileManager.Url = Regex.Replace(sTempFilePath.ToString(), "WrenchENTService.asmx", "FileManager.asmx", RegexOptions.IgnoreCase);
+                        oNucleusFileManager.Url = Regex.Replace(sServerURL, "WrenchENTService.asmx", "FileManager.asmx", RegexOptions.IgnoreCase);
                         if (sToken.Length == 0)
                         {
                             sToken = GenerateToken(oTools.ServerID.ToString(), "-1", "ADMIN", GetMachineIp());
@@ -948,13 +948,13 @@ namespace ZenteVik
                 // code passed on, and any other value is rejected.
                 if (iFileTransport == 1)
                 {
-                    if (!(UploadFile_InChunks(sTargetFilePath, sServerFilePath, sTempFilePath, iChunkSize, ref rsErr) > 0))
+                    if (!(UploadFile_InChunks(sTargetFilePath, sServerFilePath, sServerURL, iChunkSize, ref rsErr) > 0))
                     {//try once again if the error is XML format issue
                         // Only this specific message gets a single retry; any other chunked-upload
                         // failure returns -1.
                         if (rsErr.Contains("Response is not well-formed XML"))
                         {
-                            if (!(UploadFile_InChunks(sTargetFilePath, sServerFilePath, sTempFilePath, iChunkSize, ref rsErr) > 0))
+                            if (!(UploadFile_InChunks(sTargetFilePath, sServerFilePath, sServerURL, iChunkSize, ref rsErr) > 0))
                             {
                                 return -1;
                             }
@@ -964,7 +964,7 @@ namespace ZenteVik
                 }
                 else if (iFileTransport == 2 || iFileTransport == 3)
                 {
-                    if (!(UploadFile_Webrequest(sTargetFilePath, sTempFilePath, iFileTransport, iChunkSize, ref rsErr) > 0))
+                    if (!(UploadFile_Webrequest(sTargetFilePath, sServerURL, iFileTransport, iChunkSize, ref rsErr) > 0))
                     {
                         return -1;
                     }
@@ -975,7 +975,7 @@ namespace ZenteVik
                     return -1;
                 }
                 //'Get File URL to be used by client for sending file to user
-                sFileURL = System.IO.Path.Combine(sTempFilePath.Substring(0, sTempFilePath.Length - System.IO.Path.GetFileName(sTempFilePath).Length), "TEMP/" + sName);
+                sFileURL = System.IO.Path.Combine(sServerURL.Substring(0, sServerURL.Length - System.IO.Path.GetFileName(sServerURL).Length), "TEMP/" + sName);
             }
             catch (Exception )
             {

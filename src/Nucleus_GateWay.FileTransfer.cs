@@ -73,7 +73,7 @@ namespace ZenteVik
 
                 // The file service sits next to the main service, so only the .asmx file name in
                 // the URL is swapped. The match ignores case.
-                oNucleusFileManager.Url = Regex.Replace(sServerURL.ToString(), "WrenchENTService.asmx", "FileManager.asmx", RegexOptions.IgnoreCase);
+                oNucleusFileManager.Url = Regex.Replace(sServerURL, "WrenchENTService.asmx", "FileManager.asmx", RegexOptions.IgnoreCase);
 
                 using (fs = File.OpenRead(sLocalPath))
                     {
@@ -165,7 +165,7 @@ namespace ZenteVik
 
                 // Exceptions whose message mentions "Arithmetic" get their own message M_6241. All
                 // others get M_7361 followed by the exception text.
-                if (Ex.Message.ToString().Contains("Arithmetic"))
+                if (Ex.Message.Contains("Arithmetic"))
                     {
                     rsErr = WMsg.MsgManager.GetMessage("M_6241");
                     }
@@ -245,11 +245,11 @@ namespace ZenteVik
                     strBaseURL = sServerURL.Substring(0, sServerURL.Length - Path.GetFileName(sServerURL).Length);
                     strBaseURL += "Upload.aspx";
 
-                    UploadFile obj = new UploadFile();
-                    obj.Credentials = oTools.oCredentials;
-                    obj.UploadFile(strBaseURL, sLocalPath);
+                    UploadFile oUpload = new UploadFile();
+                    oUpload.Credentials = oTools.oCredentials;
+                    oUpload.UploadFile(strBaseURL, sLocalPath);
 
-                    obj = null;
+                    oUpload = null;
                     }
                 else if (iTransportMode == 2)
                     {
@@ -323,7 +323,7 @@ namespace ZenteVik
 
                 oNucleusFileManager.Credentials = oTools.oCredentials;
 
-                oNucleusFileManager.Url = Regex.Replace(sServerURL.ToString(), "WrenchENTService.asmx", "FileManager.asmx", RegexOptions.IgnoreCase);
+                oNucleusFileManager.Url = Regex.Replace(sServerURL, "WrenchENTService.asmx", "FileManager.asmx", RegexOptions.IgnoreCase);
 
                 // The server reports its temp folder path. The local file name is appended to find
                 // the uploaded copy. A token is made first when this instance has none.
@@ -360,7 +360,7 @@ namespace ZenteVik
                 {
                 // A connection forcibly closed by the server maps to M_6241. This is matched on
                 // the exact framework message text.
-                if (objEx.Message.ToString().Contains("Unable to write data to the transport connection: An existing connection was forcibly closed by the remote host."))
+                if (objEx.Message.Contains("Unable to write data to the transport connection: An existing connection was forcibly closed by the remote host."))
                     {
                     rsErr = WMsg.MsgManager.GetMessage("M_6241");
                     }
@@ -459,8 +459,8 @@ namespace ZenteVik
             string[] sArrSql;
             string sAlternativeColumn = string.Empty;
             List<string> oArraySql = new List<string>();
-            ZenteVik.SchedulerTools obj = new ZenteVik.SchedulerTools();
-            oTools = obj.oTools;
+            ZenteVik.SchedulerTools oSchTools = new ZenteVik.SchedulerTools();
+            oTools = oSchTools.oTools;
             #endregion
 
             try
@@ -576,7 +576,7 @@ namespace ZenteVik
         /// </summary>
         int IsGenoSecure(int iGenoKey)
             {
-            SchedulerTools obj = new SchedulerTools();
+            SchedulerTools oSchTools = new SchedulerTools();
             int iIsEncrypted = 0;
             try
                 {
@@ -584,7 +584,7 @@ namespace ZenteVik
                 string[] sSql = new string[1];
                 DataSet ds = new DataSet();
                 sSql[0] = "*, SELECT DOC_ENCRYPTION FROM DP_LEVEL_DOC WHERE GENO_KEY = '" + iGenoKey.ToString() + "'";
-                if (obj.GetData(sSql, ref ds, ref sErrMsg) < 1)
+                if (oSchTools.GetData(sSql, ref ds, ref sErrMsg) < 1)
                     throw (new Exception(sErrMsg));
                 iIsEncrypted = Convert.ToInt32(ds.Tables[0].Rows[0]["DOC_ENCRYPTION"].ToString());
                 return iIsEncrypted;
@@ -595,7 +595,7 @@ namespace ZenteVik
                 }
             finally
                 {
-                obj = null;
+                oSchTools = null;
                 }
 
             }
@@ -608,11 +608,11 @@ namespace ZenteVik
             {
             string[] sSql = new string[1];
             Int32[] iArr = new Int32[1];
-            SchedulerTools obj;
+            SchedulerTools oSchTools;
             Enumerators.NucleusEnumerators.ReturnCode_Nucleus iReturn = Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Success;
             try
                 {
-                obj = new SchedulerTools();
+                oSchTools = new SchedulerTools();
 
                 if (iObjectID > 0)
                     {
@@ -623,18 +623,18 @@ namespace ZenteVik
                         sRepliedBy = "NULL";
                     else if (sRepliedBy.Length > 0)
                         {
-                        sRepliedBy = "'" + obj.CompileSQL(sRepliedBy) + "'";
+                        sRepliedBy = "'" + oSchTools.CompileSQL(sRepliedBy) + "'";
                         }
 
                     if (sSubject.Length == 0)
                         sSubject = "NULL";
                     else if (sSubject.Length > 0)
                         {
-                        sSubject = "'" + obj.CompileSQL(sSubject) + "'";
+                        sSubject = "'" + oSchTools.CompileSQL(sSubject) + "'";
                         }
 
                     sSql[0] = "INSERT INTO DOC_CORRESPONDENCE_DET(CORR_ID,PARENT_CORR_ID,GROUP_CORR_ID,GROUP_CAPTION,OBJECT_TYPE,OBJECT_ID,REPLIED_BY) VALUES(" + iCorrespondenceId.ToString() + "," + iParentCorrId.ToString() + "," + iGroupCorrId.ToString() + "," + sSubject + "," + iObjectType.ToString() + "," + iObjectID.ToString() + "," + sRepliedBy + ")";
-                    if (obj.ExecuteSQL(sSql, ref iArr, ref rsErr) != 1)
+                    if (oSchTools.ExecuteSQL(sSql, ref iArr, ref rsErr) != 1)
                         {
                         iReturn = Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Failure;
                         }
@@ -643,7 +643,7 @@ namespace ZenteVik
                 }
             catch (Exception Ex)
                 {
-                rsErr = Ex.Message.ToString();
+                rsErr = Ex.Message;
                 iReturn = Enumerators.NucleusEnumerators.ReturnCode_Nucleus.Failure;
                 }
 
@@ -673,7 +673,7 @@ namespace ZenteVik
                                 {
                                 iIndex = sErr[i].IndexOf(">");
                                 // Step past the ">" itself.
-                                iIndex = ++iIndex;
+                                iIndex++;
                                 sErrorList = sErrorList + "\n" + sErr[i].Substring(iIndex, sErr[i].Length - iIndex);
                                 }
                             else
@@ -702,7 +702,7 @@ namespace ZenteVik
             string sErrMsg = string.Empty;
             DataSet dsForFileRepl = new DataSet();
             DataSet ds = new DataSet();
-            SchedulerTools obj = new SchedulerTools();
+            SchedulerTools oSchTools = new SchedulerTools();
             int iNativeServerID = -1;
             try
                 {
@@ -718,7 +718,7 @@ namespace ZenteVik
                     return iReturn;
                     }
 
-                iNativeServerID = obj.GetNativeServerID();
+                iNativeServerID = oSchTools.GetNativeServerID();
                 // Selects replicas with no vault path yet and status 0 or 1. Both servers must be
                 // enabled and allow replication. The target is this server, or a type 2 server
                 // whose parent is this server. DISTINCT avoids sending the same file and target
@@ -735,7 +735,7 @@ namespace ZenteVik
                             SERVER_MST_TARGET.ALLOW_REPLICATION = 1 AND SERVER_MST_ORIGINAL.ALLOW_REPLICATION = 1
                             AND (SERVER_MST_TARGET.SERVER_ID = " + iNativeServerID.ToString() + " OR (SERVER_MST_TARGET.PARENT_SERVER_ID = " + iNativeServerID.ToString() + " AND SERVER_MST_TARGET.SERVER_TYPE = 2))";
 
-                if (obj.GetData(sSql, ref dsForFileRepl, ref sErrMsg) < 1)
+                if (oSchTools.GetData(sSql, ref dsForFileRepl, ref sErrMsg) < 1)
                     {
                     sError = sErrMsg;
                     iReturn = -1;
@@ -772,7 +772,7 @@ namespace ZenteVik
                 dsForFileRepl = null;
                 ds = null;
                 sErr = null;
-                obj = null;
+                oSchTools = null;
                 }
             return iReturn;
             }

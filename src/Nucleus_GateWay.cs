@@ -256,7 +256,7 @@ namespace ZenteVik
             string strAddMessage = string.Empty;
 
             int iCC = 0;
-            int iObj = -1, iRetVal = -1, sMailOp = 0;
+            int iObj = -1, iRetVal = -1, iMailOp = 0;
             int iWfTeamId = 0;
             int iWfStageId = -1;
             int iExt = -1;
@@ -291,7 +291,7 @@ namespace ZenteVik
 
                 // The schema tables INPUT_MAIN, the recipient tables and INPUT_MAIL_ATTACHMENT
                 // come from here. Any result other than 1 returns false without adding an error.
-                if (oNucleusMail.GetSchema(ref sToken, ref sMailOp, ref oDsSchema, ref sMsg) != 1)
+                if (oNucleusMail.GetSchema(ref sToken, ref iMailOp, ref oDsSchema, ref sMsg) != 1)
                     return bRetVal;
                 iObj = (int)eObjectType;
 
@@ -525,7 +525,7 @@ namespace ZenteVik
 
                 if (eMailList == Enumerators.ExternalMailList.Workflow_AlertGuided || eMailList == Enumerators.ExternalMailList.Workflow_AlertUnguided)
                 {
-                    sSubject = ("Workflow Alert");
+                    sSubject = "Workflow Alert";
                     sContent = "This is an automated mail set for " + eObjectType.ToString() + "\n";
                 }
 
@@ -550,7 +550,7 @@ namespace ZenteVik
                         {
                             DataRow dr = oDsMailDetails.Tables[0].NewRow();
                             dr["LOGIN_NAME"] = row["LOGIN_NAME"];
-                            dr["CC"] = (int)1;
+                            dr["CC"] = 1;
                             oDsMailDetails.Tables[0].Rows.Add(dr);
                         }
                     }
@@ -570,7 +570,7 @@ namespace ZenteVik
                     drTemp["OBJECT_TYPE"] = iObj;
                     drTemp["PRIORITY"] = iPriority;
                     drTemp["OPERATION_ID"] = (int)eMailList;
-                    drTemp["EXT_MAIL_TYPE"] = 1;
+                    drTemp["EXT_MAIL_TYPE"] = (int)Enumerators.ExternalMailType.ImmediateExternalMails;
                     oDsSchema.Tables["INPUT_MAIN"].Rows.Add(drTemp);
 
                     // PROCESS_ID 2 is a second mail body for CC recipients, with a fixed subject.
@@ -585,7 +585,7 @@ namespace ZenteVik
                         drTemp["OBJECT_TYPE"] = iObj;
                         drTemp["PRIORITY"] = iPriority;
                         drTemp["OPERATION_ID"] = (int)eMailList;
-                        drTemp["EXT_MAIL_TYPE"] = 1;
+                        drTemp["EXT_MAIL_TYPE"] = (int)Enumerators.ExternalMailType.ImmediateExternalMails;
                         oDsSchema.Tables["INPUT_MAIN"].Rows.Add(drTemp);
                     }
 
@@ -637,7 +637,7 @@ namespace ZenteVik
                         for (int iAttach = 0; iAttach < oDsAttachments.Tables[0].Rows.Count; iAttach++)
                         {
                             drTemp = oDsSchema.Tables["INPUT_MAIL_ATTACHMENT"].NewRow();
-                            drTemp["PROCESS_ID"] = (int)1;
+                            drTemp["PROCESS_ID"] = 1;
                             // The ?? never applies, because ToString() does not return null. A
                             // DBNull IDOC_ID gives an empty string, and int.Parse throws on it.
                             drTemp["IDOC_ID"] = int.Parse(oDsAttachments.Tables[0].Rows[iAttach]["IDOC_ID"].ToString() ?? "0");
@@ -676,9 +676,9 @@ namespace ZenteVik
 
                 oDsSchema.AcceptChanges();
 
-                // sMailOp is reset to 0 before MailOperations, because GetSchema earlier received
+                // iMailOp is reset to 0 before MailOperations, because GetSchema earlier received
                 // it by ref.
-                sMailOp = 0;
+                iMailOp = 0;
                 string[] sIntDupRows = { "PROCESS_ID", "LOGIN_NAME", "MAIL_MODE", "SL_NO" };
                 // ToTable(true, ...) keeps only distinct rows across these columns. A recipient
                 // listed twice with the same process and mode ends up as one row, and columns not
@@ -698,7 +698,7 @@ namespace ZenteVik
 
                 oDsSchema.AcceptChanges();
 
-                if (oNucleusMail.MailOperations(ref sToken, ref sMailOp, ref oDsSchema, ref sMsg) != 1)
+                if (oNucleusMail.MailOperations(ref sToken, ref iMailOp, ref oDsSchema, ref sMsg) != 1)
                 {
                     return bRetVal;
                 }
