@@ -35,30 +35,29 @@ namespace ZenteVik
         /// </summary>
         public TResponse Post<TRequest, TResponse>(string endPoint, TRequest RequestData)
         {
-            TResponse local;
-            local = default(TResponse);
+            TResponse oResponse = default(TResponse);
             try
             {
-                HttpWebRequest now = (HttpWebRequest)WebRequest.Create(this.FrameUrl(endPoint));
-                now.ContentType = "application/json";
-                now.Method = "POST";
+                HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(this.FrameUrl(endPoint));
+                oRequest.ContentType = "application/json";
+                oRequest.Method = "POST";
                 // Thirty minutes, in milliseconds, because some service calls run long jobs before
                 // they reply.
-                now.Timeout = 1800000;
+                oRequest.Timeout = 1800000;
                 // The body must be fully written and the stream closed before GetResponse is
                 // called, or the request is sent incomplete.
-                using (StreamWriter streamWriter = new StreamWriter(now.GetRequestStream()))
+                using (StreamWriter streamWriter = new StreamWriter(oRequest.GetRequestStream()))
                 {
-                    string str = JsonConvert.SerializeObject(RequestData);
-                    streamWriter.Write(str);
+                    string sBody = JsonConvert.SerializeObject(RequestData);
+                    streamWriter.Write(sBody);
                     streamWriter.Flush();
                     streamWriter.Close();
                 }
-                HttpWebResponse httpWebResponse = (HttpWebResponse)now.GetResponse();
+                HttpWebResponse httpWebResponse = (HttpWebResponse)oRequest.GetResponse();
                 using (StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream()))
                 {
-                    string str = streamReader.ReadToEnd();
-                    local = JsonConvert.DeserializeObject<TResponse>(str);
+                    string sBody = streamReader.ReadToEnd();
+                    oResponse = JsonConvert.DeserializeObject<TResponse>(sBody);
                 }
             }
             catch (WebException ex)
@@ -76,21 +75,21 @@ namespace ZenteVik
                         {
                             using (StreamReader streamReader = new StreamReader(responseStream))
                             {
-                                string str = streamReader.ReadToEnd();
-                                string str2 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DiagResult");
-                                if (!Directory.Exists(str2))
-                                    Directory.CreateDirectory(str2);
+                                string sBody = streamReader.ReadToEnd();
+                                string sDiagFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DiagResult");
+                                if (!Directory.Exists(sDiagFolder))
+                                    Directory.CreateDirectory(sDiagFolder);
                                 // One file per calendar day, named day-month-year, so a sortable
                                 // listing does not run in date order.
-                                string str3 = Path.Combine(str2, "DiagResult_" + DateTime.Now.ToString("dd-MM-yyyy") + ".txt");
-                                string str4 = "\r\n" + "************************************";
+                                string sDiagFile = Path.Combine(sDiagFolder, "DiagResult_" + DateTime.Now.ToString("dd-MM-yyyy") + ".txt");
+                                string sSeparator = "\r\n" + "************************************";
                                 // Each entry is a separator line, a timestamp down to
                                 // ten-thousandths of a second, and then the raw error body.
-                                string str5 = string.Concat(str4 + "\r\n" + DateTime.Now.ToString("dd-MMM-yyyy h:mm:ss:ffff tt"), "\r\n", str);
+                                string sEntry = string.Concat(sSeparator + "\r\n" + DateTime.Now.ToString("dd-MMM-yyyy h:mm:ss:ffff tt"), "\r\n", sBody);
                                 // AppendAllText creates the file on the first error of the day and
                                 // appends to it afterwards.
-                                File.AppendAllText(str3, str5);
-                                Debug.Print(str);
+                                File.AppendAllText(sDiagFile, sEntry);
+                                Debug.Print(sBody);
                             }
                         }
                     }
@@ -102,23 +101,23 @@ namespace ZenteVik
             {
                 throw;
             }
-            return local;
+            return oResponse;
         }
 
         private string FrameUrl(string endUrl)
         {
-            string dataField = oTools.WebAPIURL;
-            if (string.IsNullOrEmpty(dataField))
+            string sBaseUrl = oTools.WebAPIURL;
+            if (string.IsNullOrEmpty(sBaseUrl))
             {
                 throw new Exception("Please configure the Wrench WebAPI URL.");
             }
             // Adds a trailing slash so that a base URL given either with or without one yields the
             // same address.
-            if (!dataField.EndsWith("/"))
+            if (!sBaseUrl.EndsWith("/"))
             {
-                dataField += "/";
+                sBaseUrl += "/";
             }
-            return string.Format("{0}api/{1}", dataField, endUrl);
+            return string.Format("{0}api/{1}", sBaseUrl, endUrl);
         }
 
         /// <summary>
@@ -129,76 +128,76 @@ namespace ZenteVik
         {
             // Stays null when the input is null. Any exception is thrown to the caller.
             DataSet oDataSource = null;
-            DataTable item = null;
-            DataColumn column = null;
-            DataRow row = null;
+            DataTable oTable = null;
+            DataColumn oColumn = null;
+            DataRow oRow = null;
             
             try
             {
                 if (oDataList != null)
                 {
                     oDataSource = new DataSet();
-                    int num = oDataList.Count - 1;
-                    int num2 = 0;
+                    int iLastTable = oDataList.Count - 1;
+                    int iTable = 0;
                     while (true)
                     {
-                        if (num2 > num)
+                        if (iTable > iLastTable)
                         {
                             break;
                         }
-                        KeyValuePair<string, List<List<BaseDataType>>> source = oDataList.ElementAt<KeyValuePair<string, List<List<BaseDataType>>>>(num2);
-                        item = new DataTable
+                        KeyValuePair<string, List<List<BaseDataType>>> oPair = oDataList.ElementAt<KeyValuePair<string, List<List<BaseDataType>>>>(iTable);
+                        oTable = new DataTable
                         {
-                            TableName = source.Key
+                            TableName = oPair.Key
                         };
-                        int num3 = source.Value.Count - 1;
-                        int num4 = 0;
+                        int iLastRow = oPair.Value.Count - 1;
+                        int iRow = 0;
                         while (true)
                         {
-                            if (num4 > num3)
+                            if (iRow > iLastRow)
                             {
                                 break;
                             }
-                            List<BaseDataType> list = source.Value[num4];
+                            List<BaseDataType> oFields = oPair.Value[iRow];
                             // The schema comes only from the first row of each table; later rows
                             // must use the same field names or the assignment below throws. A key
                             // with no rows gives a table with no columns.
-                            if (item.Columns.Count == 0)
+                            if (oTable.Columns.Count == 0)
                             {
-                                int num5 = list.Count - 1;
-                                int num6 = 0;
+                                int iLastField = oFields.Count - 1;
+                                int iField = 0;
                                 while (true)
                                 {
-                                    if (num6 > num5)
+                                    if (iField > iLastField)
                                     {
                                         break;
                                     }
-                                    column = new DataColumn
+                                    oColumn = new DataColumn
                                     {
-                                        ColumnName = list[num6].FieldName,
-                                        DataType = Type.GetType("System." + ((DataType)list[num6].ValueType).ToString())
+                                        ColumnName = oFields[iField].FieldName,
+                                        DataType = Type.GetType("System." + oFields[iField].ValueType.ToString())
                                     };
-                                    item.Columns.Add(column);
-                                    num6++;
+                                    oTable.Columns.Add(oColumn);
+                                    iField++;
                                 }
-                                item.AcceptChanges();
+                                oTable.AcceptChanges();
                             }
-                            row = item.NewRow();
-                            int num7 = list.Count - 1;
-                            for (int i = 0; i <= num7; i++)
+                            oRow = oTable.NewRow();
+                            int iLastValue = oFields.Count - 1;
+                            for (int i = 0; i <= iLastValue; i++)
                             {
                                 // A null value becomes DBNull because a DataRow cannot hold a CLR
                                 // null.
-                                row[list[i].FieldName] = (list[i].Value == null) ? DBNull.Value : list[i].Value;
+                                oRow[oFields[i].FieldName] = (oFields[i].Value == null) ? DBNull.Value : oFields[i].Value;
                             }
-                            item.Rows.Add(row);
-                            num4++;
+                            oTable.Rows.Add(oRow);
+                            iRow++;
                         }
-                        oDataSource.Tables.Add(item);
+                        oDataSource.Tables.Add(oTable);
                         // Marks all rows Unchanged, so a later GetChanges on the set starts out
                         // empty.
                         oDataSource.AcceptChanges();
-                        num2++;
+                        iTable++;
                     }
                 }
             }
