@@ -835,111 +835,105 @@ namespace ZenteVik
 		public static string GetObjectTypeCode (Objects eObjectType, Nucleus_Modules eModule)
 		{
 			var sCode = string.Empty;
-			try
+			switch (eObjectType)
 			{
-				switch (eObjectType)
-				{
-					case Objects.Document:
-						{
-							sCode = eModule == Nucleus_Modules.MinutesOfMeeting || eModule == Nucleus_Modules.OutBox ? "DOCUMENT" : "DOC";
-							break;
-						}
-					case Objects.Task:
-						{
-							sCode = eModule == Nucleus_Modules.MinutesOfMeeting ? "TASK" : "TSK";
-							break;
-						}
-					case Objects.Part:
-						{
-							// Under OutBox this gives mixed-case "Part", unlike the other
-							// upper-case codes; the reverse lookup accepts it because it
-							// upper-cases its input.
-							sCode = eModule == Nucleus_Modules.OutBox ? "Part" : "PRT";
-							break;
-						}
-					case Objects.ChangeRequest:
-						{
-							sCode = eModule == Nucleus_Modules.MinutesOfMeeting ? "CR" : eModule == Nucleus_Modules.OutBox ? "Change Request" : "DCR";
-							break;
-						}
-					case Objects.ChangeNote:
-						{
-							sCode = eModule == Nucleus_Modules.MinutesOfMeeting ? "CN" : "DCN";
-							break;
-						}
-					case Objects.Project:
-						{
-							sCode = eModule == Nucleus_Modules.MinutesOfMeeting ? "PROJECT" : "PJT";
-							break;
-						}
-					case Objects.WorkBreakdownStructure:
-						sCode = "WBS";
+				case Objects.Document:
+					{
+						sCode = eModule == Nucleus_Modules.MinutesOfMeeting || eModule == Nucleus_Modules.OutBox ? "DOCUMENT" : "DOC";
 						break;
-					case Objects.Masters:
-						sCode = "MST";
+					}
+				case Objects.Task:
+					{
+						sCode = eModule == Nucleus_Modules.MinutesOfMeeting ? "TASK" : "TSK";
 						break;
-					// The reverse lookup maps "BOM" back to ProductStructure.
-					case Objects.ProductStructure:
-						sCode = "BOM";
+					}
+				case Objects.Part:
+					{
+						// Under OutBox this gives mixed-case "Part", unlike the other
+						// upper-case codes; the reverse lookup accepts it because it
+						// upper-cases its input.
+						sCode = eModule == Nucleus_Modules.OutBox ? "Part" : "PRT";
 						break;
-					// Both Minutes and ActionItem give "MOM", so the reverse lookup of "MOM"
-					// returns Minutes, never ActionItem.
-					case Objects.Minutes:
-						sCode = "MOM";
+					}
+				case Objects.ChangeRequest:
+					{
+						sCode = eModule == Nucleus_Modules.MinutesOfMeeting ? "CR" : eModule == Nucleus_Modules.OutBox ? "Change Request" : "DCR";
 						break;
-					case Objects.Workflow:
-						sCode = "WFL";
+					}
+				case Objects.ChangeNote:
+					{
+						sCode = eModule == Nucleus_Modules.MinutesOfMeeting ? "CN" : "DCN";
 						break;
-					case Objects.Transmittal:
-						sCode = eModule == Nucleus_Modules.Mail ? "TRANSMITTAL" : "TRN";
+					}
+				case Objects.Project:
+					{
+						sCode = eModule == Nucleus_Modules.MinutesOfMeeting ? "PROJECT" : "PJT";
 						break;
-					case Objects.TimeSheet:
-						sCode = "TST";
+					}
+				case Objects.WorkBreakdownStructure:
+					sCode = "WBS";
+					break;
+				case Objects.Masters:
+					sCode = "MST";
+					break;
+				// The reverse lookup maps "BOM" back to ProductStructure.
+				case Objects.ProductStructure:
+					sCode = "BOM";
+					break;
+				// Both Minutes and ActionItem give "MOM", so the reverse lookup of "MOM"
+				// returns Minutes, never ActionItem.
+				case Objects.Minutes:
+					sCode = "MOM";
+					break;
+				case Objects.Workflow:
+					sCode = "WFL";
+					break;
+				case Objects.Transmittal:
+					sCode = eModule == Nucleus_Modules.Mail ? "TRANSMITTAL" : "TRN";
+					break;
+				case Objects.TimeSheet:
+					sCode = "TST";
+					break;
+				case Objects.None:
+					sCode = "NON";
+					break;
+				case Objects.Reports:
+					sCode = "RPT";
+					break;
+				case Objects.CertificationBreakdownStructure:
+					sCode = "CBS";
+					break;
+				case Objects.Ideation:
+					sCode = "WBG";
+					break;
+				case Objects.ActionItem:
+					sCode = "MOM";
+					break;
+				case Objects.DashBoard:
+					sCode = "DBD";
+					break;
+				case Objects.FactoryOrder:
+					sCode = "FO1";
+					break;
+				case Objects.PersonalFolder:
+					sCode = "PLF";
+					break;
+				case Objects.Enquiry:
+					sCode = "ENQ";
+					break;
+				case Objects.PrintRequest:
+					sCode = "PRINTMANAGER";
+					break;
+				case Objects.ScanRequest:
+					sCode = "SCANMANAGER";
+					break;
+				case Objects.Mail:
+					{
+						sCode = "MAIL";
 						break;
-					case Objects.None:
-						sCode = "NON";
-						break;
-					case Objects.Reports:
-						sCode = "RPT";
-						break;
-					case Objects.CertificationBreakdownStructure:
-						sCode = "CBS";
-						break;
-					case Objects.Ideation:
-						sCode = "WBG";
-						break;
-					case Objects.ActionItem:
-						sCode = "MOM";
-						break;
-					case Objects.DashBoard:
-						sCode = "DBD";
-						break;
-					case Objects.FactoryOrder:
-						sCode = "FO1";
-						break;
-					case Objects.PersonalFolder:
-						sCode = "PLF";
-						break;
-					case Objects.Enquiry:
-						sCode = "ENQ";
-						break;
-					case Objects.PrintRequest:
-						sCode = "PRINTMANAGER";
-						break;
-					case Objects.ScanRequest:
-						sCode = "SCANMANAGER";
-						break;
-					case Objects.Mail:
-						{
-							sCode = "MAIL";
-							break;
-						}
-					default:
-						throw new Exception("Object type undefined!");
-				}
-			}
-			finally
-			{
+					}
+				default:
+					throw new Exception("Object type undefined!");
 			}
 			return sCode;
 		}

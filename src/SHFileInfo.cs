@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 /// </summary>
 public struct SHFILEINFO
 {
-	public nint hIcon;
+	public IntPtr hIcon;
 
 	public int iIcon;
 
