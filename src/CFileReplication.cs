@@ -183,7 +183,7 @@ namespace ZenteVik
                                     // UpdateFinalReplicationStatus later trims it again to 224
                                     // characters.
                                     sErr = "Replication Failed : " + (sFile.Length > 425 ? sFile.Substring(0, 425) : sFile);
-                                    CTools.WriteLog("Replication Failed : file ID " + iFileID.ToString() + " to server " + iTargetServerID.ToString() + " ERROR : " + sFile.ToString());
+                                    CTools.WriteLog("Replication Failed : file ID " + iFileID.ToString() + " to server " + iTargetServerID.ToString() + " ERROR : " + sFile);
                                 }
                                 else
                                 {
@@ -261,12 +261,12 @@ namespace ZenteVik
                 if (moDB.ExecuteSQL(sStatement, ref iParam, ref sErr) == 1)
                     iRetVal = 1;
                 else
-                    CTools.WriteLog("\r\nCRITICAL ERROR : File ID " + viFileID.ToString() + ", replicating to [" + vsTargetPath.ToString() + "] is now stuck as the system failed to release its status lock. Please update its status to 0. ERROR : " + sErr);
+                    CTools.WriteLog("\r\nCRITICAL ERROR : File ID " + viFileID.ToString() + ", replicating to [" + vsTargetPath + "] is now stuck as the system failed to release its status lock. Please update its status to 0. ERROR : " + sErr);
 
             }
             catch (Exception exp)
             {
-                CTools.WriteLog("\r\nCRITICAL ERROR : File ID " + viFileID.ToString() + ", replicating to [" + vsTargetPath.ToString() + "] is now stuck as the system received an EXCEPTION while releasing its status lock. Please update its status to 0. ERROR : " + exp.ToString());
+                CTools.WriteLog("\r\nCRITICAL ERROR : File ID " + viFileID.ToString() + ", replicating to [" + vsTargetPath + "] is now stuck as the system received an EXCEPTION while releasing its status lock. Please update its status to 0. ERROR : " + exp.ToString());
             }
             finally
             {
@@ -277,7 +277,7 @@ namespace ZenteVik
             return iRetVal;
         }
 
-        private int TransferFile(int SourceServerID, int TargetServerID, string SoruceServerURL, string TargetServerURL, string SourceFileVaultPath, string TargetServerVaultPath, ref string ErrorOnFailure)
+        private int TransferFile(int SourceServerID, int TargetServerID, string SourceServerURL, string TargetServerURL, string SourceFileVaultPath, string TargetServerVaultPath, ref string ErrorOnFailure)
         {
             string sTempPath = string.Empty;
             string sPath = string.Empty;
@@ -325,7 +325,7 @@ namespace ZenteVik
                 }
                 else if (SourceServerID != 1 && TargetServerID == 1)
                 {
-                    if (SoruceServerURL != string.Empty)
+                    if (SourceServerURL != string.Empty)
                     {
                         sPath = Path.Combine(TargetServerVaultPath, Path.GetFileName(SourceFileVaultPath));
 
@@ -334,7 +334,7 @@ namespace ZenteVik
                             // In chunk mode, a file bound for server 1 is downloaded to a local
                             // temp file and then copied straight into the target vault path on
                             // this machine.
-                            if (GetFile_InChunks(msToken, SourceFileVaultPath, SoruceServerURL, ref sTempPath, ref ErrorOnFailure) == 1)
+                            if (GetFile_InChunks(msToken, SourceFileVaultPath, SourceServerURL, ref sTempPath, ref ErrorOnFailure) == 1)
                             {
                                 // File.Copy without overwrite throws if the target file already
                                 // exists. The catch block then turns that into a failed transfer,
@@ -346,7 +346,7 @@ namespace ZenteVik
                         }
                         else if (miFileTransportMode == (int)TransportModeFiles.WebRequest || miFileTransportMode == (int)TransportModeFiles.WebRequestPost)
                         {
-                            if (GetFile_WebRequest(msToken, SourceFileVaultPath, SoruceServerURL, ref sTempPath, ref ErrorOnFailure) == 1)
+                            if (GetFile_WebRequest(msToken, SourceFileVaultPath, SourceServerURL, ref sTempPath, ref ErrorOnFailure) == 1)
                             {
                                 // In the web modes the downloaded temp file is uploaded through
                                 // TargetServerURL even when the target is server 1. The temp file
@@ -382,13 +382,13 @@ namespace ZenteVik
                 }
                 else if (SourceServerID != 1 && TargetServerID != 1)
                 {
-                    if (SoruceServerURL != string.Empty && TargetServerURL != string.Empty)
+                    if (SourceServerURL != string.Empty && TargetServerURL != string.Empty)
                     {
                         sPath = Path.Combine(TargetServerVaultPath, Path.GetFileName(SourceFileVaultPath));
 
                         if (miFileTransportMode == (int)TransportModeFiles.ChunkBased)
                         {
-                            if (GetFile_InChunks(msToken, SourceFileVaultPath, SoruceServerURL, ref sTempPath, ref ErrorOnFailure) == 1)
+                            if (GetFile_InChunks(msToken, SourceFileVaultPath, SourceServerURL, ref sTempPath, ref ErrorOnFailure) == 1)
                             {
                                 // Between two servers other than 1, the file passes through a
                                 // local temp file. That temp file is removed after the upload
@@ -404,7 +404,7 @@ namespace ZenteVik
                         }
                         else if (miFileTransportMode == (int)TransportModeFiles.WebRequest || miFileTransportMode == (int)TransportModeFiles.WebRequestPost)
                         {
-                            if (GetFile_WebRequest(msToken, SourceFileVaultPath, SoruceServerURL, ref sTempPath, ref ErrorOnFailure) == 1)
+                            if (GetFile_WebRequest(msToken, SourceFileVaultPath, SourceServerURL, ref sTempPath, ref ErrorOnFailure) == 1)
                             {
                                 if (miFileTransportMode == (int)TransportModeFiles.WebRequest)
                                 {
@@ -486,7 +486,7 @@ namespace ZenteVik
         }
         /// <summary>
         /// The file is uploaded in pieces of miFileChunkSize bytes to a temporary name on the
-        /// satellite server. The last piece is marked with bFlag1.
+        /// satellite server. The last piece is marked with bIsLastChunk.
         /// </summary>
         private int PutFile_InChunks(string vsToken, string vsLocalPath, string vsTargetPath, string vsServerURL, ref string rsErr)
         {
@@ -495,8 +495,8 @@ namespace ZenteVik
             int iActualLen = 1;
             int iChunkLength = 0;
             int iCummulativeLen = 0;
-            bool bFlag1;
-            string sReadPath = string.Empty;
+            bool bIsLastChunk;
+            string sTempFileName = string.Empty;
 
             string[] sFileNames = new string[1];
             FileStream oFileStream = null;
@@ -507,7 +507,7 @@ namespace ZenteVik
             {
                 if (InitialiseSatelliteServer(vsServerURL, ref oSrv, ref rsErr) == 1)
                 {
-                    if (ConstructTempPath(vsToken, vsTargetPath, ref sReadPath, ref oSrv, ref rsErr) == 1)
+                    if (ConstructTempPath(vsToken, vsTargetPath, ref sTempFileName, ref oSrv, ref rsErr) == 1)
                     {
                         using (oFileStream = File.OpenRead(vsLocalPath))
                         {
@@ -523,14 +523,14 @@ namespace ZenteVik
                                 else
                                     iChunkLength = miFileChunkSize;
 
-                                // bFlag1 is true only for the chunk that reaches the end of the
-                                // file. With 600000 bytes, the second chunk is the last one
+                                // bIsLastChunk is true only for the chunk that reaches the end of
+                                // the file. With 600000 bytes, the second chunk is the last one
                                 // because 300000 + 300000 is not less than 600000. An empty file
                                 // goes up as one empty last chunk.
                                 if (iCummulativeLen + miFileChunkSize < iTotalLen)
-                                    bFlag1 = false;
+                                    bIsLastChunk = false;
                                 else
-                                    bFlag1 = true;
+                                    bIsLastChunk = true;
 
                                 bufferChunk = null;
                                 bufferChunk = new byte[iChunkLength];
@@ -542,7 +542,7 @@ namespace ZenteVik
                                     // ConstructTempPath, and vsTargetPath is passed along with it.
                                     // A return of -1 aborts the whole upload through the catch
                                     // block.
-                                    if (oSrv.PutFileNew2(vsToken, vsTargetPath, sReadPath, bufferChunk, bFlag1, iTotalLen, ref rsErr) == -1)
+                                    if (oSrv.PutFileNew2(vsToken, vsTargetPath, sTempFileName, bufferChunk, bIsLastChunk, iTotalLen, ref rsErr) == -1)
                                         throw new Exception(rsErr);
                                 }
                                 iCummulativeLen = iCummulativeLen + iActualLen;
@@ -589,16 +589,16 @@ namespace ZenteVik
             long lFileLength = 0;
             string sServerPath = string.Empty;
             string sPostPath = string.Empty;
-            string sRandomStr;
+            string sBoundary;
             string sFileName = string.Empty, sFilePath = string.Empty;
             string sCheck = string.Empty;
             long lLen = 0;
-            byte[] abEmficheros = null;
+            byte[] abBuffer = null;
             SatelliteServer.WrenchServer oSrv = null;
             System.Uri oUri = null;
             System.Net.HttpWebRequest oHttpRequest = null;
             FileStream fsLoad = null;
-            Stream sOutStream = null;
+            Stream oOutStream = null;
 
             System.Net.WebResponse oResp;
             StreamReader oRdr = null;
@@ -617,10 +617,10 @@ namespace ZenteVik
                         sPostPath = Path.Combine(oSrv.Url.Substring(0, oSrv.Url.Length - Path.GetFileName(oSrv.Url).Length), "TEMP/" + Path.GetFileName(sServerPath));
 
                         oUri = new Uri(sPostPath);
-                        sRandomStr = "----------" + DateTime.Now.Ticks.ToString("x");
+                        sBoundary = "----------" + DateTime.Now.Ticks.ToString("x");
 
                         oHttpRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(oUri);
-                        oHttpRequest.ContentType = "multipart/form-data; boundary=" + sRandomStr;
+                        oHttpRequest.ContentType = "multipart/form-data; boundary=" + sBoundary;
                         oHttpRequest.Method = "PUT";
                         // With write buffering turned off, ContentLength has to be set before
                         // GetRequestStream, and exactly that many bytes must be written. The file
@@ -634,12 +634,12 @@ namespace ZenteVik
                         // 240 * 60 * 1000 = 14,400,000 ms, which is four hours.
                         oHttpRequest.Timeout = 240 * 60 * 1000;
 
-                        sOutStream = oHttpRequest.GetRequestStream();
+                        oOutStream = oHttpRequest.GetRequestStream();
 
-                        abEmficheros = new byte[miFileChunkSize];
-                        while ((iLenRead = fsLoad.Read(abEmficheros, 0, abEmficheros.Length)) != 0)
+                        abBuffer = new byte[miFileChunkSize];
+                        while ((iLenRead = fsLoad.Read(abBuffer, 0, abBuffer.Length)) != 0)
                         {
-                            sOutStream.Write(abEmficheros, 0, iLenRead);
+                            oOutStream.Write(abBuffer, 0, iLenRead);
                         }
                         oResp = oHttpRequest.GetResponse();
                         oInStrm = oResp.GetResponseStream();
@@ -649,8 +649,8 @@ namespace ZenteVik
                         oRdr.Close();
                         oInStrm.Close();
 
-                        sOutStream.Flush();
-                        sOutStream.Close();
+                        oOutStream.Flush();
+                        oOutStream.Close();
                         fsLoad.Close();
                         oHttpRequest = null;
                         // The uploaded temp file is cloned into the vault only if its size on the
@@ -696,13 +696,13 @@ namespace ZenteVik
                 try
                 {
                     if (fsLoad != null) fsLoad.Close();
-                    if (sOutStream != null) sOutStream.Close();
+                    if (oOutStream != null) oOutStream.Close();
                 }
                 catch (Exception) { }
 
                 fsLoad = null;
-                sOutStream = null;
-                abEmficheros = null;
+                oOutStream = null;
+                abBuffer = null;
                 oUri = null;
                 oHttpRequest = null;
                 oResp = null;
@@ -721,13 +721,13 @@ namespace ZenteVik
             long lFileLength = 0;
             string sServerPath = string.Empty;
             string sPostPath = string.Empty;
-            string sRandomStr;
+            string sBoundary;
             string sFileName = string.Empty, sFilePath = string.Empty;
             long lLen = 0;
             SatelliteServer.WrenchServer oSrv = null;
             System.Uri oUri = null;
             FileStream fsLoad = null;
-            Stream sOutStream = null;
+            Stream oOutStream = null;
             string sBaseDir = string.Empty;
             string sUploadUrl = string.Empty;
             string sUploadFile = string.Empty;
@@ -744,7 +744,7 @@ namespace ZenteVik
                 {
                     sPostPath = Path.Combine(oSrv.Url.Substring(0, oSrv.Url.Length - Path.GetFileName(oSrv.Url).Length), "TEMP/" + Path.GetFileName(sServerPath));
                     oUri = new Uri(sPostPath);
-                    sRandomStr = "----------" + DateTime.Now.Ticks.ToString("x");
+                    sBoundary = "----------" + DateTime.Now.Ticks.ToString("x");
                     fsLoad = File.OpenRead(vsLocalPath);
                     lFileLength = fsLoad.Length;
                     // The local TEMP folder under the application base directory holds a copy of
@@ -821,12 +821,12 @@ namespace ZenteVik
                 try
                 {
                     if (fsLoad != null) fsLoad.Close();
-                    if (sOutStream != null) sOutStream.Close();
+                    if (oOutStream != null) oOutStream.Close();
                 }
                 catch (Exception) { }
 
                 fsLoad = null;
-                sOutStream = null;
+                oOutStream = null;
                 oUri = null;
             }
             return iRetVal;
@@ -835,7 +835,7 @@ namespace ZenteVik
         /// The vault file is downloaded piece by piece into a new local temp file, and its length
         /// is then checked.
         /// </summary>
-        private int GetFile_InChunks(string vsToken, string sValutPath, string vsServerURL, ref string rsLocalPath, ref string rsErr)
+        private int GetFile_InChunks(string vsToken, string sVaultPath, string vsServerURL, ref string rsLocalPath, ref string rsErr)
         {
             int iRetVal = -1;
             int iFileSize = 0;
@@ -859,7 +859,7 @@ namespace ZenteVik
                         // name for this.
                         while (iStatus != 1)
                         {
-                            iStatus = oSatelliteServer.GetFileNew(vsToken, sValutPath, ref abFileContent, ref iFileSize, miFileChunkSize, ref rsErr);
+                            iStatus = oSatelliteServer.GetFileNew(vsToken, sVaultPath, ref abFileContent, ref iFileSize, miFileChunkSize, ref rsErr);
                             if (iStatus == -1) throw new Exception(rsErr);
                             using (FileStream oFile = new FileStream(rsLocalPath, FileMode.Append))
                             {
@@ -871,13 +871,13 @@ namespace ZenteVik
                         // A download counts as good only when the local file length equals the
                         // length the server reports. Otherwise the method returns -1 and keeps the
                         // temp file path in rsLocalPath.
-                        if (oSatelliteServer.GetFileInfo(sValutPath, ref sFileName, ref sServerPath, ref lLen, ref rsErr) == 1)
+                        if (oSatelliteServer.GetFileInfo(sVaultPath, ref sFileName, ref sServerPath, ref lLen, ref rsErr) == 1)
                         {
                             oInfo = new FileInfo(rsLocalPath);
                             if (oInfo.Length == lLen)
                                 iRetVal = 1;
                             else
-                                rsErr = "File [" + sValutPath + "] seems to have damaged during transport. Operation failed";
+                                rsErr = "File [" + sVaultPath + "] seems to have damaged during transport. Operation failed";
                         }
                         else
                         {
@@ -888,7 +888,7 @@ namespace ZenteVik
             }
             catch (Exception exp)
             {
-                rsErr = "Unexpected error during file download operation on [" + sValutPath + "] ERROR : " + exp.ToString();
+                rsErr = "Unexpected error during file download operation on [" + sVaultPath + "] ERROR : " + exp.ToString();
             }
             finally
             {
@@ -898,7 +898,7 @@ namespace ZenteVik
             }
             return iRetVal;
         }
-        private int GetFile_WebRequest(string vsToken, string sValutPath, string vsServerURL, ref string rsLocalPath, ref string rsErr)
+        private int GetFile_WebRequest(string vsToken, string sVaultPath, string vsServerURL, ref string rsLocalPath, ref string rsErr)
         {
             int iRetVal = -1, iLength = 0;
             long lLength = 0;
@@ -910,7 +910,7 @@ namespace ZenteVik
             System.Net.WebRequest oRequest = null;
             System.Net.WebResponse oResponse = null;
             SatelliteServer.WrenchServer oSrv = null;
-            byte[] abtEmfichero = null;
+            byte[] abBuffer = null;
             FileInfo oInfo;
 
             try
@@ -925,7 +925,7 @@ namespace ZenteVik
                         if (oSrv.GetTempFilePath(vsToken, (int)TransportModeFiles.WebRequest, string.Empty, ref sTempPath, ref rsErr) == 1)
                         {
                             sGetPath = Path.Combine(oSrv.Url.Substring(0, oSrv.Url.Length - Path.GetFileName(oSrv.Url).Length), "TEMP/" + Path.GetFileName(sTempPath));
-                            if (oSrv.CloneFile(vsToken, sValutPath, sTempPath, ref rsErr) == 1)
+                            if (oSrv.CloneFile(vsToken, sVaultPath, sTempPath, ref rsErr) == 1)
                             {
                                 oRequest = System.Net.WebRequest.Create(sGetPath);
                                 if (oRequest != null)
@@ -935,10 +935,10 @@ namespace ZenteVik
                                     {
                                         oInStream = oResponse.GetResponseStream();
                                         oOutStream = File.Create(rsLocalPath);
-                                        abtEmfichero = new byte[miFileChunkSize];
-                                        while ((iLength = oInStream.Read(abtEmfichero, 0, abtEmfichero.Length)) > 0)
+                                        abBuffer = new byte[miFileChunkSize];
+                                        while ((iLength = oInStream.Read(abBuffer, 0, abBuffer.Length)) > 0)
                                         {
-                                            oOutStream.Write(abtEmfichero, 0, iLength);
+                                            oOutStream.Write(abBuffer, 0, iLength);
                                         }
                                         if (oOutStream != null)
                                         {
@@ -946,7 +946,7 @@ namespace ZenteVik
                                             oOutStream.Close();
                                         }
 
-                                        if (oSrv.GetFileInfo(sValutPath, ref sFileName, ref sFilePath, ref lLength, ref rsErr) == 1)
+                                        if (oSrv.GetFileInfo(sVaultPath, ref sFileName, ref sFilePath, ref lLength, ref rsErr) == 1)
                                         {
                                             oInfo = new FileInfo(rsLocalPath);
                                             if (oInfo.Length == lLength)
@@ -1000,7 +1000,7 @@ namespace ZenteVik
                 oOutStream = null;
                 oRequest = null;
                 oResponse = null;
-                abtEmfichero = null;
+                abBuffer = null;
             }
             return iRetVal;
         }
@@ -1097,8 +1097,8 @@ namespace ZenteVik
             string strProxyAdd;
             string proxyUser;
             string proxyPwd;
-            System.Net.NetworkCredential myCred;
-            System.Net.WebProxy myProxy;
+            System.Net.NetworkCredential oProxyCredential;
+            System.Net.WebProxy oProxy;
 
             try
             {
@@ -1112,7 +1112,7 @@ namespace ZenteVik
                 if (!strProxyAdd.Trim().Equals(string.Empty))
                 {
                     // The second argument tells the proxy to bypass local addresses.
-                    myProxy = new System.Net.WebProxy(strProxyAdd, true);
+                    oProxy = new System.Net.WebProxy(strProxyAdd, true);
 
                     proxyUser = CTools.GetConfigFileValue("OPTIONS", "Proxy User Name", true);
                     proxyPwd = CTools.GetConfigFileValue("OPTIONS", "Proxy Password", true);
@@ -1121,10 +1121,10 @@ namespace ZenteVik
                     // the proxy is used without credentials.
                     if (proxyUser != string.Empty)
                     {
-                        myCred = new System.Net.NetworkCredential(proxyUser, proxyPwd);
-                        myProxy.Credentials = myCred;
+                        oProxyCredential = new System.Net.NetworkCredential(proxyUser, proxyPwd);
+                        oProxy.Credentials = oProxyCredential;
                     }
-                    oSatelliteServer.Proxy = myProxy;
+                    oSatelliteServer.Proxy = oProxy;
                 }
                
                 iRetVal = 1;
