@@ -125,9 +125,9 @@ namespace ZenteVik
             DataSet oDs = new DataSet();
             List<string> sQry = new List<string>();
             List<string> sTempKeys;
-            string sOBjectType = string.Empty;
+            string sObjectType = string.Empty;
             string sObjectNo = string.Empty;
-            string sOBjectDesc = string.Empty;
+            string sObjectDesc = string.Empty;
             string sProjNo = string.Empty;
             string sProjDesc = string.Empty;
             string sMsg = string.Empty;
@@ -178,9 +178,9 @@ namespace ZenteVik
                     switch (eObjectType)
                     {
                         case Enumerators.Objects.Document:
-                            sOBjectType = "TYPE                  : DOCUMENT ";
+                            sObjectType = "TYPE                  : DOCUMENT ";
                             sObjectNo = "DOCUMENT NUMBER       : ";
-                            sOBjectDesc = "DOCUMENT DESCRIPTION  : ";
+                            sObjectDesc = "DOCUMENT DESCRIPTION  : ";
                             sProjNo = "PROJECT ID            : ";
                             sProjDesc = "PROJECT DESCRIPTION   : ";
                             sLastExecutedStageName = "COMPLETED STAGE       : ";
@@ -191,9 +191,9 @@ namespace ZenteVik
                             iTemplatenewMSG = 1;
                             break;
                         case Enumerators.Objects.ChangeNote:
-                            sOBjectType = "TYPE                  : CHANGE NOTE ";
+                            sObjectType = "TYPE                  : CHANGE NOTE ";
                             sObjectNo = "DCN NUMBER            : ";
-                            sOBjectDesc = "DCN DESCRIPTION       : ";
+                            sObjectDesc = "DCN DESCRIPTION       : ";
                             sProjNo = "PROJECT ID            : ";
                             sProjDesc = "PROJECT DESCRIPTION   : ";
                             sLastExecutedStageName = "COMPLETED STAGE       : ";
@@ -203,9 +203,9 @@ namespace ZenteVik
                             iTemplatenewMSG = 1;
                             break;
                         case Enumerators.Objects.ChangeRequest:
-                            sOBjectType = "TYPE                  : CHANGE PROPOSAL ";
+                            sObjectType = "TYPE                  : CHANGE PROPOSAL ";
                             sObjectNo = "REFERENCE NUMBER            : ";
-                            sOBjectDesc = "CATEGORY       : ";
+                            sObjectDesc = "CATEGORY       : ";
                             sProjNo = "PROJECT ID            : ";
                             sProjDesc = "PROJECT DESCRIPTION   : ";
                             sLastExecutedStageName = "COMPLETED STAGE       : ";
@@ -215,8 +215,8 @@ namespace ZenteVik
                             iTemplatenewMSG = 1;
                             break;
                         case Enumerators.Objects.Task:
-                            sOBjectType = "TYPE                  : TASK ";
-                            sOBjectDesc = "TASK GENEALOGY        : ";
+                            sObjectType = "TYPE                  : TASK ";
+                            sObjectDesc = "TASK GENEALOGY        : ";
                             sObjectNo = "TASK NAME             : ";
                             sProjNo = "PROJECT ID            : ";
                             sProjDesc = "PROJECT DESCRIPTION   : ";
@@ -238,9 +238,9 @@ namespace ZenteVik
                             iTemplatenewMSG = 1;
                             break;
                         case Enumerators.Objects.ProductStructure:
-                            sOBjectType = "TYPE                  : BOM ";
+                            sObjectType = "TYPE                  : BOM ";
                             sObjectNo = "PART NUMBER        : ";
-                            sOBjectDesc = "PART DESCRIPTION      : ";
+                            sObjectDesc = "PART DESCRIPTION      : ";
                             sLastExecutedStageName = "COMPLETED STAGE       : ";
                             sQry.Add("*, SELECT NULL AS ORDERNUMBER,NULL AS ORDERNAME, PM.PART_NO AS OBJECT_NUMBER,PM.PART_DESC AS OBJECT_DESC" +
                                 " FROM BOM_HDR BH INNER JOIN PART_MASTER PM ON BH.PARENT_PART_ID = PM.PART_ID" +
@@ -248,9 +248,9 @@ namespace ZenteVik
                             iTemplatenewMSG = 1;
                             break;
                         case Enumerators.Objects.Part:
-                            sOBjectType = "TYPE                  : PART ";
+                            sObjectType = "TYPE                  : PART ";
                             sObjectNo = "PART NUMBER           : ";
-                            sOBjectDesc = "PART DESCRIPTION      : ";
+                            sObjectDesc = "PART DESCRIPTION      : ";
                             sLastExecutedStageName = "COMPLETED STAGE       : ";
                             sQry.Add("*, SELECT NULL AS ORDERNUMBER,NULL AS ORDERNAME, PART_NO AS OBJECT_NUMBER,PART_DESC AS OBJECT_DESC " +
                                 " FROM PART_MASTER WHERE PART_ID= " + iObjectId.ToString());
@@ -264,14 +264,14 @@ namespace ZenteVik
                         {
                             throw (new Exception("Failed to generate default message"));
                         }
-                        sMsg = sOBjectType;
+                        sMsg = sObjectType;
                         sMsg += "\r\n";
                         if (oDsTemplate.Tables[0].Rows.Count < 1)
                         { sMsg = "\nThe following activity has been escalated for your action." + "\n" + sMsg; rsMailContent = sMsg; return; }
                         sMsg += sObjectNo;
                         if (oDsTemplate.Tables[0].Rows[0]["Object_Number"] != System.DBNull.Value) sMsg += oDsTemplate.Tables[0].Rows[0]["Object_Number"];
                         sMsg += "\r\n";
-                        sMsg += sOBjectDesc;
+                        sMsg += sObjectDesc;
                         if (oDsTemplate.Tables[0].Rows[0]["Object_Desc"] != System.DBNull.Value) sMsg += oDsTemplate.Tables[0].Rows[0]["Object_Desc"];
                         sMsg += "\r\n";
                         sMsg += sProjNo;
