@@ -70,8 +70,8 @@ namespace ZenteVik
                         string smsPwd = string.Empty;
                         string sMode = string.Empty;
                         string sHTML = string.Empty;
-                        // sTableTop opens the document table and sTableBottom closes it. sHeaderRow is
-                        // the header row placed between them before the data rows.
+                        // sTableTop opens the document table and sTableBottom closes it.
+                        // sHeaderRow is the header row placed between them before the data rows.
                         string sTableTop = "<style type='text/css'>.mail_tble td{padding:5px;max-width:250px;word-wrap:break-word;}*{font-family:Verdana, Geneva, Tahoma,sans-serif;} </style> <table class='mail_tble' style='table-layout: auto; border-collapse: collapse' border='1'> ";
                         string sTableBottom = "</table>";
 
