@@ -251,7 +251,7 @@ namespace ZenteVik
             string[] sMsg = new string[1];
 
             string sErrMsg = string.Empty;
-            string strRowObj = string.Empty, strRowObjDesc = string.Empty, strRowObjOrder = string.Empty, strRowObjOrderID = string.Empty, strRowObjName = string.Empty, strRowWfStage = string.Empty;
+            string strRowObj = string.Empty, strRowObjNo = string.Empty, strRowObjOrderNo = string.Empty, strRowObjOrderDesc = string.Empty, strRowObjDesc = string.Empty, strRowWfStage = string.Empty;
             string strStages = string.Empty;
             string strAddMessage = string.Empty;
 
@@ -341,10 +341,10 @@ namespace ZenteVik
                         case Enumerators.Objects.Document:
                             {
                                 strRowObj = "TYPE                  : Document ";
-                                strRowObjDesc = "DOCUMENT NUMBER       : ";
-                                strRowObjName = "DOCUMENT DESCRIPTION  : ";
-                                strRowObjOrder = "PROJECT ID            : ";
-                                strRowObjOrderID = "PROJECT DESCRIPTION   : ";
+                                strRowObjNo = "DOCUMENT NUMBER       : ";
+                                strRowObjDesc = "DOCUMENT DESCRIPTION  : ";
+                                strRowObjOrderNo = "PROJECT ID            : ";
+                                strRowObjOrderDesc = "PROJECT DESCRIPTION   : ";
                                 strRowWfStage = "COMPLETED STAGE       : ";
 
 
@@ -361,10 +361,10 @@ namespace ZenteVik
                         case Enumerators.Objects.ChangeNote:
                             {
                                 strRowObj = "TYPE                  : DCN ";
-                                strRowObjDesc = "DCN NUMBER            : ";
-                                strRowObjName = "DCN DESCRIPTION       : ";
-                                strRowObjOrder = "PROJECT ID            : ";
-                                strRowObjOrderID = "PROJECT DESCRIPTION   : ";
+                                strRowObjNo = "DCN NUMBER            : ";
+                                strRowObjDesc = "DCN DESCRIPTION       : ";
+                                strRowObjOrderNo = "PROJECT ID            : ";
+                                strRowObjOrderDesc = "PROJECT DESCRIPTION   : ";
                                 strRowWfStage = "COMPLETED STAGE       : ";
 
                                 oStrQry.Add("*,SELECT DISTINCT DM.DCN_REF_NO AS OBJECT_NUMBER, '' AS OBJECT_DESC, OM.ORDER_NO AS ORDERNUMBER, OM.ORDER_DESCRIPTION AS ORDERNAME " +
@@ -381,10 +381,10 @@ namespace ZenteVik
                         case Enumerators.Objects.ChangeRequest:
                             {
                                 strRowObj = "TYPE                  : DCR ";
-                                strRowObjDesc = "DCR NUMBER            : ";
-                                strRowObjName = "DCR DESCRIPTION       : ";
-                                strRowObjOrder = "PROJECT ID            : ";
-                                strRowObjOrderID = "PROJECT DESCRIPTION   : ";
+                                strRowObjNo = "DCR NUMBER            : ";
+                                strRowObjDesc = "DCR DESCRIPTION       : ";
+                                strRowObjOrderNo = "PROJECT ID            : ";
+                                strRowObjOrderDesc = "PROJECT DESCRIPTION   : ";
                                 strRowWfStage = "COMPLETED STAGE       : ";
 
                                 oStrQry.Add("*,SELECT DISTINCT DM.DCR_REF_NO AS OBJECT_NUMBER, '' AS OBJECT_DESC, OM.ORDER_NO AS ORDERNUMBER, OM.ORDER_DESCRIPTION AS ORDERNAME " +
@@ -402,9 +402,9 @@ namespace ZenteVik
                         case Enumerators.Objects.Task:
                             {
                                 strRowObj = "TYPE                  : TASK ";
-                                strRowObjDesc = "TASK GENEALOGY        : ";
-                                strRowObjOrder = "PROJECT ID            : ";
-                                strRowObjOrderID = "PROJECT DESCRIPTION   : ";
+                                strRowObjNo = "TASK GENEALOGY        : ";
+                                strRowObjOrderNo = "PROJECT ID            : ";
+                                strRowObjOrderDesc = "PROJECT DESCRIPTION   : ";
                                 strRowWfStage = "COMPLETED STAGE       : ";
 
                                 oStrQry.Add("*,SELECT OM.ORDER_NO AS ORDERNUMBER, OM.ORDER_DESCRIPTION  AS ORDERNAME, WD.TASK_NAME AS OBJECT_DESC, GENEALOGY_STRING AS OBJECT_NUMBER " +
@@ -422,8 +422,8 @@ namespace ZenteVik
                         case Enumerators.Objects.ProductStructure:
                             {
                                 strRowObj = "TYPE                  : BOM ";
-                                strRowObjDesc = "PART NUMBER" + "        : ";
-                                strRowObjName = "PART DESCRIPTION      : ";
+                                strRowObjNo = "PART NUMBER" + "        : ";
+                                strRowObjDesc = "PART DESCRIPTION      : ";
                                 strRowWfStage = "COMPLETED STAGE       : ";
 
 
@@ -438,8 +438,8 @@ namespace ZenteVik
                         case Enumerators.Objects.Part:
                             {
                                 strRowObj = "TYPE                  : PART ";
-                                strRowObjDesc = "PART NUMBER" + "        : ";
-                                strRowObjName = "PART DESCRIPTION      : ";
+                                strRowObjNo = "PART NUMBER" + "        : ";
+                                strRowObjDesc = "PART DESCRIPTION      : ";
                                 strRowWfStage = "COMPLETED STAGE       : ";
 
 
@@ -480,7 +480,7 @@ namespace ZenteVik
                     {
                         strAddMessage = strRowObj;
                         strAddMessage = strAddMessage + "\r\n";
-                        strAddMessage = strAddMessage + strRowObjDesc;
+                        strAddMessage = strAddMessage + strRowObjNo;
                         if (oDsMain.Tables[1].Rows[0]["Object_Number"] != DBNull.Value)
                             strAddMessage = strAddMessage + oDsMain.Tables[1].Rows[0]["Object_Number"];
                         strAddMessage = strAddMessage + "\r\n";
@@ -488,16 +488,16 @@ namespace ZenteVik
                         // but is not printed, and only the genealogy row is shown.
                         if (eObjectType != Enumerators.Objects.Task)
                         {
-                            strAddMessage = strAddMessage + strRowObjName;
+                            strAddMessage = strAddMessage + strRowObjDesc;
                             if (oDsMain.Tables[1].Rows[0]["Object_Desc"] != DBNull.Value)
                                 strAddMessage = strAddMessage + oDsMain.Tables[1].Rows[0]["Object_Desc"];
                             strAddMessage = strAddMessage + "\r\n";
                         }
-                        strAddMessage = strAddMessage + strRowObjOrder;
+                        strAddMessage = strAddMessage + strRowObjOrderNo;
                         if (oDsMain.Tables[1].Rows[0]["OrderNumber"] != DBNull.Value)
                             strAddMessage = strAddMessage + oDsMain.Tables[1].Rows[0]["OrderNumber"];
                         strAddMessage = strAddMessage + "\r\n";
-                        strAddMessage = strAddMessage + strRowObjOrderID;
+                        strAddMessage = strAddMessage + strRowObjOrderDesc;
                         if (oDsMain.Tables[1].Rows[0]["OrderName"] != DBNull.Value)
                             strAddMessage = strAddMessage + oDsMain.Tables[1].Rows[0]["OrderName"];
                         strAddMessage = strAddMessage + "\r\n";
