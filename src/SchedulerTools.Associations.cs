@@ -426,7 +426,7 @@ namespace ZenteVik
             DataSet oDSSchema = new DataSet();
             Nucleus_GateWay oGateWay;
             DataRow oDR = null;
-            string sXMLSchema = String.Empty;
+            string sGatewayErr = String.Empty;
             int iProcess = 0;
             int iRet = -1;
             int iFiles = 0;
@@ -442,9 +442,9 @@ namespace ZenteVik
 
                 // '-------Create Schema---------------------
                 oGateWay = new Nucleus_GateWay();
-                if (!(oGateWay.GetSchemaAddAssoDocument(ref oDSSchema, ref sXMLSchema) == 1))
+                if (!(oGateWay.GetSchemaAddAssoDocument(ref oDSSchema, ref sGatewayErr) == 1))
                 {
-                    throw new Exception(sXMLSchema);
+                    throw new Exception(sGatewayErr);
                 }
 
 
@@ -491,7 +491,7 @@ namespace ZenteVik
                 }
 
                 //Call method in Nucleus GDI to Add Associated document   
-                oGateWay.AddAssociatedDocument(ref oDSSchema, ref sXMLSchema);
+                oGateWay.AddAssociatedDocument(ref oDSSchema, ref sGatewayErr);
 
 
 
